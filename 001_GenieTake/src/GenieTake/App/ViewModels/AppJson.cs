@@ -1,0 +1,16 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace GenieTake.App.ViewModels;
+
+/// <summary>
+/// 应用设置的 JSON 序列化上下文。
+/// </summary>
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web, WriteIndented = true)]
+[JsonSerializable(typeof(AppPreferences))]
+[JsonSerializable(typeof(PhotoToolSettings))]
+[JsonSerializable(typeof(SavedTextSettings))]
+[JsonSerializable(typeof(ScreenInkSettings))]
+[JsonSerializable(typeof(ScreenRecordingSettings))]
+[JsonSerializable(typeof(ScreenQuality))]
+internal sealed partial class AppJson : JsonSerializerContext;

@@ -1,0 +1,113 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using GenieTake.App;
+using GenieTake.Core;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Input;
+using WinRT.Interop;
+
+namespace GenieTake.App
+{
+    public sealed partial class MainWindow : Window
+    {
+        public MainWindow(bool testMode)
+        {
+            InitializeComponent();
+            Panels.SelectedItem = ClipsTab;
+            InitializeAppearance();
+            // Passing true means this handler still runs for key presses the list has already
+            // marked handled itself.
+            FootageList.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(OnFootageListKeyDown), true);
+            Title = testMode ? "GenieTake (test mode)" : "GenieTake";
+            PreviewSurface.Source = _bitmap;
+            GhostSurface.Source = _ghostBitmap;
+            LiveOverSurface.Source = _liveOverBitmap;
+
+            double scale = WindowScale();
+            // AppWindow sizes are in physical pixels, so logical sizes are multiplied by the
+            // window scale; at scale 1.5 the 900 minimum width becomes 1350.
+            AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(StartWidth * scale), (int)(StartHeight * scale)));
+            _presenter.PreferredMinimumWidth = (int)(900d * scale);
+            _presenter.PreferredMinimumHeight = (int)(670d * scale);
+            AppWindow.SetPresenter(_presenter);
+
+            // Closing the window only hides it; quitting goes through the explicit quit path.
+            AppWindow.Closing += (_, e) =>
+            {
+                // While quitting, the close proceeds; otherwise it is cancelled and the window is
+                // only hidden.
+                if (_quitting) return;
+                e.Cancel = true;
+                Chooser?.Dismiss();
+                HideOnClose();
+                UpdatePreviewVisibility();
+            };
+
+            PresentPanel.LayoutUpdated += (_, _) => PublishPresentPanel();
+
+            Activated += (_, e) =>
+            {
+                // Losing focus ends any hotkey capture so it does not keep capturing keys meant
+                // for other windows.
+                if (e.WindowActivationState == WindowActivationState.Deactivated)
+                {
+                    ViewModel?.EndHotkeyCapture();
+                    return;
+                }
+                PhotoCentre.RefreshPanCursor();
+            };
+
+            AppWindow.Changed += (_, e) =>
+            {
+                // Showing, hiding or changing the presenter can change whether the preview should
+                // be visible.
+                if (e.DidVisibilityChange || e.DidPresenterChange)
+                    UpdatePreviewVisibility();
+            };
+
+            _recordingTimer = DispatcherQueue.CreateTimer();
+            _recordingTimer.Interval = TimeSpan.FromMilliseconds(500);
+            _recordingTimer.Tick += (_, _) =>
+            {
+                ViewModel?.RefreshRecordingTime();
+                ViewModel?.RefreshScreenRecordingTime();
+            };
+
+            // A background thread does not keep the process alive after the last foreground thread
+            // ends.
+            new Thread(PreviewLoop) { IsBackground = true, Name = "GenieTake preview" }.Start();
+        }
+
+        /// <summary>
+        /// Position of the Present panel, re-published on every layout pass so the overlay track pool
+        /// (which renders above the main window) always tracks it. A track must never float where the
+        /// panel is not — that is the whole point of confining them.
+        /// </summary>
+        void PublishPresentPanel()
+        {
+            // Without a source, the last known bounds are reused; Fit may return null, which
+            // leaves them unpublished.
+            var host = PreviewSurface.Source == null ? _lastHostBounds
+                                                     : ImageHostBounds.Fit(PreviewSurface.Source.PixelWidth,
+                                                           PreviewSurface.Source.PixelHeight,
+                                                           PreviewHost.ActualWidth, PreviewHost.ActualHeight);
+            if (host != null)
+            {
+                _lastHostBounds = host;
+                ViewModel?.SetPreviewHost(host.Value.X, host.Value.Y, host.Value.Width, host.Value.Height);
+            }
+
+            // Before the panel has a size, publishing would hand the overlays an empty rectangle.
+            if (PresentPanel.ActualWidth <= 0 || PresentPanel.ActualHeight <= 0) return;
+
+            // PresentPanel is a one-child Border with no padding, so a fully-open track sits inside its bounds.
+            var p = PresentPanel.TransformToVisual(Root).TransformPoint(new Windows.Foundation.Point(0, 0));
+            ViewModel?.SetPresentPanel(new ViewModels.RectD(p.X, p.Y, PresentPanel.ActualWidth, PresentPanel.ActualHeight));
+
+            var camera = CameraPanel.TransformToVisual(Root).TransformPoint(new Windows.Foundation.Point(0, 0));
+            ViewModel?.SetCameraPanel(new ViewModels.RectD(camera.X, camera.Y, CameraPanel.ActualWidth, CameraPanel.ActualHeight));
+        }
+    }
+}

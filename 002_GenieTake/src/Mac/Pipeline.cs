@@ -1,0 +1,58 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+
+namespace GenieTake.Mac;
+
+/// <summary>
+/// The rendering pipeline, and the only place that runs per frame on the capture thread.
+/// </summary>
+internal static class Pipeline
+{
+    public static long FramesIn, Pushed, Skipped, Failed;
+
+    private static volatile CameraFrameHandler? onFrame;
+    private static volatile Action<string>? onFailed;
+    private static byte[] frame = Array.Empty<byte>();
+
+    /// <summary>Diagnostic lines from the native library and from the frame and failure callbacks.</summary>
+    public static readonly ConcurrentQueue<string> Log = new();
+
+    public static void Stop()
+    {
+        // Cleared before the native stop, so a frame or failure that arrives while capture is
+        // stopping reaches no handler.
+        onFrame = null;
+        onFailed = null;
+        Native.CaptureStop();
+    }
+
+    [UnmanagedCallersOnly]
+    private static unsafe void OnLog(byte* line)
+    {
+        // An exception must not escape an UnmanagedCallersOnly method back into native code, so
+        // every failure here is caught.
+        try { Log.Enqueue(Marshal.PtrToStringUTF8((IntPtr)line) ?? ""); } catch { }
+    }
+
+    [UnmanagedCallersOnly]
+    private static unsafe void OnFailed(byte* reason)
+    {
+        try { onFailed?.Invoke(Marshal.PtrToStringUTF8((IntPtr)reason) ?? "The camera stopped."); }
+        catch (Exception e) { Log.Enqueue("Camera failure handler failed: " + e.Message); }
+    }
+
+    [UnmanagedCallersOnly]
+    private static unsafe void OnFrame(byte* y, int yStride, byte* uv, int uvStride, int width, int height, long hostNanoseconds)
+    {
+        try
+        {
+            Interlocked.Increment(ref FramesIn);
+            // The spans point straight at the native planes, so they are only valid during this
+            // call. The NV12 chroma plane has half the rows, so 1080 luma rows come with 540
+            // chroma rows.
+            onFrame?.Invoke(new ReadOnlySpan<byte>(y, yStride * height), yStride,
+                            new ReadOnlySpan<byte>(uv, uvStride * (height / 2)), uvStride, width, height);
+        }
+        catch (Exception e) { Interlocked.Increment(ref Failed); Log.Enqueue("Frame failed: " + e.GetType().Name + ": " + e.Message); }
+    }
+}

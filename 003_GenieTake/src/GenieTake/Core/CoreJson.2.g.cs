@@ -1,0 +1,20 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using GenieTakeSettings;
+using ClipLibrary;
+using ProjectFiles;
+
+namespace GenieTake.Core
+{
+    [JsonSourceGenerationOptions(JsonSerializerDefaults.Web, WriteIndented = true)]
+    [JsonSerializable(typeof(GenieTakeSettings.SettingsFile))]
+    [JsonSerializable(typeof(ClipLibrary.IndexFile))]
+    [JsonSerializable(typeof(ProjectFiles.ProjectFile))]
+    [JsonSerializable(typeof(GenieTake.Core.Pets.PetManifest))]
+    [JsonSerializable(typeof(Hotkey))]
+    [JsonSerializable(typeof(AddOnManifest.ManifestFile))]
+    internal sealed partial class CoreJson : JsonSerializerContext
+    {
+    }
+}
