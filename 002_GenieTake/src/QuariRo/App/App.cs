@@ -1,12 +1,12 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using QuariRo.Core;
-using QuariRo.Mac;
-using QuariRo.App.ViewModels;
+using GenieTake.Core;
+using GenieTake.Mac;
+using GenieTake.App.ViewModels;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 
-namespace QuariRo.App
+namespace GenieTake.App
 {
     // The Mac app: Uno with a menu bar item of its own. It owns one engine, the
     // main view model, the sign-in and access check, and the Mac's screen tools
@@ -85,7 +85,7 @@ namespace QuariRo.App
         {
             // Both conditions must hold: the self-check passes and the key is exactly 32
             // characters long.
-            Log(QuariRo.Core.Entitlement.SelfCheck() && AccountConfig.EntitlementKey.Length == 32
+            Log(GenieTake.Core.Entitlement.SelfCheck() && AccountConfig.EntitlementKey.Length == 32
                 ? "Entitlement key self-check ok."
                 : "Entitlement key self-check FAILED: no Entitlement can be checked in this build.");
             Log("Updates for the Mac come from the website for now (site.example): download the new version there.");

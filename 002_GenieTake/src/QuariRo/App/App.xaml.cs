@@ -1,12 +1,12 @@
 using System.ComponentModel;
-using QuariRo.Core;
-using QuariRo.Core.Persona;
-using QuariRo.App.ViewModels;
-using QuariRo.Mac;
+using GenieTake.Core;
+using GenieTake.Core.Persona;
+using GenieTake.App.ViewModels;
+using GenieTake.Mac;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 
-namespace QuariRo.App
+namespace GenieTake.App
 {
     public partial class App : Microsoft.UI.Xaml.Application
     {

@@ -5,9 +5,9 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
 
-using QuariRo.App.ViewModels;
+using GenieTake.App.ViewModels;
 
-namespace QuariRo.App;
+namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {

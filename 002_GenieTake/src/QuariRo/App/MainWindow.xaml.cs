@@ -1,9 +1,9 @@
-using QuariRo.App.ViewModels;
+using GenieTake.App.ViewModels;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 
-namespace QuariRo.App;
+namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {

@@ -6,10 +6,10 @@ using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI.Core;
-using QuariRo.App.ViewModels;
-using QuariRo.Core.Photo;
+using GenieTake.App.ViewModels;
+using GenieTake.Core.Photo;
 
-namespace QuariRo.App;
+namespace GenieTake.App;
 
 /// <summary>
 /// The photo room. One ScrollViewer hosts the picture and scrolls when the picture is bigger than the

@@ -1,4 +1,4 @@
-namespace QuariRo.Core;
+namespace GenieTake.Core;
 
 /// <summary>The result of offline access verification for the current moment.</summary>
 /// <remarks>

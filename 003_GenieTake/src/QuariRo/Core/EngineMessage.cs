@@ -1,4 +1,4 @@
-namespace QuariRo.Core;
+namespace GenieTake.Core;
 
 /// <summary>One line the rendering engine writes to stdout, on its way to the host.</summary>
 /// <param name="Kind">Which protocol line this is.</param>

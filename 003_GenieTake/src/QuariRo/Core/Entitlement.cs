@@ -4,7 +4,7 @@ using System.Text.Json;
 
 using Org.BouncyCastle.Math.EC.Rfc8032;
 
-namespace QuariRo.Core;
+namespace GenieTake.Core;
 
 /// <summary>
 /// The signed-token format of HORIZON.md §5.1: base64url(payload) "." base64url(signature),

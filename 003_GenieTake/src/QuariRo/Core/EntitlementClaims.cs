@@ -1,4 +1,4 @@
-namespace QuariRo.Core;
+namespace GenieTake.Core;
 
 /// <summary>The claims of a cryptographically verified entitlement token.</summary>
 /// <remarks>

@@ -1,4 +1,4 @@
-namespace QuariRo.Core;
+namespace GenieTake.Core;
 
 /// <summary>One clip on the timeline.</summary>
 /// <param name="Id">Timeline key.</param>

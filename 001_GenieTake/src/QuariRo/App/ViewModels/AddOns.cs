@@ -1,8 +1,8 @@
 using System.IO;
 
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Where the add-ons' files come from.

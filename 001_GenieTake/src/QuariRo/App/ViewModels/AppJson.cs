@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 using System.Text.Json;
 using System.Text.Json.Serialization;

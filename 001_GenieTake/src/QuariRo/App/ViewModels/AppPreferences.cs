@@ -1,8 +1,8 @@
 using System.IO;
 using System.Text.Json.Serialization.Metadata;
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// The user's choices, kept in a file in the app-data folder: the camera, the stand-in, the background

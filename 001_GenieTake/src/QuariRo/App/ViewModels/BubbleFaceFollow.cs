@@ -1,6 +1,6 @@
-using QuariRo.Core.Persona;
+using GenieTake.Core.Persona;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>The crop's center as it eases toward a tracked face box, kept still by a dead zone.</summary>
 public sealed class BubbleFaceFollow

@@ -1,7 +1,7 @@
-using QuariRo.Core;
-using QuariRo.Core.Persona;
+using GenieTake.Core;
+using GenieTake.Core.Persona;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 #region Its window's place on the screen
 /// <remarks>A rectangle on the screen.</remarks>

@@ -1,7 +1,7 @@
-using QuariRo.Core;
-using QuariRo.Core.Persona;
+using GenieTake.Core;
+using GenieTake.Core.Persona;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Cuts a square of the take's NV12 webcam and shapes it a Bubble.

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Where QuariRo's virtual camera can sit on a PC.

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// What installing the camera for this PC came to.

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Keeps QuariRo's virtual camera installed and up to date: at start once access is good, and on

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>Which colors the window follows.</summary>
 public enum AppearanceMode

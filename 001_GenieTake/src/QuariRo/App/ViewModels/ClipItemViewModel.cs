@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// FormatDuration puts hours into the minutes, so 1 h 15 min 3 s gives "75:03".

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// The extra secret that ties an encrypted credential to this app.

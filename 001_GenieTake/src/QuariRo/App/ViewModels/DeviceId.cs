@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// The random id that stands in for this device in sign-ins, formatted like a GUID.

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Which device this is, as told to the service.

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>A project as the Edit mode control lists it: its id, a display name, and whether it is the open project.</summary>
 public sealed record EditProjectItem(string Id, string Name, bool IsOpen)

@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 public sealed record EditFootageItem(
     string Id,

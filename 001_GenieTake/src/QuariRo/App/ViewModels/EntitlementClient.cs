@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Text.Json;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>Asks the server what this account may use.</summary>
 public sealed class EntitlementClient(HttpClient http, string serverUrl, IAccessTokens tokens, DeviceInfo device) : IAccessSource

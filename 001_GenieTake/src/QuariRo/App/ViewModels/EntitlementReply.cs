@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// The entitlement field of a service reply, which is all this reads of it.

@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>The Settings page's hotkey table, by action (SETTINGS.spec).</summary>
 public sealed record HotkeySettings(IReadOnlyDictionary<string, Hotkey>? Keys = null)

@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>GUI rendering of a Hotkey, glyphs on Mac and words elsewhere.</summary>
 public static class HotkeyText

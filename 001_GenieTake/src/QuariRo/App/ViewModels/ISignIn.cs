@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>The account and device list the web server has for the one asking.</summary>
 public interface IAccessSource

@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>Start at login: the OS-side door, and the value the Settings toggle is shown.</summary>
 public interface IStartupRegistration

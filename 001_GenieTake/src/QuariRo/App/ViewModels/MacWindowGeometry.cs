@@ -1,6 +1,6 @@
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>One connected display, in the Cocoa space the window will be placed into.</summary>
 public readonly record struct MacDisplay(uint Id, InkRect Frame, InkRect Work, double Scale)

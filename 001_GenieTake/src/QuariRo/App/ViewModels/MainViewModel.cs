@@ -1,8 +1,8 @@
-using QuariRo.Core;
+using GenieTake.Core;
 using System.Collections.ObjectModel;
 using System.IO;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 public sealed partial class MainViewModel : Observable
 {

@@ -1,7 +1,7 @@
-using QuariRo.Core;
-using QuariRo.Core.Markup;
+using GenieTake.Core;
+using GenieTake.Core.Markup;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>One Guest, for the Markup island's list (MARKUP.spec). CanDraw is two-way like
 /// the pen checkboxes — it's Host-side, and the Guest sees the change.</summary>

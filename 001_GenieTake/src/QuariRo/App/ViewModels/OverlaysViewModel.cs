@@ -1,7 +1,7 @@
-using QuariRo.Core;
-using QuariRo.Core.Pets;
+using GenieTake.Core;
+using GenieTake.Core.Pets;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>One thing on the screen, as the Overlays list sees it (OVERLAYS.spec).</summary>
 public sealed class OverlayItemViewModel : Observable

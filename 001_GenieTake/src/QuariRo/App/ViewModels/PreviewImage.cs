@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// One frame turned into a size a screen can show: the camera's 1920x1080 NV12 picture becomes a 960x540 BGRA one,

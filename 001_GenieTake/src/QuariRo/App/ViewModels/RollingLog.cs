@@ -1,8 +1,8 @@
 using System.IO;
 using System.Text;
-using QuariRo.Core;
+using GenieTake.Core;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// A file that never grows past a limit: new lines are appended, and once the file would pass the

@@ -1,6 +1,6 @@
 using System;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>One of ten saved texts.</summary>
 public sealed class SavedTextRow : Observable

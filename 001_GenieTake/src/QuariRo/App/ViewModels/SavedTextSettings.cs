@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>The ten saved texts.</summary>
 public sealed record SavedTextSettings(IReadOnlyList<string>? Texts = null)

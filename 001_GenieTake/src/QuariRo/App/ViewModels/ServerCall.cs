@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Text.Json;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>A server call that failed for a reason the user can be shown.</summary>
 public sealed class OAuthException(string error, string? description = null) : Exception($"{error}: {description}")

@@ -1,4 +1,4 @@
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// ForClipboard turns every line end, lone LF or CR included, into CRLF. Restoring needs both

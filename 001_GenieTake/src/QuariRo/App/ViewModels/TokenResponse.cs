@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace QuariRo.App.ViewModels;
+namespace GenieTake.App.ViewModels;
 
 /// <summary>
 /// Names follow the OAuth token reply, where expires_in counts seconds.

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace QuariRo.Core.Markup;
+namespace GenieTake.Core.Markup;
 
 /// <summary>
 /// The host's own ink, as a list of messages to send: strokes as points appended to the

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 /// <summary>
 /// Bilinear resampling of BGRA images and float planes through a source-to-destination

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 /// <summary>
 /// A non-owning view of a BGRA image held in a byte buffer. Each row starts

@@ -1,6 +1,6 @@
 using System.Numerics;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 /// <summary>
 /// 2x3 affine matrix; the implied third row is [0 0 1].

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 internal static class Nv12Crop
 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 /// <summary>
 /// The read-only counterpart of <see cref="BgraImage"/>, used as the source that

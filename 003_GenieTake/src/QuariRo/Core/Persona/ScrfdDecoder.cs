@@ -1,6 +1,6 @@
 using System.Numerics;
 
-namespace QuariRo.Core.Persona;
+namespace GenieTake.Core.Persona;
 
 /// <summary>
 /// SCRFD decoding: scores from the sigmoid head, boxes in stride units, landmarks as

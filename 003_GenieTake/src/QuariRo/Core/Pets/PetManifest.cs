@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace QuariRo.Core.Pets;
+namespace GenieTake.Core.Pets;
 
 /// <summary>
 /// Describes a pet: a little character drawn on the desktop. It has an idle clip, the actions
