@@ -17,7 +17,13 @@ public sealed partial class BackgroundCompositor
     public const int MaskWidth = 256, MaskHeight = 160;
 
     /// <summary>The frame every effect here works on.</summary>
-    private const int Width = 1920, Height = 1080;
+    public const int Width = 1920, Height = 1080;
+
+    /// <summary>An NV12 frame of that size: luma, then the interleaved chroma.</summary>
+    public const int FrameBytes = Width * Height * 3 / 2;
+
+    /// <summary>The matte's grid, one value per pixel.</summary>
+    public const int ModelPixels = MaskWidth * MaskHeight;
 
     /// <summary>What the model reads — the matte's grid, CHW.</summary>
     public const int ModelInputLength = 3 * 256 * 160;

@@ -28,7 +28,7 @@ public sealed record EditPlan(
         TimeSpan length = Timeline.Length(timeline);
         Dictionary<string, Footage> footage;
         {
-            Footage[] sample = timeline.Footage ?? Array.Empty<Footage>();
+            IReadOnlyList<Footage> sample = timeline.Footage ?? Array.Empty<Footage>();
             // ToDictionary throws on two footage entries with the same id; a null footage list
             // leaves every segment unresolved.
             footage = sample.ToDictionary(f => f.Id);
@@ -198,3 +198,7 @@ public sealed record EditPlan(
     public string ToJson() =>
         JsonSerializer.Serialize(this, EditPlanJson.Default.EditPlan);
 }
+
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
+[JsonSerializable(typeof(EditPlan))]
+internal sealed partial class EditPlanJson : JsonSerializerContext;

@@ -10,7 +10,9 @@ public sealed record FootageProbe(
     int Height,
     bool HasSound,
     string? Refusal = null,
-    string? Detail = null)
+    string? Detail = null,
+    string? Source = null,
+    byte[]? Thumbnail = null)
 {
     /// <summary>What is in the visual track.</summary>
     public FootageKind Kind => Width > 0 ? FootageKind.Video : FootageKind.Sound;

@@ -10,6 +10,8 @@ namespace GenieTake.Core;
 public static class Nv12Blend
 {
     public const int MaxWeight = 1 << 8;  // = 256, so the divide is a shift; luma and chroma alike
+    /// <summary>A 1080p frame's luma plane, and the whole frame with its chroma.</summary>
+    public const int LumaBytes = GenieConstants.FrameWidth * GenieConstants.FrameHeight, FrameBytes = LumaBytes * 3 / 2;
 
     /// <summary>
     /// Writes (a * (256 - weightOfB) + b * weightOfB + 128) >> 8 per byte; a weight of 0 or 256

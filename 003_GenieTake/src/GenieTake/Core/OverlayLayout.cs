@@ -3,7 +3,7 @@ namespace GenieTake.Core;
 /// <summary>
 /// One overlay's pixel rectangle: its top-left corner and size.
 /// </summary>
-public readonly record struct PixelRect(int X, int Y, int Width, int Height);
+public record struct PixelRect(int X, int Y, int Width, int Height);
 
 /// <summary>
 /// Where a requested overlay rectangle lands: its edges snap outward to even coordinates,

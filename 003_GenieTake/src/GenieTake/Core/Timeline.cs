@@ -580,7 +580,7 @@ public static class Timeline
     /// </summary>
     public static double VolumeOf(Segment segment) => double.IsNaN(segment.Volume) ? 1 : Math.Clamp(segment.Volume, 0, MaxVolume);
 
-    public static Result<Project> Mute(Project project, string trackId, bool muted) =>
+    public static Result<Project> Mute(this Project project, string trackId, bool muted) =>
         (project.Tracks ?? []).All(t => t.Id != trackId)
             ? Refuse("That Track is not in this Project.")
             : Done(project with

@@ -94,7 +94,7 @@ public static class VideoShrink
     /// bitrate is never more than the original's own average bitrate, when that is known,
     /// since a re-encode would take more bits to say the same.</summary>
     public static ShrinkPlan Plan(ShrinkOptions options, int width, int height, double fps,
-        TimeSpan duration, bool hasSound, long? sourceBytes)
+        TimeSpan duration, bool hasSound, long? sourceBytes = null)
     {
         PixelSize size = Size(width, height, options.Resolution);
         uint bitrate = options.FitUnderMb is { } fitUnder

@@ -8,4 +8,7 @@ namespace GenieTake.Core;
 /// <param name="Width">Width in pixels.</param>
 /// <param name="Height">Height in pixels.</param>
 /// <param name="HasSound">Whether the source carries an audio stream.</param>
-public sealed record Footage(string Id, string Path, FootageKind Kind, TimeSpan Length, int Width, int Height, bool HasSound);
+/// <param name="Source">Where the file came from, when the probe said.</param>
+/// <param name="Thumbnail">A picture of the clip, kept in the project as a data URL.</param>
+public sealed record Footage(string Id, string Path, FootageKind Kind, TimeSpan Length, int Width, int Height, bool HasSound,
+    string? Source = null, string? Thumbnail = null);

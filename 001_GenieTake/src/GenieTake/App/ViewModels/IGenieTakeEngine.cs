@@ -69,6 +69,9 @@ public interface IGenieTakeEngine
     /// </summary>
     Task<Result<Overlay>> AddImageOverlayAsync(string path, int x, int y);
 
+    /// <summary>Points an image overlay at another picture file (a drawing's new render).</summary>
+    Result<Overlay> SetOverlayImage(string id, string path);
+
     /// <param name="persist">False keeps the change from the file.</param>
     Result<Overlay> UpdateOverlay(string id, Func<Overlay, Overlay> change, bool persist = true);
 

@@ -8,7 +8,7 @@ namespace GenieTake.App.ViewModels;
 
 public sealed partial class MainViewModel : Observable
 {
-    private async Task<bool> AddEditMediaFileAsync(EditFootageItem item, string newPath)
+    public async Task<bool> LocateEditFootageAsync(EditFootageItem item, string newPath)
     {
         // Check that the file is right before using it.
         if (EditEngine is not { } engine || _openEditProjectId is not { } projectId) return false;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GenieTake.Core;
 using GenieTake.Core.Markup;
-using GenieTake.Core.Ops;
 using Result = GenieTake.Core.Result;
 
 namespace GenieTake.App.ViewModels;
@@ -163,7 +162,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     public bool ShowLiveOverClip => _showMeDuringStandIn && _clipsPanelOpen &&
-                                    Indicator == IndicatorKind.StandIn && _liveStatus == LiveSourceStatus.Live;
+                                    Indicator == IndicatorKind.StandIn && _liveStatus == LiveSourceStatus.Running;
 
     public bool ClipsPanelOpen
     {
@@ -214,10 +213,10 @@ public sealed partial class MainViewModel : Observable
         HotkeyAction.Snapshot => "Take a Snapshot",
         HotkeyAction.StopMarkup => "Stop sharing (Markup)",
         HotkeyAction.NextText => "Next text",
-        >= HotkeyAction.PetActionFirst and < HotkeyAction.PetActionFirst + 4 =>
-            "Pet action " + ((int)action - (int)HotkeyAction.PetActionFirst + 1),
-        >= HotkeyAction.TextFirst and < HotkeyAction.TextFirst + 10 =>
-            "Text " + ((int)action - (int)HotkeyAction.TextFirst + 1),
+        >= HotkeyAction.Preset1 and < HotkeyAction.Preset1 + 4 =>
+            "Pet action " + ((int)action - (int)HotkeyAction.Preset1 + 1),
+        >= HotkeyAction.Text1 and < HotkeyAction.Text1 + 10 =>
+            "Text " + ((int)action - (int)HotkeyAction.Text1 + 1),
         _ => action.ToString(),
     };
 
@@ -251,7 +250,7 @@ public sealed partial class MainViewModel : Observable
         // invalid rather than who uses it.
         var error = HotkeySettings.IsValidFor(action, hotkey)
             ? _hotkeys.ConflictWith(action, hotkey) is { } other
-                ? HotkeyText.Text(hotkey) + " is used by " + HotkeyTitle(other) + "."
+                ? GenieTake.App.ViewModels.HotkeyText.Text(hotkey) + " is used by " + HotkeyTitle(other) + "."
                 : null
             : InvalidHotkeyReason(action, hotkey);
         // An empty status clears an earlier error on the row.
@@ -287,7 +286,7 @@ public sealed partial class MainViewModel : Observable
         {
             _justChosen = null;
             if (taken)
-                ShowError(_takenError = HotkeyText.Text(_hotkeys.Get(action)) + " is already used by another app " +
+                ShowError(_takenError = GenieTake.App.ViewModels.HotkeyText.Text(_hotkeys.Get(action)) + " is already used by another app " +
                     "(Windows does not say which). Choose another combination for " + HotkeyTitle(action) + ".");
             else if (_takenError is not null && ErrorMessage == _takenError) DismissError();
         }
@@ -295,7 +294,7 @@ public sealed partial class MainViewModel : Observable
         // In test mode registration is off; the recording hotkey is still shown as set, labelled
         // as off in test mode.
         SetScreenRecordingHotkey(!registered.Ok && registered.Error == "Off in test mode"
-            ? GenieTake.Core.Result<string>.Success(HotkeyText.Text(_hotkeys.Get(action)) + " (off in test mode)")
+            ? GenieTake.Core.Result<string>.Success(GenieTake.App.ViewModels.HotkeyText.Text(_hotkeys.Get(action)) + " (off in test mode)")
             : registered);
     }
 
@@ -384,7 +383,7 @@ public sealed partial class MainViewModel : Observable
     private static string InvalidHotkeyReason(HotkeyAction action, Hotkey hotkey) =>
         HotkeySettings.IsModifiersOnly(action) ? ModifiersOnlyReason(action)
         : hotkey.IsWindowsKey() && !PlatformText.Mac
-            ? HotkeyText.Text(hotkey) + " belongs to Windows: choose another combination."
+            ? GenieTake.App.ViewModels.HotkeyText.Text(hotkey) + " belongs to Windows: choose another combination."
         : !new Hotkey(3, hotkey.Key).IsValidPress() // Ctrl+Alt
             ? "Use a letter, a digit or F1–F24."
         : PlatformText.PressReason(PlatformText.Mac, action == HotkeyAction.WriteText);
@@ -405,7 +404,7 @@ public sealed partial class MainViewModel : Observable
         foreach (var row in Hotkeys)
         {
             var hotkey = _hotkeys.Get(row.Action);
-            row.ComboText = row.IsCapturing ? "Press keys…" : hotkey.IsNone() ? "Off" : HotkeyText.Text(hotkey);
+            row.ComboText = row.IsCapturing ? "Press keys…" : hotkey.IsNone() ? "Off" : GenieTake.App.ViewModels.HotkeyText.Text(hotkey);
         }
         // Only the no-hotkey case is written here; otherwise the text comes from registration
         // through SetScreenRecordingHotkey.
@@ -429,7 +428,7 @@ public sealed partial class MainViewModel : Observable
     public IReadOnlyList<MarkupNoticeRow> MarkupNotices { get; private set; } = [];
 
     /// <summary>The colours the host's pen can be drawn in.</summary>
-    public List<PenColorChoice> PenColors { get; } = ScreenInkSettings.Colors.Select(c => new PenColorChoice(c.Value, c.Label)).ToList();
+    public List<PenColorChoice> PenColors { get; } = Enum.GetNames<InkColor>().Select(n => new PenColorChoice(n)).ToList();
 
     /// <summary>
     /// Not while an attempt is under way, nor while this app is a guest in another session.

@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : Observable
         MarkupGuests.Clear();
         // false sorts before true, so waiting guests come first. OrderBy is stable, so the rest
         // keep their order.
-        foreach (var guest in (_markup?.Guests ?? []).OrderBy(g => g.State != MarkupGuestState.Waiting))
+        foreach (var guest in (_markup?.Guests ?? []).OrderBy(g => g.State != GuestState.Waiting))
             MarkupGuests.Add(new MarkupGuestRow(guest, AllowGuest, DenyGuest, RemoveGuest, SetGuestCanDraw, ClearGuest));
 
         RefreshPenColors();

@@ -197,7 +197,7 @@ public sealed partial class MainViewModel
             return new List<PetActionItem>(pet is null ? [] : _engine.PetActions(pet.Id).Select((action, i) => new PetActionItem(
                 action,
                 PetLibrary.Title(action),
-                i < 4 ? HotkeyText.Text(HotkeySettings.Default(HotkeyAction.PetActionOne + i)) : "")));
+                i < 4 ? GenieTake.App.ViewModels.HotkeyText.Text(HotkeySettings.Default(HotkeyAction.Preset1 + i)) : "")));
         }
     }
 
@@ -260,7 +260,7 @@ public sealed partial class MainViewModel
         async Task ApplyWhenStillSelectedAsync()
         {
             if (pet == _selectedOverlay)
-                await SetWithFaceAsync(() => Apply(change, notify: false), _ => Notify(property));
+                await SetWithFaceAsync(() => Apply(change), _ => Notify(property));
         }
     }
 
@@ -306,7 +306,7 @@ public sealed partial class MainViewModel
         if (!_engine.StarterPets.Contains(name, StringComparer.Ordinal)
             && AddOns is { } addOns && PetsAddOn is not null)
         {
-            if (await addOns.EnsureAsync("pets", "Pets") != GenieTake.Core.Update.AddOnState.Ready)
+            if (await addOns.EnsureAsync("pets", "Pets") != AddOnResult.Installed)
                 return;
 
             petsFolder = addOns.Folder("pets");
@@ -375,10 +375,10 @@ public sealed partial class MainViewModel
         {
             ShowError = ShowError,
             Log = message => Log?.Invoke(message),
+            Ai = PhotoAi is { } ai ? new RuntimeFirst(ai, this) : null,
+            MarkRenderer = PhotoMarkRenderer,
+            ToolSettingsChanged = SavePhotoToolSettings,
         };
-        _photo.Ai = PhotoAi is { } ai ? new RuntimeFirst(ai, this) : null;
-        _photo.MarkRenderer = PhotoMarkRenderer;
-        _photo.ToolSettingsChanged = SavePhotoToolSettings;
         // This runs after ToolSettingsChanged is wired, so the restored settings go through the
         // same saving path.
         _photo.RestoreToolSettings(_preferences?.Photo);
@@ -424,7 +424,7 @@ public sealed partial class MainViewModel
     private string WithHotkey(string text, HotkeyAction action)
     {
         var hotkey = _hotkeys.Get(action);
-        return hotkey.IsNone() ? text : $"{text} ({HotkeyText.Text(hotkey)})";
+        return hotkey.IsNone() ? text : $"{text} ({GenieTake.App.ViewModels.HotkeyText.Text(hotkey)})";
     }
 
     /// <summary>How the screen ink tools are set.</summary>
@@ -523,10 +523,10 @@ public sealed partial class MainViewModel
         get
         {
             var hotkey = _hotkeys.Get(HotkeyAction.FadingDraw);
-            return hotkey.IsNone() ? "Off: set a held combination in Settings › Hotkeys." : $"Hold {HotkeyText.Text(hotkey)} and drag to draw; it fades after {_screenInk.FadeSeconds} s.";
+            return hotkey.IsNone() ? "Off: set a held combination in Settings › Hotkeys." : $"Hold {GenieTake.App.ViewModels.HotkeyText.Text(hotkey)} and drag to draw; it fades after {_screenInk.FadeSeconds} s.";
         }
     }
-    public string WriteTextHotkeyText => PressLine(HotkeyAction.WriteText, $"writes text at the pointer (Draw starts if nothing is on); Esc or {HotkeyText.Text(_hotkeys.Get(HotkeyAction.WriteText))} again stops typing.");
+    public string WriteTextHotkeyText => PressLine(HotkeyAction.WriteText, $"writes text at the pointer (Draw starts if nothing is on); Esc or {GenieTake.App.ViewModels.HotkeyText.Text(_hotkeys.Get(HotkeyAction.WriteText))} again stops typing.");
     public string FadeHotkeyText
     {
         get
@@ -544,7 +544,7 @@ public sealed partial class MainViewModel
         get
         {
             var hotkey = _hotkeys.Get(HotkeyAction.Fade);
-            return hotkey.IsNone() ? "" : HotkeyText.Text(hotkey);
+            return hotkey.IsNone() ? "" : GenieTake.App.ViewModels.HotkeyText.Text(hotkey);
         }
     }
 
@@ -556,8 +556,8 @@ public sealed partial class MainViewModel
             var size = _hotkeys.Get(HotkeyAction.SizeWheel);
             var parts = new[]
             {
-                colour.IsNone() ? (string?)null : $"{HotkeyText.Text(colour)}+wheel changes the colour",
-                size.IsNone() ? null : $"{HotkeyText.Text(size)}+wheel the size",
+                colour.IsNone() ? (string?)null : $"{GenieTake.App.ViewModels.HotkeyText.Text(colour)}+wheel changes the colour",
+                size.IsNone() ? null : $"{GenieTake.App.ViewModels.HotkeyText.Text(size)}+wheel the size",
             }.OfType<string>();
             var said = string.Join(" and ", parts);
             return said.Length > 0 ? $"While a tool is on, {said}." : "Wheel changes are off: set them in Settings › Hotkeys.";
@@ -581,7 +581,7 @@ public sealed partial class MainViewModel
     private string PressLine(HotkeyAction action, string does)
     {
         var hotkey = _hotkeys.Get(action);
-        return hotkey.IsNone() ? NoHotkey : $"{HotkeyText.Text(hotkey)} {does}";
+        return hotkey.IsNone() ? NoHotkey : $"{GenieTake.App.ViewModels.HotkeyText.Text(hotkey)} {does}";
     }
 
     /// <summary>Loads the saved screen ink settings, or the defaults, and tells the window.</summary>

@@ -131,7 +131,7 @@ public sealed partial class MainViewModel : Observable
     {
         var candidates = capture.ListTargets();
         var picker = new CapturePickerViewModel(candidates, _screenSettings.Target,
-            "Choose what to record", "Record", remember: true);
+            "Choose what to record", "Record", offerPart: true);
         capture.ShowPicker(picker);
         var target = await picker.Chosen;
         if (target == null) return null;
@@ -956,8 +956,7 @@ public sealed partial class MainViewModel : Observable
         {
             // A with-expression makes a new record, so assigning Texts below leaves the record
             // held in _preferences unchanged until SavePreferences receives the new one.
-            var updated = _preferences with { };
-            updated.Texts = new([.. SavedTexts.Select(r => r.Text)]);
+            var updated = _preferences with { Texts = new([.. SavedTexts.Select(r => r.Text)]) };
             SavePreferences(updated);
         }
 

@@ -114,7 +114,7 @@ public sealed partial class MainViewModel : Observable
 
     private bool _editPlaying;
 
-    private (TimeSpan, bool)? _editSeekWanted;
+    private (TimeSpan Position, bool Scrubbing)? _editSeekWanted;
 
     private bool _editSeeking;
 
@@ -433,7 +433,7 @@ public sealed partial class MainViewModel : Observable
 
         // The AI add-on's folder is required even when only the face add-on was missing, because
         // the engine is always moved onto both together.
-        if (await this.AddOns.EnsureAsync(MissingAddOns(ids), feature) != AddOnsResult.Done
+        if (await this.AddOns.EnsureAsync(MissingAddOns(ids), feature) != AddOnResult.Installed
             || this.AddOns.Folder(AiAddOnId) is not { } folder)
         {
             return false;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
-using GenieTake.Core.Configuration;
 using GenieTake.Core.Photo;
 
 namespace GenieTake.App.ViewModels;

@@ -44,7 +44,7 @@ public enum UpdateState { None, Checking, Downloading, Ready, Failed }
 
 public enum PanCursor { None, Hand, Move }
 
-public enum InkWheel { Colour, Size }
+public enum InkWheel { Color, Size }
 
 /// <summary>
 /// Switching covers the time between Live and StandIn.

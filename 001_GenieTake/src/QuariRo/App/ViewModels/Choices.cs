@@ -98,8 +98,8 @@ public enum HotkeyAction
     Text9,
     Text10,
     Switch,
-    Pet1,
-    Pet2,
-    Pet3,
-    Pet4
+    Preset1,
+    Preset2,
+    Preset3,
+    Preset4
 }

@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : Observable
 				.Sum(l => l.Segments.Count)
 			: 0;
 
-		return !ChangeEditTimeline(project => project.GoIndependent(selected)) ? null : "Unlinked " + Segments(taken);
+		return !ChangeEditTimeline(project => Timeline.Unlink(project, selected)) ? null : "Unlinked " + Segments(taken);
 	}
 
 	private int EditFramesPerSecond => _screenSettings.FramesPerSecond;

@@ -62,11 +62,9 @@ public sealed class PasteBack
 
         Region = new PixelRect(x0, y0, x1 - x0, y1 - y0);
         // The same map, seen from inside the region instead of the photo.
-        var local = cropToPhoto;
         // Shifting the translation by the region origin: a crop pixel landing at photo (x0+5,
         // y0+2) lands at region (5, 2).
-        local.M02 = cropToPhoto.M02 - x0;
-        local.M12 = cropToPhoto.M12 - y0;
+        var local = cropToPhoto with { M02 = cropToPhoto.M02 - x0, M12 = cropToPhoto.M12 - y0 };
         var localInverse = local.Invert();
         _regionToCrop = localInverse;
 

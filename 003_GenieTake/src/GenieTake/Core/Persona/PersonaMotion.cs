@@ -86,6 +86,46 @@ public static class PersonaMotion
     }
 
     /// <summary>
+    /// A pose head's bins to degrees: the softmax-weighted mean bin, 3 degrees a bin, centred
+    /// so the 66 bins span -97.5 to 97.5.
+    /// </summary>
+    public static double BinsToDegrees(ReadOnlySpan<float> bins)
+    {
+        // The largest logit is taken off first so no exponent overflows.
+        float max = float.NegativeInfinity;
+        foreach (float b in bins) max = Math.Max(max, b);
+        double total = 0, weighted = 0;
+        for (int i = 0; i < bins.Length; i++)
+        {
+            double e = Math.Exp(bins[i] - max);
+            total += e;
+            weighted += e * i;
+        }
+        return weighted / total * 3 - 97.5;
+    }
+
+    /// <summary>
+    /// The source's keypoints moved as the driver has moved since its neutral readout: the
+    /// driver's rotation relative to the neutral one applied on top of the source's, and the
+    /// expression, scale and translation changed by as much as the driver's did.
+    /// </summary>
+    public static void Relative(MotionInfo source, MotionInfo neutral, MotionInfo driver, Span<float> x)
+    {
+        // R = (Rd · Rnᵀ) · Rs, in the transposed storage Keypoints multiplies by.
+        Span<float> relative = stackalloc float[9];
+        Span<float> r = stackalloc float[9];
+        MultiplyTransposed(driver.R, neutral.R, relative);
+        Multiply(relative, source.R, r);
+        Span<float> exp = stackalloc float[MotionInfo.Values];
+        for (int i = 0; i < MotionInfo.Values; i++)
+            exp[i] = source.Exp[i] + (driver.Exp[i] - neutral.Exp[i]);
+        Span<float> t = stackalloc float[3];
+        for (int i = 0; i < 3; i++)
+            t[i] = source.T[i] + (driver.T[i] - neutral.T[i]);
+        Keypoints(source.Kp, r, exp, source.Scale * (driver.Scale / neutral.Scale), t, x);
+    }
+
+    /// <summary>
     /// Stitching network input: the source's 63 keypoint values, then the
     /// driver's 63.
     /// </summary>

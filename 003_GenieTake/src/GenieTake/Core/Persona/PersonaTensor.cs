@@ -20,6 +20,9 @@ namespace GenieTake.Core.Persona;
 /// </summary>
 public static class PersonaTensor
 {
+    /// <summary>The points SCRFD gives for each face.</summary>
+    public const int FivePointCount = 5;
+
     /// <param name="tensor">Three planes of <c>Width*Height</c> floats, R then G then B.</param>
     public static void ToRgbPlanes(ReadOnlyBgraImage image, Span<float> tensor)
     {

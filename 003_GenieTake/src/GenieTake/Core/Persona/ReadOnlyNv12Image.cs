@@ -31,6 +31,12 @@ public readonly ref struct ReadOnlyNv12Image
         Height = height;
     }
 
+    /// <summary>A packed frame: the luma rows, then the chroma rows, both <paramref name="width"/> bytes apart.</summary>
+    public ReadOnlyNv12Image(ReadOnlySpan<byte> frame, int width, int height)
+        : this(frame[..(width * height)], width, frame[(width * height)..], width, width, height)
+    {
+    }
+
     public ReadOnlySpan<byte> Luma { get; }
     public int LumaStride { get; }
     public ReadOnlySpan<byte> Chroma { get; }

@@ -1,5 +1,3 @@
-using GenieTake.Core.Lib;
-
 namespace GenieTake.Core.Photo;
 
 /// <summary>

@@ -29,7 +29,7 @@ public sealed record PhotoState(PhotoPixels Pixels, PhotoFrame Frame)
         var scale = Math.Min(1, Math.Min(crop.Width / pixels.Width, crop.Height / pixels.Height));
         var pose = new PastedPose(
             crop.X + crop.Width / 2, crop.Y + crop.Height / 2,
-            pixels.Width * scale, pixels.Height * scale, 0, Flipped: false);
+            pixels.Width * scale, pixels.Height * scale, 0, Mirrored: false);
 
         // Appended last, so the new image is on top.
         return this with { Pasted = [.. Pasted, new PastedImage(Guid.NewGuid(), pixels, Frame.PlacementOf(pose))] };
@@ -129,7 +129,7 @@ public sealed record PhotoState(PhotoPixels Pixels, PhotoFrame Frame)
         // anchor 10,5 at 100,100, the centre is 110,105. The mark is painted at one pixel per
         // canvas unit.
         var pose = new PastedPose(x + pixels.Width / 2.0 - ax, y + pixels.Height / 2.0 - ay,
-            pixels.Width, pixels.Height, 0, Flipped: false);
+            pixels.Width, pixels.Height, 0, Mirrored: false);
         return this with
         {
             Pasted =

@@ -54,6 +54,10 @@ public static class CropGeometry
     public const double TrackScale = 1.5;
     public const double LandmarkVy = -0.1;
     public const int LandmarkCount = 203;
+    public const int LandmarkPointCount = LandmarkCount;
+    /// <summary>The landmark output: x and y for each point.</summary>
+    public const int LandmarkCoordinateCount = 2 * LandmarkCount;
+    public const double LandmarkVerticalOffset = LandmarkVy;
 
     /// <summary>
     /// Forward similarity (crop ← frame) built from 5 or 203 alignment points:
