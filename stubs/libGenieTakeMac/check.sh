@@ -13,11 +13,11 @@ gt_windowing_menu gt_windowing_start gt_system_menubar_show gt_system_quit_hook 
 gt_capture_attach gt_capture_start gt_camera_request_access gt_decode_open gt_encode_open"
 # The name each [LibraryImport]/[DllImport] binds: its EntryPoint, else the next method's name.
 declared=$(awk '
-  /\[(LibraryImport|DllImport)\(/ { pending = 1; entry = "";
-      if (match($0, /EntryPoint *= *"[^"]+"/)) { s = substr($0, RSTART, RLENGTH); sub(/^[^"]*"/, "", s); sub(/"$/, "", s); entry = s }
-      next }
-  pending && /\(/ { if (entry == "") { line = $0; sub(/\(.*/, "", line); n = split(line, w, " "); entry = w[n] }
-      print entry; pending = 0 }' "$cs")
+  function entrypoint(line) { if (match(line, /EntryPoint *= *"[^"]+"/)) { e = substr(line, RSTART, RLENGTH); sub(/^[^"]*"/, "", e); sub(/"$/, "", e); entry = e } }
+  /\[(LibraryImport|DllImport)\(/ { pending = 1; entry = ""; entrypoint($0); next }
+  pending { entrypoint($0)
+      if ($0 ~ /(partial|extern)[^(]*\(/) { if (entry == "") { line = $0; sub(/\(.*/, "", line); n = split(line, w, " "); entry = w[n] }
+          print entry; pending = 0 } }' "$cs")
 exported=$(nm -D --defined-only "$lib" | awk '{ print $NF }')
 missing=0; count=0
 for name in $declared $extra; do

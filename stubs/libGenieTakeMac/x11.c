@@ -280,6 +280,7 @@ static void panel_map(panel *p)
         if (catches(p)) XMapWindow(dpy, p->catcher);
         else XUnmapWindow(dpy, p->catcher);
         restack();
+        panel_paint(p); /* a window mapped again has lost its pixels */
     } else {
         XUnmapWindow(dpy, p->catcher);
         XUnmapWindow(dpy, p->win);
@@ -405,7 +406,6 @@ GT_API void gt_windowing_show(int id, int visible)
     if (xbegin() && (p = panel_by_id(id))) {
         p->visible = visible != 0;
         panel_map(p);
-        if (p->visible) panel_paint(p);
         XFlush(dpy);
     }
     xend();
@@ -879,7 +879,7 @@ GT_API int gt_input_hotkey_register(int key_code, int carbon_modifiers, void (*o
             if (hotkeys[i].code == code && hotkeys[i].mods == mods) result = HOTKEY_TAKEN;
         for (int v = 0; result == 0 && v < 4; v++) {
             trap();
-            XGrabKey(dpy, code, mods | lock_variants[v], root, True, GrabModeAsync, GrabModeAsync);
+            XGrabKey(dpy, code, mods | lock_variants[v], root, False, GrabModeAsync, GrabModeAsync);
             if (trapped_error()) {
                 while (v-- > 0) XUngrabKey(dpy, code, mods | lock_variants[v], root);
                 result = HOTKEY_TAKEN;

@@ -69,11 +69,11 @@ internal sealed partial class OnnxFaceSensor : IFaceSensor
     private bool Pass(ReadOnlyNv12Image image, ReadOnlySpan<Vector2> points, double scale)
     {
         Affine2x3 crop = default;
-        if (!CropGeometry.TryCropMatrix(points, Affine2x3.LandmarkSize, scale, CropGeometry.LandmarkVerticalOffset, true, ref crop))
+        if (!CropGeometry.TryCropMatrix(points, CropGeometry.LandmarkSize, scale, CropGeometry.LandmarkVerticalOffset, true, out crop))
         {
             return false;
         }
-        PersonaTensor.FromNv12Crop(image, crop, Affine2x3.LandmarkSize, _landmarkInput);
+        PersonaTensor.FromNv12Crop(image, crop, CropGeometry.LandmarkSize, _landmarkInput);
         _landmark.Run(_run);
         // Candidates reach _track only when every point is finite, so a failed pass leaves the
         // previous track intact.
@@ -95,7 +95,7 @@ internal sealed partial class OnnxFaceSensor : IFaceSensor
     private readonly List<IDisposable> _owned = [];
     private readonly float[][] _detectorOutputs;
     private readonly float[] _detectorInput = new float[3 * DetectorSize * DetectorSize];
-    private readonly float[] _landmarkInput = new float[3 * Affine2x3.LandmarkSize * Affine2x3.LandmarkSize];
+    private readonly float[] _landmarkInput = new float[3 * CropGeometry.LandmarkSize * CropGeometry.LandmarkSize];
     private readonly float[] _landmarkOutput = new float[CropGeometry.LandmarkCoordinateCount];
     private readonly Call _detector;
     private readonly Call _landmark;
@@ -134,7 +134,7 @@ internal sealed partial class OnnxFaceSensor : IFaceSensor
             // requested.
             var landmarkOutput = landmark.OutputMetadata.First(o => o.Value.Dimensions is [_, 406]).Key;
             _landmark = new Call(landmark,
-                [Value(_landmarkInput, 1, 3, Affine2x3.LandmarkSize, Affine2x3.LandmarkSize)],
+                [Value(_landmarkInput, 1, 3, CropGeometry.LandmarkSize, CropGeometry.LandmarkSize)],
                 [Value(_landmarkOutput, 1, _landmarkOutput.Length)],
                 [landmarkOutput]);
         }

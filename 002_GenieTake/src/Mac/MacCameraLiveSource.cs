@@ -50,6 +50,15 @@ internal sealed partial class MacCameraLiveSource(string? nameFilter, Action<str
         catch { /* No exception may cross the native callback. */ }
     }
 
+    /// <summary>Asks the platform for camera access; true when it is granted.</summary>
+    private static unsafe Task<bool> RequestAccessAsync()
+    {
+        TaskCompletionSource<bool> access = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        _access = access;
+        Native.CameraRequestAccess(&OnAccess);
+        return access.Task;
+    }
+
     private string? _nameFilter = nameFilter;
 
     private Action<string> _log = log;

@@ -53,8 +53,8 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
 
         // What the person chose last time - the background, its image and how much the blur hides - is
         // back before the engine starts.
-        Result<AppPreferences> preferences = AppPreferences.TryLoad(dataFolder);
-        if (preferences.Ok)
+        Result<AppPreferences?> preferences = AppPreferences.TryLoad(dataFolder);
+        if (preferences.Value is not null)
         {
             // A saved strength outside 0-100 is pulled back in: 150 becomes 100 and -5 becomes 0.
             background.BlurStrength = Math.Clamp(preferences.Value.BlurStrength, 0, 100);
@@ -67,7 +67,7 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
 
         // A test pattern ignores the saved source. With no preferences or no saved source, the
         // placeholder "(default camera)" is used, and Camera turns it into null.
-        string cameraName = testPattern ? "Synthetic test pattern" : (preferences.Ok ? preferences.Value.LiveSource : null) ?? "(default camera)";
+        string cameraName = testPattern ? "Synthetic test pattern" : preferences.Value?.LiveSource ?? "(default camera)";
 
         // No virtual camera engine: the Camera Extension delivers the feed.
         EngineOptions options = new() { CreateVirtualCamera = false, DataFolder = dataFolder, FaceModelsFolder = faceModels() };
@@ -202,6 +202,8 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
         return await Task.Run(() => _engine.AddImageOverlay(path, x, y, width, height));
     }
 
+    public Result<Overlay> SetOverlayImage(string id, string path) => _engine.SetOverlayImage(id, path);
+
     /// <summary>A picture keeps its shape, in a frame no larger than a quarter of the output.</summary>
     private static (int Width, int Height) FitQuarterFrame(double width, double height)
     {
@@ -297,5 +299,5 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
     public void SetMirror(bool on) => _engine.Mirror = on;
 
     public Task<Result> SetBackgroundAsync(BackgroundMode mode, string? imagePath) =>
-        BackgroundChoice.ApplyAsync(_background, mode, imagePath, restoreAndPrefetch: true);
+        BackgroundChoice.ApplyAsync(_background, mode, imagePath, waitForModel: true);
 }

@@ -63,6 +63,10 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_camera_permission")]
 	public static partial int CameraPermission();
 
+	/// <summary>Asks for capture permission; the answer (1 allowed) comes to the callback.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_camera_request_access")]
+	public static unsafe partial void CameraRequestAccess(delegate* unmanaged<int, void> onAccess);
+
 	/// <summary>
 	/// The attached devices, one name per line.
 	/// </summary>
@@ -114,6 +118,17 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_capture_stop")]
 	public static partial void CaptureStop();
 
+	/// <summary>Registers the frame, failure and log callbacks of the capture.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_capture_attach")]
+	public static unsafe partial void CaptureAttach(
+		delegate* unmanaged<byte*, int, byte*, int, int, int, long, void> onFrame,
+		delegate* unmanaged<byte*, void> onFailed,
+		delegate* unmanaged<byte*, void> onLog);
+
+	/// <summary>Starts the named device. 1 started, 0 refused with the reason in the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_capture_start", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int CaptureStart(string name, byte* message, int capacity);
+
 	/// <summary>Says whether anything wants the stream.</summary>
 	[LibraryImport(Library, EntryPoint = "gt_tick_activity")]
 	public static partial void TickActivity(int on);
@@ -156,6 +171,10 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_edit_player_state")]
 	public static partial void EditPlayerState(nint player, out double seconds, out int playing);
 
+	/// <summary>A clip writer of width × height NV12 frames at fps. 0 = failed, with the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_encode_open", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial nint EncodeOpen(string path, int width, int height, double fps, int bitrate, byte* error, int capacity);
+
 	[LibraryImport(Library, EntryPoint = "gt_encode_append")]
 	public static unsafe partial int EncodeAppend(nint handle, byte* y, int yStride, byte* uv, int uvStride, long index, byte* error, int capacity);
 
@@ -164,6 +183,10 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_encode_cancel")]
 	public static partial void EncodeCancel(nint handle);
+
+	/// <summary>A clip reader at the file's first frame. 0 = failed, with the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_decode_open", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial nint DecodeOpen(string path, byte* error, int capacity);
 
 	[LibraryImport(Library, EntryPoint = "gt_decode_read")]
 	public static unsafe partial int DecodeRead(nint handle, byte* destination, byte* error, int capacity);
@@ -200,6 +223,14 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_keychain_free")]
 	private static unsafe partial void KeychainFree(byte* data);
+
+	/// <summary>Stores bytes under a service and an account. An OSStatus, 0 ok.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_keychain_save", StringMarshalling = StringMarshalling.Utf8)]
+	private static unsafe partial int KeychainSaveRaw(string service, string account, byte* data, int length);
+
+	/// <summary>The stored bytes, freed by gt_keychain_free. An OSStatus, 0 ok.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_keychain_load", StringMarshalling = StringMarshalling.Utf8)]
+	private static unsafe partial int KeychainLoadRaw(string service, string account, byte** data, int* length);
 
 	[LibraryImport(Library, EntryPoint = "gt_photo_clipboard_version")]
 	public static partial long PhotoClipboardVersion();

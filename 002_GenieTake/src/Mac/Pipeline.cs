@@ -17,6 +17,24 @@ internal static class Pipeline
     /// <summary>Diagnostic lines from the native library and from the frame and failure callbacks.</summary>
     public static readonly ConcurrentQueue<string> Log = new();
 
+    /// <summary>Registers the three callbacks with the native capture; once, before any start.</summary>
+    public static unsafe void Attach() => Native.CaptureAttach(&OnFrame, &OnFailed, &OnLog);
+
+    /// <summary>Starts the named device with these handlers; the reason when the device refuses.</summary>
+    public static unsafe string? Start(string name, CameraFrameHandler frames, Action<string> failed)
+    {
+        // Set before the native start, so the first frame already finds its handler.
+        onFrame = frames;
+        onFailed = failed;
+        var message = stackalloc byte[Native.EditMessageLength];
+        message[0] = 0;
+        if (Native.CaptureStart(name, message, Native.EditMessageLength) != 0) return null;
+        onFrame = null;
+        onFailed = null;
+        var reason = Native.EditMessage(message);
+        return reason.Length > 0 ? reason : $"The camera \"{name}\" could not be started.";
+    }
+
     public static void Stop()
     {
         // Cleared before the native stop, so a frame or failure that arrives while capture is

@@ -66,7 +66,7 @@ public sealed partial class BackgroundCompositor
                 // Chroma bytes come in interleaved pairs, one pair for every two luma columns, so
                 // the even offset at or below x0 starts the pair covering x0.
                 int cx = x0 & ~1;
-                Nv12.ToBgr(y, chroma[cx], chroma[cx + 1], out int r, out int g, out int b);
+                Nv12.ToBgr(y, chroma[cx], chroma[cx + 1], out int b, out int g, out int r);
 
                 // CHW: three planes of 256 × 160 = 40960 floats, in the order B, G, R.
                 int at = my * MaskWidth + mx;

@@ -254,9 +254,9 @@ public sealed partial class MainViewModel : Observable
         // disposed only after every task using it has finished.
         CancelShrink();
         CancelEditExport();
-        await CancelEditBlurAndWaitAsync();
-        await _shrink;
-        await _editExport;
+        await (CancelEditBlurAndWaitAsync() ?? Task.CompletedTask);
+        await (_shrink ?? Task.CompletedTask);
+        await (_editExport ?? Task.CompletedTask);
         if (EditEngine is not { } engine) return;
         try { await engine.DisposeAsync(); }
         catch (Exception ex) { Log?.Invoke($"Edit: the engine did not dispose cleanly: {ex}"); }

@@ -482,7 +482,7 @@ public sealed partial class MainViewModel
     private void InitializePersona()
     {
         _photoPath = _preferences?.PersonaPhoto;
-        var start = PersonaAtStart;
+        var start = PersonaAtStart ?? PersonaRestore.None;
         if (start.Wrapped)
         {
             (_usePersona, _personaIsSource) = (true, true);

@@ -1169,7 +1169,7 @@ public sealed partial class MainViewModel : Observable
 
     public AddOns AddOns { get; init; }
 
-    public Task? PendingWork { get; private set; }
+    public Task? PendingWork { get; private set; } = Task.CompletedTask;
 
     /// <summary>Loads the clips, overlays and GenieTake's own preferences, and restores what they hold.</summary>
     public async Task InitializeAsync()
@@ -1183,7 +1183,7 @@ public sealed partial class MainViewModel : Observable
 
         if (loaded.Ok)
         {
-            _preferences = loaded.Value;
+            _preferences = loaded.Value ?? new AppPreferences(null, false);
         }
         else
         {
