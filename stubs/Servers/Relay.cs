@@ -132,6 +132,7 @@ public static class Relay
             if (guest is null)
             {
                 peer.Close(Unknown, session is null ? "no Markup session has that code" : "that Markup session is over");
+                while (await peer.ReceiveAsync(MaxText) is not null) { }   // until the client answers the close
                 await peer.FinishAsync();
                 return;
             }

@@ -28,6 +28,9 @@ internal static partial class MacScreenPixels
         public (byte[] Bgra, int Width, int Height)? Value;
     }
 
+    /// <summary>The callback that fills the box behind the context handed to Collect's call.</summary>
+    public static unsafe delegate* unmanaged<nint, byte*, int, int, void> Callback => &OnPixels;
+
     public static (byte[] Bgra, int Width, int Height)? Collect(Func<nint, int> call)
     {
         var box = new Box();

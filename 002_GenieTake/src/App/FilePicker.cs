@@ -13,6 +13,17 @@ internal static partial class FilePicker
 			picker.FileTypeFilter.Add(ext);
 	}
 
+	// Runs a picker for the window; a picker that fails gives nothing chosen, and the log says why.
+	private static async Task<T?> Try<T>(Microsoft.UI.Xaml.Window owner, Func<Task<T>> pick) where T : class
+	{
+		try { return await pick(); }
+		catch (Exception ex)
+		{
+			App.Log($"The file picker failed: {ex.Message}");
+			return null;
+		}
+	}
+
 	public static async Task<string?> PickFileAsync(Microsoft.UI.Xaml.Window owner, PickerLocationId start, IReadOnlyList<string> extensions)
 	{
 		var picker = new FileOpenPicker { SuggestedStartLocation = start };

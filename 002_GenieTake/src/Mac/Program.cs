@@ -11,6 +11,7 @@ internal static class Program
     {
         UnoPlatformHostBuilder.Create()
             .App(() => new App.App())
+            .UseX11()
             .UseMacOS()
             .UseWin32()
             .Build()

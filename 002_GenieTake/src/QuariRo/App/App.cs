@@ -137,6 +137,9 @@ namespace GenieTake.App
             }
         }
 
+        // macOS's terminate request comes to OnTerminate.
+        private static unsafe void InstallQuitHook() => Native.SystemQuitHook(&OnTerminate);
+
         private static void QuittingNative() => SystemCall(Native.Quitting);
 
         // 1: opened at login, 0: not, -1: could not tell (no Swift library).
@@ -283,7 +286,7 @@ namespace GenieTake.App
                         _window?.ShowAccessGate(access.GateTitle, message, access.GateAction);
                     break;
                 case GateAction.Subscribe:
-                case GateAction.OpenAccount:
+                case GateAction.ManageDevices:
                     if (access.GateLink is { } link)
                         new SystemBrowser().Open(link);
                     break;

@@ -1,0 +1,75 @@
+using GenieTake.App.ViewModels;
+using GenieTake.Core;
+using GenieTake.Tests.ViewModels;
+using Microsoft.AspNetCore.Builder;
+using Stubs = GenieTake.Stubs;
+
+namespace GenieTake.Tests.StandIns;
+
+/// <summary>
+/// Job 3 against the add-on file server stand-in: the program's manifest (QuariRo/App/addons.json), AddOns over
+/// FolderAddOnStore and HttpAddOnDownloads, as App.NewAddOns joins them. The served folder is a copy, so it can be damaged.
+/// </summary>
+public sealed class AddOnDownloadTests : IAsyncLifetime
+{
+    private static readonly string Manifest = Path.Combine(Stubs.AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
+    private readonly TempFolder _data = new();
+    private WebApplication _server = null!;
+    private string _address = "";
+
+    private string Served => _data["served"];
+
+    public async Task InitializeAsync()
+    {
+        foreach (var file in Directory.GetFiles(Stubs.AddOnFiles.DefaultFolder, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(Served, Path.GetRelativePath(Stubs.AddOnFiles.DefaultFolder, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        _server = Stubs.StandIns.Build(["addons"], ["--urls", "http://127.0.0.1:0", "--folder", Served]);
+        await _server.StartAsync();
+        _address = _server.Urls.First();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.DisposeAsync();
+        _data.Dispose();
+    }
+
+    private AddOns NewAddOns() => new(AddOnManifest.Parse(File.ReadAllText(Manifest)),
+        new FolderAddOnStore(_data["AddOns"]), new HttpAddOnDownloads(new HttpClient(), _address + "/"), a => a());
+
+    [Fact]
+    public async Task The_add_ons_download_verify_and_install()
+    {
+        var addOns = NewAddOns();
+
+        var asked = addOns.EnsureAsync(["ai", "face"], "Face tracking");
+        await addOns.DownloadAsync();
+
+        Assert.Equal(AddOnResult.Installed, await asked);
+        Assert.All(addOns.Rows, row => Assert.True(row.IsInstalled));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "face", "1", "liveportrait", "landmark.onnx")),
+            File.ReadAllBytes(Path.Combine(addOns.Folder("face")!, "liveportrait", "landmark.onnx")));
+        Assert.True(NewAddOns().Rows.All(r => r.IsInstalled));
+    }
+
+    [Fact]
+    public async Task A_damaged_download_is_refused()
+    {
+        var model = Path.Combine(Served, "ai", "1", "modnet.onnx");
+        var bytes = File.ReadAllBytes(model);
+        bytes[^1] ^= 0xFF;
+        File.WriteAllBytes(model, bytes);
+        var addOns = NewAddOns();
+
+        _ = addOns.EnsureAsync("ai", "Background blur");
+        await addOns.DownloadAsync();
+
+        Assert.Equal("The Background AI download was damaged: it does not match what this version of GenieTake expects. Try again.", addOns.PromptMessage);
+        Assert.Null(addOns.Folder("ai"));
+        Assert.False(addOns.Rows.Single(r => r.AddOn.Id == "ai").IsInstalled);
+    }
+}
