@@ -183,12 +183,13 @@ GT_API int64_t gt_input_clipboard_count(void)
     return n;
 }
 
-/* The clipboard's text or NULL; *has_other is 1 when it holds something that is not text. */
-GT_API char *gt_input_clipboard_read(int *has_other)
+/* The clipboard's text or NULL; *read_ok is 0 when what it holds could not be read (another X
+ * client holds it: its contents are not read here). */
+GT_API char *gt_input_clipboard_read(int *read_ok)
 {
     pthread_mutex_lock(&clip_lock);
     char *text = clip.text ? strdup(clip.text) : NULL;
-    if (has_other) *has_other = (clip.png || clip.urls || clip.foreign) ? 1 : 0;
+    if (read_ok) *read_ok = clip.foreign ? 0 : 1;
     pthread_mutex_unlock(&clip_lock);
     return text;
 }

@@ -11,7 +11,8 @@
  * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest), the CLIPBOARD
  *   selection served from the in-process clipboard (host.c), the program's own main window found by
  *   its process id (_NET_WM_PID, else the X-Resource extension) to hide, show and measure it.
- * With no display reachable every call fails the way its callers read a failure (0, NULL, empty).
+ * With no display reachable (or once it has gone away) every call fails the way its callers read a
+ * failure (0, NULL, empty).
  * One recursive lock guards the connection; callbacks run without it, from the event thread.
  */
 #include "gt.h"
@@ -50,7 +51,7 @@ static pthread_mutex_t xlock;
 static pthread_once_t xlock_once = PTHREAD_ONCE_INIT;
 static Display *dpy;
 static Window root, owner;
-static int screen, have_shape, have_xtest, have_xres, trapped;
+static int screen, have_shape, have_xtest, have_xres, trapped, lost;
 static double last_try = -10;
 static XErrorHandler chained;
 static panel_callback on_panel_event;
@@ -79,6 +80,24 @@ static int on_x_error(Display *d, XErrorEvent *e)
 
 static void *event_thread(void *arg);
 
+/* The X server went away: Xlib's default would end the process; this connection is given up instead. */
+static XIOErrorHandler io_chained;
+
+static int on_x_io_error(Display *d)
+{
+    if (d == dpy) {
+        lost = 1;
+        return 0;
+    }
+    return io_chained ? io_chained(d) : 0;
+}
+
+static void on_x_lost(Display *d, void *data)
+{
+    (void)d, (void)data;
+    lost = 1;
+}
+
 /* Locks the connection and returns the display, opening it on first use; NULL without one (still
  * locked: always pair with xend). */
 static Display *xbegin(void)
@@ -88,11 +107,14 @@ static Display *xbegin(void)
     /* The program's toolkit may set its own handler; errors on this connection stay here. */
     XErrorHandler previous = XSetErrorHandler(on_x_error);
     if (previous != on_x_error) chained = previous;
-    if (dpy) return dpy;
+    XIOErrorHandler io_previous = XSetIOErrorHandler(on_x_io_error);
+    if (io_previous != on_x_io_error) io_chained = io_previous;
+    if (dpy) return lost ? NULL : dpy;
     const char *name = getenv("DISPLAY");
     if (!name || !*name || gt_now() - last_try < 1) return NULL;
     last_try = gt_now();
     if (!(dpy = XOpenDisplay(NULL))) return NULL;
+    XSetIOErrorExitHandler(dpy, on_x_lost, NULL);
     screen = DefaultScreen(dpy);
     root = RootWindow(dpy, screen);
     root_w = DisplayWidth(dpy, screen);
@@ -1128,9 +1150,12 @@ GT_API void gt_system_window_fit(double width, double height)
 
 /* ---------------------------------------------------------------- screen: list and grabs */
 
-/* Screen access needs no permission here, only a display. */
+/* Screen access needs no permission here, only a display; GENIETAKE_SCREEN_ACCESS=denied stands for
+ * the Screen Recording permission turned off. */
 GT_API int gt_screen_allowed(void)
 {
+    const char *access = getenv("GENIETAKE_SCREEN_ACCESS");
+    if (access && !strcmp(access, "denied")) return 0;
     int ok = xbegin() != NULL;
     xend();
     return ok;

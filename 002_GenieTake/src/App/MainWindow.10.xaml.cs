@@ -26,20 +26,8 @@ namespace GenieTake.App
             _ => (short)v,
         };
 
-        private static string ShowName(string name)
-        {
-            // Null, empty or whitespace-only titles give an empty name rather than null.
-            if (string.IsNullOrWhiteSpace(name))
-                return "";
-            name = name.Trim();
-            // Cuts to 16 characters, then drops trailing spaces the cut may expose: "Lower third
-            // and more" becomes "Lower third and", and "Breaking news headline" becomes "Breaking
-            // news he".
-            return name.Length > 16 ? name[..16].TrimEnd() : name;
-        }
-
         // Row of the overlay list: a check box that shows the overlay on the output feed, and its title.
-        private static DataTemplate CreateOverlayItemTemplate() => new DataTemplate(() =>
+        private static DataTemplate CreateOverlayItemTemplate() => CodeTemplate(() =>
         {
             var row = new Grid { ColumnSpacing = 8 };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

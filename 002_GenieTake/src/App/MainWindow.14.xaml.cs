@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
     // Each guest colour choice is shown as a round swatch button.
 
     private DataTemplate CreateGuestColourChoiceTemplate()
-        => new DataTemplate(() =>
+        => CodeTemplate(() =>
         {
             // Corner radius 14 is half the 28 width and height, so the button is drawn as a
             // circle.

@@ -12,7 +12,7 @@ namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {
-    private static DataTemplate CreateSavedTextRowTemplate() => new DataTemplate(CreateSavedTextRowView);
+    private static DataTemplate CreateSavedTextRowTemplate() => CodeTemplate(CreateSavedTextRowView);
 
     private static FrameworkElement CreateSavedTextRowView()
     {

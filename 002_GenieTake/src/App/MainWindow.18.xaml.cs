@@ -11,7 +11,7 @@ namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {
-    private DataTemplate CreateAddOnRowTemplate() => new DataTemplate(() => BuildAddOnRowItem());
+    private DataTemplate CreateAddOnRowTemplate() => CodeTemplate(() => BuildAddOnRowItem());
 
     private UIElement BuildAddOnRowItem()
     {

@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
 {
     // Item template for the add-on choices: a checkbox labelled "name · size" with a
     // muted status caption underneath that only shows while there is a status.
-    private static DataTemplate CreateAddOnChoiceTemplate() => new DataTemplate(() =>
+    private static DataTemplate CreateAddOnChoiceTemplate() => CodeTemplate(() =>
     {
         // OneTime: name and size are read once per item and won't refresh if they change later.
         var nameRun = new Run();

@@ -21,7 +21,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
-using GenieTake.Core.Updates;
 using Microsoft.UI.Dispatching;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.ApplicationModel.Resources;
@@ -129,7 +128,7 @@ public sealed partial class MainWindow
         // dispatcher.
         _uiSettings.ColorValuesChanged += (_, _) => DispatcherQueue.TryEnqueue(ApplySkin);
         Panels.LayoutUpdated += (_, _) => PlaceRailGroups();
-        ApplyAppearance(new(AppearanceStyle.Minimal, AppearanceMode.System));
+        ApplyAppearance(new(AppearanceStyle.Solid, AppearanceMode.System));
     }
 
     /// <summary>
@@ -170,7 +169,7 @@ public sealed partial class MainWindow
         var dark = Root.ActualTheme == ElementTheme.Dark;
         var palette = SkinPalette.For(_appearance.Style, dark);
         // Blur only for non-Minimal styles, and never in high contrast.
-        var blur = _appearance.Style != AppearanceStyle.Minimal && !contrast;
+        var blur = _appearance.Style != AppearanceStyle.Solid && !contrast;
 
         if (contrast)
         {
@@ -312,14 +311,14 @@ public sealed partial class MainWindow
             tile_mark.Foreground = (Brush)resources[selected ? "SkinText" : "SkinMuted"];
             switch (_appearance.Style)
             {
-                case AppearanceStyle.Minimal:
+                case AppearanceStyle.Solid:
                     // The selected glyph takes the accent; an idle one is muted.
                     tile.ClearValue(Border.BackgroundProperty);
                     tile.BorderThickness = new(0);
                     icon.Foreground = (Brush)resources[selected ? "SkinAccent" : "SkinMuted"];
                     if (selected) tile_mark.Foreground = (Brush)resources["SkinAccent"];
                     break;
-                case AppearanceStyle.Gentle:
+                case AppearanceStyle.Glass:
                     {
                         // Every tile carries its own section gradient under a thin
                         // translucent rim.

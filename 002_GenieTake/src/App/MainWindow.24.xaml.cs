@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
-using GenieTake.App.Preview;
 using GenieTake.App.ViewModels;
 using System;
 
@@ -211,28 +210,5 @@ public sealed partial class MainWindow : Window
             binding.Converter = converter;
         }
         return binding;
-    }
-
-    /// <summary>Shows an element while its bound flag is set or its bound text is non-empty.</summary>
-    private sealed class VisibleWhenSetConverter : IValueConverter
-    {
-        /// <summary>
-        /// A null value, or a value that is neither a bool nor a string, matches the discard arm
-        /// and collapses the element. For example, an empty caption collapses its border, and
-        /// "Frame 3" shows it.
-        /// </summary>
-        public object Convert(object value, Type targetType, object parameter, string language) =>
-            value switch
-            {
-                bool shown => shown ? Visibility.Visible : Visibility.Collapsed,
-                string text => string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible,
-                _ => Visibility.Collapsed
-            };
-
-        /// <summary>
-        /// Unset is returned because these bindings are OneWay and never convert back.
-        /// </summary>
-        public object ConvertBack(object value, Type targetType, object parameter, string language) =>
-            DependencyProperty.UnsetValue;
     }
 }

@@ -13,10 +13,6 @@ public sealed partial class MainWindow : Window
     /// <summary>The list of overlays the user can pick and delete from.</summary>
     private ListView? OverlayList;
 
-    /// <summary>A binding to a path on the window's view model.</summary>
-    private Binding ViewModelBinding(string path, BindingMode mode) =>
-        new() { Source = ViewModel, Path = new PropertyPath(path), Mode = mode };
-
     /// <summary>
     /// A resource of another type under this key makes the cast throw.
     /// </summary>
@@ -27,7 +23,7 @@ public sealed partial class MainWindow : Window
         var slider = new Slider();
         // No Minimum or Maximum is set, so the slider keeps the control's default 0 to 100 range
         // and can write a width of 0.
-        slider.SetBinding(RangeBase.ValueProperty, ViewModelBinding(nameof(MainViewModel.DrawPenWidth), BindingMode.TwoWay));
+        slider.SetBinding(RangeBase.ValueProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.DrawPenWidth), BindingMode.TwoWay));
         AutomationProperties.SetAutomationId(slider, "DrawPenWidth");
         AutomationProperties.SetName(slider, "Pen width in pixels");
         return slider;
@@ -37,7 +33,7 @@ public sealed partial class MainWindow : Window
     {
         var button = new Button();
         button.Click += UndoDrawStrokeButton_Click;
-        button.SetBinding(Control.IsEnabledProperty, ViewModelBinding(nameof(MainViewModel.CanUndoOverlayStroke), BindingMode.OneWay));
+        button.SetBinding(Control.IsEnabledProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.CanUndoOverlayStroke), BindingMode.OneWay));
         AutomationProperties.SetAutomationId(button, "UndoDrawStrokeButton");
         return button;
     }
@@ -47,7 +43,7 @@ public sealed partial class MainWindow : Window
         var button = new Button();
         button.Click += ClearDrawingButton_Click;
         // Clear uses the same flag as undo, so the two buttons always turn on and off together.
-        button.SetBinding(Control.IsEnabledProperty, ViewModelBinding(nameof(MainViewModel.CanUndoOverlayStroke), BindingMode.OneWay));
+        button.SetBinding(Control.IsEnabledProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.CanUndoOverlayStroke), BindingMode.OneWay));
         AutomationProperties.SetAutomationId(button, "ClearDrawingButton");
         AutomationProperties.SetHelpText(button, "Takes the whole drawing off the camera.");
         return button;
@@ -66,7 +62,7 @@ public sealed partial class MainWindow : Window
     private Border CreateDrawingCard()
     {
         var card = new Border { Style = FromResources<Style>("CardStyle") };
-        card.SetBinding(UIElement.VisibilityProperty, ViewModelBinding(nameof(MainViewModel.IsDrawingOverlay), BindingMode.OneWay));
+        card.SetBinding(UIElement.VisibilityProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.IsDrawingOverlay), BindingMode.OneWay));
         return card;
     }
 
@@ -78,10 +74,10 @@ public sealed partial class MainWindow : Window
         OverlayList = list;
         // OneTime reads Overlays once. If the view model later swaps in another collection object,
         // this list keeps showing the old one.
-        list.SetBinding(ItemsControl.ItemsSourceProperty, ViewModelBinding(nameof(MainViewModel.Overlays), BindingMode.OneTime));
+        list.SetBinding(ItemsControl.ItemsSourceProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.Overlays), BindingMode.OneTime));
         // OneWay, so a pick in the list is not written back through this binding. Selection
         // changes reach code only through OverlayList_SelectionChanged.
-        list.SetBinding(Selector.SelectedItemProperty, ViewModelBinding(nameof(MainViewModel.SelectedOverlay), BindingMode.OneWay));
+        list.SetBinding(Selector.SelectedItemProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.SelectedOverlay), BindingMode.OneWay));
         list.SelectionChanged += OverlayList_SelectionChanged;
         list.PreviewKeyDown += OverlayList_PreviewKeyDown;
         list.ItemContainerStyle = FromResources<Style>("RowStyle");
@@ -110,7 +106,7 @@ public sealed partial class MainWindow : Window
     private ItemsControl CreatePetActions()
     {
         var actions = new ItemsControl();
-        actions.SetBinding(ItemsControl.ItemsSourceProperty, ViewModelBinding(nameof(MainViewModel.SelectedPetActions), BindingMode.OneWay));
+        actions.SetBinding(ItemsControl.ItemsSourceProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.SelectedPetActions), BindingMode.OneWay));
         AutomationProperties.SetName(actions, "Pet actions");
         return actions;
     }
@@ -118,8 +114,8 @@ public sealed partial class MainWindow : Window
     private ToggleSwitch CreatePetFollowsFaceSwitch()
     {
         var toggle = new ToggleSwitch();
-        toggle.SetBinding(ToggleSwitch.IsOnProperty, ViewModelBinding(nameof(MainViewModel.SelectedPetFollowsFace), BindingMode.TwoWay));
-        toggle.SetBinding(Control.IsEnabledProperty, ViewModelBinding(nameof(MainViewModel.CanToggleFollowFace), BindingMode.OneWay));
+        toggle.SetBinding(ToggleSwitch.IsOnProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.SelectedPetFollowsFace), BindingMode.TwoWay));
+        toggle.SetBinding(Control.IsEnabledProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.CanToggleFollowFace), BindingMode.OneWay));
         AutomationProperties.SetAutomationId(toggle, "PetFollowsFace");
         AutomationProperties.SetName(toggle, "Follow my face");
         AutomationProperties.SetHelpText(toggle, "The pet keeps its place beside your face as you move.");
@@ -129,13 +125,13 @@ public sealed partial class MainWindow : Window
     private ToggleSwitch CreatePetReactsToFaceSwitch()
     {
         var toggle = new ToggleSwitch();
-        toggle.SetBinding(ToggleSwitch.IsOnProperty, ViewModelBinding(nameof(MainViewModel.SelectedPetReactsToFace), BindingMode.TwoWay));
-        toggle.SetBinding(Control.IsEnabledProperty, ViewModelBinding(nameof(MainViewModel.CanToggleReactToFace), BindingMode.OneWay));
+        toggle.SetBinding(ToggleSwitch.IsOnProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.SelectedPetReactsToFace), BindingMode.TwoWay));
+        toggle.SetBinding(Control.IsEnabledProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.CanToggleReactToFace), BindingMode.OneWay));
         AutomationProperties.SetAutomationId(toggle, "PetReactsToFace");
         AutomationProperties.SetName(toggle, "React to my face");
         // Unlike the follow switch's fixed help text, this one changes with SelectedPetReactions
         // for the chosen pet.
-        toggle.SetBinding(AutomationProperties.HelpTextProperty, ViewModelBinding(nameof(MainViewModel.SelectedPetReactions), BindingMode.OneWay));
+        toggle.SetBinding(AutomationProperties.HelpTextProperty, ViewModelBinding("ViewModel." + nameof(MainViewModel.SelectedPetReactions), BindingMode.OneWay));
         return toggle;
     }
 }

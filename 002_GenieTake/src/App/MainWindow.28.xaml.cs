@@ -9,8 +9,6 @@ namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {
-    private static readonly VisibleWhenSetConverter VisibleWhenSet = new();
-
     /// <summary>
     /// Source is the window itself, so every path goes through its ViewModel property instead of a
     /// DataContext.
@@ -137,26 +135,5 @@ public sealed partial class MainWindow : Window
     private void ConfigureLiveSourceButton(Button button)
     {
         button.Click += LiveSourceButton_Click;
-    }
-
-    // Shows an element when the bound value is true or a non-empty string.
-    private sealed class VisibleWhenSetConverter : IValueConverter
-    {
-        /// <summary>
-        /// Null and any type other than bool or string collapse the element.
-        /// </summary>
-        public object Convert(object value, Type targetType, object parameter, string language)
-            => value switch
-            {
-                bool flag => flag ? Visibility.Visible : Visibility.Collapsed,
-                string text => string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible,
-                _ => Visibility.Collapsed,
-            };
-
-        /// <summary>
-        /// Used only in OneWay bindings, so nothing is written back.
-        /// </summary>
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-            => DependencyProperty.UnsetValue;
     }
 }

@@ -107,26 +107,4 @@ public sealed partial class MainWindow : Window
 		personaPhotoName.SetBinding(TextBlock.TextProperty, BindToViewModel("ViewModel.PersonaPhotoName", BindingMode.OneWay));
 		AutomationProperties.SetAutomationId(personaPhotoName, "PersonaPhotoName");
 	}
-
-	/// <summary>
-	/// Window has no DataContext, so the source is set to the window itself and every path starts
-	/// at its ViewModel property.
-	/// </summary>
-	private Binding BindToViewModel(string path, BindingMode mode)
-	{
-		return new Binding
-		{
-			Source = this,
-			Path = new PropertyPath(path),
-			Mode = mode,
-		};
-	}
-
-	/// <summary>
-	/// The "as" cast yields null, not an exception, when the stored resource is of another type.
-	/// </summary>
-	private static T FindResource<T>(string key) where T : class
-	{
-		return Application.Current.Resources[key] as T;
-	}
 }

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
 
     private async void OnNewProjectClick(object sender, RoutedEventArgs e)
     {
-        var name = await AskProjectNameAsync("New Project", "Make", "");
+        var name = await PromptForNameAsync("New Project", "", "Make");
         if (name is not null) ViewModel?.NewEditProject(name);
     }
 
@@ -81,8 +81,8 @@ public sealed partial class MainWindow : Window
 
     private async Task RenameProjectAsync(EditProjectItem project)
     {
-        var name = await AskProjectNameAsync("Rename \"" + project.Name + "\"",
-                                             "Rename", project.Name);
+        var name = await PromptForNameAsync("Rename \"" + project.Name + "\"",
+                                            project.Name, "Rename");
         // A name unchanged apart from surrounding spaces does nothing.
         if (name is not null && name.Trim() != project.Name)
             ViewModel?.RenameEditProject(project, name);
@@ -102,37 +102,6 @@ public sealed partial class MainWindow : Window
         };
         if (await dialog.ShowAsync() == ContentDialogResult.Primary)
             ViewModel?.DeleteEditProject(project);
-    }
-
-    private async Task<string?> AskProjectNameAsync(string title, string action,
-                                                    string current)
-    {
-        var box = new TextBox { Text = current, Width = 260 };
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = box,
-            PrimaryButtonText = action,
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-            IsPrimaryButtonEnabled = false,
-            XamlRoot = Content.XamlRoot,
-        };
-        box.TextChanged += (_, _) =>
-        {
-            var name = ProjectOps.Normalise(box.Text);
-            // The button stays off for blank names and names already taken. When renaming, that
-            // includes the current name, until the text changes.
-            dialog.IsPrimaryButtonEnabled =
-                name is not null && !ProjectOps.Exists(name);
-        };
-        // Selecting all lets typing replace the current name at once.
-        box.SelectAll();
-        box.Focus(FocusState.Programmatic);
-        // Cancel yields null; otherwise the text is normalised once more at the moment of
-        // confirming.
-        return await dialog.ShowAsync() == ContentDialogResult.Primary
-            ? ProjectOps.Normalise(box.Text) : null;
     }
 
     // Edit the timeline. Each button is also on the menu bar and has its
@@ -531,13 +500,13 @@ public sealed partial class MainWindow : Window
         if (EditVolumeSlider.Tag is not null) return;
         EditVolumeSlider.Tag = true;
         // The slider handles pointer events itself, so these handlers ask for handled events too.
-        EditVolumeSlider.AddHandler(PointerPressedEvent,
+        EditVolumeSlider.AddHandler(UIElement.PointerPressedEvent,
             new PointerEventHandler((_, _) => _editVolumeDragging = true), true);
-        EditVolumeSlider.AddHandler(PointerReleasedEvent,
+        EditVolumeSlider.AddHandler(UIElement.PointerReleasedEvent,
             new PointerEventHandler(OnEditVolumeReleased), true);
         // A cancelled pointer ends the drag as a release does. Otherwise the flag would stay set
         // and every later change would be ignored.
-        EditVolumeSlider.AddHandler(PointerCanceledEvent,
+        EditVolumeSlider.AddHandler(UIElement.PointerCanceledEvent,
             new PointerEventHandler(OnEditVolumeReleased), true);
     }
 
@@ -604,13 +573,13 @@ public sealed partial class MainWindow : Window
         if (!_editCentreFocusWired)
         {
             _editCentreFocusWired = true;
-            EditCentre.AddHandler(PointerPressedEvent, new PointerEventHandler(
+            EditCentre.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(
                 (_, e) =>
                 {
                     if (!IsInButton(e.OriginalSource as DependencyObject))
                         FocusEditTimeline("press", e.OriginalSource);
                 }), true);
-            EditCentre.AddHandler(PointerReleasedEvent, new PointerEventHandler(
+            EditCentre.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(
                 (_, e) => FocusEditTimeline("release", e.OriginalSource)), true);
         }
     }

@@ -37,15 +37,6 @@ public sealed partial class MainWindow : Window
             => throw new NotSupportedException();
     }
 
-    /// <summary>
-    /// Source is the window itself, not its DataContext, so every path starts with "ViewModel." and
-    /// resolves against this window's ViewModel property.
-    /// </summary>
-    private Binding ViewModelBinding(string path, BindingMode mode)
-    {
-        return new Binding { Source = this, Path = new PropertyPath(path), Mode = mode };
-    }
-
     private Binding ViewModelVisibilityBinding(string path)
     {
         // FallbackValue keeps the element collapsed when the path cannot be resolved, such as

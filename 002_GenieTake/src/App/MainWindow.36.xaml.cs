@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Uno.UI;
-using Uno.UI.Toolkit;
 using Uno.UI.Xaml.Controls;
 using GenieTake.App.ViewModels;
 public sealed partial class MainWindow : Window
@@ -132,12 +131,6 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetHelpText(guestName, "The Host sees this name, marked as unverified.");
     }
 
-    private static void ApplyStyle(FrameworkElement element, string styleKey)
-    {
-        // The resource under styleKey must be a Style, or this cast throws.
-        element.Style = (Style)Application.Current.Resources[styleKey];
-    }
-
     private void BindToViewModel(
         DependencyObject target,
         DependencyProperty property,
@@ -157,27 +150,5 @@ public sealed partial class MainWindow : Window
             Converter = converter,
         };
         BindingOperations.SetBinding(target, property, binding);
-    }
-
-    private sealed class VisibleWhenSetConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, string language)
-        {
-            // A bool is used as is, a string counts only when non-empty, and anything else counts
-            // when non-null, so null always collapses.
-            bool visible = value switch
-            {
-                bool flag => flag,
-                string text => !string.IsNullOrEmpty(text),
-                _ => value != null,
-            };
-            return visible ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-        {
-            // The converter is used one way only, so converting back leaves the source untouched.
-            return DependencyProperty.UnsetValue;
-        }
     }
 }

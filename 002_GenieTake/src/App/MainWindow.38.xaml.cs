@@ -11,46 +11,11 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using GenieTake.Core;
 using GenieTake.App.ViewModels;
 using Windows.Graphics;
-using GenieTake.Platform;
 
 namespace GenieTake.App;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Maps a bound value to Visibility. True or a non-empty string gives Visible. False, null, an
-    /// empty string or any other type gives Collapsed.
-    /// </summary>
-    private sealed class VisibleWhenSetConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, string language)
-        {
-            return value switch
-            {
-                bool flag => flag ? Visibility.Visible : Visibility.Collapsed,
-                string text => string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible,
-                _ => Visibility.Collapsed,
-            };
-        }
-
-        /// <summary>
-        /// Bindings using this converter are OneWay, so converting back is never needed.
-        /// </summary>
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-        {
-            throw new NotSupportedException();
-        }
-    }
-
-    /// <summary>
-    /// The converter holds no state, so one instance serves every binding in the window.
-    /// </summary>
-    private static readonly VisibleWhenSetConverter VisibilityConverter = new VisibleWhenSetConverter();
-
-    private static object FindResource(string key)
-    {
-        return Application.Current.Resources[key];
-    }
 
     /// <summary>
     /// Paths resolve from the window itself, so each one starts with "ViewModel.".
@@ -76,7 +41,7 @@ public sealed partial class MainWindow : Window
             Path = new PropertyPath(path),
             Source = this,
             Mode = BindingMode.OneWay,
-            Converter = VisibilityConverter,
+            Converter = VisibleWhenSet,
             FallbackValue = Visibility.Collapsed,
         };
     }
@@ -163,7 +128,7 @@ public sealed partial class MainWindow : Window
     {
         // The task is discarded, so the handler returns at once, and progress appears only through
         // the bound Account properties.
-        _ = ViewModel.Account.RequestSignInAsync();
+        _ = ViewModel.Account.SignInAsync();
     }
 
     private void AccountCancelSignIn_Click(object sender, RoutedEventArgs e)
@@ -173,6 +138,6 @@ public sealed partial class MainWindow : Window
 
     private void AccountSignOut_Click(object sender, RoutedEventArgs e)
     {
-        ViewModel.Account.SignOut();
+        _ = ViewModel.Account.SignOutAsync();
     }
 }

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     /// resolve from this window's properties. A fallback is applied only when one is given, and it
     /// is shown whenever the path cannot be resolved.
     /// </summary>
-    private void Bind(DependencyObject target, DependencyProperty property, string path, BindingMode mode, object? fallback = null)
+    private void Bind(DependencyObject target, DependencyProperty property, string path, BindingMode mode, object? fallback)
     {
         var binding = new Binding
         {
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
         var versionRun = new Run();
         // OneTime reads the version once, when the binding is set. Later changes to AppVersion are
         // not shown.
-        Bind(versionRun, Run.TextProperty, "AppVersion", BindingMode.OneTime);
+        Bind(versionRun, Run.TextProperty, "ViewModel.AppVersion", BindingMode.OneTime);
 
         var versionText = new TextBlock { Foreground = BrushResource("SkinText") };
         versionText.Inlines.Add(versionRun);

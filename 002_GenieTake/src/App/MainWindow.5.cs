@@ -33,18 +33,6 @@ namespace GenieTake.App
 			AutomationProperties.SetName(button, "Save screen recordings to Videos\\GenieTake");
 		}
 
-		private void SetUpScreenRecordingsFolderNotice(TextBlock text)
-		{
-			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ScreenRecordingsFolderNotice"));
-			ApplyResource(text, TextBlock.ForegroundProperty, "SystemFillColorCautionBrush");
-			// The "Collapsed" fallback applies only when the ViewModel path can't be resolved, so
-			// the notice stays hidden rather than taking a default visibility.
-			text.SetBinding(UIElement.VisibilityProperty, BindToViewModel("ScreenRecordingsFolderNotice", fallbackValue: "Collapsed"));
-			// Assertive makes screen readers announce changes to the folder notice straight away
-			// instead of waiting for a pause.
-			AutomationProperties.SetLiveSetting(text, AutomationLiveSetting.Assertive);
-		}
-
 		private void SetUpMutedCaption(TextBlock text)
 		{
 			ApplyResource(text, FrameworkElement.StyleProperty, "MutedCaptionStyle");

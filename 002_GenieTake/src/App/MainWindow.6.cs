@@ -71,7 +71,7 @@ namespace GenieTake.App
 			return (result == ContentDialogResult.Primary) ? textBox.Text : null;
 		}
 
-		private async Task<bool> ConfirmQuitAsync()
+		public async Task<bool> ConfirmQuitWithUnsavedPhotosAsync()
 		{
 			PhotoViewModel myEditPhoto = ViewModel?.Photo;
 			if (myEditPhoto == null || !myEditPhoto.HasUnsavedPictures)

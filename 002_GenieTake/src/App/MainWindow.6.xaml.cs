@@ -164,8 +164,8 @@ public sealed partial class MainWindow : Window
         };
         // For Retry there is no separate action, so only the Check again button shows and takes
         // focus.
-        AccessActionButton.Visibility = action == GateAction.Retry ? Visibility.Collapsed : Visibility.Visible;
-        (action == GateAction.Retry ? (UIElement)RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
+        AccessActionButton.Visibility = action == GateAction.None ? Visibility.Collapsed : Visibility.Visible;
+        (action == GateAction.None ? (UIElement)RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
     }
 
     public void ShowStartupError(string message)

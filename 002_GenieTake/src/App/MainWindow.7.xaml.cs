@@ -42,11 +42,11 @@ public sealed partial class MainWindow : Window
     private void OnOpenRecordingsFolderClick(object sender, RoutedEventArgs e) => ViewModel?.OpenScreenRecordingsFolder();
     private async void OnChooseRecordingsFolderClick(object sender, RoutedEventArgs e)
     {
-        var folder = await FolderPicker.PickFolderAsync(this, PickerLocationId.Desktop);
+        var folder = await FilePicker.PickFolderAsync(this, PickerLocationId.Desktop);
         // A null folder means the picker was cancelled, and nothing changes.
         if (folder is not null)
         {
-            ViewModel?.ChooseScreenRecordingsFolder(folder.Path);
+            ViewModel?.ChooseScreenRecordingsFolder(folder);
         }
     }
 
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
     {
         if (sender is FrameworkElement element && element.Tag is ClipItemViewModel clip)
         {
-            await RenameAsync(clip);
+            await RenameClipAsync(clip);
         }
     }
 
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
     {
         if (sender is FrameworkElement element && element.Tag is ClipItemViewModel clip)
         {
-            await DeleteAsync(clip);
+            await ConfirmDeleteClipAsync(clip);
         }
     }
 
@@ -278,11 +278,11 @@ public sealed partial class MainWindow : Window
             e.Handled = true;
             if (e.Key == Windows.System.VirtualKey.F2)
             {
-                await RenameAsync(clip);
+                await RenameClipAsync(clip);
             }
             else
             {
-                await DeleteAsync(clip);
+                await ConfirmDeleteClipAsync(clip);
             }
         }
     }
@@ -298,69 +298,6 @@ public sealed partial class MainWindow : Window
             // Marking the key handled keeps the list from processing Space further.
             item.Visible = !item.Visible;
             e.Handled = true;
-        }
-    }
-
-    private async Task RenameAsync(ClipItemViewModel clip)
-    {
-        // The whole name starts selected so typing replaces it.
-        var name = new TextBox
-        {
-            Text = clip.Clip.Name,
-            SelectionStart = 0,
-            SelectionLength = clip.Clip.Name.Length,
-        };
-        var folder = new ComboBox
-        {
-            ItemsSource = ViewModel!.ClipFolders,
-            SelectedItem = clip.Clip.Folder,
-        };
-        var dialog = new ContentDialog
-        {
-            Title = "Rename Clip",
-            Content = new StackPanel
-            {
-                Spacing = 8,
-                Children =
-                {
-                    new TextBlock { Text = "Clip name" },
-                    name,
-                    new TextBlock { Text = "Move to" },
-                    folder,
-                },
-            },
-            PrimaryButtonText = "Rename",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = Content.XamlRoot,
-        };
-        // Only Rename commits. Cancel or Escape leave the clip unchanged.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-        {
-            await ViewModel.RenameClipAsync(clip, name.Text, folder.Text);
-        }
-    }
-
-    private async Task DeleteAsync(ClipItemViewModel clip)
-    {
-        // Close is the default button, so Enter cancels. While the clip is in use the Delete
-        // button is disabled, so this dialog can only be dismissed and DeleteClipAsync is not
-        // reached.
-        var dialog = new ContentDialog
-        {
-            Title = $"Delete {clip.Clip.Name}?",
-            Content = clip.InUse
-                ? "This clip is playing right now and cannot be deleted."
-                : "The file is moved to the Trash and its record removed.",
-            PrimaryButtonText = "Delete",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            IsPrimaryButtonEnabled = !clip.InUse,
-            XamlRoot = Content.XamlRoot,
-        };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-        {
-            await ViewModel!.DeleteClipAsync(clip);
         }
     }
 

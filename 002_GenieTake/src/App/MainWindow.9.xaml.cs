@@ -30,7 +30,6 @@ using Windows.UI.ViewManagement;
 
 using Windows.UI.ViewManagement.Core;
 
-using GenieTake.App.Controls;
 
 using GenieTake.App.ViewModels;
 
@@ -42,7 +41,7 @@ namespace GenieTake.App
         /// Each row the list realizes calls CreateClipItemView, so every row gets its own element
         /// tree and handlers.
         /// </summary>
-        private DataTemplate CreateClipItemTemplate() => new DataTemplate(CreateClipItemView);
+        private DataTemplate CreateClipItemTemplate() => CodeTemplate(CreateClipItemView);
 
         private UIElement CreateClipItemView()
         {

@@ -131,9 +131,4 @@ public sealed partial class MainWindow
             Mode = BindingMode.OneWay
         });
     }
-
-    /// <summary>
-    /// The cast at each call site fails at setup if the resource holds another type.
-    /// </summary>
-    private static object FindResource(string key) => Application.Current.Resources[key];
 }

@@ -79,35 +79,5 @@ namespace GenieTake.App
             // ends.
             new Thread(PreviewLoop) { IsBackground = true, Name = "GenieTake preview" }.Start();
         }
-
-        /// <summary>
-        /// Position of the Present panel, re-published on every layout pass so the overlay track pool
-        /// (which renders above the main window) always tracks it. A track must never float where the
-        /// panel is not — that is the whole point of confining them.
-        /// </summary>
-        void PublishPresentPanel()
-        {
-            // Without a source, the last known bounds are reused; Fit may return null, which
-            // leaves them unpublished.
-            var host = PreviewSurface.Source == null ? _lastHostBounds
-                                                     : ImageHostBounds.Fit(PreviewSurface.Source.PixelWidth,
-                                                           PreviewSurface.Source.PixelHeight,
-                                                           PreviewHost.ActualWidth, PreviewHost.ActualHeight);
-            if (host != null)
-            {
-                _lastHostBounds = host;
-                ViewModel?.SetPreviewHost(host.Value.X, host.Value.Y, host.Value.Width, host.Value.Height);
-            }
-
-            // Before the panel has a size, publishing would hand the overlays an empty rectangle.
-            if (PresentPanel.ActualWidth <= 0 || PresentPanel.ActualHeight <= 0) return;
-
-            // PresentPanel is a one-child Border with no padding, so a fully-open track sits inside its bounds.
-            var p = PresentPanel.TransformToVisual(Root).TransformPoint(new Windows.Foundation.Point(0, 0));
-            ViewModel?.SetPresentPanel(new ViewModels.RectD(p.X, p.Y, PresentPanel.ActualWidth, PresentPanel.ActualHeight));
-
-            var camera = CameraPanel.TransformToVisual(Root).TransformPoint(new Windows.Foundation.Point(0, 0));
-            ViewModel?.SetCameraPanel(new ViewModels.RectD(camera.X, camera.Y, CameraPanel.ActualWidth, CameraPanel.ActualHeight));
-        }
     }
 }

@@ -23,6 +23,7 @@ public sealed partial class PhotoOptionsView : UserControl
     public PhotoOptionsView()
     {
         InitializeComponent();
+        SetUpParts();
     }
 
     public PhotoViewModel? Photo { get; private set; }
@@ -108,15 +109,6 @@ public sealed partial class PhotoOptionsView : UserControl
     {
         if (Photo is not { } photo) return;
         await photo.CopyShortcutAsync();
-    }
-
-    private async void OnDragOutStarting(UIElement sender, DragStartingEventArgs args)
-    {
-        if (Photo is not { } photo) return;
-        // The deferral holds the drag open until PrepareDragAsync has filled the data package.
-        var deferral = args.GetDeferral();
-        await photo.PrepareDragAsync(args.Data);
-        deferral.Complete();
     }
 
     private async void OnRemoveBackgroundClick(object sender, RoutedEventArgs e)

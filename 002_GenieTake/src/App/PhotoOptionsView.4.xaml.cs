@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using GenieTake.App.ViewModels;
-using static GenieTake.Core.Photo.PhotoEnum;
 
 namespace GenieTake.App;
 

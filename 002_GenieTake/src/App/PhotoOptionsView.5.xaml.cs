@@ -67,7 +67,7 @@ public sealed partial class PhotoOptionsView : UserControl
 	private void ApplySaveButton(Button button)
 	{
 		_saveButton = button;
-		button.Click += SaveButton_Click;
+		button.Click += OnSaveClick;
 		button.Style = (Style)Application.Current.Resources["PillAccentButtonStyle"];
 		button.SetBinding(Control.IsEnabledProperty, BindToPhoto("HasPicture", false));
 		AutomationProperties.SetAutomationId(button, "PhotoSaveButton");
@@ -78,7 +78,7 @@ public sealed partial class PhotoOptionsView : UserControl
 	{
 		_copyButton = button;
 		Grid.SetColumn(button, 1);
-		button.Click += CopyButton_Click;
+		button.Click += OnCopyClick;
 		button.SetBinding(Control.IsEnabledProperty, BindToPhoto("HasPicture", false));
 		AutomationProperties.SetAutomationId(button, "PhotoCopyButton");
 		ToolTipService.SetToolTip(button, "Copy the picture (Ctrl+C; marks selected are also copied, for pasting inside Photo)");
@@ -100,7 +100,7 @@ public sealed partial class PhotoOptionsView : UserControl
 		// Dragging is allowed only while a picture is present, and is off when the path cannot
 		// resolve.
 		border.SetBinding(UIElement.CanDragProperty, BindToPhoto("HasPicture", false));
-		border.DragStarting += OnDragStarting;
+		border.DragStarting += OnPhotoDragStarting;
 		ToolTipService.SetToolTip(border, "Drag the picture into another app");
 		AutomationProperties.SetAutomationId(border, "PhotoDragOut");
 		AutomationProperties.SetName(border, "Drag out");
@@ -132,7 +132,7 @@ public sealed partial class PhotoOptionsView : UserControl
 	private void ApplyRemoveBackgroundButton(Button button)
 	{
 		_removeBackgroundButton = button;
-		button.Click += RemoveBackgroundButton_Click;
+		button.Click += OnRemoveBackgroundClick;
 		button.SetBinding(Control.IsEnabledProperty, BindToPhoto("CanUseAi", false));
 		AutomationProperties.SetAutomationId(button, "PhotoRemoveBackgroundButton");
 		AutomationProperties.SetHelpText(button, "Makes the background of the selected pasted image, or else the picture, transparent. The model downloads on first use.");

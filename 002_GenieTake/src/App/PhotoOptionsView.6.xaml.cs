@@ -95,7 +95,7 @@ namespace GenieTake.App
         {
             toggle.Name = "BlurToggle";
             BlurToggle = toggle;
-            toggle.Click += OnBlurToggleClick;
+            toggle.Click += OnToolToggleClick;
             BindOneWay(toggle, ToggleButton.IsCheckedProperty, "Photo.IsBlurOn", false);
             BindOneWay(toggle, Control.IsEnabledProperty, "Photo.HasPicture", false);
             AutomationProperties.SetAutomationId(toggle, "PhotoBlurToggle");
@@ -112,7 +112,7 @@ namespace GenieTake.App
             NumberToggle = toggle;
             // Blur sits in column 0, then Number, then Callout.
             Grid.SetColumn(toggle, 1);
-            toggle.Click += OnNumberToggleClick;
+            toggle.Click += OnToolToggleClick;
             BindOneWay(toggle, ToggleButton.IsCheckedProperty, "Photo.IsNumberOn", false);
             BindOneWay(toggle, Control.IsEnabledProperty, "Photo.HasPicture", false);
             AutomationProperties.SetAutomationId(toggle, "PhotoNumberToggle");
@@ -126,7 +126,7 @@ namespace GenieTake.App
             toggle.Name = "CalloutToggle";
             CalloutToggle = toggle;
             Grid.SetColumn(toggle, 2);
-            toggle.Click += OnCalloutToggleClick;
+            toggle.Click += OnToolToggleClick;
             BindOneWay(toggle, ToggleButton.IsCheckedProperty, "Photo.IsCalloutOn", false);
             BindOneWay(toggle, Control.IsEnabledProperty, "Photo.HasPicture", false);
             AutomationProperties.SetAutomationId(toggle, "PhotoCalloutToggle");

@@ -72,10 +72,10 @@ public sealed partial class PhotoOptionsView : UserControl
         if (_loading || Photo is not { } photo) return;
         var adjustments = photo.Adjustments;
         // Rounded first, because the int cast truncates: 49.6 gives 50, not 49.
-        adjustments.Brightness = (int)Math.Round(BrightnessSlider.Value);
-        adjustments.Contrast = (int)Math.Round(ContrastSlider.Value);
-        adjustments.Saturation = (int)Math.Round(SaturationSlider.Value);
-        adjustments.Sharpen = (int)Math.Round(SharpenSlider.Value);
+        adjustments = adjustments with { Brightness = (int)Math.Round(BrightnessSlider.Value) };
+        adjustments = adjustments with { Contrast = (int)Math.Round(ContrastSlider.Value) };
+        adjustments = adjustments with { Saturation = (int)Math.Round(SaturationSlider.Value) };
+        adjustments = adjustments with { Sharpen = (int)Math.Round(SharpenSlider.Value) };
         // This is only a preview while dragging. The commit comes from the pointer and key
         // handlers in AttachAdjustments.
         photo.PreviewAdjustments(adjustments);
@@ -85,7 +85,7 @@ public sealed partial class PhotoOptionsView : UserControl
     {
         if (_loading || Photo is not { } photo) return;
         var adjustments = photo.Adjustments;
-        adjustments.Grayscale = GrayscaleSwitch.IsOn;
+        adjustments = adjustments with { Grayscale = GrayscaleSwitch.IsOn };
         // A toggle has no drag to wait for, so it is set at once.
         photo.SetAdjustments(adjustments);
     }

@@ -274,7 +274,6 @@ public sealed partial class PhotoView : UserControl
                 return;
             }
 
-            int syncGeneration = photo.EditPipeline.SyncGeneration; // before the decode reads a sidecar
             byte[]? pixels;
             try
             {
@@ -290,7 +289,7 @@ public sealed partial class PhotoView : UserControl
             }
             catch (Exception error)
             {
-                photo.EditPipeline.ShowDecodeFailure(error.Message);
+                photo.ShowError("Could not show the picture: " + error.Message);
                 // Cleared so the next call decodes this frame again rather than matching it.
                 _renderedKey = null;
                 break;
@@ -305,12 +304,8 @@ public sealed partial class PhotoView : UserControl
                 continue;
 
             Show(source.Frame, pixels);
-            // Uses the generation read before the decode, not the current one.
-            photo.EditPipeline.ShowSyncFailure(syncGeneration);
             break;
         }
-        CacheStatusViews();
-        _overflow?.TryShow(); // may be an hour after the stage went quiet; if so, again
     }
 
     static byte[] Premultiplied(PhotoPixels pixels)
@@ -410,7 +405,7 @@ public sealed partial class PhotoView : UserControl
         // Some presses draw a selection box instead of touching the crop.
         if (MarqueeInsteadOfCrop(Photo, state, grabbed))
         {
-            StartMarquee(point, copy: false);
+            StartMarquee(point, add: false);
             CropLayer.CapturePointer(e.Pointer);
             e.Handled = true;
             return;
@@ -512,7 +507,7 @@ public sealed partial class PhotoView : UserControl
         LiftTouch(e);
         _painting = false;
         EndTool(e.GetCurrentPoint(CropLayer).Position);
-        EndSelection(commit: true);
+        EndSelection(apply: true);
         EndCropDrag();
         // In WinUI, releasing capture raises capture-lost. EndCropDrag then runs a second time and
         // finds nothing to commit.
@@ -524,7 +519,7 @@ public sealed partial class PhotoView : UserControl
         LiftTouch(e);
         _painting = false;
         EndTool(null);
-        EndSelection(commit: false);
+        EndSelection(apply: false);
         // A lost capture drops a selection drag, but a crop or copy drag already previewed is
         // still committed.
         EndCropDrag();

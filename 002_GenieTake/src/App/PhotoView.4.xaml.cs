@@ -15,7 +15,6 @@ using SkiaSharp;
 using SkImage = SkiaSharp.SKImage;
 using SKPointI = SkiaSharp.SKPointI;
 using Uno.UI;
-using Uno.WinUI.Graphics2DSK;
 using Path = System.IO.Path;
 
 namespace GenieTake.App;
@@ -56,12 +55,6 @@ public sealed partial class PhotoView : UserControl
     private void OnOverviewSizeChanged(object a, SizeChangedEventArgs b) => LayoutOverview();
     private void OnCanvasSizeChanged(object a, SizeChangedEventArgs b) => LayoutOverview();
     private void OnCanvasPointerMoved(object a, PointerRoutedEventArgs b) => RefreshPanCursor();
-    /// <summary>
-    /// The test is per axis, so the hit area is a square. With reach 4 around (10, 10), the point
-    /// (14, 14) counts as within reach although it lies about 5.7 away.
-    /// </summary>
-    private static bool IsWithinReach((double x, double y) at, double reach, ref jx a) => Math.Abs(a.p.X - at.x) <= reach
-                                                                                      && Math.Abs(a.p.Y - at.y) <= reach;
 
     #endregion
 
@@ -69,8 +62,8 @@ public sealed partial class PhotoView : UserControl
 
     private void ApplyStripTemplates()
     {
-        Strip.ItemsPanel = new ItemsPanelTemplate(() => new ItemsStackPanel { Orientation = Orientation.Horizontal });
-        Strip.ItemTemplate = new DataTemplate(BuildStripItem);
+        Strip.ItemsPanel = (ItemsPanelTemplate)Resources["StripPanel"];
+        Strip.ItemTemplate = (DataTemplate)Resources["StripItem"];
     }
 
     private UIElement BuildStripItem()

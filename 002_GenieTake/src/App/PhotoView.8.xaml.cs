@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using GenieTake.App.ViewModels;
-using GenieTake.Core.Drawing;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -20,31 +19,6 @@ namespace GenieTake.App;
 
 public sealed partial class PhotoView : UserControl
 {
-	private Image Picture;
-	private Canvas AreaLayer;
-	private Rectangle DimTop;
-	private Rectangle DimBottom;
-	private Rectangle DimLeft;
-	private Rectangle DimRight;
-	private Border CropFrame;
-	private Border HandleTopLeft;
-	private Border HandleTopRight;
-	private Border HandleBottomLeft;
-	private Border HandleBottomRight;
-	private RotateTransform PastedOutlineTurn;
-	private Border PastedOutline;
-	private Border PastedTopLeft;
-	private Border PastedTopRight;
-	private Border PastedBottomLeft;
-	private Border PastedBottomRight;
-	private Border PastedRotate;
-	private Rectangle BlurBox;
-	private Canvas GroupLayer;
-	private Rectangle Marquee;
-	private Line CalloutLine;
-	private Polyline StrokePreview;
-	private Rectangle RectanglePreview;
-	private Ellipse EllipsePreview;
 
 	/// <summary>
 	/// This is null whenever the DataContext is missing or isn't a PhotoViewModel.
@@ -75,7 +49,7 @@ public sealed partial class PhotoView : UserControl
 	{
 		// Each call adds another Click handler, so set up a button only once or a single click
 		// will run the action twice.
-		button.Click += BringToFront_Click;
+		button.Click += OnBringToFrontClick;
 		BindVisibility(button, "Photo.HasSelectedPastedImage");
 		AutomationProperties.SetAutomationId(button, "PhotoBringToFrontButton");
 		AutomationProperties.SetName(button, "Bring to front");
@@ -84,7 +58,7 @@ public sealed partial class PhotoView : UserControl
 
 	private void SetUpSendToBackButton(Button button)
 	{
-		button.Click += SendToBack_Click;
+		button.Click += OnSendToBackClick;
 		BindVisibility(button, "Photo.HasSelectedPastedImage");
 		AutomationProperties.SetAutomationId(button, "PhotoSendToBackButton");
 		AutomationProperties.SetName(button, "Send to back");
@@ -93,7 +67,7 @@ public sealed partial class PhotoView : UserControl
 
 	private void SetUpRemovePastedButton(Button button)
 	{
-		button.Click += RemoveSelected_Click;
+		button.Click += OnRemovePastedClick;
 		// This is bound to HasSelection, not HasSelectedPastedImage, so it shows for any
 		// selection, not just a pasted image.
 		BindVisibility(button, "Photo.HasSelection");

@@ -1,4 +1,3 @@
-using GenieTake.App.Features.Edit;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -31,12 +30,12 @@ public sealed partial class PhotoView : UserControl
         CropLayer = cropLayer;
         // Released, CaptureLost and Canceled are all subscribed because a drag can end any of
         // these ways, and each must end the crop gesture.
-        cropLayer.PointerPressed += OnCropPointerPressed;
-        cropLayer.PointerMoved += OnCropPointerMoved;
-        cropLayer.PointerReleased += OnCropPointerReleased;
-        cropLayer.PointerCaptureLost += OnCropPointerCaptureLost;
-        cropLayer.PointerCanceled += OnCropPointerCanceled;
-        cropLayer.PointerWheelChanged += OnCropPointerWheelChanged;
+        cropLayer.PointerPressed += OnCropPressed;
+        cropLayer.PointerMoved += OnCropMoved;
+        cropLayer.PointerReleased += OnCropReleased;
+        cropLayer.PointerCaptureLost += OnCropCaptureLost;
+        cropLayer.PointerCanceled += OnCropCaptureLost;
+        cropLayer.PointerWheelChanged += OnCropWheel;
         cropLayer.DoubleTapped += OnCropDoubleTapped;
     }
 
@@ -63,7 +62,7 @@ public sealed partial class PhotoView : UserControl
         EmptyText = emptyText;
         BindOneWay(emptyText, TextBlock.TextProperty, "Photo.EmptyText");
         emptyText.Foreground = (Brush)Application.Current.Resources["SkinMuted"];
-        BindOneWay(emptyText, UIElement.VisibilityProperty, "Photo.HasPicture");
+        emptyText.SetBinding(UIElement.VisibilityProperty, new Binding { Source = this, Path = new PropertyPath("Photo.HasPicture"), Mode = BindingMode.OneWay, Converter = new HiddenWhenTrue(), FallbackValue = Visibility.Visible });
         AutomationProperties.SetAutomationId(emptyText, "PhotoEmptyText");
     }
 
@@ -93,11 +92,11 @@ public sealed partial class PhotoView : UserControl
     {
         OverviewCanvas = overviewCanvas;
         AutomationProperties.SetName(overviewCanvas, OverviewHint);
-        overviewCanvas.PointerPressed += OnOverviewPointerPressed;
-        overviewCanvas.PointerMoved += OnOverviewPointerMoved;
-        overviewCanvas.PointerReleased += OnOverviewPointerReleased;
-        overviewCanvas.PointerCaptureLost += OnOverviewPointerCaptureLost;
-        overviewCanvas.PointerCanceled += OnOverviewPointerCanceled;
+        overviewCanvas.PointerPressed += OnOverviewPressed;
+        overviewCanvas.PointerMoved += OnOverviewMoved;
+        overviewCanvas.PointerReleased += OnOverviewReleased;
+        overviewCanvas.PointerCaptureLost += OnOverviewCaptureLost;
+        overviewCanvas.PointerCanceled += OnOverviewCaptureLost;
     }
 
     private void InitOverview(Border overview)
@@ -107,7 +106,7 @@ public sealed partial class PhotoView : UserControl
         overview.BorderBrush = (Brush)Application.Current.Resources["SkinBorder"];
         // The wheel handler sits on the border, not the canvas, so it covers the whole overview
         // frame.
-        overview.PointerWheelChanged += OnOverviewPointerWheelChanged;
+        overview.PointerWheelChanged += OnOverviewWheel;
     }
 
     private void InitAiBusyRing(ProgressRing aiBusyRing)

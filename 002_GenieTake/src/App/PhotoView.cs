@@ -246,10 +246,10 @@ public sealed partial class PhotoView : UserControl
         return;
       }
       var file = await StorageFile.GetFileFromPathAsync(path);
-      await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
+      await file.DeleteAsync();
     }
     // Items without a path are only removed from the strip.
-    Photo?.RemoveStripItem(item);
+    Photo?.Delete(item);
   }
 
   /// Fast grid thumbnails: file paths decode via a drawn thumbnail rendition,
@@ -283,7 +283,7 @@ public sealed partial class PhotoView : UserControl
     try
     {
       using var stream = await ImageFile.OpenThumbnailAsync(path);
-      _ = image.SetSourceAsync(stream);
+      await image.SetSourceAsync(stream);
     }
     catch
     {

@@ -28,16 +28,16 @@ public sealed partial class PhotoView : UserControl
     private bool _straightPreview;
     private bool _hearsShift;
     private const double OverviewCardAround = 30;
-    private (Point, double, double)? _overviewDrag;
+    private (Point Grip, double StartX, double StartY)? _overviewDrag;
     private double _roomX;
     private double _roomY;
-    private (Point, double, double)? _pan;
+    private (Point Start, double H, double V)? _pan;
     private PanCursor _panCursor;
     private bool _keyRepeat;
-    private (double, double, double)? _pinch;
-    private (uint, PhotoState)? _touchPlaced;
-    private (Point, Point, bool)? _marquee;
-    private (Point, bool)? _groupDrag;
+    private (double StartScale, double AnchorX, double AnchorY)? _pinch;
+    private (uint Pointer, PhotoState State)? _touchPlaced;
+    private (Point A, Point B, bool Add)? _marquee;
+    private (Point Start, bool Moved)? _groupDrag;
     private const double HandleReach = 16;
     private const int ThumbnailHeight = 144;
     private const double RotateHandleGap = 24;
@@ -149,7 +149,7 @@ public sealed partial class PhotoView : UserControl
                 _toolDrag = p;
                 LayoutToolDrag(p);
                 return true;
-            case PhotoTool.Erase:
+            case PhotoTool.Eraser:
                 _toolDrag = p;
                 // A zero-length segment at the press point, so a plain click erases without any
                 // move.
@@ -206,7 +206,7 @@ public sealed partial class PhotoView : UserControl
     private bool MoveTool(Point p)
     {
         if (_toolDrag is not { } from) return false;
-        if (Photo is { Tool: PhotoTool.Erase } eraser)
+        if (Photo is { Tool: PhotoTool.Eraser } eraser)
         {
             // The move is still consumed, but nothing is erased while there is no scale.
             if (_scale <= 0) return true;
@@ -225,7 +225,7 @@ public sealed partial class PhotoView : UserControl
         if (_toolDrag is not { } from) return;
         _toolDrag = null;
         HideToolDrag();
-        if (Photo is { Tool: PhotoTool.Erase } eraser)
+        if (Photo is { Tool: PhotoTool.Eraser } eraser)
         {
             // The erase is committed only when the drag ends at a known point; otherwise it is
             // undone.
@@ -274,7 +274,7 @@ public sealed partial class PhotoView : UserControl
         if (_toolDrag is null) return false;
         _toolDrag = null;
         HideToolDrag();
-        if (Photo is { Tool: PhotoTool.Erase } photo) photo.CancelDrag();
+        if (Photo is { Tool: PhotoTool.Eraser } photo) photo.CancelDrag();
         return true;
     }
 
@@ -482,7 +482,7 @@ public sealed partial class PhotoView : UserControl
     {
         // Escape is left alone when there is no marquee and nothing to cancel, or when the keys
         // belong elsewhere.
-        if (_marquee is null && Photo is null or { IsEyedropperOn: false, HasAreaMask: false, CanRetryAi: false, Tool: PhotoTool.Move, HasSelection: false }
+        if (_marquee is null && Photo is null or { IsEyedropperOn: false, HasAreaMask: false, CanRetryAi: false, Tool: PhotoTool.None, HasSelection: false }
             || !KeysAreOurs(args)) return;
         // Cancels the innermost action first: a tool drag, then a selection drag, then whatever
         // the photo state cancels.

@@ -264,7 +264,7 @@ internal sealed class MacBubble
         long now = System.Diagnostics.Stopwatch.GetTimestamp();
         double seconds = (double)(now - _lastFrame) / System.Diagnostics.Stopwatch.Frequency;
         _lastFrame = now;
-        (double X, double Y)? follow = _settings.Crop == BubbleCrop.Person
+        (double X, double Y)? follow = _settings.Crop == BubbleCrop.FollowFace
             ? _follow.Step(_face(), seconds) : null;
         // The placeholder uses the centre crop. Follow still steps, so its smoothing stays
         // current.
@@ -428,7 +428,7 @@ internal sealed class MacBubble
         bool sharing = _vm?.BubbleMarkupBadge.Length > 0;
 
         _panel?.Menu([Check(_settings.Shape == BubbleShape.Circle, "Circle"),
-            Check(_settings.Shape == BubbleShape.RoundedRectangle, "Rounded square"),
+            Check(_settings.Shape == BubbleShape.RoundedSquare, "Rounded square"),
             "-",
             Check(_settings.Mirror, "Mirror"),
             Check(_settings.SnapToCorner, "Snap to a corner"),

@@ -43,23 +43,23 @@ internal sealed class MacHotkeys
         // although the service keeps its first handlers.
         Dictionary<HotkeyAction, Action> handlers = new()
         {
-            [HotkeyAction.ScreenMarkup] = () => _post(() => _ = _vm?.StartOrStopScreenRecordingAsync()),
-            [HotkeyAction.ToggleScreenInk] = () => _post(() => ink(ScreenInkCommand.TogglePaint)),
+            [HotkeyAction.RecordScreen] = () => _post(() => _ = _vm?.StartOrStopScreenRecordingAsync()),
+            [HotkeyAction.Draw] = () => _post(() => ink(ScreenInkCommand.Draw)),
             [HotkeyAction.ClearScreenInk] = () => _post(() => ink(ScreenInkCommand.ClearStrokes)),
             [HotkeyAction.UndoScreenInk] = () => _post(() => ink(ScreenInkCommand.UndoStroke)),
             [HotkeyAction.ScreenInkColor] = () => _post(() => ink(ScreenInkCommand.CycleColor)),
             [HotkeyAction.ScreenInkWidth] = () => _post(() => ink(ScreenInkCommand.CycleWidth)),
             [HotkeyAction.ScreenInkStraightLine] = () => _post(() => ink(ScreenInkCommand.ToggleStraightLine)),
-            [HotkeyAction.ToggleFade] = () => _post(() => _vm?.ToggleFade()),
-            [HotkeyAction.PasteTypedText] = () => PasteText(0),
+            [HotkeyAction.Fade] = () => _post(() => _vm?.ToggleFade()),
+            [HotkeyAction.NextText] = () => PasteText(0),
             [HotkeyAction.StopMarkup] = () => _post(() => _vm?.StopMarkup()),
         };
-        // PasteText1 to PasteText10 are taken as consecutive enum values.
+        // Text1 to Text10 are taken as consecutive enum values.
         for (int number = 1; number <= 10; number++)
         {
             // The loop variable is copied so each handler keeps its own number.
             int captured = number;
-            handlers[HotkeyAction.PasteText1 + (number - 1)] = () => PasteText(captured);
+            handlers[HotkeyAction.Text1 + (number - 1)] = () => PasteText(captured);
         }
 
         _service ??= new HotkeyService(handlers, _testMode,
@@ -87,18 +87,18 @@ internal sealed class MacHotkeys
         else vm.SetHotkey(Result<string>.Success(_switch.Description));
 
         List<string> unavailable = new();
-        // Pet numbers 1 to 4 map onto CommandPet1 onward, and a later Start only tries the numbers
+        // Pet numbers 1 to 4 map onto Preset1 onward, and a later Start only tries the numbers
         // past those already held.
         for (int number = _pets.Count + 1; number <= 4; number++)
         {
             int captured = number;
-            Result<GlobalHotkey> registered = Register(HotkeyAction.CommandPet1 + (number - 1), () => _post(() => _vm?.CommandPetByNumber(captured)));
+            Result<GlobalHotkey> registered = Register(HotkeyAction.Preset1 + (number - 1), () => _post(() => _vm?.CommandPetByNumber(captured)));
             if (registered.Ok) _pets.Add(registered.Value);
             else
             {
                 _log("Pet hotkey not available: " + registered.Error);
                 // The message lists the default chord that failed.
-                unavailable.Add(HotkeyText.Text(HotkeySettings.Default(HotkeyAction.CommandPet1 + (number - 1))));
+                unavailable.Add(HotkeyText.Text(HotkeySettings.Default(HotkeyAction.Preset1 + (number - 1))));
             }
         }
         if (unavailable.Count > 0)
@@ -125,7 +125,7 @@ internal sealed class MacHotkeys
             // next is filled only by TakeNextText, so a numbered paste never reports a text as not
             // pasted.
             int next = 0;
-            string? text = number == 0 ? vm.TakeNextText(ref next) : vm.TakeText(number);
+            string? text = number == 0 ? vm.TakeNextText(out next) : vm.TakeText(number);
             if (text is null) return;
             // The paster is made on the first paste, and its errors are shown on the UI thread.
             _paster ??= new MacTextPaster(_log, error => _post(() => _vm?.ShowError(error)));
@@ -138,7 +138,7 @@ internal sealed class MacHotkeys
     {
         _closed = true;
         // Only the screen-markup hotkey is closed here; the rest stay registered until Dispose.
-        _service?.Close(HotkeyAction.ScreenMarkup);
+        _service?.Close(HotkeyAction.RecordScreen);
     }
 
     /// <summary>Unregisters all the hotkeys.</summary>

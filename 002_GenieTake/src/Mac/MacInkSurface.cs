@@ -122,7 +122,7 @@ internal sealed class MacInkSurface : IDisposable
         if (moved)
         {
             // On a display with another frame the ink is ended and cleared before the panel moves.
-            if (_ink.Mode is not ScreenInkMode.None) RunCommand(ScreenInkCommand.EndInk);
+            if (_ink.Mode is not ScreenInkMode.None) RunCommand(ScreenInkCommand.Stop);
             _ink.Clear();
             _panel.Place(display.Frame.X, display.Frame.Y, display.Frame.Width, display.Frame.Height);
         }
@@ -154,8 +154,8 @@ internal sealed class MacInkSurface : IDisposable
 
     /// <summary>The modifiers that turn the mouse wheel into the colour and size wheels.</summary>
     public void SetWheels(HotkeySettings hotkeys) =>
-        (_colorWheel, _sizeWheel) = (hotkeys.Get(HotkeyAction.ScreenInkColor).Modifiers,
-            hotkeys.Get(HotkeyAction.ScreenInkSize).Modifiers);
+        (_colorWheel, _sizeWheel) = (hotkeys.Get(HotkeyAction.ColorWheel).Modifiers,
+            hotkeys.Get(HotkeyAction.SizeWheel).Modifiers);
 
     /// <summary>A note centred on a point given in screen coordinates.</summary>
     public void ShowNote(double x, double y, string text) => Guarded(() =>
@@ -279,18 +279,18 @@ internal sealed class MacInkSurface : IDisposable
         var now = Now;
         switch (command)
         {
-            case ScreenInkCommand.ToggleScreenInk:
+            case ScreenInkCommand.Draw:
                 _ink.ToggleDraw();
                 break;
-            case ScreenInkCommand.ToggleWhiteboard:
+            case ScreenInkCommand.Whiteboard:
                 _ink.ToggleWhiteboard(Width, Height, _settings.WhiteboardPercent);
                 break;
-            case ScreenInkCommand.EndInk:
+            case ScreenInkCommand.Stop:
                 if (_ink.Mode is ScreenInkMode.DrawOnScreen) _ink.ToggleDraw();
                 else if (_ink.Mode is ScreenInkMode.Whiteboard)
                     _ink.ToggleWhiteboard(Width, Height, _settings.WhiteboardPercent);
                 break;
-            case ScreenInkCommand.ToggleText:
+            case ScreenInkCommand.WriteText:
                 if (_ink.Typing is not null) _ink.EndText();
                 else
                 {
@@ -303,15 +303,15 @@ internal sealed class MacInkSurface : IDisposable
                 }
 
                 break;
-            case ScreenInkCommand.SelectAreaToCopyText or ScreenInkCommand.SelectAreaToCopyPicture
-                or ScreenInkCommand.SelectPartToSend:
+            case ScreenInkCommand.CaptureText or ScreenInkCommand.Snapshot
+                or ScreenInkCommand.ChoosePart:
                 _ink.StartSelecting();
-                _snapshot = command is ScreenInkCommand.SelectAreaToCopyPicture;
-                _choosingPart = command is ScreenInkCommand.SelectPartToSend;
+                _snapshot = command is ScreenInkCommand.Snapshot;
+                _choosingPart = command is ScreenInkCommand.ChoosePart;
                 _choiceKind = command switch
                 {
-                    ScreenInkCommand.SelectAreaToCopyPicture => ScreenChoiceKind.Snapshot,
-                    ScreenInkCommand.SelectPartToSend => ScreenChoiceKind.Part,
+                    ScreenInkCommand.Snapshot => ScreenChoiceKind.Snapshot,
+                    ScreenInkCommand.ChoosePart => ScreenChoiceKind.Part,
                     _ => ScreenChoiceKind.Text,
                 };
                 // Enter confirms only on the display the pointer is on, and keys already down
@@ -319,10 +319,10 @@ internal sealed class MacInkSurface : IDisposable
                 _enterArmed = PointerOnThisDisplay();
                 (_escDown, _enterDown) = KeysDown();
                 break;
-            case ScreenInkCommand.CancelChoosing:
+            case ScreenInkCommand.CancelCapture:
                 CancelChoosing();
                 break;
-            case ScreenInkCommand.LeaveMark:
+            case ScreenInkCommand.ClickWave:
                 _ink.AddWave(PointerHere(), _settings.WaveColor, now);
                 break;
             default:

@@ -8,5 +8,7 @@ namespace GenieTake.Mac
         Through = 0,
         Catch = 1,
         WhereDrawn = 2,
+        /// <summary>The ink's name for catching every click.</summary>
+        Capture = Catch,
     }
 }

@@ -17,14 +17,14 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
     /// </summary>
     public Task<Result<string>> DownloadAsync(PhotoAiTool tool, IProgress<double>? progress) =>
         Task.Run(() => ModelDownloader.EnsureAsync(
-            tool == PhotoAiTool.Background ? PhotoModels.BiRefNet : PhotoModels.Lama,
+            tool == PhotoAiTool.RemoveBackground ? PhotoModels.BiRefNet : PhotoModels.Lama,
             Http, progress: progress));
 
     /// <summary>
     /// Loading and the proving run happen on a pool thread. Background is proved with an all-zero
     /// image, and Area with a zero image and a zero mask.
     /// </summary>
-    public Task<IPhotoRemover> LoadAsync(PhotoAiTool tool, string modelPath) => Task.Run(() => tool == PhotoAiTool.Background
+    public Task<IPhotoRemover> LoadAsync(PhotoAiTool tool, string modelPath) => Task.Run(() => tool == PhotoAiTool.RemoveBackground
         ? (IPhotoRemover)new Background(Load(modelPath, "background removal", Background.Run))
         : new Area(Load(modelPath, "area removal", s =>
         {
@@ -130,7 +130,7 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
             // 1024 × 1024 × 3 = 3,145,728 floats, laid out to match the [1, 3, 1024, 1024] tensor.
             var input = new float[Size * Size * 3];
             BackgroundMask.ModelInput(pixels.Bgra, pixels.Width, pixels.Height, input);
-            float[] alpha = BackgroundMask.Alpha(Run(s, input), pixels.Width, pixels.Height);
+            byte[] alpha = BackgroundMask.Alpha(Run(s, input), pixels.Width, pixels.Height);
             return BackgroundMask.ApplyAlpha(pixels.Bgra, alpha);
         });
 

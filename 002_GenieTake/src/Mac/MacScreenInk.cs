@@ -54,7 +54,7 @@ internal sealed class MacScreenInk
         vm.PropertyChanged += OnViewModelChanged;
         vm.HotkeysChanged += settings =>
         {
-            _holdModifiers = settings.Get(HotkeyAction.HoldToDraw).Modifiers;
+            _holdModifiers = settings.Get(HotkeyAction.FadingDraw).Modifiers;
             UpdateHoldPoll();
             foreach (var surface in _surfaces)
                 surface.SetWheels(settings);
@@ -94,7 +94,7 @@ internal sealed class MacScreenInk
             // Display changes are ignored before the surfaces first open and after Close.
             if (_open && !_closed) Reconcile();
         };
-        _holdModifiers = vm.CurrentHotkeys.Get(HotkeyAction.HoldToDraw).Modifiers;
+        _holdModifiers = vm.CurrentHotkeys.Get(HotkeyAction.FadingDraw).Modifiers;
         _holdPoll = ui.CreateTimer();
         // 16 ms is about one frame at 60 Hz.
         _holdPoll.Interval = TimeSpan.FromMilliseconds(16);
@@ -137,7 +137,7 @@ internal sealed class MacScreenInk
         if (_closed || !Ready(true))
         {
             // A pick that can't open reports itself cancelled.
-            if (command is ScreenInkCommand.TextAction or ScreenInkCommand.SnapshotAction or ScreenInkCommand.PartAction)
+            if (command is ScreenInkCommand.CaptureText or ScreenInkCommand.Snapshot or ScreenInkCommand.ChoosePart)
                 ChoosingCancelled?.Invoke(KindOf(command));
             return;
         }
@@ -145,8 +145,7 @@ internal sealed class MacScreenInk
         var (cursorX, cursorY) = MacWindowPanel.Pointer();
         // -1 when the cursor is over no surface.
         var under = _surfaces.FindIndex(s => s.Display.Contains(cursorX, cursorY));
-        var updated = _state;
-        updated.Whiteboard = _whiteboard is null ? -1 : _surfaces.IndexOf(_whiteboard);
+        var updated = _state with { Whiteboard = _whiteboard is null ? -1 : _surfaces.IndexOf(_whiteboard) };
         var plan = ScreenInkPlan.For(updated, command, _surfaces.Count, under,
             _surfaces.FindIndex(s => s.IsTyping));
 
@@ -171,8 +170,8 @@ internal sealed class MacScreenInk
 
     private static ScreenChoiceKind KindOf(ScreenInkCommand command) => command switch
     {
-        ScreenInkCommand.SnapshotAction => ScreenChoiceKind.Snapshot,
-        ScreenInkCommand.PartAction => ScreenChoiceKind.Part,
+        ScreenInkCommand.Snapshot => ScreenChoiceKind.Snapshot,
+        ScreenInkCommand.ChoosePart => ScreenChoiceKind.Part,
         _ => ScreenChoiceKind.Text,
     };
 
@@ -293,7 +292,7 @@ internal sealed class MacScreenInk
             surface.HostInkChanged += messages => _vm.SendHostInk(messages);
             surface.SetWheels(_vm.CurrentHotkeys);
             // A surface added mid-drawing is toggled into drawing to match the others.
-            if (_state.Mode == ScreenInkMode.Drawing) surface.Command(ScreenInkCommand.DrawToggle);
+            if (_state.Mode == ScreenInkMode.Drawing) surface.Command(ScreenInkCommand.Draw);
             _surfaces.Add(surface);
             if (IsHome(display))
             {
@@ -341,7 +340,7 @@ internal sealed class MacScreenInk
         // at the check above, so only the first surface's choice counts.
         _state = _state with { Selecting = false };
         foreach (var surface in _surfaces.Where(s => !ReferenceEquals(s, from)).ToList())
-            surface.Command(ScreenInkCommand.Cancel);
+            surface.Command(ScreenInkCommand.CancelCapture);
 
         if (choice is null)
         {

@@ -159,7 +159,7 @@ internal static class MacWindowDrawing
     /// A positive stroke gives an outline with round caps and joins; zero or less fills. The caller
     /// disposes the paint.
     /// </summary>
-    public static SKPaint Paint(uint argb, float alpha, float stroke = 0) => new()
+    public static SKPaint Paint(uint argb, float alpha = 1, float stroke = 0) => new()
     {
         Color = Color(argb, alpha),
         IsAntialias = true,

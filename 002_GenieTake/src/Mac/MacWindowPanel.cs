@@ -61,6 +61,17 @@ internal sealed class MacWindowPanel : IDisposable
 
     private MacWindowPanel(int id) => _id = id;
 
+    /// <summary>
+    /// Hands the native events to <paramref name="ui"/>'s thread from now on; once, on the UI
+    /// thread, before the first panel.
+    /// </summary>
+    public static unsafe void Start(DispatcherQueue ui)
+    {
+        _ui = ui;
+        // Set first, so the first event already finds the queue.
+        Native.WindowingStart(&OnEvent);
+    }
+
     public static MacWindowPanel Create(int level, MacPanelMouse mouse, bool excludeFromCapture)
     {
         // The native side signals failure with id 0.

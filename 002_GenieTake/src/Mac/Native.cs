@@ -58,7 +58,7 @@ internal static partial class Native
 	public static partial void CameraInstall();
 
 	/// <summary>
-	/// The capture permission. 1 granted, 0 not determined, -1 denied.
+	/// The capture permission, as AVAuthorizationStatus: 0 not determined, 1 restricted, 2 denied, 3 authorized.
 	/// </summary>
 	[LibraryImport(Library, EntryPoint = "gt_camera_permission")]
 	public static partial int CameraPermission();
@@ -171,6 +171,41 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_edit_player_state")]
 	public static partial void EditPlayerState(nint player, out double seconds, out int playing);
 
+	/// <summary>A player that hands each decoded picture (BGRA, stride, width, height) to the callback with the context. 0 = failed.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_player_new")]
+	public static unsafe partial nint EditPlayerNew(delegate* unmanaged<byte*, int, int, int, void*, void> onPicture, void* context);
+
+	/// <summary>Loads an EditPlan's JSON into the player; null unloads. 1 loaded, else the reason in the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_player_load", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int EditPlayerLoad(nint player, string? json, byte* message, int capacity);
+
+	/// <summary>Measures a file: its length, picture size, whether it has sound, its frame rate and rotation. 1 accepted, else the reason in the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_probe", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int EditProbe(string path, out double seconds, out int width, out int height, out int hasSound, out double fps, out int rotation, byte* message, int capacity);
+
+	/// <summary>The picture at seconds, fitted inside width × height, as PNG bytes freed by gt_edit_free. Null = failed, with the message.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_thumbnail", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial byte* EditThumbnail(string path, double seconds, int width, int height, out int length, byte* message, int capacity);
+
+	/// <summary>
+	/// Builds the video of an EditPlan's JSON at outPath. onProgress gets the share done and returns 1 to stop;
+	/// onFrame may change each NV12 frame in place. 0 ok, 1 cancelled, else failed with the message
+	/// (a buffer of EditMessageLength bytes).
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_project_make", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int EditProjectMake(string json, int width, int height, double fps, string outPath,
+		uint videoBitrate, uint audioBitrate,
+		delegate* unmanaged<double, void*, int> onProgress,
+		delegate* unmanaged<byte*, int, byte*, int, int, int, void*, void> onFrame,
+		nint context, nint message);
+
+	/// <summary>Rewrites the video at from into to, one NV12 frame at a time through onFrame. The same answers as EditProjectMake.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_edit_footage_blur", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial int EditFootageBlur(string from, string to, uint bitrate,
+		delegate* unmanaged<double, void*, int> onProgress,
+		delegate* unmanaged<byte*, int, byte*, int, int, int, void*, void> onFrame,
+		nint context, nint message);
+
 	/// <summary>A clip writer of width × height NV12 frames at fps. 0 = failed, with the message.</summary>
 	[LibraryImport(Library, EntryPoint = "gt_encode_open", StringMarshalling = StringMarshalling.Utf8)]
 	public static unsafe partial nint EncodeOpen(string path, int width, int height, double fps, int bitrate, byte* error, int capacity);
@@ -200,6 +235,10 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_input_hotkey_unregister")]
 	public static partial int UnregisterHotkey(int id);
 
+	/// <summary>A system-wide hotkey: the Mac key code and Carbon modifiers. Its id (above 0), HotkeyTaken, or another failure; presses come to the callback with the id.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_input_hotkey_register")]
+	public static unsafe partial int RegisterHotkey(int keyCode, int carbonModifiers, delegate* unmanaged<int, void> onPressed);
+
 	[LibraryImport(Library, EntryPoint = "gt_input_modifiers")]
 	public static partial ulong ModifierFlags();
 
@@ -214,6 +253,13 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_input_send_paste")]
 	public static partial int SendPaste();
+
+	/// <summary>
+	/// Puts text on the pasteboard (null leaves it empty); mark 1 marks text put there only for a
+	/// paste. The change count after the write, or -1.
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_input_clipboard_write", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial long ClipboardWrite(string? text, int mark);
 
 	/// <summary>
 	/// Releases what ClipboardRead and SetLoginItem get back from the bridge.
@@ -231,6 +277,10 @@ internal static partial class Native
 	/// <summary>The stored bytes, freed by gt_keychain_free. An OSStatus, 0 ok.</summary>
 	[LibraryImport(Library, EntryPoint = "gt_keychain_load", StringMarshalling = StringMarshalling.Utf8)]
 	private static unsafe partial int KeychainLoadRaw(string service, string account, byte** data, int* length);
+
+	/// <summary>Removes the item under a service and an account. An OSStatus: 0 ok, KeychainNotFound when there was none.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_keychain_delete", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial int KeychainDelete(string service, string account);
 
 	[LibraryImport(Library, EntryPoint = "gt_photo_clipboard_version")]
 	public static partial long PhotoClipboardVersion();
@@ -258,6 +308,49 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_screen_read_text")]
 	public static unsafe partial byte* ScreenReadText(byte* bgra, int width, int height, int stride);
+
+	/// <summary>Puts recognised text on the pasteboard. 1 ok.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_copy_text", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial int ScreenCopyText(string text);
+
+	/// <summary>
+	/// A region of a display, in points, without the excluded windows; its pixels (tight BGRA, width,
+	/// height) come to the callback with the context before this returns. 1 ok.
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_grab")]
+	public static unsafe partial int ScreenGrab(uint displayId, double x, double y, double width, double height,
+		uint* excluded, int excludedCount, delegate* unmanaged<nint, byte*, int, int, void> callback, nint context);
+
+	/// <summary>A display's (kind 0) or window's picture fitted inside maxWidth × maxHeight, to the callback as ScreenGrab's. 1 ok.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_thumbnail")]
+	public static unsafe partial int ScreenThumbnail(int kind, uint id, int maxWidth, int maxHeight,
+		delegate* unmanaged<nint, byte*, int, int, void> callback, nint context);
+
+	/// <summary>
+	/// Pictures of a display (kind 0) or window, without the excluded windows, to the callback
+	/// (context, BGRA, width, height, stride, the target's width and height) until stopped. 0 when
+	/// it cannot start, with the reason in error (freed by gt_screen_free).
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_pictures_start")]
+	public static unsafe partial nint ScreenPicturesStart(int kind, uint id, uint* excluded, int excludedCount,
+		delegate* unmanaged<nint, byte*, int, int, int, int, int, void> onPicture, nint context, byte** error);
+
+	/// <summary>
+	/// Records a display (kind 0) or window, a part of it when partWidth and partHeight are above 0,
+	/// at outWidth × outHeight into path. Events (context, kind, value, message) come to the callback:
+	/// 0 stopped by itself, 1 a sound source lost, 2 the microphone's level. 0 when it cannot start,
+	/// with *denied 2 when the microphone was refused and the reason in message (freed by
+	/// gt_screen_free).
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_record_start", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial nint ScreenRecordStart(int kind, uint id, int partX, int partY, int partWidth, int partHeight,
+		int outWidth, int outHeight, int fps, int bitrate, int microphone, string? microphoneId, int systemSound, string path,
+		uint* excluded, int excludedCount, delegate* unmanaged<nint, int, float, byte*, void> callback, nint context,
+		int* denied, byte** message);
+
+	/// <summary>A level meter for the microphone; its levels come to the callback as event 2. 0 = not started.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_screen_mic_watch", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial nint ScreenMicWatch(string microphoneId, delegate* unmanaged<nint, int, float, byte*, void> callback, nint context);
 
 	[LibraryImport(Library, EntryPoint = "gt_screen_jpeg")]
 	public static unsafe partial byte* ScreenJpeg(byte* bgra, int width, int height, int stride, double quality, int* length);
@@ -301,6 +394,19 @@ internal static partial class Native
 	[LibraryImport(Library, EntryPoint = "gt_system_menubar_remove")]
 	public static partial void RemoveMenuBar();
 
+	/// <summary>
+	/// Shows or updates the menu bar item: its indicator, tooltip, the Switch item's text and
+	/// whether it is enabled, and the draw and update items (null hides one). Chosen commands come
+	/// to the callback.
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_system_menubar_show", StringMarshalling = StringMarshalling.Utf8)]
+	public static unsafe partial void ShowMenuBar(int indicator, string tooltip, string switchText, int canSwitch,
+		string? draw, string? update, delegate* unmanaged<int, void> onCommand);
+
+	/// <summary>The callback macOS's termination comes to: 1 when the system is logging out or shutting down.</summary>
+	[LibraryImport(Library, EntryPoint = "gt_system_quit_hook")]
+	public static unsafe partial void InstallQuitHook(delegate* unmanaged<int, void> onTerminate);
+
 	[LibraryImport(Library, EntryPoint = "gt_system_login_status")]
 	public static partial int LoginItemStatus();
 
@@ -309,6 +415,10 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_windowing_available")]
 	public static partial int WindowingAvailable();
+
+	/// <summary>Registers the one callback every panel's events come to (id, kind, x, y, screen x, screen y, modifier flags, delta, code).</summary>
+	[LibraryImport(Library, EntryPoint = "gt_windowing_start")]
+	public static unsafe partial void WindowingStart(delegate* unmanaged<int, int, double, double, double, double, ulong, double, int, void> onEvent);
 
 	[LibraryImport(Library, EntryPoint = "gt_windowing_create")]
 	public static partial int WindowingCreate(int level, int mouse, int excludeFromCapture);
@@ -333,6 +443,13 @@ internal static partial class Native
 
 	[LibraryImport(Library, EntryPoint = "gt_windowing_take_keyboard")]
 	public static partial void WindowingTakeKeyboard(int id, int on);
+
+	/// <summary>
+	/// Pops up the panel's menu at the pointer: items separated by '\n', "-" a separator, a leading
+	/// '*' a check mark, "" a hidden item. The chosen item's index comes back as a Menu event.
+	/// </summary>
+	[LibraryImport(Library, EntryPoint = "gt_windowing_menu", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial void WindowingMenu(int id, string lines);
 
 	[LibraryImport(Library, EntryPoint = "gt_windowing_screens")]
 	public static unsafe partial int WindowingScreens(double* values, int max);
@@ -368,14 +485,15 @@ internal static partial class Native
 		Marshal.PtrToStringUTF8((nint)message) ?? "";
 
 	/// <summary>
-	/// The text, or <see langword="null"/> when none of it is text.
+	/// The text, or <see langword="null"/> when none of it is text; readOk is false when the
+	/// pasteboard could not be read.
 	/// </summary>
-	public static unsafe string? ClipboardRead(out bool hasOther)
+	public static unsafe string? ClipboardRead(out bool readOk)
 	{
-		int rawOther;
-		var raw = ClipboardReadRaw(&rawOther);
-		// hasOther is set before the null check, so it holds even when there is no text.
-		hasOther = rawOther != 0;
+		int rawOk;
+		var raw = ClipboardReadRaw(&rawOk);
+		// readOk is set before the null check, so it holds even when there is no text.
+		readOk = rawOk != 0;
 		if (raw == null) return null;
 		try
 		{
@@ -393,7 +511,7 @@ internal static partial class Native
 	/// What the pasteboard holds as text.
 	/// </summary>
 	[LibraryImport(Library, EntryPoint = "gt_input_clipboard_read")]
-	private static unsafe partial byte* ClipboardReadRaw(int* hasOther);
+	private static unsafe partial byte* ClipboardReadRaw(int* readOk);
 
 	/// <summary>Stores bytes under a service and an account.</summary>
 	public static unsafe int KeychainSave(string service, string account, ReadOnlySpan<byte> data)

@@ -138,7 +138,7 @@ namespace GenieTake.App
         }
 
         // macOS's terminate request comes to OnTerminate.
-        private static unsafe void InstallQuitHook() => Native.SystemQuitHook(&OnTerminate);
+        private static unsafe void InstallQuitHook() => Native.InstallQuitHook(&OnTerminate);
 
         private static void QuittingNative() => SystemCall(Native.Quitting);
 

@@ -32,12 +32,6 @@ public sealed partial class MainWindow : Window
 		this.InitializeComponent();
 	}
 
-	/// <summary>
-	/// The task is discarded so the click handler returns at once.
-	/// </summary>
-	private void OnChooseRecordingFolderClicked(object sender, RoutedEventArgs e)
-		=> _ = ViewModel.ChooseRecordingFolderAsync();
-
 	private void OnResetPoseClicked(object sender, RoutedEventArgs e)
 		=> ViewModel.ResetPose();
 
@@ -61,9 +55,6 @@ public sealed partial class MainWindow : Window
 			Converter = VisibleWhenSet,
 			FallbackValue = Visibility.Collapsed,
 		};
-
-	private static Style FindStyle(string key)
-		=> (Style)Application.Current.Resources[key];
 
 	private ToggleSwitch CreatePersonaSwitch()
 	{

@@ -8,7 +8,7 @@ namespace GenieTake.App;
 public sealed partial class MainWindow : Window
 {
     // Row layout of the projects list: open marker, name, rename and delete.
-    private DataTemplate CreateProjectItemTemplate() => new DataTemplate(() =>
+    private DataTemplate CreateProjectItemTemplate() => CodeTemplate(() =>
     {
         var root = new Grid
         {

@@ -28,15 +28,15 @@ public sealed partial class PhotoView : UserControl
     {
         // Entering goes to the press handler too, so the layer can claim its hold before any press
         // reaches it.
-        CropLayer.AddHandler(PointerEnteredEvent, new PointerEventHandler(OnCropPressed), true);
-        CropLayer.AddHandler(PointerPressedEvent, new PointerEventHandler(OnCropPressed), true);
-        CropLayer.AddHandler(PointerReleasedEvent, new PointerEventHandler(OnCropReleased), true);
-        CropLayer.AddHandler(PointerCaptureLostEvent, new PointerEventHandler(OnCropReleased), true);
-        CropLayer.AddHandler(PointerCanceledEvent, new PointerEventHandler(OnCropReleased), true);
+        CropLayer.AddHandler(PointerEnteredEvent, new PointerEventHandler(OnCanvasPointerEntered), true);
+        CropLayer.AddHandler(PointerPressedEvent, new PointerEventHandler(OnCanvasPointerEntered), true);
+        CropLayer.AddHandler(PointerReleasedEvent, new PointerEventHandler(OnCanvasPointerExited), true);
+        CropLayer.AddHandler(PointerCaptureLostEvent, new PointerEventHandler(OnCanvasPointerExited), true);
+        CropLayer.AddHandler(PointerCanceledEvent, new PointerEventHandler(OnCanvasPointerExited), true);
         // Leaving the layer ends the hold only for a pointer not in contact, so a pressed stylus
         // dragging out keeps it.
         CropLayer.AddHandler(PointerExitedEvent, new PointerEventHandler((s, e) =>
-        { if (!e.Pointer.IsInContact) OnCropReleased(s, e); }), true);
+        { if (!e.Pointer.IsInContact) OnCanvasPointerExited(s, e); }), true);
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ public sealed partial class PhotoView : UserControl
         // Only a touch with Text or Stamp counts, and only when the press actually produced a new
         // state.
         if (e.Pointer.PointerDeviceType == PointerDeviceType.Touch
-            && Photo is { Tool: PhotoTool.Text or PhotoTool.Stamp, Current: { } after }
+            && Photo is { Tool: PhotoTool.Text or PhotoTool.Number, Current: { } after }
             && !ReferenceEquals(after, before))
             _touchPlaced = (e.Pointer.PointerId, after);
     }
@@ -413,12 +413,12 @@ public sealed partial class PhotoView : UserControl
         get
         {
             if (XamlRoot is not { } root)
-                return SpaceFocus.None;
+                return SpaceFocus.Nothing;
             // Buttons and list items get their own kinds because space also acts on them.
             return FocusManager.GetFocusedElement(root) switch
             {
-                null => SpaceFocus.None,
-                var f when ReferenceEquals(f, this) || ReferenceEquals(f, Viewer) => SpaceFocus.View,
+                null => SpaceFocus.Nothing,
+                var f when ReferenceEquals(f, this) || ReferenceEquals(f, Viewer) => SpaceFocus.Photo,
                 ButtonBase => SpaceFocus.Button,
                 ListViewItem => SpaceFocus.ListItem,
                 _ => SpaceFocus.Other,
@@ -471,8 +471,8 @@ public sealed partial class PhotoView : UserControl
         // A pan face wins over the eyedropper's cross.
         ProtectedCursor = pan switch
         {
-            PanCursor.Grab => InputSystemCursor.Create(InputSystemCursorShape.Hand),
-            PanCursor.Grabbing => InputSystemCursor.Create(InputSystemCursorShape.SizeAll),
+            PanCursor.Hand => InputSystemCursor.Create(InputSystemCursorShape.Hand),
+            PanCursor.Move => InputSystemCursor.Create(InputSystemCursorShape.SizeAll),
             _ => cross ? InputSystemCursor.Create(InputSystemCursorShape.Cross) : null,
         };
     }

@@ -2779,6 +2779,42 @@ public sealed class PhotoViewModel : Observable
         }
     }
 
+    private RenderSource? renderSource;
+    private (int Width, int Height) renderSize;
+
+    /// <summary>
+    /// What the canvas shows now: the state and its picture's file. The key stays the same object
+    /// while neither the state nor the size it is shown at changes, so a view compares keys by
+    /// reference to know whether it is already showing it.
+    /// </summary>
+    public RenderSource CurrentRenderSource()
+    {
+        PhotoState state = Current!;
+        (double width, double height) = state.Frame.CanvasSize;
+        (int Width, int Height) size = PhotoRender.ShownSize(width, height, Scale, displayScale);
+        if (renderSource is not { } source || !ReferenceEquals(source.Frame, state) || renderSize != size || source.SourcePath != Open?.Path)
+        {
+            renderSource = new RenderSource(new object(), state, Open?.Path);
+            renderSize = size;
+        }
+        return renderSource;
+    }
+
+    /// <summary>
+    /// Draws a state the way the canvas shows it: the whole canvas, every layer and the
+    /// adjustments, at the zoom and screen scale now, as straight BGRA. Throws
+    /// <see cref="DecodeCancelled"/> when the canvas moved on to another state or size meanwhile.
+    /// </summary>
+    public async Task<byte[]> DecodeFrameAsync(PhotoState frame, string? sourcePath)
+    {
+        (double width, double height) = frame.Frame.CanvasSize;
+        (int Width, int Height) size = PhotoRender.ShownSize(width, height, Scale, displayScale);
+        PhotoPixels shown = await Task.Run(() => PhotoRender.Render(frame, new PhotoRect(0, 0, width, height), size.Width, size.Height, adjustShown: true));
+        if (!ReferenceEquals(Current, frame) || PhotoRender.ShownSize(width, height, Scale, displayScale) != size)
+            throw new DecodeCancelled();
+        return shown.Bgra;
+    }
+
     /// <summary>Shows the picture at 100%.</summary>
     public void ZoomToActualPixels() => ZoomToPercentValue(100);
 

@@ -15,7 +15,20 @@ public enum ScreenInkCommand
     CaptureText,
     CancelCapture,
     Snapshot,
-    ChoosePart
+    ChoosePart,
+
+    // The Mac hotkeys' own ink commands.
+    ClearStrokes,
+    UndoStroke,
+    CycleColor,
+    CycleWidth,
+    ToggleStraightLine,
+
+    // The names the App's start and menu bar use for the commands above.
+    ChooseSnapshot = Snapshot,
+    ChooseText = CaptureText,
+    /// <summary>The menu bar's "Stop drawing"/"Close the whiteboard" item, shown only while ink is on.</summary>
+    Toggle = Stop,
 }
 
 public static class ScreenCaptureErrors
@@ -49,7 +62,7 @@ public enum InkWheel { Color, Size }
 /// <summary>
 /// Switching covers the time between Live and StandIn.
 /// </summary>
-public enum IndicatorKind { Live, StandIn, Switching, CameraUnavailable }
+public enum IndicatorKind { Live, StandIn, Switching, CameraUnavailable, Updating }
 
 /// <summary>
 /// Only Renewed keeps the person working as before. Each other outcome needs its own message.

@@ -83,6 +83,12 @@ public enum HotkeyAction
     Fade,
     ColorWheel,
     SizeWheel,
+    // The Mac hotkeys' own Screen Ink actions; none has a hotkey by default.
+    ClearScreenInk,
+    UndoScreenInk,
+    ScreenInkColor,
+    ScreenInkWidth,
+    ScreenInkStraightLine,
     CaptureText,
     Snapshot,
     StopMarkup,

@@ -1,0 +1,59 @@
+using GenieTake.App.ViewModels;
+using GenieTake.Core;
+using GenieTake.Mac;
+
+namespace GenieTake.Tests.Mac;
+
+/// <summary>Screen recording through <see cref="MacScreenCapture"/> on the tests' X display.</summary>
+[Collection(MacHostCollection.Name)]
+public sealed class MacScreenTests(MacHost host)
+{
+    private readonly List<string> _errors = [];
+
+    private MacScreenCapture Capture() =>
+        new(Path.Combine(host.Folder, "captures"), _ => { }, _errors.Add, () => []);
+
+    [Fact]
+    public async Task Recording_a_part_of_the_screen_writes_a_file_of_the_chosen_size()
+    {
+        var capture = Capture();
+        var display = Assert.Single(capture.ListTargets(), t => t.Target.IsDisplay);
+        Assert.Equal((MacHost.ScreenWidth, MacHost.ScreenHeight), (display.Target.Width, display.Target.Height));
+        // An odd part: the recording is taken to the even size below it.
+        var part = display with { Target = display.Target with { Part = new PixelRect(10, 20, 641, 361) } };
+        var folder = Path.Combine(host.Folder, "recordings");
+
+        var started = await capture.StartAsync(new ScreenRecordingChoice(10, ScreenQuality.Balanced, false, false, null, folder), part);
+        Assert.True(started.Ok, started.Error);
+        await Task.Delay(700);
+        var stopped = started.Value!.Stop();
+        MacScreenRecording.WaitForFinishing(TimeSpan.FromSeconds(5));
+
+        Assert.True(stopped.Ok, stopped.Error);
+        var video = Y4m.Read(stopped.Value!);
+        Assert.Equal((640, 360), (video.Width, video.Height));
+        Assert.InRange(video.Frames.Count, 3, 12);
+        Assert.Equal(folder, Path.GetDirectoryName(stopped.Value));
+    }
+
+    [Fact]
+    public async Task Without_screen_access_the_picker_is_cancelled_and_says_what_to_do()
+    {
+        MacHost.Set("GENIETAKE_SCREEN_ACCESS", "denied");
+        try
+        {
+            var capture = Capture();
+            var picker = new CapturePickerViewModel([], null);
+
+            Assert.Empty(capture.ListTargets());
+            capture.ShowPicker(picker);
+
+            Assert.Null(await picker.Chosen.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal([MacScreenCapture.NoAccess], _errors);
+        }
+        finally
+        {
+            MacHost.Set("GENIETAKE_SCREEN_ACCESS", null);
+        }
+    }
+}

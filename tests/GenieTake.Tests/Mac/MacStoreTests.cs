@@ -1,0 +1,42 @@
+using GenieTake.App.ViewModels;
+using GenieTake.Core.Photo;
+using GenieTake.Mac;
+
+namespace GenieTake.Tests.Mac;
+
+/// <summary>What the Mac keeps for the program: the clipboard's pictures and the sign-in in the keychain.</summary>
+[Collection(MacHostCollection.Name)]
+public sealed class MacStoreTests(MacHost host)
+{
+    [Fact]
+    public async Task A_copied_photo_pastes_back_the_same_pixels()
+    {
+        var bgra = new byte[8 * 6 * 4];
+        for (var i = 0; i < bgra.Length; i += 4)
+            (bgra[i], bgra[i + 1], bgra[i + 2], bgra[i + 3]) = ((byte)(i * 3), (byte)(i * 5), (byte)(255 - i), 255);
+        var imaging = new MacPhotoImaging();
+
+        var version = await imaging.CopyToClipboardAsync(new PhotoPixels(bgra, 8, 6));
+        var pasted = await imaging.ReadClipboardAsync();
+
+        Assert.Equal(version, imaging.ClipboardVersion);
+        Assert.NotNull(pasted);
+        Assert.Equal((8, 6), (pasted.Width, pasted.Height));
+        Assert.Equal(bgra, pasted.Bgra);
+    }
+
+    [Fact]
+    public void The_keychain_keeps_the_sign_in_until_it_is_deleted()
+    {
+        var service = "GenieTake.Tests." + Guid.NewGuid().ToString("N");
+        var signIn = new StoredCredential("refresh-token-1", "someone@example.test");
+
+        new MacKeychainCredentialStore(service).Save(signIn);
+        var kept = new MacKeychainCredentialStore(service).Load();
+        new MacKeychainCredentialStore(service).Delete();
+
+        Assert.Equal(signIn, kept);
+        Assert.Null(new MacKeychainCredentialStore(service).Load());
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(host.Folder, "keychain")));
+    }
+}

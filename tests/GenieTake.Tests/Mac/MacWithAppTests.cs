@@ -1,0 +1,84 @@
+using GenieTake.App;
+using GenieTake.Mac;
+
+namespace GenieTake.Tests.Mac;
+
+/// <summary>
+/// The Mac jobs whose classes build with the App (MacScreenGrabs, MacWindowPanel, GlobalHotkey), on
+/// the tests' X display.
+/// </summary>
+[Collection(MacHostCollection.Name)]
+public sealed class MacWithAppTests
+{
+    /// <summary>Premultiplied BGRA of an opaque orange.</summary>
+    private static readonly byte[] Orange = [0x20, 0x80, 0xE0, 0xFF];
+
+    /// <summary>A shown panel of one colour, 200x100 at (100, 100).</summary>
+    private static MacWindowPanel Card()
+    {
+        var panel = MacWindowPanel.Create(MacWindowPanel.CardLevel, MacPanelMouse.Through, excludeFromCapture: false);
+        var pixels = new byte[200 * 100 * 4];
+        for (var i = 0; i < pixels.Length; i += 4) Orange.CopyTo(pixels, i);
+        panel.Place(100, 100, 200, 100);
+        panel.SetImage(pixels, 200, 100);
+        panel.Show(true);
+        Thread.Sleep(200);
+        return panel;
+    }
+
+    /// <summary>The grabs as the App makes them; a grab reads neither the view model, the window nor the UI queue.</summary>
+    private static MacScreenGrabs Grabs(Func<IReadOnlyList<uint>> helperWindows) =>
+        new(null!, null!, null!, helperWindows, _ => { });
+
+    [Fact]
+    public async Task A_snapshot_grabs_what_is_on_the_screen_there()
+    {
+        using var card = Card();
+
+        var pixels = await Grabs(() => []).GrabAsync(100, 100, 200, 100, 1);
+
+        Assert.NotNull(pixels);
+        Assert.Equal((200, 100), (pixels.Width, pixels.Height));
+        Assert.All(pixels.Bgra.Chunk(4), p => Assert.Equal(Orange, p));
+    }
+
+    [Fact]
+    public async Task The_programs_own_windows_are_left_out_of_a_grab()
+    {
+        using var card = Card();
+
+        var pixels = await Grabs(() => [card.WindowNumber]).GrabAsync(100, 100, 200, 100, 1);
+
+        Assert.NotNull(pixels);
+        Assert.DoesNotContain(pixels.Bgra.Chunk(4), p => p.SequenceEqual(Orange));
+    }
+
+    [Fact]
+    public async Task A_text_grab_reads_the_part_and_says_what_it_found()
+    {
+        using var card = Card();
+
+        var said = await Grabs(() => []).CopyTextAsync(100, 100, 200, 100, 1);
+
+        // The stand-in has no text recognition: a readable part holds no text.
+        Assert.Equal("No text found there", said);
+    }
+
+    [Fact]
+    public async Task A_registered_hotkey_runs_when_pressed_and_cannot_be_taken_twice()
+    {
+        var pressed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Ctrl+V, which is ⌘V on the Mac: the chord the paster sends.
+        const uint control = 2, v = 'V';
+
+        var registered = GlobalHotkey.Register(control, v, () => pressed.TrySetResult());
+        Assert.True(registered.Ok, registered.Error);
+        using var hotkey = registered.Value!;
+        var again = GlobalHotkey.Register(control, v, () => { });
+        Assert.Equal(1, Native.SendPaste());
+
+        await pressed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(again.Ok);
+        Assert.Contains("already used by another app", again.Error);
+    }
+}
