@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Window
 	{
 		_waveColorPicker = picker;
 		// Same order and rule as the pen picker. WaveColorIndex is a position in WaveColors.
-		BindToWindow(picker, ItemsControl.ItemsSourceProperty, "ViewModel.WaveColors", BindingMode.OneTime);
+		BindToWindow(picker, ItemsControl.ItemsSourceProperty, "ViewModel.InkColorNames", BindingMode.OneTime);
 		BindToWindow(picker, Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedIndexProperty, "ViewModel.WaveColorIndex", BindingMode.TwoWay);
 		AutomationProperties.SetAutomationId(picker, "WaveColorPicker");
 		AutomationProperties.SetName(picker, "Click wave colour");

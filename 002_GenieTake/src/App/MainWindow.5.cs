@@ -10,7 +10,7 @@ namespace GenieTake.App
 	{
 		private void SetUpScreenRecordingsFolderText(TextBlock text)
 		{
-			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ScreenRecordingsFolder"));
+			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ViewModel.ScreenRecordingsFolder"));
 			ApplyResource(text, TextBlock.ForegroundProperty, "SkinText");
 			// A fixed automation id lets UI automation find this element even when its display
 			// name changes.
@@ -29,7 +29,7 @@ namespace GenieTake.App
 		{
 			button.Click += OnDefaultRecordingsFolderClick;
 			AutomationProperties.SetAutomationId(button, "DefaultRecordingsFolderButton");
-			button.SetBinding(UIElement.VisibilityProperty, BindToViewModel("IsScreenRecordingsFolderChosen"));
+			button.SetBinding(UIElement.VisibilityProperty, BindToViewModel("ViewModel.IsScreenRecordingsFolderChosen"));
 			AutomationProperties.SetName(button, "Save screen recordings to Videos\\GenieTake");
 		}
 
@@ -50,31 +50,31 @@ namespace GenieTake.App
 
 		private void SetUpStartWithWindowsToggle(ToggleSwitch toggle)
 		{
-			toggle.SetBinding(ToggleSwitch.HeaderProperty, BindToViewModel("StartAtLoginText"));
+			toggle.SetBinding(ToggleSwitch.HeaderProperty, BindToViewModel("ViewModel.StartAtLoginText"));
 			// TwoWay writes the toggle's state back to StartWithWindows.
-			toggle.SetBinding(ToggleSwitch.IsOnProperty, BindToViewModel("StartWithWindows", BindingMode.TwoWay));
+			toggle.SetBinding(ToggleSwitch.IsOnProperty, BindToViewModel("ViewModel.StartWithWindows", BindingMode.TwoWay));
 			// The accessible name follows the same text as the visible header.
-			toggle.SetBinding(AutomationProperties.NameProperty, BindToViewModel("StartAtLoginText"));
+			toggle.SetBinding(AutomationProperties.NameProperty, BindToViewModel("ViewModel.StartAtLoginText"));
 		}
 
 		private void SetUpStartupNotice(TextBlock text)
 		{
-			text.SetBinding(TextBlock.TextProperty, BindToViewModel("StartupNotice"));
+			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ViewModel.StartupNotice"));
 			ApplyResource(text, FrameworkElement.StyleProperty, "CaptionTextBlockStyle");
-			text.SetBinding(UIElement.VisibilityProperty, BindToViewModel("StartupNotice", fallbackValue: "Collapsed"));
+			text.SetBinding(UIElement.VisibilityProperty, BindToViewModel("ViewModel.StartupNotice", fallbackValue: "Collapsed"));
 		}
 
 		private void SetUpStartWithWindowsCaption(TextBlock text)
 		{
-			text.SetBinding(TextBlock.TextProperty, BindToViewModel("StartWithWindowsCaption"));
+			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ViewModel.StartWithWindowsCaption"));
 			ApplyResource(text, FrameworkElement.StyleProperty, "CaptionTextBlockStyle");
-			text.SetBinding(UIElement.VisibilityProperty, BindToViewModel("StartWithWindowsCaption", fallbackValue: "Collapsed"));
+			text.SetBinding(UIElement.VisibilityProperty, BindToViewModel("ViewModel.StartWithWindowsCaption", fallbackValue: "Collapsed"));
 			AutomationProperties.SetAutomationId(text, "StartWithWindowsCaption");
 		}
 
 		private void SetUpKeepRunningCheckBox(CheckBox checkBox)
 		{
-			checkBox.SetBinding(ContentControl.ContentProperty, BindToViewModel("KeepRunningText"));
+			checkBox.SetBinding(ContentControl.ContentProperty, BindToViewModel("ViewModel.KeepRunningText"));
 		}
 
 		private void SetUpKeepRunningCard(Border card)
@@ -86,7 +86,7 @@ namespace GenieTake.App
 		{
 			ApplyResource(text, FrameworkElement.StyleProperty, "CaptionTextBlockStyle");
 			ApplyResource(text, TextBlock.ForegroundProperty, "SkinMuted");
-			text.SetBinding(TextBlock.TextProperty, BindToViewModel("KeepRunningNote"));
+			text.SetBinding(TextBlock.TextProperty, BindToViewModel("ViewModel.KeepRunningNote"));
 		}
 
 		private void SetUpFollowingSectionHeader(TextBlock text)
@@ -95,15 +95,15 @@ namespace GenieTake.App
 		}
 
 		/// <summary>
-		/// Paths are relative to this window's ViewModel property, so "StartupNotice" becomes
-		/// "ViewModel.StartupNotice".
+		/// Paths start at this window, so each one starts with "ViewModel.", as the other pieces' do
+		/// (their one- and two-argument forms take these calls' place).
 		/// </summary>
 		private Binding BindToViewModel(string path, BindingMode mode = BindingMode.OneWay, object fallbackValue = null)
 		{
 			var binding = new Binding
 			{
 				Source = this,
-				Path = new PropertyPath("ViewModel." + path),
+				Path = new PropertyPath(path),
 				Mode = mode
 			};
 			// A null fallback leaves FallbackValue unset, so this helper cannot set null as an

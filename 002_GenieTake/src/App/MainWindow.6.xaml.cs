@@ -187,6 +187,7 @@ public sealed partial class MainWindow : Window
     public void Attach(MainViewModel viewModel, IOutputFeedPreview engine)
     {
         ViewModel = viewModel;
+        SetUpViewModelElements();
         // Volatile write so the preview thread sees the engine.
         Volatile.Write(ref _engine, engine);
         viewModel.PropertyChanged += OnViewModelChanged;
@@ -236,8 +237,9 @@ public sealed partial class MainWindow : Window
         {
             case nameof(MainViewModel.IndicatorAnnouncement):
                 // Raises a live region event so screen readers announce the new indicator text.
+                // (Uno gives a Grid no peer, and a throw here would stop the view model's other notices.)
                 FrameworkElementAutomationPeer.CreatePeerForElement(Indicator)
-                    .RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
+                    ?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
                 break;
             case nameof(MainViewModel.Appearance):
                 ApplyAppearance(ViewModel.Appearance);

@@ -14,7 +14,9 @@ namespace GenieTake.App
     {
         public MainWindow(bool testMode)
         {
+            try {
             InitializeComponent();
+            SetUpElements();
             Panels.SelectedItem = ClipsTab;
             InitializeAppearance();
             // Passing true means this handler still runs for key presses the list has already
@@ -24,6 +26,7 @@ namespace GenieTake.App
             PreviewSurface.Source = _bitmap;
             GhostSurface.Source = _ghostBitmap;
             LiveOverSurface.Source = _liveOverBitmap;
+            } catch (Exception ex) { Console.Error.WriteLine("CTOR FAILED: " + ex); throw; }
 
             double scale = WindowScale();
             // AppWindow sizes are in physical pixels, so logical sizes are multiplied by the

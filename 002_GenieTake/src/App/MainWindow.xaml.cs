@@ -33,9 +33,9 @@ public sealed partial class MainWindow : Window
     private const double StartWidth = 1280d;
     private const double StartHeight = 800d;
 
-    private readonly AccessibilitySettings _accessibility;
-    private readonly UISettings _uiSettings;
-    private AppearanceSettings _appearance;
+    private readonly AccessibilitySettings _accessibility = new();
+    private readonly UISettings _uiSettings = new();
+    private AppearanceSettings _appearance = new();
 
     private MainViewModel _blurVm;
     private Point? _blurFrom;
@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
     private double _fittedAspect;
     private (double, double)? _guestTypingAt;
 
-    private readonly List<(double, double)> _drawPoints;
+    private readonly List<(double, double)> _drawPoints = [];
     private bool _drawing;
     private bool _erasing;
 
@@ -67,15 +67,15 @@ public sealed partial class MainWindow : Window
     private const int MinWidthDips = 900;
     private const int MinHeightDips = 670;
 
-    private readonly WriteableBitmap _bitmap;
-    private readonly WriteableBitmap _ghostBitmap;
+    private readonly WriteableBitmap _bitmap = new(PreviewImage.Width, PreviewImage.Height);
+    private readonly WriteableBitmap _ghostBitmap = new(PreviewImage.Width, PreviewImage.Height);
     private ReadOnlyMemory<byte>? _ghost;
-    private readonly WriteableBitmap _liveOverBitmap;
+    private readonly WriteableBitmap _liveOverBitmap = new(PreviewImage.Width, PreviewImage.Height);
     /// <summary>
     /// The live overlay uses its own NV12 and BGRA buffers, separate from _nv12 and _bgra.
     /// </summary>
-    private readonly byte[] _liveNv12;
-    private readonly byte[] _liveBgra;
+    private readonly byte[] _liveNv12 = new byte[1920 * 1080 * 3 / 2];
+    private readonly byte[] _liveBgra = new byte[PreviewImage.ByteCount];
     /// <summary>
     /// Volatile so every read sees the latest write without taking a lock.
     /// </summary>
@@ -84,16 +84,16 @@ public sealed partial class MainWindow : Window
     /// NV12 stores 12 bits per pixel and BGRA stores 4 bytes per pixel. A 1280x720 frame takes
     /// 1,382,400 bytes as NV12 and 3,686,400 bytes as BGRA.
     /// </summary>
-    private readonly byte[] _nv12;
-    private readonly byte[] _bgra;
-    private readonly ManualResetEventSlim _previewVisible;
-    private readonly CancellationTokenSource _stopPreview;
+    private readonly byte[] _nv12 = new byte[1920 * 1080 * 3 / 2];
+    private readonly byte[] _bgra = new byte[PreviewImage.ByteCount];
+    private readonly ManualResetEventSlim _previewVisible = new(false);
+    private readonly CancellationTokenSource _stopPreview = new();
     private readonly DispatcherQueueTimer _recordingTimer;
     private IOutputFeedPreview _engine;
     private int _framePending;
     private bool _quitting;
 
-    private readonly OverlappedPresenter _presenter;
+    private readonly OverlappedPresenter _presenter = OverlappedPresenter.Create();
     private DragHandle? _dragHandle;
     private Point _dragOrigin;
     private InkRect? _presentPanel;

@@ -23,7 +23,7 @@ public sealed partial class PhotoOptionsView : UserControl
     public PhotoOptionsView()
     {
         InitializeComponent();
-        SetUpParts();
+        SetUpLooks();
     }
 
     public PhotoViewModel? Photo { get; private set; }
@@ -32,6 +32,7 @@ public sealed partial class PhotoOptionsView : UserControl
     public void Attach(PhotoViewModel photo)
     {
         Photo = photo;
+        SetUpParts();
         Bindings.Update();
         var output = photo.Output;
         ScaleBy.SelectedIndex = output.ByWidth ? 1 : 0;

@@ -5,15 +5,20 @@ namespace GenieTake.App;
 /// <summary>Runs the side panel's set-up helpers over the elements its XAML builds.</summary>
 public sealed partial class PhotoOptionsView : UserControl
 {
-    /// <summary>
-    /// The panel's own button, combo box and swatch-grid looks, then each element's bindings,
-    /// handlers and automation; run once, right after InitializeComponent.
-    /// </summary>
-    private void SetUpParts()
+    /// <summary>The panel's own button, combo box and swatch-grid looks; run right after InitializeComponent.</summary>
+    private void SetUpLooks()
     {
         Resources[typeof(Button)] = CreatePillButtonStyle();
         Resources[typeof(ComboBox)] = CreateRoundedComboBoxStyle();
         Resources[typeof(VariableSizedWrapGrid)] = CreateWrapGridStyle();
+    }
+
+    /// <summary>
+    /// Each element's bindings, handlers and automation. Their bindings read through
+    /// <see cref="Photo"/>, which tells no one when it is set, so this runs once Attach has set it.
+    /// </summary>
+    private void SetUpParts()
+    {
         ApplyScrollViewer(OptionsScroller);
         ApplySectionHeader(SaveHeader);
         ApplySaveButton(SaveButton);

@@ -24,7 +24,6 @@ public sealed partial class PhotoView : UserControl
     public PhotoView()
     {
         InitializeComponent();
-        SetUpParts();
         CommandKey.ForPlatform(KeyboardAccelerators);
 
         // Registered with handledEventsToo so the release still commits after the ruler's own

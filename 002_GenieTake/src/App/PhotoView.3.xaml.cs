@@ -75,6 +75,7 @@ public sealed partial class PhotoView : UserControl
     {
         Photo = photo;
         Main = main;
+        SetUpParts();
         photo.PropertyChanged += OnPhotoChanged;
         photo.PropertyChanged += OnEyedropperChanged;
         // Photo and Main raise no change notice, so compiled bindings are refreshed by hand.

@@ -25,8 +25,9 @@ public sealed partial class PhotoView : UserControl
     private bool _decodeAgain;
 
     /// <summary>
-    /// Gives each element the XAML built its bindings, handlers, names and look; run once, right
-    /// after InitializeComponent.
+    /// Gives each element the XAML built its bindings, handlers, names and look. Their bindings read
+    /// through <see cref="Photo"/>, which tells no one when it is set, so this runs once Attach has
+    /// set it.
     /// </summary>
     private void SetUpParts()
     {

@@ -70,6 +70,9 @@ namespace GenieTake.App
                 _ => "Could not tell whether this was opened at login.",
             });
 
+            // Uno's X11 host draws the window at the size it is made with, whatever a later resize
+            // says: it is made at MainWindow's start size (1280 x 800).
+            Windows.UI.ViewManagement.ApplicationView.PreferredLaunchViewSize = new Windows.Foundation.Size(1280, 800);
             _window = new MainWindow(_options.TestPattern);
             _window.QuitRequested += Quit;
 

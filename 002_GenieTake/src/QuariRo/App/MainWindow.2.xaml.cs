@@ -24,7 +24,6 @@ public sealed partial class MainWindow : Window
 	/// </summary>
 	private ToggleSwitch PersonaSwitch;
 	private Button ResetPoseButton;
-	private Grid CameraPanel;
 	private Button RecordScreenButton;
 
 	public MainWindow()
