@@ -11,7 +11,7 @@ namespace GenieTake.App;
 public sealed partial class MainWindow
 {
     // Item template for the list of markup guests.
-    private DataTemplate CreateMarkupGuestRowTemplate() => CodeTemplate(() => BuildMarkupGuestRow());
+    private DataTemplate CreateMarkupGuestRowTemplate() => new DataTemplate(() => BuildMarkupGuestRow());
 
     /// <summary>
     /// Builds one guest row with three columns and two rows. The request panel and the Remove

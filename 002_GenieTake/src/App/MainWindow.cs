@@ -14,7 +14,6 @@ namespace GenieTake.App
     {
         public MainWindow(bool testMode)
         {
-            try {
             InitializeComponent();
             SetUpElements();
             Panels.SelectedItem = ClipsTab;
@@ -26,7 +25,6 @@ namespace GenieTake.App
             PreviewSurface.Source = _bitmap;
             GhostSurface.Source = _ghostBitmap;
             LiveOverSurface.Source = _liveOverBitmap;
-            } catch (Exception ex) { Console.Error.WriteLine("CTOR FAILED: " + ex); throw; }
 
             double scale = WindowScale();
             // AppWindow sizes are in physical pixels, so logical sizes are multiplied by the
