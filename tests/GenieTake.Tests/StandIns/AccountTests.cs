@@ -1,6 +1,7 @@
 using System.Net;
 using GenieTake.App;
 using GenieTake.App.ViewModels;
+using GenieTake.Mac;
 using GenieTake.Tests.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Stubs = GenieTake.Stubs;
@@ -10,13 +11,13 @@ namespace GenieTake.Tests.StandIns;
 /// <summary>
 /// Job 2 against the account stand-in, joined as the program joins it in its test run: BrowserSignIn with
 /// OAuthClient, TcpLoopbackListener and FileBrowser (the sign-in address goes to sign-in-url.txt), Account over it,
-/// and Access over EntitlementClient. The keychain store of the Mac layer is not in the build: the sign-in is
-/// kept through the same ICredentialStore in a store of the test's own.
+/// and Access over EntitlementClient; the sign-in is kept in the Mac layer's keychain store (over the native
+/// stand-in), under a service name of the test's own.
 /// </summary>
 public sealed class AccountTests : IAsyncLifetime
 {
     private readonly TempFolder _data = new();
-    private readonly MemoryCredentials _keychain = new();
+    private readonly MacKeychainCredentialStore _keychain = new("genietake-test-" + Guid.NewGuid().ToString("N"));
     private readonly HttpClient _http = new();
     private readonly List<string> _log = [];
     private WebApplication _server = null!;
@@ -27,6 +28,7 @@ public sealed class AccountTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _server.DisposeAsync();
+        _keychain.Delete();
         _data.Dispose();
     }
 
@@ -76,7 +78,7 @@ public sealed class AccountTests : IAsyncLifetime
         Assert.Null(account.Message);
         Assert.Equal("Signed in as " + Stubs.Account.DefaultEmail, account.SignedInText);
         Assert.Equal([true], changes);
-        Assert.Equal(Stubs.Account.DefaultEmail, _keychain.Saved?.Email);
+        Assert.Equal(Stubs.Account.DefaultEmail, _keychain.Load()?.Email);
         var nextRun = NewSignIn();
         Assert.True(nextRun.SignedIn);
         Assert.NotNull(await nextRun.GetAccessTokenAsync());
@@ -105,7 +107,7 @@ public sealed class AccountTests : IAsyncLifetime
         await account.SignOutAsync();
 
         Assert.False(account.SignedIn);
-        Assert.Null(_keychain.Saved);
+        Assert.Null(_keychain.Load());
         Assert.False(await access.CheckAtStartAsync());
         Assert.Equal(GateAction.SignIn, access.GateAction);
         Assert.Equal("Sign in to use GenieTake", access.GateTitle);
@@ -115,7 +117,7 @@ public sealed class AccountTests : IAsyncLifetime
     public async Task A_sign_in_the_server_no_longer_accepts_signs_out_with_a_message()
     {
         await SignedInAsync();
-        using var revoke = new FormUrlEncodedContent([KeyValuePair.Create("token", _keychain.Saved!.RefreshToken)]);
+        using var revoke = new FormUrlEncodedContent([KeyValuePair.Create("token", _keychain.Load()!.RefreshToken)]);
         Assert.Equal(HttpStatusCode.OK, (await _http.PostAsync(_address + "/oauth/revoke", revoke)).StatusCode);
         var signIn = NewSignIn();
         var account = new Account(signIn);
@@ -123,7 +125,7 @@ public sealed class AccountTests : IAsyncLifetime
         Assert.Null(await signIn.GetAccessTokenAsync());
 
         Assert.False(account.SignedIn);
-        Assert.Null(_keychain.Saved);
+        Assert.Null(_keychain.Load());
         Assert.Equal("The server no longer accepts this sign-in. Sign in again.", account.Message);
     }
 
@@ -151,6 +153,6 @@ public sealed class AccountTests : IAsyncLifetime
         await signingIn;
 
         Assert.Equal("Could not sign in: the browser's reply was not for this sign-in. You can try again.", account.Message);
-        Assert.Null(_keychain.Saved);
+        Assert.Null(_keychain.Load());
     }
 }

@@ -28,15 +28,6 @@ public sealed class Answers(Func<HttpRequestMessage, HttpResponseMessage> answer
         new(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
 }
 
-/// <summary>Where the sign-in is kept; the Mac keychain store is not in the build yet.</summary>
-public sealed class MemoryCredentials : ICredentialStore
-{
-    public StoredCredential? Saved { get; private set; }
-    public StoredCredential? Load() => Saved;
-    public void Save(StoredCredential credential) => Saved = credential;
-    public void Delete() => Saved = null;
-}
-
 /// <summary>An access token source that records what it was asked.</summary>
 public sealed class Tokens : IAccessTokens
 {
