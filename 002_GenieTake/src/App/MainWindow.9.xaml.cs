@@ -67,7 +67,7 @@ namespace GenieTake.App
             };
             // The icon has no Grid.SetColumn, so it stays in column 0. These paths are strings,
             // not nameof, so renaming the property must be mirrored by hand.
-            selectedIcon.SetBinding(UIElement.VisibilityProperty, ClipBinding("SelectionVisibility"));
+            selectedIcon.SetBinding(UIElement.VisibilityProperty, ClipBinding(nameof(ClipItemViewModel.IsSelected), GuestVisibility));
             root.Children.Add(selectedIcon);
 
             var titlePanel = new StackPanel
@@ -93,7 +93,7 @@ namespace GenieTake.App
             {
                 selectedText.Style = style;
             }
-            selectedText.SetBinding(UIElement.VisibilityProperty, ClipBinding("SelectionVisibility"));
+            selectedText.SetBinding(UIElement.VisibilityProperty, ClipBinding(nameof(ClipItemViewModel.IsSelected), GuestVisibility));
             titlePanel.Children.Add(selectedText);
             root.Children.Add(titlePanel);
 
@@ -145,10 +145,11 @@ namespace GenieTake.App
         /// <summary>
         /// OneTime means later property changes on a clip are not pushed into the row.
         /// </summary>
-        private static Binding ClipBinding(string path) => new Binding
+        private static Binding ClipBinding(string path, IValueConverter? converter = null) => new Binding
         {
             Path = new PropertyPath(path),
             Mode = BindingMode.OneTime,
+            Converter = converter,
         };
     }
 }
