@@ -150,7 +150,7 @@ public static class Models
     }
 
     // ValueInfoProto { name 1, type 2: TypeProto { tensor_type 1: { elem_type 1 = FLOAT, shape 2: { dim 1: { dim_value 1 } } } } }
-    private static byte[] Value(string name, params long[] dims)
+    internal static byte[] Value(string name, params long[] dims)
     {
         var shape = new Proto();
         foreach (var dim in dims) shape.Bytes(1, new Proto().Varint(1, dim).ToArray());
@@ -159,7 +159,7 @@ public static class Models
     }
 
     /// <summary>Protobuf wire format: varints (wire type 0) and length-delimited fields (wire type 2).</summary>
-    private sealed class Proto
+    internal sealed class Proto
     {
         private readonly MemoryStream _bytes = new();
 

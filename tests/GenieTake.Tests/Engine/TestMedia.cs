@@ -1,4 +1,6 @@
 using System.Text;
+using GenieTake.Stubs;
+using Proto = GenieTake.Stubs.Models.Proto;
 
 namespace GenieTake.Tests.Engine;
 
@@ -13,38 +15,30 @@ internal static class TestMedia
     public static byte[] EveryoneIsThePerson()
     {
         var graph = new Proto()
-            .Bytes(1, Node("ReduceMean", ["input", "mean"], new Proto().String(1, "axes").Varint(8, 1).Varint(20, 7),
-                new Proto().String(1, "keepdims").Varint(3, 1).Varint(20, 2)))
+            .Bytes(1, Node("ReduceMean", ["input", "mean"], new Proto().String(1, "axes").Varint(8, 1).Varint(20, 7).ToArray(),
+                new Proto().String(1, "keepdims").Varint(3, 1).Varint(20, 2).ToArray()))
             .Bytes(1, Node("Mul", ["mean", "zero", "nothing"]))
             .Bytes(1, Node("Add", ["nothing", "one", "output"]))
             .String(2, "everyone-is-the-person")
             .Bytes(5, Scalar("zero", 0f))
             .Bytes(5, Scalar("one", 1f))
-            .Bytes(11, Value("input", 1, 3, 160, 256))
-            .Bytes(12, Value("output", 1, 1, 160, 256));
-        return new Proto().Varint(1, 7).Bytes(7, graph).Bytes(8, new Proto().String(1, "").Varint(2, 13)).ToArray();
+            .Bytes(11, Models.Value("input", 1, 3, 160, 256))
+            .Bytes(12, Models.Value("output", 1, 1, 160, 256));
+        return new Proto().Varint(1, 7).Bytes(7, graph.ToArray()).Bytes(8, new Proto().String(1, "").Varint(2, 13).ToArray()).ToArray();
 
         // NodeProto: inputs (1) then the output (2), name 3, op 4, attributes 5.
-        static Proto Node(string op, string[] names, params Proto[] attributes)
+        static byte[] Node(string op, string[] names, params byte[][] attributes)
         {
             var node = new Proto();
             foreach (var input in names[..^1]) node.String(1, input);
             node.String(2, names[^1]).String(3, op + "_" + names[^1]).String(4, op);
             foreach (var attribute in attributes) node.Bytes(5, attribute);
-            return node;
+            return node.ToArray();
         }
 
         // TensorProto: data_type 2 (FLOAT 1), name 8, raw_data 9.
-        static Proto Scalar(string name, float value) =>
-            new Proto().Varint(2, 1).String(8, name).Bytes(9, BitConverter.GetBytes(value));
-
-        // ValueInfoProto: name 1, type 2 { tensor_type 1 { elem_type 1, shape 2 { dim 1 { dim_value 1 } } } }.
-        static Proto Value(string name, params long[] dims)
-        {
-            var shape = new Proto();
-            foreach (var dim in dims) shape.Bytes(1, new Proto().Varint(1, dim));
-            return new Proto().String(1, name).Bytes(2, new Proto().Bytes(1, new Proto().Varint(1, 1).Bytes(2, shape)));
-        }
+        static byte[] Scalar(string name, float value) =>
+            new Proto().Varint(2, 1).String(8, name).Bytes(9, BitConverter.GetBytes(value)).ToArray();
     }
 
     /// <summary>A small uncompressed Clip file (YUV4MPEG2, 4:2:0) of flat frames of one luma.</summary>
@@ -59,39 +53,6 @@ internal static class TestMedia
         {
             file.Write("FRAME\n"u8);
             file.Write(picture);
-        }
-    }
-
-    /// <summary>Protobuf's wire format: varints and length-delimited fields.</summary>
-    private sealed class Proto
-    {
-        private readonly MemoryStream _bytes = new();
-
-        public Proto Varint(int field, long value)
-        {
-            Raw((ulong)field << 3);
-            Raw((ulong)value);
-            return this;
-        }
-
-        public Proto Bytes(int field, byte[] value)
-        {
-            Raw((ulong)field << 3 | 2);
-            Raw((ulong)value.Length);
-            _bytes.Write(value);
-            return this;
-        }
-
-        public Proto Bytes(int field, Proto value) => Bytes(field, value.ToArray());
-
-        public Proto String(int field, string value) => Bytes(field, Encoding.UTF8.GetBytes(value));
-
-        public byte[] ToArray() => _bytes.ToArray();
-
-        private void Raw(ulong value)
-        {
-            for (; value >= 0x80; value >>= 7) _bytes.WriteByte((byte)(value | 0x80));
-            _bytes.WriteByte((byte)value);
         }
     }
 }
