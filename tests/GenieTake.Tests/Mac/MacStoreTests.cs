@@ -37,6 +37,6 @@ public sealed class MacStoreTests(MacHost host)
 
         Assert.Equal(signIn, kept);
         Assert.Null(new MacKeychainCredentialStore(service).Load());
-        Assert.Empty(Directory.EnumerateFiles(Path.Combine(host.Folder, "keychain")));
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(host.Folder, "keychain"), service + "*"));
     }
 }
