@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
 {
     private Image _editImage;
     private WriteableBitmap _editBitmap;
-    private byte[] _editPicture;
+    private byte[] _editPicture = [];
     private int _editPicturePending;
     private MacEditEngine _editEngine;
 
