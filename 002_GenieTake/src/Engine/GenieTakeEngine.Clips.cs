@@ -188,10 +188,10 @@ public sealed partial class GenieTakeEngine
     }
 
     /// <summary>The tick's part: the live frame goes into the recording, if one runs.</summary>
-    private void Record(ReadOnlySpan<byte> live, long sequence)
+    private void Record(ReadOnlySpan<byte> live, long sequence, long frame)
     {
         if (Volatile.Read(ref _recording) is not { } recording) return;
-        if (recording.Append(live, sequence) is { Ok: false } failed)
+        if (recording.Append(live, sequence, frame) is { Ok: false } failed)
         {
             // A recording that cannot go on is dropped, and the person told.
             if (Interlocked.CompareExchange(ref _recording, null, recording) == recording)
@@ -249,6 +249,7 @@ public sealed partial class GenieTakeEngine
     {
         private readonly Lock _gate = new();
         private long _index = -1;
+        private long _first = -1;
         private long _lastSequence = -1;
         private int _repeated;
         private bool _done;
@@ -257,12 +258,13 @@ public sealed partial class GenieTakeEngine
         public string FileName { get; } = fileName;
         public DateTimeOffset Started { get; } = started;
 
-        public Result Append(ReadOnlySpan<byte> frame, long sequence)
+        public Result Append(ReadOnlySpan<byte> frame, long sequence, long number)
         {
             using (_gate.EnterScope())
             {
                 if (_done) return Result.Success;
-                _index++;
+                if (_first < 0) _first = number;
+                _index = number - _first;
                 if (sequence == _lastSequence) _repeated++;
                 _lastSequence = sequence;
                 return encoder.Append(frame, _index);

@@ -363,16 +363,18 @@ public sealed partial class GenieTakeEngine : IAsyncDisposable
 
     private void TickLoop()
     {
-        var clock = new FrameClock(Stopwatch.GetTimestamp(), Stopwatch.Frequency / FramesPerSecond);
+        var start = Stopwatch.GetTimestamp();
+        var clock = new FrameClock(start, Stopwatch.Frequency / FramesPerSecond);
         string? lastFailure = null;
         for (long tick = 0; !_stop.IsCancellationRequested; tick++)
         {
             var wait = Stopwatch.GetElapsedTime(Stopwatch.GetTimestamp(), clock.NextDeadline);
             if (wait > TimeSpan.Zero && _stop.Token.WaitHandle.WaitOne(wait)) break;
-            clock.Advance(Stopwatch.GetTimestamp());
+            // The frame's number on the output's clock: frames a stall skipped are counted too.
+            var frame = (clock.Advance(Stopwatch.GetTimestamp()) - start) / clock.Period;
             try
             {
-                Tick(tick);
+                Tick(tick, frame);
                 lastFailure = null;
             }
             catch (Exception e)
@@ -388,7 +390,7 @@ public sealed partial class GenieTakeEngine : IAsyncDisposable
         }
     }
 
-    private void Tick(long tick)
+    private void Tick(long tick, long frame)
     {
         var started = Stopwatch.GetTimestamp();
         SwitchFrame step;
@@ -433,7 +435,7 @@ public sealed partial class GenieTakeEngine : IAsyncDisposable
             {
                 live = liveFrame;
             }
-            Record(live, liveSequence);
+            Record(live, liveSequence, frame);
             if (_livePreviewWanted)
             {
                 using (_previewGate.EnterScope())
