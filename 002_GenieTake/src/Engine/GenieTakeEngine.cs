@@ -2,12 +2,14 @@ using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
+using GenieTake.Mac;
 
 namespace GenieTake.Engine;
 
 /// <summary>
 /// The engine at the centre: every frame of the live source, switched with the stand-in Clip and
-/// composed with the overlays and pets, becomes the output frame, which the app reads in process.
+/// composed with the overlays and pets, becomes the output frame, which the app reads in process and the
+/// Camera Extension is handed (<see cref="Pipeline.Push"/>).
 /// <para>
 /// Three threads meet here. The live source delivers frames on its own thread into a
 /// <see cref="LatestFrame"/>; the tick thread runs at 30 frames a second, takes the latest live frame,
@@ -465,6 +467,8 @@ public sealed partial class GenieTakeEngine : IAsyncDisposable
                 (_output, _composed) = (_composed, _output);
                 _outputStamp = Stopwatch.GetTimestamp();
             }
+            // Only this thread writes the frames, so the new output is read here outside the gate.
+            Pipeline.Push(_output);
         }
 
         var milliseconds = Stopwatch.GetElapsedTime(started).TotalMilliseconds;

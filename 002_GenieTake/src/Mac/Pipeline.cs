@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+using GenieTake.Core;
 
 namespace GenieTake.Mac;
 
@@ -42,6 +43,16 @@ internal static class Pipeline
         onFrame = null;
         onFailed = null;
         Native.CaptureStop();
+    }
+
+    /// <summary>Hands one output frame, packed 1920x1080 NV12, to the Camera Extension and counts whether it took it.</summary>
+    public static unsafe void Push(ReadOnlySpan<byte> frame)
+    {
+        fixed (byte* y = frame)
+        {
+            Interlocked.Increment(ref Native.PushFrame(y, GenieConstants.FrameWidth, y + Nv12Blend.LumaBytes, GenieConstants.FrameWidth,
+                GenieConstants.FrameWidth, GenieConstants.FrameHeight) > 0 ? ref Pushed : ref Skipped);
+        }
     }
 
     [UnmanagedCallersOnly]

@@ -1,5 +1,6 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
+using GenieTake.Mac;
 using SkiaSharp;
 
 namespace GenieTake.Tests.Engine;
@@ -17,6 +18,10 @@ public sealed class EngineTests
         Assert.Equal(110, EngineRun.Luma(frame, 960, 100));
         Assert.Equal(LiveSourceStatus.Running, run.Engine.LiveStatus);
         Assert.Equal("Synthetic test pattern", run.Engine.LiveSourceName);
+        // The output frames also go to the Camera Extension, which the stand-in answers.
+        var handed = Interlocked.Read(ref Pipeline.Pushed) + Interlocked.Read(ref Pipeline.Skipped);
+        await run.FrameAsync(_ => Interlocked.Read(ref Pipeline.Pushed) + Interlocked.Read(ref Pipeline.Skipped) > handed,
+            "handed to the Camera Extension");
     }
 
     [Fact]
@@ -28,7 +33,10 @@ public sealed class EngineTests
         await run.Engine.SetBackgroundAsync(BackgroundMode.Blur, null);
         await run.FrameAsync(f => EngineRun.SharpBar(f) == 0, "blurred");
         Assert.True(run.Engine.StartRecording().Ok);
-        await Task.Delay(1500);
+        // A Clip needs 30 frames: each new output frame was recorded by a tick of its own.
+        var last = await run.FrameAsync(f => true, "while recording");
+        for (var frames = 0; frames < ClipLibrary.MinimumFrames; frames++)
+            last = await run.FrameAsync(f => !f.AsSpan().SequenceEqual(last), "new while recording");
         var recorded = run.Engine.StopRecording();
         Assert.True(recorded.Ok, recorded.Error);
         await run.Engine.SetBackgroundAsync(BackgroundMode.None, null);
