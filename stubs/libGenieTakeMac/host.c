@@ -3,24 +3,31 @@
  *
  * A stand-in for the macOS host bridge, for running and testing on Linux/X11. This file answers
  * for the devices and services this machine does not have, and keeps the state the program needs:
- * - camera: access granted, no cameras attached, no virtual camera to hand frames to;
+ * - camera: access granted; one camera, "Stand-in Camera", whose thread makes 1920x1080 NV12 frames
+ *   of a moving picture of its own every 33 ms; the virtual camera keeps the latest frame pushed to
+ *   it as a one-frame YUV4MPEG2 file at $GENIETAKE_VIRTUAL_CAMERA_FILE;
  * - clipboard: one in-process clipboard (text, PNG, file URLs) with a change count, shared by the
  *   input and photo groups (x11.c also serves it to other X clients);
  * - keychain: one file per item under $GENIETAKE_KEYCHAIN_DIR, else
  *   $HOME/.local/share/GenieTake/keychain (mode 0600), with the Keychain's status codes;
- * - login item: not available; menu bar and quit hook: kept for later calls;
- * - microphones: none; text recognition: finds no text.
+ * - login item: an XDG autostart entry ($XDG_CONFIG_HOME, else ~/.config, /autostart/GenieTake.desktop);
+ * - menu bar and quit hook: kept for later calls;
+ * - microphones: one, the default, whose level meter hears a tone of its own (no sound is recorded);
+ * - text recognition: Tesseract (libtesseract, English).
  */
 #include "gt.h"
 
 #include <errno.h>
 #include <fcntl.h>
+#include <math.h>
+#include <omp.h>
 #include <pthread.h>
 #include <pwd.h>
 #include <stdarg.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <tesseract/capi.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -87,11 +94,19 @@ GT_API void gt_camera_request_access(void (*on_access)(int allowed))
     if (on_access) on_access(1);
 }
 
-/* The attached cameras, one name per line: none. Returns the length the text needs. */
+#define CAMERA_NAME "Stand-in Camera"
+#define CAMERA_W 1920
+#define CAMERA_H 1080
+
+static pthread_mutex_t camera_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_t camera_thread;
+static volatile int camera_running;
+
+/* The attached cameras, one name per line: the stand-in camera. Returns the length the text needs. */
 GT_API int gt_capture_list(uint8_t *buffer, int capacity)
 {
-    if (buffer && capacity > 0) buffer[0] = 0;
-    return 0;
+    gt_message((char *)buffer, capacity, "%s", CAMERA_NAME);
+    return (int)strlen(CAMERA_NAME);
 }
 
 GT_API void gt_capture_attach(void (*on_frame)(uint8_t *, int, uint8_t *, int, int, int, int64_t),
@@ -102,15 +117,72 @@ GT_API void gt_capture_attach(void (*on_frame)(uint8_t *, int, uint8_t *, int, i
     capture_on_log = on_log;
 }
 
+/* The stand-in camera's picture, 30 times a second: 1920x1080 NV12 frames of a grey ramp with an
+ * orange square crossing it, to the frame callback until stopped. */
+static void *camera_run(void *unused)
+{
+    uint8_t *y = malloc(CAMERA_W * CAMERA_H), *uv = malloc(CAMERA_W * CAMERA_H / 2);
+    if (!y || !uv) {
+        free(y);
+        free(uv);
+        if (capture_on_failed) capture_on_failed("The camera stopped: no memory for its frames.");
+        return NULL;
+    }
+    struct timespec next;
+    clock_gettime(CLOCK_MONOTONIC, &next);
+    for (int64_t n = 0; camera_running; n++) {
+        int box = (int)(n * 16 % (CAMERA_W - 240));
+        for (int c = 0; c < CAMERA_W; c++) y[c] = (uint8_t)(16 + c * 219 / CAMERA_W);
+        for (int r = 1; r < CAMERA_H; r++) memcpy(y + r * CAMERA_W, y, CAMERA_W);
+        memset(uv, 128, CAMERA_W * CAMERA_H / 2);
+        for (int r = 420; r < 660; r++) memset(y + r * CAMERA_W + box, 170, 240);
+        for (int r = 210; r < 330; r++)
+            for (int c = box; c < box + 240; c += 2) uv[r * CAMERA_W + c] = 60, uv[r * CAMERA_W + c + 1] = 200;
+        if (capture_on_frame)
+            capture_on_frame(y, CAMERA_W, uv, CAMERA_W, CAMERA_W, CAMERA_H, (int64_t)next.tv_sec * 1000000000 + next.tv_nsec);
+        next.tv_nsec += 33333333;
+        if (next.tv_nsec >= 1000000000) next.tv_sec++, next.tv_nsec -= 1000000000;
+        clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &next, NULL);
+    }
+    free(y);
+    free(uv);
+    return NULL;
+}
+
+/* Stops the running camera and waits for its thread; camera_lock is held. */
+static void camera_stop(void)
+{
+    if (!camera_running) return;
+    camera_running = 0;
+    pthread_join(camera_thread, NULL);
+}
+
 /* Starts the named camera: 1 started, 0 refused with the reason in message. */
 GT_API int gt_capture_start(const char *name, char *message, int capacity)
 {
-    gt_message(message, capacity, "No camera named \"%s\" is attached to this machine.", name ? name : "");
-    if (capture_on_log) capture_on_log("capture: no camera devices on this host");
-    return 0;
+    if (!name || strcmp(name, CAMERA_NAME) != 0) {
+        gt_message(message, capacity, "No camera named \"%s\" is attached to this machine.", name ? name : "");
+        return 0;
+    }
+    pthread_mutex_lock(&camera_lock);
+    camera_stop();
+    camera_running = 1;
+    int failed = pthread_create(&camera_thread, NULL, camera_run, NULL);
+    if (failed) {
+        camera_running = 0;
+        gt_message(message, capacity, "The camera \"%s\" could not start: %s", name, strerror(failed));
+    }
+    pthread_mutex_unlock(&camera_lock);
+    if (!failed && capture_on_log) capture_on_log("capture: " CAMERA_NAME " started, 1920x1080 NV12 at 30 frames a second");
+    return !failed;
 }
 
-GT_API void gt_capture_stop(void) { /* Nothing runs. */ }
+GT_API void gt_capture_stop(void)
+{
+    pthread_mutex_lock(&camera_lock);
+    camera_stop();
+    pthread_mutex_unlock(&camera_lock);
+}
 
 GT_API void gt_tick_activity(int on) { tick_active = on != 0; }
 
@@ -122,11 +194,33 @@ GT_API int gt_tick_thread_realtime(double period_ms, double computation_ms)
     return -1;
 }
 
-/* No virtual camera takes frames here: 0 = nobody took it, -1 = not a frame. */
+/* The virtual camera: the latest NV12 frame replaces a one-frame YUV4MPEG2 file at
+ * $GENIETAKE_VIRTUAL_CAMERA_FILE. 1 taken, 0 nobody took it (no file named, or it cannot be
+ * written), -1 not a frame. */
 GT_API int gt_push_frame(const uint8_t *y, int y_stride, const uint8_t *uv, int uv_stride, int width, int height)
 {
     if (!y || !uv || width <= 0 || height <= 0 || y_stride < width || uv_stride < width) return -1;
-    return 0;
+    const char *path = getenv("GENIETAKE_VIRTUAL_CAMERA_FILE");
+    if (!path || !*path) return 0;
+    char *temp = gt_strdupf("%s.%d.tmp", path, (int)getpid());
+    FILE *f = temp ? fopen(temp, "wb") : NULL;
+    if (!f) { free(temp); return 0; }
+    /* Y4M's 4:2:0 keeps the chroma planes apart: U, then V. */
+    int cw = (width + 1) / 2, ch = (height + 1) / 2;
+    uint8_t *row = malloc((size_t)cw);
+    fprintf(f, "YUV4MPEG2 W%d H%d F30:1 Ip A1:1 C420jpeg\nFRAME\n", width, height);
+    for (int r = 0; r < height; r++) fwrite(y + (size_t)r * y_stride, 1, (size_t)width, f);
+    for (int plane = 0; row && plane < 2; plane++)
+        for (int r = 0; r < ch; r++) {
+            for (int c = 0; c < cw; c++) row[c] = uv[(size_t)r * uv_stride + 2 * c + plane];
+            fwrite(row, 1, (size_t)cw, f);
+        }
+    int ok = row && !ferror(f);
+    ok = fclose(f) == 0 && ok && rename(temp, path) == 0;
+    if (!ok) unlink(temp);
+    free(row);
+    free(temp);
+    return ok;
 }
 
 /* ---------------------------------------------------------------- clipboard */
@@ -363,32 +457,128 @@ GT_API void gt_keychain_free(uint8_t *data) { free(data); }
 
 GT_API void gt_screen_free(void *pointer) { free(pointer); }
 
-/* Text recognition: no engine here, so a readable picture holds no text (""); NULL for no picture. */
+/* Text recognition by Tesseract (English): the text's lines joined by '\n', "" when it finds none,
+ * NULL for no picture or when Tesseract cannot start. Screen text is small for Tesseract, so the
+ * picture is read in grey at three times its size (less when that would pass 6000 pixels). */
 GT_API char *gt_screen_read_text(const uint8_t *bgra, int width, int height, int stride)
 {
     if (!bgra || width <= 0 || height <= 0 || stride < width * 4) return NULL;
-    return strdup("");
+    int scale = 3;
+    while (scale > 1 && (width * scale > 6000 || height * scale > 6000)) scale--;
+    int w = width * scale, h = height * scale;
+    uint8_t *grey = malloc((size_t)w * h);
+    TessBaseAPI *api = TessBaseAPICreate();
+    if (!grey || !api || TessBaseAPIInit3(api, NULL, "eng") != 0) {
+        free(grey);
+        if (api) TessBaseAPIDelete(api);
+        return NULL;
+    }
+    /* Bilinear scaling, in 1/256ths of a source pixel. */
+    for (int r = 0; r < h; r++) {
+        int sy = (r * 256 + 128) / scale - 128, y0 = sy < 0 ? 0 : sy >> 8, fy = sy < 0 ? 0 : sy & 255;
+        int y1 = y0 + 1 < height ? y0 + 1 : y0;
+        for (int c = 0; c < w; c++) {
+            int sx = (c * 256 + 128) / scale - 128, x0 = sx < 0 ? 0 : sx >> 8, fx = sx < 0 ? 0 : sx & 255;
+            int x1 = x0 + 1 < width ? x0 + 1 : x0, v[4];
+            const uint8_t *p[4] = {bgra + (size_t)y0 * stride + x0 * 4, bgra + (size_t)y0 * stride + x1 * 4,
+                                   bgra + (size_t)y1 * stride + x0 * 4, bgra + (size_t)y1 * stride + x1 * 4};
+            for (int i = 0; i < 4; i++) v[i] = (p[i][2] * 77 + p[i][1] * 150 + p[i][0] * 29) >> 8;
+            int top = v[0] * 256 + (v[1] - v[0]) * fx, bottom = v[2] * 256 + (v[3] - v[2]) * fx;
+            grey[(size_t)r * w + c] = (uint8_t)((top * 256 + (bottom - top) * fy) >> 16);
+        }
+    }
+    /* On a busy machine Tesseract's OpenMP threads wait on each other for seconds: OpenMP may give
+     * it fewer threads there. */
+    omp_set_dynamic(1);
+    TessBaseAPISetImage(api, grey, w, h, 1, w);
+    TessBaseAPISetSourceResolution(api, 96 * scale);
+    char *found = TessBaseAPIGetUTF8Text(api);
+    /* Tesseract ends lines with '\n' and parts with an empty line: the lines with text are kept. */
+    char *text = found ? malloc(strlen(found) + 1) : NULL;
+    if (text) {
+        size_t n = 0;
+        for (char *line = found, *end; *line; line = *end ? end + 1 : end) {
+            end = strchrnul(line, '\n');
+            size_t length = (size_t)(end - line);
+            while (length > 0 && (line[length - 1] == ' ' || line[length - 1] == '\t')) length--;
+            if (length == 0) continue;
+            if (n > 0) text[n++] = '\n';
+            memcpy(text + n, line, length);
+            n += length;
+        }
+        text[n] = 0;
+    }
+    if (found) TessDeleteText(found);
+    TessBaseAPIEnd(api);
+    TessBaseAPIDelete(api);
+    free(grey);
+    return text;
 }
 
-GT_API char *gt_screen_microphones(void) { return strdup("[]"); }
+#define MIC_ID "stand-in-microphone"
+#define MIC_NAME "Stand-in Microphone"
 
-/* No microphones, so no default one. */
-GT_API char *gt_screen_default_microphone(void) { return NULL; }
+GT_API char *gt_screen_microphones(void) { return strdup("[{\"id\":\"" MIC_ID "\",\"name\":\"" MIC_NAME "\"}]"); }
 
-/* A level meter for the microphone: none is attached, so 0 (not started). */
+GT_API char *gt_screen_default_microphone(void) { return strdup(MIC_ID); }
+
+typedef struct {
+    pthread_t thread;
+    volatile int running;
+    void (*callback)(intptr_t, int, float, const char *);
+    intptr_t context;
+} mic_watch;
+
+/* The stand-in microphone hears a 440 Hz tone that swells and fades every 1.4 s; every
+ * 50 ms the level (RMS, 0 to 1) of that 50 ms at 48 kHz goes to the callback as event 2. */
+static void *mic_run(void *arg)
+{
+    mic_watch *m = arg;
+    struct timespec next;
+    clock_gettime(CLOCK_MONOTONIC, &next);
+    for (int64_t sample = 0; m->running;) {
+        double sum = 0;
+        for (int i = 0; i < 2400; i++, sample++) {
+            double t = sample / 48000.0, v = (0.5 + 0.45 * sin(2 * M_PI * 0.7 * t)) * sin(2 * M_PI * 440 * t);
+            sum += v * v;
+        }
+        m->callback(m->context, 2, (float)sqrt(sum / 2400), NULL);
+        next.tv_nsec += 50000000;
+        if (next.tv_nsec >= 1000000000) next.tv_sec++, next.tv_nsec -= 1000000000;
+        clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &next, NULL);
+    }
+    return NULL;
+}
+
+/* A level meter for the microphone until unwatched: its handle, or 0 (not started). */
 GT_API intptr_t gt_screen_mic_watch(const char *microphone_id, void (*callback)(intptr_t, int, float, const char *), intptr_t context)
 {
-    (void)microphone_id;
-    (void)callback;
-    (void)context;
-    return 0;
+    if (!microphone_id || strcmp(microphone_id, MIC_ID) != 0 || !callback) return 0;
+    mic_watch *m = calloc(1, sizeof *m);
+    if (!m) return 0;
+    m->running = 1;
+    m->callback = callback;
+    m->context = context;
+    if (pthread_create(&m->thread, NULL, mic_run, m) != 0) {
+        free(m);
+        return 0;
+    }
+    return (intptr_t)m;
 }
 
-GT_API void gt_screen_mic_unwatch(intptr_t handle) { (void)handle; }
+/* Stops the meter and waits for its thread: no level comes after this. */
+GT_API void gt_screen_mic_unwatch(intptr_t handle)
+{
+    mic_watch *m = (mic_watch *)handle;
+    if (!m) return;
+    m->running = 0;
+    pthread_join(m->thread, NULL);
+    free(m);
+}
 
 GT_API char *gt_screen_mixer_selftest(void)
 {
-    return gt_strdupf("mixer: no audio here (0 microphones, no system sound); recordings carry pictures only");
+    return gt_strdupf("mixer: no audio here (the stand-in microphone gives levels only, no system sound); recordings carry pictures only");
 }
 
 /* ---------------------------------------------------------------- system */
@@ -433,14 +623,83 @@ GT_API void gt_system_menubar_remove(void)
     menubar_command = NULL;
 }
 
-/* SMAppService status 3: NotFound (there are no login items here). */
-GT_API int gt_system_login_status(void) { return 3; }
+/* The login item is an XDG autostart entry, $XDG_CONFIG_HOME (else ~/.config)/autostart/GenieTake.desktop.
+ * Its path (malloc'd), or NULL when there is no home folder. */
+static char *login_item_path(void)
+{
+    const char *config = getenv("XDG_CONFIG_HOME"), *home = getenv("HOME");
+    if (config && *config == '/') return gt_strdupf("%s/autostart/GenieTake.desktop", config);
+    return home && *home ? gt_strdupf("%s/.config/autostart/GenieTake.desktop", home) : NULL;
+}
 
-/* 0 done; else 1 with the reason (freed by gt_input_free). */
+/* SMAppService status: 1 Enabled (the entry is there and not hidden), 0 NotRegistered, 3 NotFound
+ * (no home folder to keep it in). */
+GT_API int gt_system_login_status(void)
+{
+    char *path = login_item_path(), line[8192];
+    if (!path) return 3;
+    FILE *f = fopen(path, "r");
+    free(path);
+    if (!f) return 0;
+    int enabled = 1;
+    while (fgets(line, sizeof line, f))
+        if (!strncmp(line, "Hidden=true", 11) || !strncmp(line, "X-GNOME-Autostart-enabled=false", 31)) enabled = 0;
+    fclose(f);
+    return enabled;
+}
+
+/* Appends one argument to an Exec line: quoted, with the Desktop Entry escapes. */
+static void exec_argument(FILE *f, const char *arg)
+{
+    fputc('"', f);
+    for (; *arg; arg++) {
+        if (*arg == '\\') fputs("\\\\\\\\", f);
+        else if (*arg == '"' || *arg == '`' || *arg == '$') fprintf(f, "\\\\%c", *arg);
+        else if (*arg == '%') fputs("%%", f);
+        else if (*arg != '\n') fputc(*arg, f);
+    }
+    fputc('"', f);
+}
+
+/* Writes (enabled) or removes the entry; the entry starts this program's command line again, with
+ * its paths made absolute. 0 done; else 1 with the reason (freed by gt_input_free). */
 GT_API int gt_system_login_set(int enabled, char **reason)
 {
     if (reason) *reason = NULL;
-    if (!enabled) return 0; /* nothing is registered, so nothing is left to remove */
-    if (reason) *reason = strdup("Opening at login is not available on this system.");
-    return 1;
+    char *path = login_item_path(), *slash = path ? strrchr(path, '/') : NULL;
+    if (!path) {
+        if (reason) *reason = strdup("There is no home folder to keep the login item in.");
+        return 1;
+    }
+    int failed = 0;
+    if (!enabled) {
+        failed = unlink(path) != 0 && errno != ENOENT;
+    } else {
+        /* mkdir -p of the autostart folder. */
+        for (char *p = path + 1; p <= slash; p++)
+            if (*p == '/') { *p = 0; mkdir(path, 0755); *p = '/'; }
+        char args[65536], absolute[4096];
+        int fd = open("/proc/self/cmdline", O_RDONLY);
+        ssize_t n = fd < 0 ? -1 : read(fd, args, sizeof args - 1);
+        if (fd >= 0) close(fd);
+        FILE *f = n > 0 ? fopen(path, "w") : NULL;
+        if (f) {
+            args[n] = 0;
+            fputs("[Desktop Entry]\nType=Application\nName=GenieTake\nExec=", f);
+            ssize_t at = 0;
+            for (int i = 0; at < n; i++, at += (ssize_t)strlen(args + at) + 1) {
+                const char *arg = i == 0 && realpath("/proc/self/exe", absolute) ? absolute
+                                : i > 0 && access(args + at, F_OK) == 0 && realpath(args + at, absolute) ? absolute : args + at;
+                if (i > 0) fputc(' ', f);
+                exec_argument(f, arg);
+            }
+            fputs("\nX-GNOME-Autostart-enabled=true\n", f);
+            failed = fclose(f) != 0;
+        } else {
+            failed = 1;
+        }
+    }
+    if (failed && reason) *reason = gt_strdupf("Could not %s %s: %s", enabled ? "write" : "remove", path, strerror(errno));
+    free(path);
+    return failed;
 }
