@@ -27,7 +27,8 @@ internal sealed class EngineRun : IAsyncDisposable
     public string Log { get { lock (_log) return _log.ToString(); } }
 
     /// <param name="prepare">Runs on the data folder before the engine starts.</param>
-    public static async Task<EngineRun> StartAsync(Action<string>? prepare = null)
+    /// <param name="testPattern">false: on the camera, as a plain start has it.</param>
+    public static async Task<EngineRun> StartAsync(Action<string>? prepare = null, bool testPattern = true)
     {
         var run = new EngineRun(Directory.CreateTempSubdirectory("genietake-engine-").FullName);
         Directory.CreateDirectory(run.DataFolder);
@@ -37,7 +38,7 @@ internal sealed class EngineRun : IAsyncDisposable
         try
         {
             run.Engine = await MacEngine.StartAsync(run.Write, run.DataFolder, () => run.AiModels, () => run.FaceModels,
-                testPattern: true);
+                testPattern);
         }
         catch
         {

@@ -1,5 +1,6 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
+using GenieTake.Mac;
 using SkiaSharp;
 
 namespace GenieTake.Tests.Engine;
@@ -17,6 +18,19 @@ public sealed class EngineTests
         Assert.Equal(110, EngineRun.Luma(frame, 960, 100));
         Assert.Equal(LiveSourceStatus.Running, run.Engine.LiveStatus);
         Assert.Equal("Synthetic test pattern", run.Engine.LiveSourceName);
+    }
+
+    [Fact]
+    public async Task Without_the_test_pattern_the_live_frames_come_from_the_camera()
+    {
+        await using var run = await EngineRun.StartAsync(testPattern: false);
+
+        // The stand-in camera's picture: a grey ramp across (luma 125 mid-width) under a square that moves.
+        var frame = await run.FrameAsync(f => EngineRun.Luma(f, 960, 100) == 125, "from the camera");
+        await run.FrameAsync(f => !f.AsSpan(500 * 1920, 1920).SequenceEqual(frame.AsSpan(500 * 1920, 1920)), "that moved");
+
+        Assert.Equal(Native.CameraNames(), [run.Engine.LiveSourceName]);
+        Assert.Equal(LiveSourceStatus.Running, run.Engine.LiveStatus);
     }
 
     [Fact]

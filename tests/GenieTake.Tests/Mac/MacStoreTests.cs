@@ -1,10 +1,11 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core.Photo;
 using GenieTake.Mac;
+using GenieTake.Tests.ViewModels;
 
 namespace GenieTake.Tests.Mac;
 
-/// <summary>What the Mac keeps for the program: the clipboard's pictures and the sign-in in the keychain.</summary>
+/// <summary>What the Mac keeps for the program: the clipboard's pictures, the sign-in in the keychain and the login item.</summary>
 [Collection(MacHostCollection.Name)]
 public sealed class MacStoreTests(MacHost host)
 {
@@ -23,6 +24,31 @@ public sealed class MacStoreTests(MacHost host)
         Assert.NotNull(pasted);
         Assert.Equal((8, 6), (pasted.Width, pasted.Height));
         Assert.Equal(bgra, pasted.Bgra);
+    }
+
+    [Fact]
+    public async Task Open_at_login_is_set_on_the_first_run_kept_and_removed()
+    {
+        var before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        MacHost.Set("XDG_CONFIG_HOME", Path.Combine(host.Folder, "config"));
+        try
+        {
+            var data = Directory.CreateDirectory(Path.Combine(host.Folder, "login-data")).FullName;
+            var item = Path.Combine(host.Folder, "config", "autostart", "GenieTake.desktop");
+
+            await Vm.StartAsync(data, startup: new MacStartupRegistration());
+            var next = await Vm.StartAsync(data, startup: new MacStartupRegistration());
+
+            Assert.True(next.StartWithWindows);
+            Assert.Contains("Exec=", File.ReadAllText(item));
+            next.StartWithWindows = false;
+            Assert.False(File.Exists(item));
+            Assert.False((await Vm.StartAsync(data, startup: new MacStartupRegistration())).StartWithWindows);
+        }
+        finally
+        {
+            MacHost.Set("XDG_CONFIG_HOME", before);
+        }
     }
 
     [Fact]

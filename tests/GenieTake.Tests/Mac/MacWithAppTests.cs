@@ -1,5 +1,6 @@
 using GenieTake.App;
 using GenieTake.Mac;
+using SkiaSharp;
 
 namespace GenieTake.Tests.Mac;
 
@@ -13,12 +14,22 @@ public sealed class MacWithAppTests
     /// <summary>Premultiplied BGRA of an opaque orange.</summary>
     private static readonly byte[] Orange = [0x20, 0x80, 0xE0, 0xFF];
 
-    /// <summary>A shown panel of one colour, 200x100 at (100, 100).</summary>
-    private static MacWindowPanel Card()
+    /// <summary>A shown panel of one colour, 200x100 at (100, 100), or of <paramref name="text"/> on white.</summary>
+    private static MacWindowPanel Card(string? text = null)
     {
         var panel = MacWindowPanel.Create(MacWindowPanel.CardLevel, MacPanelMouse.Through, excludeFromCapture: false);
         var pixels = new byte[200 * 100 * 4];
         for (var i = 0; i < pixels.Length; i += 4) Orange.CopyTo(pixels, i);
+        if (text is not null)
+        {
+            using var bitmap = new SKBitmap(new SKImageInfo(200, 100, SKColorType.Bgra8888, SKAlphaType.Premul));
+            using var canvas = new SKCanvas(bitmap);
+            using var font = new SKFont(SKTypeface.Default, 15);
+            using var ink = new SKPaint { Color = SKColors.Black };
+            canvas.Clear(SKColors.White);
+            canvas.DrawText(text, 20, 55, SKTextAlign.Left, font, ink);
+            pixels = bitmap.Bytes;
+        }
         panel.Place(100, 100, 200, 100);
         panel.SetImage(pixels, 200, 100);
         panel.Show(true);
@@ -56,12 +67,12 @@ public sealed class MacWithAppTests
     [Fact]
     public async Task A_text_grab_reads_the_part_and_says_what_it_found()
     {
-        using var card = Card();
+        using var card = Card("Hello 42");
 
         var said = await Grabs(() => []).CopyTextAsync(100, 100, 200, 100, 1);
 
-        // The stand-in has no text recognition: a readable part holds no text.
-        Assert.Equal("No text found there", said);
+        Assert.Equal("Copied 1 line of text", said);
+        Assert.Equal("Hello 42", Native.ClipboardRead(out _));
     }
 
     [Fact]
