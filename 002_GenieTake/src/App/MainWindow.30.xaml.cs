@@ -125,8 +125,8 @@ public sealed partial class MainWindow : Window
 
     private void SetUpMicrophoneLevel(ProgressBar level)
     {
-        // With the ProgressBar's default range, a level of 50 fills half the bar, and values
-        // outside the range are clamped.
+        // The bar's range is the level's, 0 to 1 (set in the XAML): a level of 0.5 fills half the
+        // bar, and values outside the range are clamped.
         level.SetBinding(Microsoft.UI.Xaml.Controls.Primitives.RangeBase.ValueProperty, ViewModelBinding("ViewModel.MicrophoneLevel", BindingMode.OneWay));
         AutomationProperties.SetAutomationId(level, "MicrophoneLevel");
         AutomationProperties.SetName(level, "Microphone level");
