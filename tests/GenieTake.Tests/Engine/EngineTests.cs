@@ -25,6 +25,19 @@ public sealed class EngineTests
     }
 
     [Fact]
+    public async Task Without_the_test_pattern_the_live_frames_come_from_the_camera()
+    {
+        await using var run = await EngineRun.StartAsync(testPattern: false);
+
+        // The stand-in camera's picture: a grey ramp across (luma 125 mid-width) under a square that moves.
+        var frame = await run.FrameAsync(f => EngineRun.Luma(f, 960, 100) == 125, "from the camera");
+        await run.FrameAsync(f => !f.AsSpan(500 * 1920, 1920).SequenceEqual(frame.AsSpan(500 * 1920, 1920)), "that moved");
+
+        Assert.Equal(Native.CameraNames(), [run.Engine.LiveSourceName]);
+        Assert.Equal(LiveSourceStatus.Running, run.Engine.LiveStatus);
+    }
+
+    [Fact]
     public async Task Switching_to_a_recorded_clip_shows_the_clip_and_back_shows_live()
     {
         await using var run = await EngineRun.StartAsync();
