@@ -1,10 +1,21 @@
-// Makes the stand-in AI models the add-on server hands out, and the add-on manifest (addons.json) that lists them:
-// tiny ONNX models (a ModelProto encoded by hand, a few hundred bytes each) with the input and output names and
-// shapes the program's loaders bind. Nothing is downloaded. Run: `dotnet run --project stubs/Servers -- models`.
+// Makes the stand-in AI models the add-on server hands out, the starter pet it hands out with them, and the add-on
+// manifest (addons.json) that lists them: tiny ONNX models (a ModelProto encoded by hand, a few hundred bytes to a few
+// KB each) with the input and output names and shapes the program's loaders bind. It also makes two stand-ins for the
+// Photo models, which the program fetches from fixed addresses. Nothing is downloaded.
+// Run: `dotnet run --project stubs/Servers -- models`.
 //   ai/1/modnet.onnx                  OnnxSegmenter:  [1,3,160,256] -> ReduceMean(channels) -> Sigmoid -> [1,1,160,256]
 //   face/1/scrfd_2.5g.onnx            OnnxFaceSensor: [1,3,320,320] -> 9 outputs, scores [n,1], boxes [n,4], five
-//                                     points [n,10] for n = 3200, 800, 200 (strides 8, 16, 32), all 0: no face found
-//   face/1/liveportrait/landmark.onnx OnnxFaceSensor: [1,3,224,224] -> Sigmoid(mean) -> [1,406]
+//                                     points [n,10] for n = 3200, 800, 200 (strides 8, 16, 32). A cell's score is
+//                                     Sigmoid(10 (its mean brightness - 0.25)), so a bright part is a face: the box is
+//                                     3x4 cells around the cell, with eyes, nose and mouth corners inside it
+//   face/1/liveportrait/landmark.onnx OnnxFaceSensor: [1,3,224,224] -> [1,406]: 203 distinct points of a face at rest
+//                                     in the crop, the mouth opening (points 90 and 102) with the crop's mean brightness
+//   pets/1/pip/...                    a starter pet: pet.json with the loops and actions pets play and climb with, each
+//                                     clip a one-colour BMP
+//   ../photo/birefnet-dynamic-1024.onnx  MacPhotoAi background: [1,3,1024,1024] -> ReduceMean(channels) -> [1,1,1024,1024]
+//                                     (the brighter, the more it is kept)
+//   ../photo/lama-fp32-512.onnx       MacPhotoAi area: image [1,3,512,512], mask [1,1,512,512] -> output [1,3,512,512]:
+//                                     the marked area filled with the mean colour of the rest, 0..255
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -21,7 +32,12 @@ public static class Models
     [
         ("ai", "Background AI", [("modnet.onnx", Segmenter())]),
         ("face", "Face tracking", [("scrfd_2.5g.onnx", FaceDetector()), ("liveportrait/landmark.onnx", Landmarks())]),
+        ("pets", "Starter pets", Pet("pip")),
     ];
+
+    /// <summary>The Photo models by the file names PhotoModels gives them under PhotoModels.Folder.</summary>
+    public static IReadOnlyList<(string Path, byte[] Bytes)> PhotoModels { get; } =
+        [("birefnet-dynamic-1024.onnx", BackgroundRemover()), ("lama-fp32-512.onnx", AreaRemover())];
 
     /// <summary>MODNet's place: one input [1,3,160,256], one output [1,1,160,256] (OnnxSegmenter).</summary>
     public static byte[] Segmenter() => Model("modnet-stand-in",
@@ -33,41 +49,174 @@ public static class Models
 
     /// <summary>
     /// SCRFD's place: input [1,3,320,320]; outputs in the order OnnxFaceSensor binds them: scores, boxes, five
-    /// points, each for strides 8, 16 and 32 ((320/s)² × 2 anchors). Every score is 0, so no face is found.
+    /// points, each for strides 8, 16 and 32 ((320/s)² × 2 anchors). Each cell of a stride scores
+    /// Sigmoid(10 (its mean brightness - 0.25)), the input being (value - 127.5) / 128: the test pattern's white bar
+    /// scores near 1 and its grey near 0. Every anchor has the same box and five points, in strides from its cell's
+    /// corner: a box 3 cells wide and 4 high around the cell, eyes above it, the mouth below.
     /// </summary>
     public static byte[] FaceDetector()
     {
-        int[] anchors = [3200, 800, 200];
-        (string Name, int Width)[] kinds = [("score", 1), ("bbox", 4), ("kps", 10)];
-        var outputs = kinds.SelectMany(k => anchors.Select((n, i) => (Name: $"{k.Name}_{8 << i}", Rows: n, k.Width))).ToList();
+        int[] strides = [8, 16, 32];
         List<byte[]> nodes =
         [
-            Node("ReduceMean", ["input.1"], ["mean"], Ints("axes", 1, 2, 3), Int("keepdims", 0)),
-            Node("Mul", ["mean", "zero"], ["nothing"]),
-            .. outputs.Select(o => Node("Expand", ["nothing", $"{o.Name}_shape"], [o.Name])),
+            Node("ReduceMean", ["input.1"], ["brightness"], Ints("axes", 1), Int("keepdims", 1)),
+            Node("Sub", ["brightness", "quarter"], ["over"]),
+            Node("Mul", ["over", "ten"], ["level"]),
         ];
         List<byte[]> initializers =
         [
-            FloatScalar("zero", 0f),
-            .. outputs.Select(o => Int64s($"{o.Name}_shape", o.Rows, o.Width)),
+            FloatScalar("quarter", 0.25f),
+            FloatScalar("ten", 10f),
+            Floats("box", [1, 4], 1f, 1.5f, 2f, 2.5f),
+            Floats("five", [1, 10], -0.5f, -0.3f, 1.5f, -0.3f, 0.5f, 0.4f, 0f, 1.3f, 1f, 1.3f),
         ];
+        foreach (var s in strides)
+        {
+            long cells = 320 / s * (320 / s), anchors = cells * 2;
+            nodes.AddRange(
+            [
+                Node("AveragePool", ["level"], [$"pooled_{s}"], Ints("kernel_shape", s, s), Ints("strides", s, s)),
+                Node("Sigmoid", [$"pooled_{s}"], [$"lit_{s}"]),
+                Node("Reshape", [$"lit_{s}", $"cells_{s}"], [$"cell_{s}"]),
+                Node("Expand", [$"cell_{s}", $"pairs_{s}"], [$"pair_{s}"]),
+                Node("Reshape", [$"pair_{s}", $"score_{s}_shape"], [$"score_{s}"]),
+                Node("Expand", ["box", $"bbox_{s}_shape"], [$"bbox_{s}"]),
+                Node("Expand", ["five", $"kps_{s}_shape"], [$"kps_{s}"]),
+            ]);
+            initializers.AddRange(
+            [
+                Int64s($"cells_{s}", cells, 1), Int64s($"pairs_{s}", cells, 2), Int64s($"score_{s}_shape", anchors, 1),
+                Int64s($"bbox_{s}_shape", anchors, 4), Int64s($"kps_{s}_shape", anchors, 10),
+            ]);
+        }
+        (string Name, int Width)[] kinds = [("score", 1), ("bbox", 4), ("kps", 10)];
         return Model("scrfd-stand-in", nodes, initializers,
             [Value("input.1", 1, 3, 320, 320)],
-            [.. outputs.Select(o => Value(o.Name, o.Rows, o.Width))]);
+            [.. kinds.SelectMany(k => strides.Select(s => Value($"{k.Name}_{s}", 320 / s * (320 / s) * 2, k.Width)))]);
     }
 
-    /// <summary>The LivePortrait landmark model's place: input [1,3,224,224], output [1,406] (203 x, y pairs).</summary>
-    public static byte[] Landmarks() => Model("landmark-stand-in",
-        [Node("ReduceMean", ["input"], ["mean"], Ints("axes", 1, 2, 3), Int("keepdims", 0)),
-         Node("Sigmoid", ["mean"], ["half"]),
-         Node("Expand", ["half", "shape"], ["output"])],
-        [Int64s("shape", 1, 406)],
-        [Value("input", 1, 3, 224, 224)],
-        [Value("output", 1, 406)]);
-
-    /// <summary>Writes the model files under <paramref name="folder"/> as {id}/{version}/{path} and the manifest to <paramref name="manifest"/>.</summary>
-    public static void Write(string folder, string manifest)
+    /// <summary>
+    /// The LivePortrait landmark model's place: input [1,3,224,224] (0..1), output [1,406] (203 x, y pairs in 0..1 of
+    /// the crop): the face at rest plus the crop's mean brightness times the mouth's opening.
+    /// </summary>
+    public static byte[] Landmarks()
     {
+        var (face, opening) = Face();
+        return Model("landmark-stand-in",
+            [Node("ReduceMean", ["input"], ["mean"], Ints("axes", 1, 2, 3), Int("keepdims", 0)),
+             Node("Mul", ["mean", "opening"], ["open"]),
+             Node("Add", ["face", "open"], ["output"])],
+            [Floats("face", [1, 406], face), Floats("opening", [1, 406], opening)],
+            [Value("input", 1, 3, 224, 224)],
+            [Value("output", 1, 406)]);
+    }
+
+    /// <summary>
+    /// 203 distinct points on an oval, with those the program measures set where a face has them: the sides (0, 6, 12,
+    /// 18 and 24, 30, 36, 42; the face 2/3 of the crop wide), the forehead and chin (3 and 9, the face 2/3 high),
+    /// mouth corners 48 and 66 (0.04 apart) and lips 90 and 102, 0.4 apart at full brightness. The points span 2/3
+    /// of the crop and sit where the next crop (1.5 times their span, raised by a tenth) puts them again.
+    /// </summary>
+    private static (float[] Face, float[] Opening) Face()
+    {
+        var face = new float[406];
+        var opening = new float[406];
+        void Set(int point, double x, double y) => (face[2 * point], face[2 * point + 1]) = ((float)x, (float)y);
+        for (var i = 0; i < 203; i++) Set(i, 0.5 + 0.3 * Math.Cos(2 * Math.PI * i / 203), 0.6 + 0.3 * Math.Sin(2 * Math.PI * i / 203));
+        for (var k = 0; k < 4; k++)
+        {
+            Set(6 * k, 1 / 6.0, 0.45 + 0.1 * k);
+            Set(24 + 6 * k, 5 / 6.0, 0.45 + 0.1 * k);
+        }
+        Set(3, 0.5, 0.6 - 1 / 3.0);
+        Set(9, 0.5, 0.6 + 1 / 3.0);
+        Set(48, 0.48, 0.72);
+        Set(66, 0.52, 0.72);
+        Set(90, 0.5, 0.72);
+        Set(102, 0.5, 0.72);
+        (opening[2 * 90 + 1], opening[2 * 102 + 1]) = (-0.2f, 0.2f);
+        return (face, opening);
+    }
+
+    /// <summary>
+    /// The starter pet <paramref name="name"/>: pet.json with the idle, the loops and the actions a climbing pet
+    /// plays (asleep is the sleeping pose), its feet at the bottom middle, a reaction to a smile and to an open
+    /// mouth, and each clip a one-colour 4x4 BMP as its placeholder art.
+    /// </summary>
+    private static (string Path, byte[] Bytes)[] Pet(string name)
+    {
+        (string Name, double Ms, string Pose, uint Color)[] loops =
+            [("walk", 800, "rest", 0x4CAF50), ("walkLeft", 800, "rest", 0x2E7D32), ("sleep", 1200, "asleep", 0x1A237E)];
+        (string Name, double Ms, string From, string To, bool Interrupts, uint Color)[] actions =
+        [
+            ("jump", 800, "rest", "rest", false, 0x2196F3), ("ball", 1600, "rest", "rest", false, 0xF44336),
+            ("fall", 1000, "rest", "rest", true, 0x9E9E9E), ("lick", 1600, "rest", "rest", false, 0xE91E63),
+            ("fallAsleep", 800, "rest", "asleep", false, 0x7E57C2), ("wakeUp", 800, "asleep", "rest", false, 0xB39DDB),
+        ];
+        var manifest = new
+        {
+            name,
+            width = 120,
+            height = 120,
+            idle = new { name = "idle", file = "idle.bmp", durationMs = 1000 },
+            idleExitsMs = new[] { 0 },
+            loops = loops.Select(l => new { name = l.Name, file = $"{l.Name}.bmp", durationMs = l.Ms, exitsMs = new[] { 0 }, pose = l.Pose }),
+            actions = actions.Select(a => new { name = a.Name, file = $"{a.Name}.bmp", durationMs = a.Ms, from = a.From, to = a.To, interrupts = a.Interrupts }),
+            reactions = new { smile = "lick", openMouth = "jump" },
+            feet = new { x = 60, y = 120 },
+        };
+        return
+        [
+            ($"{name}/pet.json", Encoding.UTF8.GetBytes(JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }) + "\n")),
+            ($"{name}/idle.bmp", Bmp(0xFF9800)),
+            .. loops.Select(l => ($"{name}/{l.Name}.bmp", Bmp(l.Color))),
+            .. actions.Select(a => ($"{name}/{a.Name}.bmp", Bmp(a.Color))),
+        ];
+    }
+
+    /// <summary>A 4x4 picture of one colour (0xRRGGBB): a 24-bit BMP, rows of 12 bytes.</summary>
+    private static byte[] Bmp(uint rgb)
+    {
+        var bmp = new byte[54 + 4 * 12];
+        "BM"u8.CopyTo(bmp);
+        BitConverter.TryWriteBytes(bmp.AsSpan(2), bmp.Length);
+        BitConverter.TryWriteBytes(bmp.AsSpan(10), 54);  // where the pixels start
+        BitConverter.TryWriteBytes(bmp.AsSpan(14), 40);  // BITMAPINFOHEADER
+        BitConverter.TryWriteBytes(bmp.AsSpan(18), 4);   // width
+        BitConverter.TryWriteBytes(bmp.AsSpan(22), 4);   // height
+        BitConverter.TryWriteBytes(bmp.AsSpan(26), (short)1);
+        BitConverter.TryWriteBytes(bmp.AsSpan(28), (short)24);
+        for (var i = 54; i < bmp.Length; i += 3) (bmp[i], bmp[i + 1], bmp[i + 2]) = ((byte)rgb, (byte)(rgb >> 8), (byte)(rgb >> 16));
+        return bmp;
+    }
+
+    /// <summary>The background removal model's place (MacPhotoAi binds the first input and output by position).</summary>
+    public static byte[] BackgroundRemover() => Model("birefnet-stand-in",
+        [Node("ReduceMean", ["input"], ["output"], Ints("axes", 1), Int("keepdims", 1))],
+        [],
+        [Value("input", 1, 3, 1024, 1024)],
+        [Value("output", 1, 1, 1024, 1024)]);
+
+    /// <summary>The area removal model's place: the mask's area takes the mean colour of what is outside it.</summary>
+    public static byte[] AreaRemover() => Model("lama-stand-in",
+        [Node("Sub", ["one", "mask"], ["keep"]),
+         Node("Mul", ["image", "keep"], ["kept"]),
+         Node("ReduceMean", ["kept"], ["kept_mean"], Ints("axes", 2, 3), Int("keepdims", 1)),
+         Node("ReduceMean", ["keep"], ["keep_mean"], Ints("axes", 2, 3), Int("keepdims", 1)),
+         Node("Div", ["kept_mean", "keep_mean"], ["rest"]),
+         Node("Mul", ["rest", "mask"], ["fill"]),
+         Node("Add", ["kept", "fill"], ["filled"]),
+         Node("Mul", ["filled", "levels"], ["output"])],
+        [FloatScalar("one", 1f), FloatScalar("levels", 255f)],
+        [Value("image", 1, 3, 512, 512), Value("mask", 1, 1, 512, 512)],
+        [Value("output", 1, 3, 512, 512)]);
+
+    /// <summary>Writes the add-on files under <paramref name="folder"/> as {id}/{version}/{path}, the manifest to
+    /// <paramref name="manifest"/> and the Photo models into <paramref name="photo"/>.</summary>
+    public static void Write(string folder, string manifest, string photo)
+    {
+        Directory.CreateDirectory(photo);
+        foreach (var (path, bytes) in PhotoModels) File.WriteAllBytes(Path.Combine(photo, path), bytes);
         foreach (var (id, _, files) in AddOns)
             foreach (var (path, bytes) in files)
             {
@@ -142,6 +291,13 @@ public static class Models
     // TensorProto: dims 1, data_type 2 (FLOAT = 1, INT64 = 7), name 8, raw_data 9 (little-endian).
     private static byte[] FloatScalar(string name, float value) =>
         new Proto().Varint(2, 1).String(8, name).Bytes(9, BitConverter.GetBytes(value)).ToArray();
+
+    private static byte[] Floats(string name, long[] dims, params float[] values)
+    {
+        var tensor = new Proto();
+        foreach (var dim in dims) tensor.Varint(1, dim);
+        return tensor.Varint(2, 1).String(8, name).Bytes(9, values.SelectMany(BitConverter.GetBytes).ToArray()).ToArray();
+    }
 
     private static byte[] Int64s(string name, params long[] values)
     {

@@ -2,7 +2,7 @@
 //   account  the account service (Account.cs)       dotnet run --project stubs/Servers -- account --urls http://127.0.0.1:3000
 //   addons   the add-on download server (AddOnFiles.cs) dotnet run --project stubs/Servers -- addons --urls http://127.0.0.1:5080
 //   relay    the Markup relay (Relay.cs)            dotnet run --project stubs/Servers -- relay --urls http://127.0.0.1:5090
-//   models   re-make stubs/addons and 002's addons.json (Models.cs)   dotnet run --project stubs/Servers -- models
+//   models   re-make stubs/addons, 002's addons.json and stubs/photo (Models.cs)   dotnet run --project stubs/Servers -- models
 // Several names may share one process and one address: `-- account addons relay --urls http://127.0.0.1:3000`.
 // Options: --urls (default http://127.0.0.1:3000), --email (the account's email), --folder (the add-on folder).
 using GenieTake.Stubs;
@@ -11,7 +11,7 @@ var names = args.TakeWhile(a => !a.StartsWith('-')).ToList();
 var options = args.Skip(names.Count).ToArray();
 if (names.Count == 0 || names.Except(StandIns.Names.Append("models")).Any())
 {
-    Console.Error.WriteLine($"usage: Servers ({string.Join('|', StandIns.Names)})... [--urls URL] [--email E] [--folder F] | models [FOLDER MANIFEST]");
+    Console.Error.WriteLine($"usage: Servers ({string.Join('|', StandIns.Names)})... [--urls URL] [--email E] [--folder F] | models [FOLDER MANIFEST PHOTO]");
     return 2;
 }
 if (names is ["models"])
@@ -19,8 +19,9 @@ if (names is ["models"])
     var folder = options.ElementAtOrDefault(0) ?? AddOnFiles.DefaultFolder;
     var manifest = options.ElementAtOrDefault(1)
         ?? Path.Combine(AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
-    Models.Write(folder, manifest);
-    Console.WriteLine($"Wrote the stand-in models to {Path.GetFullPath(folder)} and the manifest to {Path.GetFullPath(manifest)}.");
+    var photo = options.ElementAtOrDefault(2) ?? Path.Combine(AddOnFiles.StubsFolder, "photo");
+    Models.Write(folder, manifest, photo);
+    Console.WriteLine($"Wrote the stand-in add-ons to {Path.GetFullPath(folder)}, the manifest to {Path.GetFullPath(manifest)} and the Photo models to {Path.GetFullPath(photo)}.");
     return 0;
 }
 

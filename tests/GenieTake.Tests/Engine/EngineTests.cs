@@ -1,6 +1,7 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
 using SkiaSharp;
+using Stubs = GenieTake.Stubs;
 
 namespace GenieTake.Tests.Engine;
 
@@ -160,24 +161,30 @@ public sealed class EngineTests
     }
 
     [Fact]
-    public async Task A_pet_that_follows_the_face_runs_the_face_sensor_over_the_live_frames()
+    public async Task A_pet_that_follows_and_reacts_to_the_face_goes_with_the_bright_bar_and_jumps()
     {
         await using var run = await EngineRun.StartAsync();
-        File.WriteAllBytes(Path.Combine(run.FaceModels, "scrfd_2.5g.onnx"), GenieTake.Stubs.Models.FaceDetector());
-        Directory.CreateDirectory(Path.Combine(run.FaceModels, "liveportrait"));
-        File.WriteAllBytes(Path.Combine(run.FaceModels, "liveportrait", "landmark.onnx"), GenieTake.Stubs.Models.Landmarks());
-        var pet = await AddCatAsync(run);
+        WriteFaceModels(run);
+        var pet = await run.Engine.AddStarterPetAsync("pip", 200, 200, Path.Combine(Stubs.AddOnFiles.DefaultFolder, "pets", Stubs.Models.Version));
+        Assert.True(pet.Ok, pet.Error);
 
-        var following = run.Engine.UpdateOverlay(pet.Value!.Id, o => o with { FollowsFace = true });
+        var watching = run.Engine.UpdateOverlay(pet.Value!.Id, o => o with { FollowsFace = true, ReactsToFace = true });
 
-        Assert.True(following.Ok, following.Error);
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!run.Log.Contains("Face sensing runs") && clock.Elapsed < TimeSpan.FromSeconds(10)) await Task.Delay(20);
-        await Task.Delay(300);
-        // The stand-in detector sees no face, so the pet stays where it was put.
-        Assert.Null(run.Engine.FaceSensingUnavailable);
-        Assert.Contains("Face sensing runs", run.Log);
-        Assert.Equal((200, 200), (run.Engine.Overlays[0].X, run.Engine.Overlays[0].Y));
+        Assert.True(watching.Ok, watching.Error);
+        // The stand-in detector finds the bar as the face: the pet goes along with it, and the face's mouth opens as
+        // the bar comes back from the frame's edge, which the pet answers with a jump (blue).
+        bool followed = false, jumped = false;
+        await run.FrameAsync(f => run.Engine.Overlays[0] is var o
+            && (followed |= o.X > 600) & (jumped |= EngineRun.Chroma(f, o.X + 60, o.Y + 60).U > 170), "with the pet following and jumping", 40);
+    }
+
+    private static void WriteFaceModels(EngineRun run)
+    {
+        foreach (var (path, bytes) in Stubs.Models.AddOns.Single(a => a.Id == "face").Files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(run.FaceModels, path))!);
+            File.WriteAllBytes(Path.Combine(run.FaceModels, path), bytes);
+        }
     }
 
     /// <summary>Adds a 40×40 starter pet at (200, 200): red at rest, blue while it waves.</summary>

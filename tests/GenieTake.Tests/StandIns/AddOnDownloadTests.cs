@@ -1,5 +1,6 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
+using GenieTake.Tests.Engine;
 using GenieTake.Tests.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Stubs = GenieTake.Stubs;
@@ -46,7 +47,7 @@ public sealed class AddOnDownloadTests : IAsyncLifetime
     {
         var addOns = NewAddOns();
 
-        var asked = addOns.EnsureAsync(["ai", "face"], "Face tracking");
+        var asked = addOns.EnsureAsync(["ai", "face", "pets"], "Face tracking");
         await addOns.DownloadAsync();
 
         Assert.Equal(AddOnResult.Installed, await asked);
@@ -54,6 +55,28 @@ public sealed class AddOnDownloadTests : IAsyncLifetime
         Assert.Equal(File.ReadAllBytes(Path.Combine(Served, "face", "1", "liveportrait", "landmark.onnx")),
             File.ReadAllBytes(Path.Combine(addOns.Folder("face")!, "liveportrait", "landmark.onnx")));
         Assert.True(NewAddOns().Rows.All(r => r.IsInstalled));
+    }
+
+    [Fact]
+    public async Task A_starter_pet_is_added_from_the_pets_add_on_and_obeys()
+    {
+        await using var run = await EngineRun.StartAsync();
+        var addOns = NewAddOns();
+        var vm = new MainViewModel(run.Engine, new Startup(), run.DataFolder, TimeProvider.System, a => a()) { AddOns = addOns };
+        await vm.InitializeAsync();
+
+        var pip = Assert.Single(vm.StarterPets);
+        var adding = vm.AddStarterPetAsync(pip.Name);
+        await addOns.DownloadAsync();
+        await adding;
+
+        Assert.Equal("Pip", pip.Title);
+        Assert.Contains("jump", vm.SelectedPetActions.Select(a => a.Name));
+        var pet = Assert.Single(run.Engine.Overlays);
+        await run.FrameAsync(f => EngineRun.Chroma(f, pet.X + 60, pet.Y + 60).V > 170, "with the orange pet");
+        vm.CommandSelectedPet("jump");
+        await run.FrameAsync(f => EngineRun.Chroma(f, pet.X + 60, pet.Y + 60).U > 170, "with the pet jumping (blue)");
+        Assert.Null(vm.ErrorMessage);
     }
 
     [Fact]
