@@ -152,6 +152,12 @@ public sealed partial class GenieTakeEngine
     public IReadOnlyDictionary<FaceCue, string> PetReactions(string id) =>
         Find(id) is { Pet: not null, Image: { } image } ? image.Reactions : new Dictionary<FaceCue, string>();
 
+    /// <summary>The face the sensor saw last, in frame pixels; null when it saw none.</summary>
+    public FaceBox? Face => _face?.Box;
+
+    /// <summary>Whether something besides the pets (the Bubble following the face) wants the face sensed.</summary>
+    public bool FaceWatched { get; set; }
+
     /// <summary>What is missing for pets to sense a face; null when the face models are there to load.</summary>
     public string? FaceSensingUnavailable => OnnxFaceSensor.Missing(_faceFolder) ?? _faceProblem;
 
@@ -309,7 +315,7 @@ public sealed partial class GenieTakeEngine
                 visible++;
             }
         }
-        _faceWanted = wanted;
+        _faceWanted = wanted || FaceWatched;
         if (moved) PetsFollowed?.Invoke();
         return visible;
     }
@@ -364,7 +370,7 @@ public sealed partial class GenieTakeEngine
 
     // ---- the face sensor's thread ----
 
-    /// <summary>The tick's part: a live frame for the face sensor, when a pet wants a face and the sensor is free.</summary>
+    /// <summary>The tick's part: a live frame for the face sensor, when a pet or the Bubble wants a face and the sensor is free.</summary>
     private void OfferFaceFrame(ReadOnlySpan<byte> live, long sequence)
     {
         if (!_faceWanted || _faceBusy || sequence == _faceFrameSequence) return;

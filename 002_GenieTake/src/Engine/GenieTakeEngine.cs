@@ -13,7 +13,7 @@ namespace GenieTake.Engine;
 /// <see cref="LatestFrame"/>; the tick thread runs at 30 frames a second, takes the latest live frame,
 /// ticks the <see cref="BaseSourceSwitch"/>, blends in the <see cref="ClipPlayer"/>'s frame, records,
 /// draws the overlays and publishes the output; the callers' threads ask for switches, Clips and
-/// overlays. The face sensor, when a pet needs it, runs on a fourth.
+/// overlays. The face sensor, when a pet or the Bubble needs it, runs on a fourth.
 /// </para>
 /// </summary>
 public sealed partial class GenieTakeEngine : IAsyncDisposable

@@ -1,6 +1,7 @@
 using System.IO;
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
+using GenieTake.Core.Persona;
 using GenieTake.Core.Pets;
 using GenieTake.Engine;
 using GenieTake.Engine.Background;
@@ -238,6 +239,8 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
     public Result CommandPet(string id, string action) => _engine.CommandPet(id, action);
     public IReadOnlyDictionary<FaceCue, string> PetReactions(string id) => _engine.PetReactions(id);
     public string? FaceSensingUnavailable => _engine.FaceSensingUnavailable;
+    public FaceBox? Face => _engine.Face;
+    public bool FaceWatched { set => _engine.FaceWatched = value; }
     public string? PetClimbUnavailable(string id) => _engine.PetClimbUnavailable(id);
     public void HoldPet(string id, bool held) => _engine.HoldPet(id, held);
 

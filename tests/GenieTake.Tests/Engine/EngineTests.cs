@@ -178,6 +178,21 @@ public sealed class EngineTests
             && (followed |= o.X > 600) & (jumped |= EngineRun.Chroma(f, o.X + 60, o.Y + 60).U > 170), "with the pet following and jumping", 40);
     }
 
+    [Fact]
+    public async Task The_face_is_sensed_while_watched_and_the_bubbles_crop_follows_it_to_the_bar()
+    {
+        await using var run = await EngineRun.StartAsync();
+        WriteFaceModels(run);
+        var follow = new BubbleFaceFollow();
+
+        run.Engine.FaceWatched = true;
+
+        // The Bubble's crop starts at the middle of the picture and eases to the face, as MacBubble steps it.
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (follow.Step(run.Engine.Face, 1 / 30.0).Y < EngineRun.BarTop && clock.Elapsed < TimeSpan.FromSeconds(10)) await Task.Delay(15);
+        Assert.InRange(follow.Center.Y, EngineRun.BarTop, EngineRun.BarBottom);
+    }
+
     private static void WriteFaceModels(EngineRun run)
     {
         foreach (var (path, bytes) in Stubs.Models.AddOns.Single(a => a.Id == "face").Files)

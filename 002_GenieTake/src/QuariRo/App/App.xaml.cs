@@ -138,7 +138,7 @@ namespace GenieTake.App
             _notices = new MacScreenNotices(ui);
             _bubble = new MacBubble(ui,
                 new MacFeedRead(frame => _engine?.ReadOutputFeed(frame) ?? FrameReadStatus.NoFrame),
-                () => (FaceBox?)null);
+                () => _engine?.Face);
             Func<IReadOnlyList<uint>> helperWindows = MacWindowPanel.ExcludedWindowNumbers;
             _screenCapture = new MacScreenCapture(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Movies", "QuariRo"),
@@ -310,6 +310,8 @@ namespace GenieTake.App
                 _menuBar.Update(vm);
             if (e.PropertyName is "BubbleOpen" or "Bubble")
                 _bubble?.Update(vm);
+            if (e.PropertyName is "BubbleWatchesFace" && _engine != null)
+                _engine.FaceWatched = vm.BubbleWatchesFace;
             OnSystemViewModelChanged(vm, e);
             if (e.PropertyName is "ShowStandInBorder" or "MarkupRequest" or "MarkupNotices" or "IsMarkupOn")
                 _notices?.Update(vm);
