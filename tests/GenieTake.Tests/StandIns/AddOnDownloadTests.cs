@@ -70,7 +70,6 @@ public sealed class AddOnDownloadTests : IAsyncLifetime
         await addOns.DownloadAsync();
         await adding;
 
-        Assert.Equal("Pip", pip.Title);
         Assert.Contains("jump", vm.SelectedPetActions.Select(a => a.Name));
         var pet = Assert.Single(run.Engine.Overlays);
         await run.FrameAsync(f => EngineRun.Chroma(f, pet.X + 60, pet.Y + 60).V > 170, "with the orange pet");

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using GenieTake.Core;
-using GenieTake.Core.Persona;
 using GenieTake.App.ViewModels;
 using GenieTake.Mac;
 using Microsoft.UI.Dispatching;
