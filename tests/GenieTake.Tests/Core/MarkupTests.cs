@@ -137,7 +137,7 @@ public class MarkupSessionTests
         Assert.Equal(new MarkupNotice(7, "Ann", false, true), Assert.Single(_session.Notices));
         Assert.Equal(GuestState.Left, Assert.Single(_session.Guests).State);
 
-        Assert.Equal(MarkupChange.Guests | MarkupChange.Overlay | MarkupChange.Notices, Say("""{"t":"back","from":7}""", 60));
+        Assert.Equal(MarkupChange.Guests | MarkupChange.Overlay | MarkupChange.Returned | MarkupChange.Notices, Say("""{"t":"back","from":7}""", 60));
         Assert.Equal(GuestState.Admitted, Assert.Single(_session.Guests).State);
         Assert.Empty(_session.Notices);
 

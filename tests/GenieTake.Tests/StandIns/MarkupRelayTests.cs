@@ -78,6 +78,63 @@ public sealed class MarkupRelayTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_guest_who_comes_back_gets_the_strokes_drawn_while_away()
+    {
+        Environment.SetEnvironmentVariable(Variable, _address);
+        var relay = new MarkupRelayClient(MarkupRelayClient.FromEnvironment(_log.Add), _log.Add);
+        var posted = Channel.CreateUnbounded<Action>();
+        using var folder = new ViewModels.TempFolder();
+        var vm = new MainViewModel(new ViewModels.IdleEngine(), new ViewModels.Startup(), folder.Path, TimeProvider.System,
+            a => posted.Writer.TryWrite(a)) { MarkupRelay = relay };
+        IReadOnlyList<GuestStroke> drawn = [];
+        vm.GuestMarkupChanged += strokes => drawn = strokes;
+        // The host runs what its relay callbacks post one at a time, as the UI thread does.
+        async Task Host(Func<bool> done)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            while (!done()) (await posted.Reader.ReadAsync(timeout.Token))();
+        }
+        async Task<(IMarkupConnection, Channel<string>)> Connect(MarkupGuestSide guest, string? session)
+        {
+            var arrived = Channel.CreateUnbounded<string>();
+            var connected = await (session is null
+                ? relay.JoinAsync(vm.MarkupCode, t => arrived.Writer.TryWrite(t), _ => { }, _ => { }, CancellationToken.None)
+                : relay.ResumeAsync(session, t => arrived.Writer.TryWrite(t), _ => { }, _ => { }, CancellationToken.None));
+            Assert.True(connected.Ok, connected.Error);
+            guest.Connected();
+            foreach (var message in guest.TakeOutbox()) connected.Value!.Send(message);
+            return (connected.Value!, arrived);
+        }
+        async Task<IMarkupConnection> Admit(MarkupGuestSide guest)
+        {
+            var (line, arrived) = await Connect(guest, null);
+            await Host(() => vm.MarkupRequest is not null);
+            vm.MarkupRequest!.Allow();
+            await UntilAsync(arrived, t => { guest.Receive(t, DateTimeOffset.UtcNow); return guest.Stage == JoinStage.Joined; });
+            return line;
+        }
+        var (ana, ben) = (new MarkupGuestSide("Ana"), new MarkupGuestSide("Ben"));
+        await vm.StartMarkupAsync();
+        await Host(() => vm.MarkupCode != "");
+        using (await Admit(ana)) { }
+        using var benLine = await Admit(ben);
+        await Host(() => vm.MarkupGuests.Count == 1);
+
+        ben.Down(0.25f, 0.5f, 4, fade: false);
+        ben.Move(0.75f, 0.5f);
+        ben.Up(DateTimeOffset.UtcNow);
+        foreach (var message in ben.TakeOutbox()) benLine.Send(message);
+        await Host(() => drawn is [{ Points.Count: 2 }]);
+        var (back, toAna) = await Connect(ana, ana.ResumeSession);
+        using (back)
+        {
+            await Host(() => vm.MarkupGuests.Count == 2);
+            await UntilAsync(toAna, t => { ana.Receive(t, DateTimeOffset.UtcNow); return ana.Scene(DateTimeOffset.UtcNow).Strokes is [{ Points.Count: 2 }]; });
+        }
+        vm.StopMarkup();
+    }
+
+    [Fact]
     public async Task A_relay_that_cannot_be_reached_fails_the_start()
     {
         var relay = new MarkupRelayClient(new Uri("ws://127.0.0.1:9/"), _log.Add);

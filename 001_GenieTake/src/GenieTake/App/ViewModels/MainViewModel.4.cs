@@ -553,8 +553,8 @@ public sealed partial class MainViewModel : Observable
             Notify(nameof(MarkupCode), nameof(MarkupLink));
             HostInkMirrorChanged?.Invoke(true);
         }
-        // Cleared before the Seats step, so SendRoster there does not work from the roster held
-        // before the new code.
+        // Cleared before the Seats step, so SendRoster there sends the returning guest the roster
+        // even when it has not changed.
         if (change.HasFlag(MarkupChange.NewCode)) _markupRoster = null;
         if (change.HasFlag(MarkupChange.Seats))
         {

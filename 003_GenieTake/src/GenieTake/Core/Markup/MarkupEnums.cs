@@ -27,9 +27,11 @@ public enum MarkupChange
     Moments = 16,
     /// <summary>The notices for the host.</summary>
     Notices = 32,
-    NewCode = 64,
+    /// <summary>A guest came back (<see cref="MarkupSession.ReturnedGuest"/>): they are caught up.</summary>
+    Returned = 64,
     StartedHost = Session,
     Seats = Guests,
     Side = Markup,
     Urged = Moments,
+    NewCode = Returned,
 }

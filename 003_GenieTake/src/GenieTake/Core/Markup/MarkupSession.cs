@@ -498,7 +498,7 @@ public sealed class MarkupSession
         if (guest.Hidden && Taken(guest.Color!.Value))
             guest.Color = Enum.GetValues<InkColor>().First(c => !Taken(c));
         (guest.State, ReturnedGuest) = (GuestState.Admitted, id);
-        return MarkupChange.Guests | MarkupChange.Overlay
+        return MarkupChange.Guests | MarkupChange.Overlay | MarkupChange.Returned
             | (CloseNotice(id) ? MarkupChange.Notices : MarkupChange.None);
     }
 
