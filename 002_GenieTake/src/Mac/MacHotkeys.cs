@@ -51,6 +51,11 @@ internal sealed class MacHotkeys
             [HotkeyAction.ScreenInkWidth] = () => _post(() => ink(ScreenInkCommand.CycleWidth)),
             [HotkeyAction.ScreenInkStraightLine] = () => _post(() => ink(ScreenInkCommand.ToggleStraightLine)),
             [HotkeyAction.Fade] = () => _post(() => _vm?.ToggleFade()),
+            [HotkeyAction.Whiteboard] = () => _post(() => _vm?.ToggleWhiteboard()),
+            [HotkeyAction.ClickWave] = () => _post(() => _vm?.ShowClickWave()),
+            [HotkeyAction.WriteText] = () => _post(() => ink(ScreenInkCommand.WriteText)),
+            [HotkeyAction.CaptureText] = () => _post(() => _vm?.GrabText()),
+            [HotkeyAction.Snapshot] = () => _post(() => _vm?.TakeSnapshot()),
             [HotkeyAction.NextText] = () => PasteText(0),
             [HotkeyAction.StopMarkup] = () => _post(() => _vm?.StopMarkup()),
         };

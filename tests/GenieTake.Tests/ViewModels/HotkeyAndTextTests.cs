@@ -30,6 +30,17 @@ public sealed class HotkeyAndTextTests : IDisposable
     }
 
     [Fact]
+    public async Task The_ink_and_grab_hotkeys_go_to_the_hotkey_service_with_the_others()
+    {
+        var vm = await Vm.StartAsync(_data.Path);
+
+        new GenieTake.Mac.MacHotkeys(testMode: true, _ => { }, a => a()).Start(vm, _ => { });
+
+        HotkeyAction[] five = [HotkeyAction.Whiteboard, HotkeyAction.ClickWave, HotkeyAction.WriteText, HotkeyAction.CaptureText, HotkeyAction.Snapshot];
+        Assert.All(five, action => Assert.Equal(HotkeySettings.OffInTestMode, vm.Hotkeys.Single(r => r.Action == action).Status));
+    }
+
+    [Fact]
     public async Task Reset_all_puts_every_hotkey_back()
     {
         var vm = await Vm.StartAsync(_data.Path);
