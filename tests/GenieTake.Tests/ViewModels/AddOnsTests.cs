@@ -41,7 +41,6 @@ public sealed class AddOnsTests : IDisposable
     [Fact]
     public async Task The_first_run_chooser_downloads_what_was_ticked_with_what_it_needs_and_is_not_offered_again()
     {
-        Vm.SavedOnce(_data.Path);
         var addOns = NewAddOns();
         Assert.True(AddOnChooser.IsNeeded(_data.Path, addOns));
         var chooser = new AddOnChooser(addOns, _data.Path);
@@ -78,7 +77,6 @@ public sealed class AddOnsTests : IDisposable
     [Fact]
     public void Skipping_the_chooser_records_it_as_seen_and_abandoning_does_not()
     {
-        Vm.SavedOnce(_data.Path);
         new AddOnChooser(NewAddOns(), _data.Path).Abandon();
         Assert.True(AddOnChooser.IsNeeded(_data.Path, NewAddOns()));
 

@@ -62,7 +62,7 @@ public sealed class AddOnChooser : Observable
 		var loaded = AppPreferences.TryLoad(preferencesFolder);
 		// Not offered when the preferences cannot be read, when they already record the chooser,
 		// or when every add-on is installed.
-		return loaded.Ok && loaded.Value is { } preferences && !preferences.AddOnsChosen &&
+		return loaded.Ok && loaded.Value?.AddOnsChosen != true &&
 			addOns.Rows.Any(r => !r.IsInstalled);
 	}
 
@@ -270,7 +270,7 @@ public sealed class AddOnChooser : Observable
 			// Best-effort: the chooser being dismissed carries on even if the stamp cannot be written.
 			var loaded = AppPreferences.TryLoad(_folder);
 			// A load failure becomes a failed save, so both are logged the same way.
-			var saved = loaded.Ok ? (loaded.Value with { AddOnsChosen = true }).Save(_folder) : Result.Fail(loaded.Error);
+			var saved = loaded.Ok ? ((loaded.Value ?? new AppPreferences(null, false)) with { AddOnsChosen = true }).Save(_folder) : Result.Fail(loaded.Error);
 			if (!saved.Ok)
 				_addOns.Log("Add-on chooser not recorded as seen: " + saved.Error);
 		}
