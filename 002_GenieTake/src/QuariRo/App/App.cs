@@ -72,7 +72,7 @@ namespace GenieTake.App
 
         private bool Gated => !_options.TestPattern;
 
-        private static IPersona? NewPersona() => null;
+        private static IPersona? NewPersona() => new MacPersona();
 
         /// <summary>
         /// Before the Add-ons exist, or when they return no folder, DataFolder/AddOns/&lt;id&gt; is
