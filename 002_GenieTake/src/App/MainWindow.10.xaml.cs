@@ -26,6 +26,18 @@ namespace GenieTake.App
             _ => (short)v,
         };
 
+        private static string ShortTitle(string? name)
+        {
+            // Null, empty or whitespace-only titles give an empty name rather than null.
+            if (string.IsNullOrWhiteSpace(name))
+                return "";
+            name = name.Trim();
+            // Cuts to 16 characters, then drops trailing spaces the cut may expose: "Lower third
+            // and more" becomes "Lower third and", and "Breaking news headline" becomes "Breaking
+            // news he".
+            return name.Length > 16 ? name[..16].TrimEnd() : name;
+        }
+
         // Row of the overlay list: a check box that shows the overlay on the output feed, and its title.
         private static DataTemplate CreateOverlayItemTemplate() => CodeTemplate(() =>
         {
@@ -75,7 +87,7 @@ namespace GenieTake.App
         private sealed class ShowNameConverter : IValueConverter
         {
             public object Convert(object value, Type targetType, object parameter, string language)
-                => ShowName(value as string);
+                => ShortTitle(value as string);
 
             /// <summary>
             /// Only used on a OneWay binding, so no value is ever written back.
