@@ -245,10 +245,8 @@ public sealed partial class PhotoView : UserControl
         // If the file is already gone, the method returns here and the strip item stays.
         return;
       }
-      var file = await StorageFile.GetFileFromPathAsync(path);
-      await file.DeleteAsync();
     }
-    // Items without a path are only removed from the strip.
+    // Photo.Delete deletes the file for good; items without a path are only removed from the strip.
     Photo?.Delete(item);
   }
 
