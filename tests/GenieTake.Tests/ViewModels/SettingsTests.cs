@@ -26,7 +26,7 @@ public sealed class SettingsTests : IDisposable
     [InlineData(new[] { "--verbose" }, "Unknown or incomplete argument: --verbose")]
     [InlineData(new[] { "--test-pattern", "--data-dir" }, "Unknown or incomplete argument: --data-dir")]
     [InlineData(new[] { "--section-name", "x" }, "--section-name is for test runs only (with --test-pattern): a real run makes its own random Output Feed name.")]
-    [InlineData(new[] { "--test-pattern", "--section-name", "x" }, "--section-name must be ")]
+    [InlineData(new[] { "--test-pattern", "--section-name", "x" }, "--section-name must be " + OutputFeedName.Prefix + " followed by 32 lowercase hex characters.")]
     public void A_bad_command_line_is_refused_with_the_reason(string[] args, string reason)
     {
         var parsed = AppOptions.Parse(args, "/default");

@@ -46,7 +46,7 @@ public sealed record AppOptions(
                 "a real run makes its own random Output Feed name.");
         if (sectionName is not null && !OutputFeedName.IsValid(sectionName))
             return Result<AppOptions>.Fail(
-                "--section-name must be Lumicast.OutputFeed. followed by 32 lowercase hex characters.");
+                $"--section-name must be {OutputFeedName.Prefix} followed by 32 lowercase hex characters.");
         // A test run without an explicit folder gets its own throwaway one: a random
         // 8-char-hex folder under the temp dir, so it stays out of the real data folder
         // and apart from other test runs.
