@@ -162,8 +162,7 @@ public sealed partial class MainWindow : Window
             GateAction.ManageDevices => "Manage devices",
             _ => "",
         };
-        // For Retry there is no separate action, so only the Check again button shows and takes
-        // focus.
+        // With no action (None), only the Check again button shows and takes focus.
         AccessActionButton.Visibility = action == GateAction.None ? Visibility.Collapsed : Visibility.Visible;
         (action == GateAction.None ? (UIElement)RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
     }
@@ -237,7 +236,7 @@ public sealed partial class MainWindow : Window
         {
             case nameof(MainViewModel.IndicatorAnnouncement):
                 // Raises a live region event so screen readers announce the new indicator text.
-                // (Uno gives a Grid no peer, and a throw here would stop the view model's other notices.)
+                // Uno gives a Grid no peer, and then there is nothing to raise it on.
                 FrameworkElementAutomationPeer.CreatePeerForElement(Indicator)
                     ?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
                 break;

@@ -65,8 +65,7 @@ namespace GenieTake.App
                 Glyph = "\uE73E",
                 FontSize = 14d,
             };
-            // The icon has no Grid.SetColumn, so it stays in column 0. These paths are strings,
-            // not nameof, so renaming the property must be mirrored by hand.
+            // The icon has no Grid.SetColumn, so it stays in column 0.
             selectedIcon.SetBinding(UIElement.VisibilityProperty, ClipBinding(nameof(ClipItemViewModel.IsSelected), GuestVisibility));
             root.Children.Add(selectedIcon);
 
