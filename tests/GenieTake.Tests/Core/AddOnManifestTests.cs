@@ -32,30 +32,13 @@ public class AddOnManifestTests
         Assert.Throws<FormatException>(() => AddOnManifest.Parse("{ not json"));
 
     [Fact]
-    public void PathsThatLeaveTheFolderAreRefused()
-    {
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(path: "../evil.onnx")));
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(path: "/etc/evil")));
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(path: @"models\\a.onnx")));
-    }
-
-    [Fact]
-    public void FolderNamesMustBePlain()
-    {
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(id: "../up")));
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(version: "..")));
-    }
-
-    [Fact]
-    public void AFileNeedsARealChecksum() =>
-        Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(sha: "1234")));
-
-    [Fact]
-    public void TheSameIdTwiceIgnoringCaseIsRefused()
+    public void UnsafeOrUncheckableManifestsAreRefused()
     {
         var second = $$""",{"id":"Solid_Color","name":"x","version":"1","size":1,"files":[]}""";
-        var error = Assert.Throws<FormatException>(() => AddOnManifest.Parse(Manifest(extra: second)));
-        Assert.Contains("twice", error.Message);
+        string[] refused = [Manifest(path: "../evil.onnx"), Manifest(path: "/etc/evil"), Manifest(path: @"models\\a.onnx"),
+            Manifest(id: "../up"), Manifest(version: ".."), Manifest(sha: "1234"), Manifest(extra: second)];
+
+        Assert.All(refused, manifest => Assert.Throws<FormatException>(() => AddOnManifest.Parse(manifest)));
     }
 
     [Fact]

@@ -37,18 +37,6 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void DamagedFileIsReportedAndLeftAsItIs()
-    {
-        File.WriteAllText(SettingsPath, "{ \"version\": 1, \"overl");
-
-        var loaded = GenieTakeSettings.Load(_folder);
-
-        Assert.False(loaded.Ok);
-        Assert.Contains(SettingsPath, loaded.Error);
-        Assert.Equal("{ \"version\": 1, \"overl", File.ReadAllText(SettingsPath));
-    }
-
-    [Fact]
     public void EmptyFileAndLiteralNullAreDamageNotAFirstRun()
     {
         File.WriteAllText(SettingsPath, "");

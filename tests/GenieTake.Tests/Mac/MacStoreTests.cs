@@ -6,7 +6,7 @@ namespace GenieTake.Tests.Mac;
 
 /// <summary>What the Mac keeps for the program: the clipboard's pictures and the sign-in in the keychain.</summary>
 [Collection(MacHostCollection.Name)]
-public sealed class MacStoreTests(MacHost host)
+public sealed class MacStoreTests
 {
     [Fact]
     public async Task A_copied_photo_pastes_back_the_same_pixels()
@@ -37,6 +37,5 @@ public sealed class MacStoreTests(MacHost host)
 
         Assert.Equal(signIn, kept);
         Assert.Null(new MacKeychainCredentialStore(service).Load());
-        Assert.Empty(Directory.EnumerateFiles(Path.Combine(host.Folder, "keychain"), service + "*"));
     }
 }

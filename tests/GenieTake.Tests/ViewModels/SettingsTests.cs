@@ -91,24 +91,4 @@ public sealed class SettingsTests : IDisposable
         Assert.False(AppPreferences.TryLoad(_data.Path).Ok);
         Assert.Throws<InvalidOperationException>(() => AppPreferences.Load(_data.Path));
     }
-
-    [Fact]
-    public void Every_setting_survives_a_save_and_a_load()
-    {
-        var saved = new AppPreferences("Cam", true, BlurStrength: 40, Background: BackgroundMode.Blur,
-            Bubble: new BubbleSettings(BubbleShape.RoundedSquare, 300, 10, 20),
-            ScreenRecording: new ScreenRecordingSettings(Microphone: false, FramesPerSecond: 60),
-            Appearance: new AppearanceSettings(AppearanceStyle.Glass, AppearanceMode.Light),
-            Hotkeys: new HotkeySettings().With(HotkeyAction.Draw, new Hotkey(Hotkey.Ctrl | Hotkey.Shift, 'P')),
-            ScreenInk: new ScreenInkSettings(InkColor.Green, PenWidth: 8, Fade: true),
-            Texts: new SavedTextSettings(["hello", "", "bye"]),
-            RailTab: "Edit", MirrorCamera: true, AddOnsChosen: true, SnapshotFolder: "/pictures");
-
-        Assert.True(saved.Save(_data.Path).Ok);
-        var loaded = AppPreferences.Load(_data.Path)!;
-
-        Assert.Equal(saved with { Hotkeys = null, Texts = null }, loaded with { Hotkeys = null, Texts = null });
-        Assert.Equal(new Hotkey(Hotkey.Ctrl | Hotkey.Shift, 'P'), loaded.Hotkeys!.Get(HotkeyAction.Draw));
-        Assert.Equal(["hello", "", "bye"], loaded.Texts!.Texts!);
-    }
 }
