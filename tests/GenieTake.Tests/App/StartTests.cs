@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
+using GenieTake.App.ViewModels;
 
 namespace GenieTake.Tests.App;
 
@@ -13,9 +15,24 @@ namespace GenieTake.Tests.App;
 public sealed class StartTests
 {
     [Fact]
-    public async Task The_program_starts_its_engine_on_the_test_pattern()
+    public async Task The_program_starts_its_engine_on_the_test_pattern() =>
+        await RunUntilAsync(["--test-pattern"], "Engine started: live source Synthetic test pattern");
+
+    [Fact]
+    public async Task A_plain_start_keeps_the_gate_closed_and_the_engine_off()
+    {
+        // Add-ons already chosen, so no chooser waits; the start decides on the engine right after it logs the access it found.
+        var log = await RunUntilAsync([], "Access at start: .*\n", new AppPreferences(null, false, AddOnsChosen: true));
+
+        Assert.Contains("Access at start: Denied", log);
+        Assert.DoesNotContain("Engine started", log);
+    }
+
+    /// <summary>Runs the program over a data folder with <paramref name="saved"/> until its log matches <paramref name="until"/>; the log then.</summary>
+    private static async Task<string> RunUntilAsync(string[] arguments, string until, AppPreferences? saved = null)
     {
         var data = Directory.CreateTempSubdirectory("genietake-start-").FullName;
+        Assert.True(saved?.Save(data).Ok ?? true);
         var log = Path.Combine(data, "logs", "app.log");
         var output = new StringBuilder();
         using var xvfb = Start("Xvfb", ["-displayfd", "1", "-screen", "0", "1280x800x24", "-nolisten", "tcp"]);
@@ -23,21 +40,25 @@ public sealed class StartTests
         try
         {
             var display = await xvfb.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20));
-            app = Start("dotnet", [Program, "--test-pattern", "--data-dir", data],
-                new() { ["DISPLAY"] = ":" + display, ["UNO_IM_MODULE"] = "none", ["LIBGL_DRIVERS_PATH"] = "/nonexistent" });
+            app = Start("dotnet", [Program, .. arguments, "--data-dir", data], new()
+            {
+                ["DISPLAY"] = ":" + display, ["UNO_IM_MODULE"] = "none", ["LIBGL_DRIVERS_PATH"] = "/nonexistent",
+                ["GENIETAKE_KEYCHAIN_DIR"] = Path.Combine(data, "keychain"),
+            });
             app.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             app.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             app.BeginOutputReadLine();
             app.BeginErrorReadLine();
 
             var clock = Stopwatch.StartNew();
-            while (!(File.Exists(log) && File.ReadAllText(log).Contains("Engine started: live source Synthetic test pattern")))
+            while (!(File.Exists(log) && Regex.IsMatch(File.ReadAllText(log), until)))
             {
                 lock (output)
                     Assert.True(clock.Elapsed < TimeSpan.FromSeconds(90) && !app.HasExited,
-                        $"No engine start in {log}. The program wrote:\n{output}");
+                        $"No \"{until}\" in {log}. The program wrote:\n{output}");
                 await Task.Delay(250);
             }
+            return File.ReadAllText(log);
         }
         finally
         {

@@ -85,20 +85,6 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_entitlement_refusal_shows_the_no_access_gate()
-    {
-        var (_, signIn) = await SignedInAsync();
-        var access = NewAccess(signIn);
-
-        Assert.False(await access.CheckAtStartAsync());
-
-        Assert.Equal(GateAction.Subscribe, access.GateAction);
-        Assert.Equal("Your access to GenieTake has ended", access.GateTitle);
-        Assert.Equal(_address + "/account", access.GateLink);
-        Assert.True(signIn.SignedIn);
-    }
-
-    [Fact]
     public async Task Signing_out_forgets_the_sign_in_and_the_gate_asks_to_sign_in()
     {
         var (account, signIn) = await SignedInAsync();

@@ -27,6 +27,23 @@ public sealed class AccessTests : IDisposable
     }
 
     [Fact]
+    public async Task A_refused_entitlement_keeps_the_engine_off_and_shows_the_subscribe_gate()
+    {
+        var (access, server) = Gate((HttpStatusCode.Forbidden, """{"error":"no_access"}"""));
+
+        Assert.False(await access.CheckAtStartAsync());
+
+        Assert.False(Access.EngineMayStart(gated: true, access.Granted));
+        Assert.Equal(GateAction.Subscribe, access.GateAction);
+        Assert.Equal("Your access to GenieTake has ended", access.GateTitle);
+        Assert.Equal(AccountPage, access.GateLink);
+        var asked = Assert.Single(server.Asked);
+        Assert.Equal("http://account.test/api/app/entitlement", asked.RequestUri!.ToString());
+        Assert.Equal("Bearer cached", asked.Headers.Authorization!.ToString());
+        Assert.True(File.Exists(_data[Access.FileName]));
+    }
+
+    [Fact]
     public async Task A_removed_device_is_signed_out_and_asked_to_sign_in()
     {
         var (access, _) = Gate((HttpStatusCode.Forbidden, """{"error":"device_removed"}"""));
