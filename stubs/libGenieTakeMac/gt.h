@@ -42,6 +42,9 @@ void gt_clip_foreign(void);
 /* ---- X display (x11.c) ---- */
 /* Takes ownership of the X CLIPBOARD selection when a display is reachable. */
 void gt_x_own_clipboard(void);
+/* Shows (or brings up to date) the menu bar item's window: title, then count entries; command 0 shows
+ * an entry greyed. A click on an entry calls chosen(command) from the event thread. count 0 removes it. */
+void gt_x_menubar(const char *title, int count, const char *const *texts, const int *commands, void (*chosen)(int));
 
 /* ---- pictures (media.c) ---- */
 /* Nearest-neighbour scale of 32-bit pixels. */

@@ -8,7 +8,8 @@
  *   input and photo groups (x11.c also serves it to other X clients);
  * - keychain: one file per item under $GENIETAKE_KEYCHAIN_DIR, else
  *   $HOME/.local/share/GenieTake/keychain (mode 0600), with the Keychain's status codes;
- * - login item: not available; menu bar and quit hook: kept for later calls;
+ * - login item: not available; menu bar item: a small X window of its own (x11.c) whose entries call
+ *   the program's command callback, and Quit its quit hook;
  * - microphones: none; text recognition: finds no text.
  */
 #include "gt.h"
@@ -409,7 +410,20 @@ GT_API int gt_system_launched_at_login(void) { return 0; }
 
 static char *dup_or_null(const char *s) { return s ? strdup(s) : NULL; }
 
-/* The menu bar item's state, kept; this host has no menu bar to show it in. */
+/* An entry chosen in the menu bar item's window (x11.c, from its event thread). Quit ends the program as
+ * the Mac's Quit does, through the quit hook; the other entries go to the program's command callback. */
+static void menubar_chosen(int command)
+{
+    void (*on_command)(int) = menubar_command;
+    if (command == 3 && quit_hook) {
+        if (!quitting) quit_hook(0);
+    } else if (on_command) {
+        on_command(command);
+    }
+}
+
+/* The menu bar item: kept, and shown as a small X window (x11.c) whose entries are Show, Switch (greyed
+ * when it cannot be chosen), the draw and update items when given, and Quit. */
 GT_API void gt_system_menubar_show(int indicator, const char *tooltip, const char *switch_text, int can_switch,
                                    const char *draw, const char *update, void (*on_command)(int))
 {
@@ -425,12 +439,19 @@ GT_API void gt_system_menubar_show(int indicator, const char *tooltip, const cha
     menubar.draw = dup_or_null(draw);
     menubar.update = dup_or_null(update);
     menubar_command = on_command;
+    const char *texts[5] = {"Show GenieTake", menubar.switch_text};
+    int commands[5] = {1, can_switch ? 2 : 0}, n = 2;
+    if (menubar.draw) texts[n] = menubar.draw, commands[n++] = 4;
+    if (menubar.update) texts[n] = menubar.update, commands[n++] = 5;
+    texts[n] = "Quit GenieTake", commands[n++] = 3;
+    gt_x_menubar(menubar.tooltip, n, texts, commands, menubar_chosen);
 }
 
 GT_API void gt_system_menubar_remove(void)
 {
     menubar.shown = 0;
     menubar_command = NULL;
+    gt_x_menubar(NULL, 0, NULL, NULL, NULL);
 }
 
 /* SMAppService status 3: NotFound (there are no login items here). */

@@ -225,7 +225,16 @@ static panel *panel_by_window(Window w)
     return NULL;
 }
 
-static int is_ours(Window w) { return w == owner || w == menu.win || panel_by_window(w) != NULL; }
+static struct {
+    Window win;
+    int open, count, width, line;
+    char *title; /* Latin-1, as are the entries */
+    char **texts;
+    int *commands; /* 0: greyed */
+    void (*chosen)(int command);
+} bar;
+
+static int is_ours(Window w) { return w == owner || w == menu.win || w == bar.win || panel_by_window(w) != NULL; }
 
 static int catches(const panel *p) { return p->mouse != MOUSE_THROUGH && p->mouse != MOUSE_WHERE_DRAWN; }
 
@@ -245,6 +254,7 @@ static void restack(void)
         XRaiseWindow(dpy, order[i]->win);
         if (catches(order[i])) XRaiseWindow(dpy, order[i]->catcher);
     }
+    if (bar.win) XRaiseWindow(dpy, bar.win);
     if (menu.win) XRaiseWindow(dpy, menu.win);
 }
 
@@ -265,16 +275,18 @@ static Pixmap alpha_mask(panel *p)
     return mask;
 }
 
-/* The shapes: without a compositing manager only drawn pixels are shown; input by mouse mode. */
+/* The shapes: without a compositing manager only drawn pixels are shown; input by mouse mode. As on
+ * the Mac, a panel that catches the mouse lets clicks through where its pixels are fully transparent. */
 static void panel_shape(panel *p)
 {
     if (!have_shape) return;
     Pixmap mask = None;
     int composited = XGetSelectionOwner(dpy, a_cm) != None;
-    if (!composited || p->mouse == MOUSE_WHERE_DRAWN) mask = alpha_mask(p);
+    if (!composited || p->mouse != MOUSE_THROUGH) mask = alpha_mask(p);
     XShapeCombineMask(dpy, p->win, ShapeBounding, 0, 0, composited ? None : mask, ShapeSet);
     if (p->mouse == MOUSE_WHERE_DRAWN && mask != None) XShapeCombineMask(dpy, p->win, ShapeInput, 0, 0, mask, ShapeSet);
     else XShapeCombineRectangles(dpy, p->win, ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
+    XShapeCombineMask(dpy, p->catcher, ShapeInput, 0, 0, catches(p) ? mask : None, ShapeSet);
     if (mask != None) XFreePixmap(dpy, mask);
 }
 
@@ -870,6 +882,78 @@ static int menu_item_at(int x, int y)
     return -1;
 }
 
+/* ---------------------------------------------------------------- menu bar item */
+
+/* The item: a small window at the top right showing its title; a click on the title opens (or
+ * closes) its entries below it, a click on an entry chooses it. */
+static void draw_bar(void)
+{
+    GC gc = DefaultGC(dpy, screen);
+    int rows = bar.open ? bar.count + 1 : 1;
+    XSetForeground(dpy, gc, 0xE8E8E8);
+    XFillRectangle(dpy, bar.win, gc, 0, 0, (unsigned)bar.width, (unsigned)bar.line);
+    XSetForeground(dpy, gc, WhitePixel(dpy, screen));
+    XFillRectangle(dpy, bar.win, gc, 0, bar.line, (unsigned)bar.width, (unsigned)(bar.line * (rows - 1)));
+    XSetFont(dpy, gc, menu.font->fid);
+    for (int i = 0; i < rows; i++) {
+        char *text = i == 0 ? bar.title : bar.texts[i - 1];
+        XSetForeground(dpy, gc, i > 0 && !bar.commands[i - 1] ? 0x909090 : BlackPixel(dpy, screen));
+        XDrawString(dpy, bar.win, gc, i == 0 ? 8 : 16, bar.line * i + 4 + menu.font->ascent, text, (int)strlen(text));
+    }
+    XSetForeground(dpy, gc, BlackPixel(dpy, screen));
+    XDrawRectangle(dpy, bar.win, gc, 0, 0, (unsigned)bar.width - 1, (unsigned)(bar.line * rows) - 1);
+}
+
+static void place_bar(void)
+{
+    int rows = bar.open ? bar.count + 1 : 1;
+    XMoveResizeWindow(dpy, bar.win, root_w - bar.width - 4, 4, (unsigned)bar.width, (unsigned)(bar.line * rows));
+    XRaiseWindow(dpy, bar.win);
+    draw_bar();
+}
+
+void gt_x_menubar(const char *title, int count, const char *const *texts, const int *commands, void (*chosen)(int))
+{
+    if (xbegin() && !menu.font) menu.font = XLoadQueryFont(dpy, "fixed");
+    if (dpy && !lost && menu.font) {
+        free(bar.title);
+        for (int i = 0; i < bar.count; i++) free(bar.texts[i]);
+        free(bar.texts);
+        free(bar.commands);
+        bar.count = 0;
+        bar.title = latin1(title ? title : "");
+        bar.texts = calloc((size_t)count + 1, sizeof(char *));
+        bar.commands = calloc((size_t)count + 1, sizeof(int));
+        if (count < 1 || !bar.title || !bar.texts || !bar.commands) {
+            if (bar.win) XDestroyWindow(dpy, bar.win);
+            bar.win = None;
+            bar.open = 0;
+        } else {
+            bar.chosen = chosen;
+            bar.line = menu.font->ascent + menu.font->descent + 8;
+            bar.width = XTextWidth(menu.font, bar.title, (int)strlen(bar.title)) + 16;
+            for (int i = 0; i < count; i++) {
+                bar.texts[i] = latin1(texts[i] ? texts[i] : "");
+                bar.commands[i] = commands[i];
+                int w = bar.texts[i] ? XTextWidth(menu.font, bar.texts[i], (int)strlen(bar.texts[i])) + 32 : 0;
+                if (w > bar.width) bar.width = w;
+                bar.count += bar.texts[i] != NULL;
+            }
+            if (!bar.win) {
+                XSetWindowAttributes wa = {.override_redirect = True, .background_pixel = WhitePixel(dpy, screen),
+                                           .event_mask = ExposureMask | ButtonPressMask};
+                bar.win = XCreateWindow(dpy, root, 0, 0, 1, 1, 0, CopyFromParent, InputOutput, CopyFromParent,
+                                        CWOverrideRedirect | CWBackPixel | CWEventMask, &wa);
+                XStoreName(dpy, bar.win, "GenieTake menu bar item");
+                XMapWindow(dpy, bar.win);
+            }
+            place_bar();
+        }
+        XFlush(dpy);
+    }
+    xend();
+}
+
 /* ---------------------------------------------------------------- hotkeys */
 
 typedef struct {
@@ -1008,7 +1092,7 @@ typedef struct {
     int panel, kind, code;
     double x, y, sx, sy, delta;
     uint64_t flags;
-    void (*hotkey)(int);
+    void (*call)(int); /* a hotkey's callback with its id, or the menu bar's with a command, in panel */
 } outgoing;
 
 static void *event_thread(void *arg)
@@ -1030,9 +1114,21 @@ static void *event_thread(void *arg)
             case Expose:
                 if (p && ev.xexpose.count == 0) panel_paint(p);
                 else if (ev.xany.window == menu.win && menu.win && ev.xexpose.count == 0) draw_menu();
+                else if (ev.xany.window == bar.win && bar.win && ev.xexpose.count == 0) draw_bar();
                 break;
             case ButtonPress:
             case ButtonRelease:
+                if (bar.win && ev.xany.window == bar.win) {
+                    int row = ev.xbutton.y / bar.line;
+                    if (ev.type != ButtonPress || ev.xbutton.button != Button1) break;
+                    if (row == 0) bar.open = !bar.open;
+                    else if (row <= bar.count && bar.commands[row - 1]) {
+                        if (bar.chosen) out[n++] = (outgoing){.panel = bar.commands[row - 1], .call = bar.chosen};
+                        bar.open = 0;
+                    }
+                    place_bar();
+                    break;
+                }
                 if (menu.win && ev.xany.window == menu.win) {
                     int inside = ev.xbutton.x >= 0 && ev.xbutton.y >= 0 && ev.xbutton.x < menu.width && ev.xbutton.y < menu.height;
                     int item = menu_item_at(ev.xbutton.x, ev.xbutton.y);
@@ -1047,7 +1143,7 @@ static void *event_thread(void *arg)
                 if (ev.xbutton.button == Button1) o.kind = ev.type == ButtonPress ? EV_LEFT_DOWN : EV_LEFT_UP;
                 else if (ev.xbutton.button == Button3) o.kind = ev.type == ButtonPress ? EV_RIGHT_DOWN : EV_RIGHT_UP;
                 else if ((ev.xbutton.button == Button4 || ev.xbutton.button == Button5) && ev.type == ButtonPress)
-                    o.kind = EV_WHEEL, o.delta = ev.xbutton.button == Button4 ? 1 : -1;
+                    o.kind = EV_WHEEL, o.delta = ev.xbutton.button == Button4 ? 120 : -120; /* a notch, as the program counts it */
                 if (o.kind) out[n++] = o;
                 break;
             case MotionNotify:
@@ -1068,7 +1164,7 @@ static void *event_thread(void *arg)
                     unsigned state = ev.xkey.state & ~(LockMask | Mod2Mask) & (ShiftMask | ControlMask | Mod1Mask | Mod4Mask);
                     for (int i = 0; i < hotkey_count; i++)
                         if (hotkeys[i].code == ev.xkey.keycode && hotkeys[i].mods == state && hotkeys[i].on_pressed)
-                            out[n++] = (outgoing){.panel = hotkeys[i].id, .hotkey = hotkeys[i].on_pressed};
+                            out[n++] = (outgoing){.panel = hotkeys[i].id, .call = hotkeys[i].on_pressed};
                 } else {
                     char text[8];
                     KeySym sym = 0;
@@ -1104,7 +1200,7 @@ static void *event_thread(void *arg)
         deliver = on_panel_event;
         xend();
         for (int i = 0; i < n; i++) {
-            if (out[i].hotkey) out[i].hotkey(out[i].panel);
+            if (out[i].call) out[i].call(out[i].panel);
             else if (deliver)
                 deliver(out[i].panel, out[i].kind, out[i].x, out[i].y, out[i].sx, out[i].sy, out[i].flags, out[i].delta, out[i].code);
         }
@@ -1133,6 +1229,7 @@ GT_API void gt_system_window_show(void)
     Window w;
     if (xbegin() && (w = app_window()) != None) {
         XMapRaised(dpy, w);
+        if (bar.win) XRaiseWindow(dpy, bar.win); /* the menu bar stays above */
         XFlush(dpy);
     }
     xend();
