@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
 using GenieTake.Mac;
+using GenieTake.Tests.ViewModels;
 
 namespace GenieTake.Tests.Mac;
 
@@ -58,19 +60,26 @@ public sealed class MacVideoTests(MacHost host)
     }
 
     [Fact]
-    public async Task Shrinking_a_video_writes_it_at_the_chosen_resolution()
+    public async Task Shrinking_a_video_at_480p_from_the_shrink_card_writes_a_smaller_copy_at_that_resolution()
     {
-        var source = Path.Combine(host.Folder, "big.y4m");
+        var data = Path.Combine(host.Folder, $"data-{Guid.NewGuid():N}");
+        var source = Path.Combine(host.Folder, "big.mp4");
         Y4m.Write(source, 960, 540, 10, 5, (f, x, y) => (byte)(16 + (x + y + f) % 200));
-        var output = Path.Combine(host.Folder, "big-small.mp4");
+        var vm = new MainViewModel(new IdleEngine(), new Startup(), data, TimeProvider.System, a => a())
+        {
+            VideoShrinker = new MacVideoShrinker(),
+        };
+        vm.ShrinkResolutionIndex = (int)ShrinkResolution.P480;
 
-        await new MacVideoShrinker().ShrinkAsync(source, output, new ShrinkOptions(ShrinkResolution.P480, ShrinkQuality.Medium),
-            new Reports(), CancellationToken.None);
+        Assert.True(vm.ShrinkVideo(source));
+        for (var waited = Stopwatch.StartNew(); vm.Shrinking && waited.Elapsed < TimeSpan.FromSeconds(60);)
+            await Task.Delay(50);
 
-        var video = Y4m.Read(output);
+        Assert.NotNull(vm.ShrunkFile);
+        var video = Y4m.Read(vm.ShrunkFile);
         var expected = VideoShrink.Size(960, 540, ShrinkResolution.P480);
         Assert.Equal((expected.Width, expected.Height, 5), (video.Width, video.Height, video.Frames.Count));
-        Assert.Equal(480, video.Height);
+        Assert.True(new FileInfo(vm.ShrunkFile).Length < new FileInfo(source).Length, vm.ShrinkStatus);
     }
 
     [Fact]
