@@ -7,8 +7,9 @@
  * with a message the callers show. Sound is neither read nor written.
  * - clips: gt_encode_* (NV12 in) and gt_decode_* (1920x1080 NV12 out);
  * - the edit plan (EditPlan JSON: base pieces, layer lanes; sound lanes are ignored) composed per
- *   frame for the player (BGRA pictures to a callback on its own thread), the export and the blur
- *   (NV12 frames to the caller's callback, which may change them, then written);
+ *   frame for the player (BGRA pictures to a callback on its own thread), the export (at the size
+ *   asked for; bit rates mean nothing uncompressed, so only a smaller size makes a smaller copy) and
+ *   the blur (NV12 frames to the caller's callback, which may change them, then written);
  * - probe and thumbnail (PNG), JPEG for screen pictures (libjpeg).
  */
 #include "gt.h"

@@ -4,8 +4,11 @@
  * A stand-in for the macOS host bridge, for running and testing on Linux/X11. It opens its own
  * connection to the X display ($DISPLAY) and does there what the host does on the Mac desktop:
  * - floating panels: override-redirect windows showing the BGRA pixels the program sets, stacked by
- *   level; mouse modes through / catch / where drawn (Shape extension); mouse, wheel and key events,
- *   context menus and screen changes go back through the gt_windowing_start callback;
+ *   level; mouse modes through / catch (not where fully transparent, as on the Mac) / where drawn
+ *   (Shape extension); mouse, wheel (120 a notch) and key events, context menus and screen changes go
+ *   back through the gt_windowing_start callback;
+ * - the menu bar item: a small window at the top right showing its title; a click opens its entries,
+ *   and a chosen entry goes to host.c's callback;
  * - one display (the root window, id 1) and the top-level windows (by XID): list, frames, grabs,
  *   thumbnails, a picture stream, and screen recording into a YUV4MPEG2 file (media.c);
  * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest), the CLIPBOARD
