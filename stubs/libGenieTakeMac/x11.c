@@ -11,9 +11,10 @@
  *   and a chosen entry goes to host.c's callback;
  * - one display (the root window, id 1) and the top-level windows (by XID): list, frames, grabs,
  *   thumbnails, a picture stream, and screen recording into a YUV4MPEG2 file (media.c);
- * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest), the CLIPBOARD
- *   selection served from the in-process clipboard (host.c), the program's own main window found by
- *   its process id (_NET_WM_PID, else the X-Resource extension) to hide, show and measure it.
+ * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest; a hotkey's grab let go
+ *   first), the CLIPBOARD selection served from the in-process clipboard (host.c), the program's own
+ *   main window found by its process id (_NET_WM_PID, else the X-Resource extension) to hide, show and
+ *   measure it.
  * With no display reachable (or once it has gone away) every call fails the way its callers read a
  * failure (0, NULL, empty).
  * One recursive lock guards the connection; callbacks run without it, from the event thread.
@@ -1021,13 +1022,15 @@ GT_API int gt_input_hotkey_unregister(int id)
     return result;
 }
 
-/* Ctrl+V to whatever has the keyboard: 1 sent. */
+/* Ctrl+V to whatever has the keyboard: 1 sent. A hotkey's key grab holds the keyboard until its key
+ * is let go, which may be after its modifiers: it is let go of first, or Ctrl+V would come back here. */
 GT_API int gt_input_send_paste(void)
 {
     int sent = 0;
     if (xbegin() && have_xtest) {
         KeyCode control = XKeysymToKeycode(dpy, XK_Control_L), v = XKeysymToKeycode(dpy, XK_v);
         if (control && v) {
+            XUngrabKeyboard(dpy, CurrentTime);
             XTestFakeKeyEvent(dpy, control, True, CurrentTime);
             XTestFakeKeyEvent(dpy, v, True, CurrentTime);
             XTestFakeKeyEvent(dpy, v, False, CurrentTime);
