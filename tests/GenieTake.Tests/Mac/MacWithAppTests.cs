@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using GenieTake.App;
 using GenieTake.Mac;
 using SkiaSharp;
@@ -92,4 +94,56 @@ public sealed class MacWithAppTests
         Assert.False(again.Ok);
         Assert.Contains("already used by another app", again.Error);
     }
+
+    [Fact]
+    public async Task Each_saved_text_pasted_by_its_hotkey_reaches_the_focused_window()
+    {
+        // Another X client's window under the pointer has the keyboard; xev says what reaches it.
+        using var target = Process.Start(new ProcessStartInfo("stdbuf", "-oL xev -event keyboard -event structure -geometry 1280x800+0+0")
+            { RedirectStandardOutput = true })!;
+        SemaphoreSlim mapped = new(0), pasted = new(0);
+        var kind = "";
+        target.OutputDataReceived += (_, line) =>
+        {
+            if (line.Data is not { } text) return;
+            if (!text.StartsWith(' ')) kind = text;
+            if (text.StartsWith("MapNotify")) mapped.Release();
+            if (kind.StartsWith("KeyPress") && text.Contains("state 0x4, keycode") && text.Contains("(keysym 0x76, v)")) pasted.Release();
+        };
+        target.BeginOutputReadLine();
+        var paster = new MacTextPaster(_ => { }, _ => { });
+        // Ctrl+Alt+N, the Next text hotkey, pastes as MacHotkeys does.
+        using var hotkey = GlobalHotkey.Register(2 | 1, 'N', () => paster.Paste("saved")).Value!;
+        var x = XOpenDisplay(null);
+        try
+        {
+            Assert.True(await mapped.WaitAsync(TimeSpan.FromSeconds(10)));
+            XSetInputFocus(x, 1, 1, 0); // PointerRoot
+            XTestFakeMotionEvent(x, -1, 640, 400, 0);
+            uint ctrl = XKeysymToKeycode(x, 0xffe3), alt = XKeysymToKeycode(x, 0xffe9), n = XKeysymToKeycode(x, 'n');
+            for (var i = 0; i < 2; i++)
+            {
+                // The modifiers are let go before N, whose grab still holds the keyboard when the paste goes.
+                foreach (var (key, down) in new[] { (ctrl, true), (alt, true), (n, true), (ctrl, false), (alt, false) })
+                    XTestFakeKeyEvent(x, key, down, 0);
+                XFlush(x);
+                Assert.True(await pasted.WaitAsync(TimeSpan.FromSeconds(10)), $"paste {i + 1} did not reach the window");
+                XTestFakeKeyEvent(x, n, false, 0);
+                XFlush(x);
+            }
+        }
+        finally
+        {
+            XCloseDisplay(x);
+            target.Kill();
+        }
+    }
+
+    [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
+    [DllImport("libX11.so.6")] private static extern int XFlush(nint display);
+    [DllImport("libX11.so.6")] private static extern int XSetInputFocus(nint display, nuint focus, int revertTo, nuint time);
+    [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(nint display, nuint keysym);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(nint display, uint keycode, bool down, nuint delay);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(nint display, int screen, int x, int y, nuint delay);
 }
