@@ -4,7 +4,7 @@
  * A stand-in for the macOS host bridge, for running and testing on Linux/X11. It opens its own
  * connection to the X display ($DISPLAY) and does there what the host does on the Mac desktop:
  * - floating panels: override-redirect windows showing the BGRA pixels the program sets, stacked by
- *   level; mouse modes through / catch (not where fully transparent, as on the Mac) / where drawn
+ *   level above the program's main window; mouse modes through / catch (not where fully transparent, as on the Mac) / where drawn
  *   (Shape extension); mouse, wheel (120 a notch) and key events, context menus and screen changes go
  *   back through the gt_windowing_start callback;
  * - the menu bar item: a small window at the top right showing its title; a click opens its entries,
@@ -143,7 +143,7 @@ static Display *xbegin(void)
     a_cm = XInternAtom(dpy, cm, False);
     XSetWindowAttributes wa = {.override_redirect = True, .event_mask = PropertyChangeMask};
     owner = XCreateWindow(dpy, root, -10, -10, 1, 1, 0, CopyFromParent, InputOnly, CopyFromParent, CWOverrideRedirect | CWEventMask, &wa);
-    XSelectInput(dpy, root, StructureNotifyMask);
+    XSelectInput(dpy, root, StructureNotifyMask | SubstructureNotifyMask);
     XFlush(dpy);
     pthread_t thread;
     pthread_attr_t attr;
@@ -1190,7 +1190,8 @@ static void *event_thread(void *arg)
                 if (ev.xconfigure.window == root && (ev.xconfigure.width != root_w || ev.xconfigure.height != root_h)) {
                     root_w = ev.xconfigure.width, root_h = ev.xconfigure.height;
                     out[n++] = (outgoing){.panel = 0, .kind = EV_SCREENS_CHANGED};
-                }
+                } else if (ev.xconfigure.window != root && !is_ours(ev.xconfigure.window) && window_pid(ev.xconfigure.window) == getpid())
+                    restack(); /* the main window moved or came forward: the panels stay above it, as on the Mac */
                 break;
             case SelectionRequest:
                 serve_selection(&ev.xselectionrequest);
