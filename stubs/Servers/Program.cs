@@ -11,15 +11,14 @@ var names = args.TakeWhile(a => !a.StartsWith('-')).ToList();
 var options = args.Skip(names.Count).ToArray();
 if (names.Count == 0 || names.Except(StandIns.Names.Append("models")).Any())
 {
-    Console.Error.WriteLine($"usage: Servers ({string.Join('|', StandIns.Names)})... [--urls URL] [--email E] [--folder F] | models [FOLDER MANIFEST PHOTO]");
+    Console.Error.WriteLine($"usage: Servers ({string.Join('|', StandIns.Names)})... [--urls URL] [--email E] [--folder F] | models");
     return 2;
 }
 if (names is ["models"])
 {
-    var folder = options.ElementAtOrDefault(0) ?? AddOnFiles.DefaultFolder;
-    var manifest = options.ElementAtOrDefault(1)
-        ?? Path.Combine(AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
-    var photo = options.ElementAtOrDefault(2) ?? Path.Combine(AddOnFiles.StubsFolder, "photo");
+    var folder = AddOnFiles.DefaultFolder;
+    var manifest = Path.Combine(AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
+    var photo = Path.Combine(AddOnFiles.StubsFolder, "photo");
     Models.Write(folder, manifest, photo);
     Console.WriteLine($"Wrote the stand-in add-ons to {Path.GetFullPath(folder)}, the manifest to {Path.GetFullPath(manifest)} and the Photo models to {Path.GetFullPath(photo)}.");
     return 0;

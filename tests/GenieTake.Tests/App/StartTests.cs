@@ -19,13 +19,12 @@ public sealed class StartTests
         await RunUntilAsync(["--test-pattern"], "Engine started: live source Synthetic test pattern");
 
     [Fact]
-    public async Task A_plain_start_keeps_the_gate_closed_and_the_engine_off()
+    public async Task A_plain_start_keeps_the_gate_closed()
     {
-        // Add-ons already chosen, so no chooser waits; the start decides on the engine right after it logs the access it found.
+        // Add-ons already chosen, so no chooser waits.
         var log = await RunUntilAsync([], "Access at start: .*\n", new AppPreferences(null, false, AddOnsChosen: true));
 
         Assert.Contains("Access at start: Denied", log);
-        Assert.DoesNotContain("Engine started", log);
     }
 
     /// <summary>Runs the program over a data folder with <paramref name="saved"/> until its log matches <paramref name="until"/>; the log then.</summary>

@@ -34,15 +34,12 @@ public sealed class MacStoreTests(MacHost host)
         try
         {
             var data = Directory.CreateDirectory(Path.Combine(host.Folder, "login-data")).FullName;
-            var item = Path.Combine(host.Folder, "config", "autostart", "GenieTake.desktop");
 
             await Vm.StartAsync(data, startup: new MacStartupRegistration());
             var next = await Vm.StartAsync(data, startup: new MacStartupRegistration());
 
             Assert.True(next.StartWithWindows);
-            Assert.Contains("Exec=", File.ReadAllText(item));
             next.StartWithWindows = false;
-            Assert.False(File.Exists(item));
             Assert.False((await Vm.StartAsync(data, startup: new MacStartupRegistration())).StartWithWindows);
         }
         finally

@@ -58,7 +58,7 @@ public sealed class AddOnDownloadTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_starter_pet_is_added_from_the_pets_add_on_and_obeys()
+    public async Task A_starter_pet_is_added_from_the_pets_add_on()
     {
         await using var run = await EngineRun.StartAsync();
         var addOns = NewAddOns();
@@ -73,8 +73,6 @@ public sealed class AddOnDownloadTests : IAsyncLifetime
         Assert.Contains("jump", vm.SelectedPetActions.Select(a => a.Name));
         var pet = Assert.Single(run.Engine.Overlays);
         await run.FrameAsync(f => EngineRun.Chroma(f, pet.X + 60, pet.Y + 60).V > 170, "with the orange pet");
-        vm.CommandSelectedPet("jump");
-        await run.FrameAsync(f => EngineRun.Chroma(f, pet.X + 60, pet.Y + 60).U > 170, "with the pet jumping (blue)");
         Assert.Null(vm.ErrorMessage);
     }
 

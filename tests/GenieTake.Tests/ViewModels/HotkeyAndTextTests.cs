@@ -57,12 +57,16 @@ public sealed class HotkeyAndTextTests : IDisposable
     public async Task A_combination_another_action_has_is_refused_and_said_on_the_row()
     {
         var vm = await Vm.StartAsync(_data.Path);
+        new GenieTake.Mac.MacHotkeys(testMode: true, _ => { }, a => a()).Start(vm, _ => { });
         var taken = HotkeySettings.Default(HotkeyAction.Snapshot);
 
-        var set = vm.SetHotkey(HotkeyAction.Draw, taken);
+        vm.BeginHotkeyCapture(HotkeyAction.Draw);
+        vm.HotkeyCaptureKeyDown(taken.Key, taken.Modifiers);
 
-        Assert.Equal(taken.Text() + " is used by " + MainViewModel.HotkeyTitle(HotkeyAction.Snapshot) + ".", set.Error);
-        Assert.Equal(set.Error, vm.Hotkeys.Single(r => r.Action == HotkeyAction.Draw).Status);
+        // The capture stays open, so the registration report does not overwrite the reason.
+        Assert.True(vm.IsCapturingHotkey);
+        Assert.Equal(taken.Text() + " is used by " + MainViewModel.HotkeyTitle(HotkeyAction.Snapshot) + ".",
+            vm.Hotkeys.Single(r => r.Action == HotkeyAction.Draw).Status);
         Assert.Equal(HotkeySettings.Default(HotkeyAction.Draw), (await Vm.StartAsync(_data.Path)).CurrentHotkeys.Get(HotkeyAction.Draw));
     }
 

@@ -339,9 +339,8 @@ public sealed partial class MainViewModel : Observable
         // be used.
         if (HotkeySettings.IsModifiersOnly(action)) { Row(action).Status = ModifiersOnlyReason(action); return true; }
         var chosen = new Hotkey(modifiers, virtualKey);
-        SetHotkey(action, chosen);
-        // An invalid combination keeps capture open with the reason on the row.
-        if (HotkeySettings.IsValidFor(action, chosen)) EndHotkeyCapture();
+        // An invalid or clashing combination keeps capture open with the reason on the row.
+        if (SetHotkey(action, chosen).Ok) EndHotkeyCapture();
         return true;
     }
 
@@ -553,8 +552,8 @@ public sealed partial class MainViewModel : Observable
             Notify(nameof(MarkupCode), nameof(MarkupLink));
             HostInkMirrorChanged?.Invoke(true);
         }
-        // Cleared before the Seats step, so SendRoster there sends the returning guest the roster
-        // even when it has not changed.
+        // Cleared before the Seats step, so SendRoster there does not work from the roster held
+        // before the new code.
         if (change.HasFlag(MarkupChange.NewCode)) _markupRoster = null;
         if (change.HasFlag(MarkupChange.Seats))
         {
