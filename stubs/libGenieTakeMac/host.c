@@ -10,7 +10,8 @@
  *   input and photo groups (x11.c also serves it to other X clients);
  * - keychain: one file per item under $GENIETAKE_KEYCHAIN_DIR, else
  *   $HOME/.local/share/GenieTake/keychain (mode 0600), with the Keychain's status codes;
- * - login item: an XDG autostart entry ($XDG_CONFIG_HOME, else ~/.config, /autostart/GenieTake.desktop);
+ * - login item: an XDG autostart entry ($XDG_CONFIG_HOME, else ~/.config, /autostart/GenieTake.desktop)
+ *   whose start sets GENIETAKE_OPENED_AT_LOGIN=1, by which a start tells it was opened at login;
  * - menu bar item: a small X window of its own (x11.c) whose entries call the program's command
  *   callback, and Quit its quit hook;
  * - microphones: one, the default, whose level meter hears a tone of its own (no sound is recorded);
@@ -596,7 +597,12 @@ GT_API void gt_system_quit_hook(void (*on_terminate)(int system_ending)) { quit_
 
 GT_API void gt_system_quitting(void) { quitting = 1; }
 
-GT_API int gt_system_launched_at_login(void) { return 0; }
+/* Opened at login: started by the login item's entry, which sets GENIETAKE_OPENED_AT_LOGIN=1 (gt_system_login_set). */
+GT_API int gt_system_launched_at_login(void)
+{
+    const char *mark = getenv("GENIETAKE_OPENED_AT_LOGIN");
+    return mark && !strcmp(mark, "1");
+}
 
 static char *dup_or_null(const char *s) { return s ? strdup(s) : NULL; }
 
@@ -683,7 +689,7 @@ static void exec_argument(FILE *f, const char *arg)
 }
 
 /* Writes (enabled) or removes the entry; the entry starts this program's command line again, with
- * its paths made absolute. 0 done; else 1 with the reason (freed by gt_input_free). */
+ * its paths made absolute and GENIETAKE_OPENED_AT_LOGIN=1 set. 0 done; else 1 with the reason (freed by gt_input_free). */
 GT_API int gt_system_login_set(int enabled, char **reason)
 {
     if (reason) *reason = NULL;
@@ -706,7 +712,7 @@ GT_API int gt_system_login_set(int enabled, char **reason)
         FILE *f = n > 0 ? fopen(path, "w") : NULL;
         if (f) {
             args[n] = 0;
-            fputs("[Desktop Entry]\nType=Application\nName=GenieTake\nExec=", f);
+            fputs("[Desktop Entry]\nType=Application\nName=GenieTake\nExec=env GENIETAKE_OPENED_AT_LOGIN=1 ", f);
             ssize_t at = 0;
             for (int i = 0; at < n; i++, at += (ssize_t)strlen(args + at) + 1) {
                 const char *arg = i == 0 && realpath("/proc/self/exe", absolute) ? absolute

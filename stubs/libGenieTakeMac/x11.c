@@ -7,7 +7,7 @@
  *   level above the program's main window; mouse modes through / catch (not where fully transparent, as on the Mac) / where drawn
  *   (Shape extension); mouse, wheel (120 a notch) and key events, context menus and screen changes go
  *   back through the gt_windowing_start callback;
- * - the menu bar item: a small window at the top right showing its title; a click opens its entries,
+ * - the menu bar item: a small window at the bottom right showing its title; a click opens its entries above it,
  *   and a chosen entry goes to host.c's callback;
  * - one display (the root window, id 1) and the top-level windows (by XID): list, frames, grabs,
  *   thumbnails, a picture stream, and screen recording into a YUV4MPEG2 file (media.c);
@@ -888,21 +888,22 @@ static int menu_item_at(int x, int y)
 
 /* ---------------------------------------------------------------- menu bar item */
 
-/* The item: a small window at the top right showing its title; a click on the title opens (or
- * closes) its entries below it, a click on an entry chooses it. */
+/* The item: a small window at the bottom right of the screen, clear of the main window's controls, showing
+ * its title; a click on the title opens (or closes) its entries above it, a click on an entry chooses it.
+ * Entry i (1..count) is row i - 1 from the top; the title is the last row. */
 static void draw_bar(void)
 {
     GC gc = DefaultGC(dpy, screen);
     int rows = bar.open ? bar.count + 1 : 1;
     XSetForeground(dpy, gc, 0xE8E8E8);
-    XFillRectangle(dpy, bar.win, gc, 0, 0, (unsigned)bar.width, (unsigned)bar.line);
+    XFillRectangle(dpy, bar.win, gc, 0, bar.line * (rows - 1), (unsigned)bar.width, (unsigned)bar.line);
     XSetForeground(dpy, gc, WhitePixel(dpy, screen));
-    XFillRectangle(dpy, bar.win, gc, 0, bar.line, (unsigned)bar.width, (unsigned)(bar.line * (rows - 1)));
+    XFillRectangle(dpy, bar.win, gc, 0, 0, (unsigned)bar.width, (unsigned)(bar.line * (rows - 1)));
     XSetFont(dpy, gc, menu.font->fid);
     for (int i = 0; i < rows; i++) {
         char *text = i == 0 ? bar.title : bar.texts[i - 1];
         XSetForeground(dpy, gc, i > 0 && !bar.commands[i - 1] ? 0x909090 : BlackPixel(dpy, screen));
-        XDrawString(dpy, bar.win, gc, i == 0 ? 8 : 16, bar.line * i + 4 + menu.font->ascent, text, (int)strlen(text));
+        XDrawString(dpy, bar.win, gc, i == 0 ? 8 : 16, bar.line * ((i + rows - 1) % rows) + 4 + menu.font->ascent, text, (int)strlen(text));
     }
     XSetForeground(dpy, gc, BlackPixel(dpy, screen));
     XDrawRectangle(dpy, bar.win, gc, 0, 0, (unsigned)bar.width - 1, (unsigned)(bar.line * rows) - 1);
@@ -911,7 +912,7 @@ static void draw_bar(void)
 static void place_bar(void)
 {
     int rows = bar.open ? bar.count + 1 : 1;
-    XMoveResizeWindow(dpy, bar.win, root_w - bar.width - 4, 4, (unsigned)bar.width, (unsigned)(bar.line * rows));
+    XMoveResizeWindow(dpy, bar.win, root_w - bar.width - 4, root_h - bar.line * rows - 4, (unsigned)bar.width, (unsigned)(bar.line * rows));
     XRaiseWindow(dpy, bar.win);
     draw_bar();
 }
@@ -1125,7 +1126,7 @@ static void *event_thread(void *arg)
             case ButtonPress:
             case ButtonRelease:
                 if (bar.win && ev.xany.window == bar.win) {
-                    int row = ev.xbutton.y / bar.line;
+                    int row = (ev.xbutton.y / bar.line + 1) % (bar.open ? bar.count + 1 : 1); /* 0: the title */
                     if (ev.type != ButtonPress || ev.xbutton.button != Button1) break;
                     if (row == 0) bar.open = !bar.open;
                     else if (row <= bar.count && bar.commands[row - 1]) {
@@ -1184,7 +1185,9 @@ static void *event_thread(void *arg)
                 }
                 break;
             case FocusOut:
-                if (p && p->keyboard && ev.xfocus.mode == NotifyNormal && ev.xfocus.detail != NotifyInferior) {
+                /* only the panel's own window losing the focus: taking the keyboard sends the catcher a NotifyPointer FocusOut */
+                if (p && p->keyboard && ev.xfocus.window == p->win && ev.xfocus.mode == NotifyNormal &&
+                    ev.xfocus.detail != NotifyInferior && ev.xfocus.detail != NotifyPointer) {
                     p->keyboard = 0;
                     out[n++] = (outgoing){.panel = p->id, .kind = EV_LOST_KEYBOARD};
                 }

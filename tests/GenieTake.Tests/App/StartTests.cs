@@ -28,8 +28,17 @@ public sealed class StartTests
         Assert.DoesNotContain("Engine started", log);
     }
 
+    [Fact]
+    public async Task A_start_by_the_login_item_opens_in_the_menu_bar()
+    {
+        // The login item's entry starts the program with this mark (stubs/libGenieTakeMac/host.c).
+        var log = await RunUntilAsync(["--test-pattern"], "pened at login.*\n", login: true);
+
+        Assert.Contains("Opened at login: starting in the menu bar.", log);
+    }
+
     /// <summary>Runs the program over a data folder with <paramref name="saved"/> until its log matches <paramref name="until"/>; the log then.</summary>
-    private static async Task<string> RunUntilAsync(string[] arguments, string until, AppPreferences? saved = null)
+    private static async Task<string> RunUntilAsync(string[] arguments, string until, AppPreferences? saved = null, bool login = false)
     {
         var data = Directory.CreateTempSubdirectory("genietake-start-").FullName;
         Assert.True(saved?.Save(data).Ok ?? true);
@@ -43,7 +52,7 @@ public sealed class StartTests
             app = Start("dotnet", [Program, .. arguments, "--data-dir", data], new()
             {
                 ["DISPLAY"] = ":" + display, ["UNO_IM_MODULE"] = "none", ["LIBGL_DRIVERS_PATH"] = "/nonexistent",
-                ["GENIETAKE_KEYCHAIN_DIR"] = Path.Combine(data, "keychain"),
+                ["GENIETAKE_KEYCHAIN_DIR"] = Path.Combine(data, "keychain"), ["GENIETAKE_OPENED_AT_LOGIN"] = login ? "1" : "",
             });
             app.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             app.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
