@@ -39,6 +39,10 @@ uint8_t *gt_clip_copy(int what, int *length);
 /* Another X client took the clipboard: what was held is gone. */
 void gt_clip_foreign(void);
 
+/* ---- microphone (host.c): its level meter, which a recording with it also sends (x11.c) ---- */
+GT_API intptr_t gt_screen_mic_watch(const char *microphone_id, void (*callback)(intptr_t, int, float, const char *), intptr_t context);
+GT_API void gt_screen_mic_unwatch(intptr_t handle);
+
 /* ---- X display (x11.c) ---- */
 /* Takes ownership of the X CLIPBOARD selection when a display is reachable. */
 void gt_x_own_clipboard(void);

@@ -11,10 +11,10 @@
  *   and a chosen entry goes to host.c's callback;
  * - one display (the root window, id 1) and the top-level windows (by XID): list, frames, grabs,
  *   thumbnails, a picture stream, and screen recording into a YUV4MPEG2 file (media.c);
- * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest; a hotkey's grab let go
- *   first), the CLIPBOARD selection served from the in-process clipboard (host.c), the program's own
- *   main window found by its process id (_NET_WM_PID, else the X-Resource extension) to hide, show and
- *   measure it.
+ * - global hotkeys as key grabs on the root, pasting as a synthetic Ctrl+V (XTest; once no key is down,
+ *   a hotkey's grab let go first), the CLIPBOARD selection served from the in-process clipboard (host.c),
+ *   the program's own main window found by its process id (_NET_WM_PID, else the X-Resource extension)
+ *   to hide, show and measure it.
  * With no display reachable (or once it has gone away) every call fails the way its callers read a
  * failure (0, NULL, empty).
  * One recursive lock guards the connection; callbacks run without it, from the event thread.
@@ -1023,14 +1023,23 @@ GT_API int gt_input_hotkey_unregister(int id)
 }
 
 /* Ctrl+V to whatever has the keyboard: 1 sent. A hotkey's key grab holds the keyboard until its key
- * is let go, which may be after its modifiers: it is let go of first, or Ctrl+V would come back here. */
+ * is let go, which may be after its modifiers, and a Ctrl+V sent while a key is down can be lost: it
+ * waits (up to a second) until no key is down, then lets go of the grab, or Ctrl+V would come back here. */
 GT_API int gt_input_send_paste(void)
 {
     int sent = 0;
+    for (double until = gt_now() + 1; gt_now() < until; usleep(10000)) {
+        char keys[32] = {0}, down = 0;
+        if (xbegin()) XQueryKeymap(dpy, keys);
+        xend();
+        for (int i = 0; i < 32; i++) down |= keys[i];
+        if (!down) break;
+    }
     if (xbegin() && have_xtest) {
         KeyCode control = XKeysymToKeycode(dpy, XK_Control_L), v = XKeysymToKeycode(dpy, XK_v);
         if (control && v) {
             XUngrabKeyboard(dpy, CurrentTime);
+            XSync(dpy, False);
             XTestFakeKeyEvent(dpy, control, True, CurrentTime);
             XTestFakeKeyEvent(dpy, v, True, CurrentTime);
             XTestFakeKeyEvent(dpy, v, False, CurrentTime);
@@ -1564,6 +1573,7 @@ typedef struct {
     int kind, part_x, part_y, part_w, part_h, out_w, out_h, sound;
     uint32_t id;
     double fps;
+    intptr_t mic;
     gt_y4m_writer *writer;
     event_callback callback;
     intptr_t context;
@@ -1615,14 +1625,15 @@ static void *recording_run(void *arg)
 
 /* Records a display (kind 0) or window (a part of it when part_w, part_h > 0), scaled to out_w x
  * out_h, at fps, into a YUV4MPEG2 file at path. Sound is not recorded. Events to callback: 0 stopped
- * by itself (message), 1 a sound source is missing. 0 when it cannot start: the reason in *message
+ * by itself (message), 1 a sound source is missing, 2 with a microphone its level (as its level meter
+ * hears it, host.c). 0 when it cannot start: the reason in *message
  * (freed by gt_screen_free); *denied stays 0 (no microphone permission here). */
 GT_API intptr_t gt_screen_record_start(int kind, uint32_t id, int part_x, int part_y, int part_w, int part_h, int out_w, int out_h,
                                        int fps, int bitrate, int mic, const char *mic_id, int system_sound, const char *path,
                                        const uint32_t *excluded, int excluded_count, event_callback callback, intptr_t context,
                                        int *denied, char **message)
 {
-    (void)bitrate, (void)mic_id, (void)excluded, (void)excluded_count;
+    (void)bitrate, (void)excluded, (void)excluded_count;
     char err[512] = "";
     if (denied) *denied = 0;
     if (message) *message = NULL;
@@ -1640,8 +1651,10 @@ GT_API intptr_t gt_screen_record_start(int kind, uint32_t id, int part_x, int pa
         rec->scaled = malloc((size_t)out_w * out_h * 4);
         rec->planes = malloc((size_t)out_w * out_h + 2 * (size_t)((out_w + 1) / 2) * ((out_h + 1) / 2));
         if (rec->scaled && rec->planes && (rec->writer = gt_y4m_create(path, out_w, out_h, fps, err, sizeof err)) &&
-            pthread_create(&rec->thread, NULL, recording_run, rec) == 0)
+            pthread_create(&rec->thread, NULL, recording_run, rec) == 0) {
+            if (mic) rec->mic = gt_screen_mic_watch(mic_id, callback, context);
             return (intptr_t)rec;
+        }
         if (rec->writer) gt_y4m_close(rec->writer, 1, NULL, 0);
         if (!err[0]) snprintf(err, sizeof err, "Out of memory.");
         free(rec->scaled), free(rec->planes), free(rec);
@@ -1657,6 +1670,7 @@ GT_API int gt_screen_record_stop(intptr_t handle, double *seconds, char **error)
     if (seconds) *seconds = 0;
     if (error) *error = NULL;
     if (!rec) return 0;
+    gt_screen_mic_unwatch(rec->mic);
     rec->stop = 1;
     pthread_join(rec->thread, NULL);
     int64_t frames = gt_y4m_frames(rec->writer);

@@ -14,7 +14,7 @@ public sealed class MacScreenTests(MacHost host)
         new(Path.Combine(host.Folder, "captures"), _ => { }, _errors.Add, () => []);
 
     [Fact]
-    public async Task Recording_a_part_of_the_screen_writes_a_file_of_the_chosen_size()
+    public async Task Recording_a_part_of_the_screen_writes_a_file_of_the_chosen_size_and_sends_the_microphones_level()
     {
         var capture = Capture();
         var display = Assert.Single(capture.ListTargets(), t => t.Target.IsDisplay);
@@ -23,9 +23,13 @@ public sealed class MacScreenTests(MacHost host)
         var part = display with { Target = display.Target with { Part = new PixelRect(10, 20, 641, 361) } };
         var folder = Path.Combine(host.Folder, "recordings");
 
-        var started = await capture.StartAsync(new ScreenRecordingChoice(10, ScreenQuality.Balanced, false, false, null, folder), part);
+        var started = await capture.StartAsync(new ScreenRecordingChoice(10, ScreenQuality.Balanced, true, false, "stand-in-microphone", folder), part);
         Assert.True(started.Ok, started.Error);
-        await Task.Delay(700);
+        // The stand-in microphone's tone swells: 14 levels, one each 50 ms, rise.
+        var levels = new System.Collections.Concurrent.ConcurrentQueue<float>();
+        started.Value!.MicrophoneLevel += levels.Enqueue;
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); levels.Count < 14 && DateTime.UtcNow < deadline;) await Task.Delay(20);
+        Assert.True(levels.Max() - levels.Min() > 0.1, string.Join(" ", levels));
         var stopped = started.Value!.Stop();
         MacScreenRecording.WaitForFinishing(TimeSpan.FromSeconds(5));
 

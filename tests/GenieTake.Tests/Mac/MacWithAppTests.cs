@@ -96,40 +96,36 @@ public sealed class MacWithAppTests
     }
 
     [Fact]
-    public async Task Each_saved_text_pasted_by_its_hotkey_reaches_the_focused_window()
+    public void Each_saved_text_pasted_by_its_hotkey_reaches_the_focused_window()
     {
-        // Another X client's window under the pointer has the keyboard; xev says what reaches it.
-        using var target = Process.Start(new ProcessStartInfo("stdbuf", "-oL xev -event keyboard -event structure -geometry 1280x800+0+0")
-            { RedirectStandardOutput = true })!;
-        SemaphoreSlim mapped = new(0), pasted = new(0);
-        var kind = "";
-        target.OutputDataReceived += (_, line) =>
-        {
-            if (line.Data is not { } text) return;
-            if (!text.StartsWith(' ')) kind = text;
-            if (text.StartsWith("MapNotify")) mapped.Release();
-            if (kind.StartsWith("KeyPress") && text.Contains("state 0x4, keycode") && text.Contains("(keysym 0x76, v)")) pasted.Release();
-        };
+        // Another X client's field under the pointer has the keyboard; a Tk entry says what it holds.
+        using var target = Process.Start(new ProcessStartInfo("wish") { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        using var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        target.OutputDataReceived += (_, line) => { if (line.Data is { } text) lines.Add(text); };
         target.BeginOutputReadLine();
+        target.StandardInput.WriteLine("wm geometry . 1280x800+0+0; entry .e -textvariable t; pack .e -fill both -expand 1; focus .e; " +
+                                       "trace add variable t write {apply {args {puts $::t; flush stdout}}}; bind .e <KeyRelease-n> {puts {n up}; flush stdout}; " +
+                                       "update; puts mapped; flush stdout");
+        target.StandardInput.Flush();
         var paster = new MacTextPaster(_ => { }, _ => { });
         // Ctrl+Alt+N, the Next text hotkey, pastes as MacHotkeys does.
         using var hotkey = GlobalHotkey.Register(2 | 1, 'N', () => paster.Paste("saved")).Value!;
         var x = XOpenDisplay(null);
         try
         {
-            Assert.True(await mapped.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.True(lines.TryTake(out var mapped, TimeSpan.FromSeconds(10)) && mapped == "mapped");
             XSetInputFocus(x, 1, 1, 0); // PointerRoot
             XTestFakeMotionEvent(x, -1, 640, 400, 0);
             uint ctrl = XKeysymToKeycode(x, 0xffe3), alt = XKeysymToKeycode(x, 0xffe9), n = XKeysymToKeycode(x, 'n');
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < 10; i++)
             {
-                // The modifiers are let go before N, whose grab still holds the keyboard when the paste goes.
-                foreach (var (key, down) in new[] { (ctrl, true), (alt, true), (n, true), (ctrl, false), (alt, false) })
-                    XTestFakeKeyEvent(x, key, down, 0);
+                // Pressed and let go of as a person does, 40 ms apart: Ctrl, Alt and N down, then Ctrl, Alt and N up.
+                // The paste waits for N too, so N's release, under the hotkey's grab, never reaches the field.
+                foreach (var (key, down) in new[] { (ctrl, true), (alt, true), (n, true), (ctrl, false), (alt, false), (n, false) })
+                    XTestFakeKeyEvent(x, key, down, 40);
                 XFlush(x);
-                Assert.True(await pasted.WaitAsync(TimeSpan.FromSeconds(10)), $"paste {i + 1} did not reach the window");
-                XTestFakeKeyEvent(x, n, false, 0);
-                XFlush(x);
+                var text = lines.TryTake(out var line, TimeSpan.FromSeconds(10)) ? line : "nothing";
+                Assert.Equal(string.Concat(Enumerable.Repeat("saved", i + 1)), text);
             }
         }
         finally
