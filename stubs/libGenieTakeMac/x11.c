@@ -1630,7 +1630,8 @@ static void *recording_run(void *arg)
  * out_h, at fps, into a YUV4MPEG2 file at path. Sound is not recorded. Events to callback: 0 stopped
  * by itself (message), 1 a sound source is missing, 2 with a microphone its level (as its level meter
  * hears it, host.c). 0 when it cannot start: the reason in *message
- * (freed by gt_screen_free); *denied stays 0 (no microphone permission here). */
+ * (freed by gt_screen_free); *denied is 2 when the microphone is asked for and GENIETAKE_MICROPHONE_ACCESS=denied
+ * (the Microphone permission turned off), else 0. */
 GT_API intptr_t gt_screen_record_start(int kind, uint32_t id, int part_x, int part_y, int part_w, int part_h, int out_w, int out_h,
                                        int fps, int bitrate, int mic, const char *mic_id, int system_sound, const char *path,
                                        const uint32_t *excluded, int excluded_count, event_callback callback, intptr_t context,
@@ -1640,6 +1641,11 @@ GT_API intptr_t gt_screen_record_start(int kind, uint32_t id, int part_x, int pa
     char err[512] = "";
     if (denied) *denied = 0;
     if (message) *message = NULL;
+    const char *mic_access = getenv("GENIETAKE_MICROPHONE_ACCESS");
+    if (mic && mic_access && !strcmp(mic_access, "denied")) {
+        if (denied) *denied = 2;
+        return 0;
+    }
     int w, h, ok = 0;
     uint8_t *probe = NULL;
     if (xbegin()) ok = (probe = grab_target(kind, id, &w, &h)) != NULL;

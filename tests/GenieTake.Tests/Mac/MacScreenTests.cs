@@ -1,6 +1,7 @@
 using GenieTake.App.ViewModels;
 using GenieTake.Core;
 using GenieTake.Mac;
+using GenieTake.Tests.ViewModels;
 
 namespace GenieTake.Tests.Mac;
 
@@ -59,5 +60,51 @@ public sealed class MacScreenTests(MacHost host)
         {
             MacHost.Set("GENIETAKE_SCREEN_ACCESS", null);
         }
+    }
+
+    [Fact]
+    public async Task A_refused_microphone_opens_the_bar_that_offers_to_record_without_it()
+    {
+        MacHost.Set("GENIETAKE_MICROPHONE_ACCESS", "denied");
+        try
+        {
+            using var data = new TempFolder();
+            var vm = new MainViewModel(new IdleEngine(), new Startup(), data.Path, TimeProvider.System, a => a())
+            {
+                ScreenCapture = new PickingTheScreen(Capture()),
+            };
+            await vm.InitializeAsync();
+
+            await vm.StartOrStopScreenRecordingAsync();
+
+            Assert.True(vm.IsMicrophoneDenied);
+            Assert.Null(vm.ErrorMessage);
+        }
+        finally
+        {
+            MacHost.Set("GENIETAKE_MICROPHONE_ACCESS", null);
+        }
+    }
+
+    /// <summary>The Mac layer, with its picker (a window of the App's) answered at once with the whole screen.</summary>
+    private sealed class PickingTheScreen(IScreenCapture mac) : IScreenCapture
+    {
+        public void ShowPicker(CapturePickerViewModel picker)
+        {
+            picker.Selected = picker.Items.First(i => i.Candidate.Target.IsDisplay);
+            picker.Confirm();
+        }
+
+        public string Folder => mac.Folder;
+        public string? DefaultMicrophoneId => mac.DefaultMicrophoneId;
+        public Result<IReadOnlyList<Microphone>> ListMicrophones() => mac.ListMicrophones();
+        public IReadOnlyList<CaptureCandidate> ListTargets() => mac.ListTargets();
+        public Task<CaptureCandidate?> ChoosePartAsync() => mac.ChoosePartAsync();
+        public Task<Result<IScreenRecording>> StartAsync(ScreenRecordingChoice choice, CaptureCandidate picked) => mac.StartAsync(choice, picked);
+        public IDisposable WatchMicrophoneLevel(string? microphoneId, Action<float> level) => mac.WatchMicrophoneLevel(microphoneId, level);
+        public long EstimateBytesPer10Minutes(ScreenQuality quality, int framesPerSecond, bool withAudio) => mac.EstimateBytesPer10Minutes(quality, framesPerSecond, withAudio);
+        public void Reveal(string path) => mac.Reveal(path);
+        public void OpenFolder(string folder) => mac.OpenFolder(folder);
+        public void OpenMicrophonePrivacySettings() => mac.OpenMicrophonePrivacySettings();
     }
 }

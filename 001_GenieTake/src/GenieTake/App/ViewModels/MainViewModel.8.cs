@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : Observable
             var result = started.Started;
             // The open balloon offers its own way out for a refused microphone, so no error is
             // shown for it here.
-            IsMicrophoneDenied = !result.Ok && result.Error == "Windows does not allow GenieTake to use the microphone.";
+            IsMicrophoneDenied = !result.Ok && result.Error == "macOS does not allow GenieTake to use the microphone.";
             if (!result.Ok)
             {
                 if (!IsMicrophoneDenied) ShowError("Could not start the screen recording: " + result.Error);
