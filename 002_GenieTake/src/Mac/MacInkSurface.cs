@@ -325,6 +325,20 @@ internal sealed class MacInkSurface : IDisposable
             case ScreenInkCommand.ClickWave:
                 _ink.AddWave(PointerHere(), _settings.WaveColor, now);
                 break;
+            case ScreenInkCommand.ClearStrokes:
+                _ink.Clear();
+                break;
+            case ScreenInkCommand.UndoStroke:
+                _ink.Undo();
+                break;
+            case ScreenInkCommand.CycleColor or ScreenInkCommand.CycleWidth:
+                // One notch of the colour or size wheel.
+                Wheeled?.Invoke(command is ScreenInkCommand.CycleColor ? InkWheel.Color : InkWheel.Size, 1,
+                    _ink.Typing is not null);
+                break;
+            case ScreenInkCommand.ToggleStraightLine:
+                _ink.Straight = !_ink.Straight;
+                break;
             default:
                 break;
         }

@@ -29,6 +29,34 @@ public class ScreenInkTests
     }
 
     [Fact]
+    public void UndoTakesBackTheLastFinishedStrokeButNotOneInFlight()
+    {
+        var ink = new ScreenInk();
+        ink.ToggleDraw();
+        ink.BeginStroke(new(10, 10), InkColor.Red, 4);
+        ink.EndStroke(S(1));
+        ink.BeginStroke(new(20, 20), InkColor.Red, 4);
+        ink.EndStroke(S(2));
+        ink.BeginStroke(new(30, 30), InkColor.Red, 4);
+
+        ink.Undo();
+
+        Assert.Equal([new InkPoint(10, 10), new InkPoint(30, 30)], ink.Strokes.Select(s => s.Points[0]));
+    }
+
+    [Fact]
+    public void AStraightStrokeKeepsItsFirstAndLatestPoint()
+    {
+        var ink = new ScreenInk { Straight = true };
+        ink.ToggleDraw();
+        ink.BeginStroke(new(10, 10), InkColor.Red, 4);
+        ink.ExtendStroke(new(50, 80));
+        ink.ExtendStroke(new(100, 20));
+
+        Assert.Equal([new InkPoint(10, 10), new InkPoint(100, 20)], ink.Strokes[0].Points);
+    }
+
+    [Fact]
     public void TheWhiteboardKeepsInkOnTheBoardAndLeavingAModeClearsIt()
     {
         var ink = new ScreenInk();

@@ -68,6 +68,20 @@ public sealed class ScreenInkTests
     }
 
     [Fact]
+    public void Clear_and_straight_line_reach_every_screen_while_undo_colour_and_width_reach_the_pointed_one()
+    {
+        var state = ScreenInkState.Off;
+        Press(ref state, Draw);
+
+        Assert.Equal([(0, ClearStrokes), (1, ClearStrokes)], Press(ref state, ClearStrokes).Sends);
+        Assert.Equal([(0, ToggleStraightLine), (1, ToggleStraightLine)], Press(ref state, ToggleStraightLine).Sends);
+        Assert.Equal([(1, UndoStroke)], Press(ref state, UndoStroke).Sends);
+        Assert.Equal([(1, CycleColor)], Press(ref state, CycleColor).Sends);
+        Assert.Equal([(1, CycleWidth)], Press(ref state, CycleWidth).Sends);
+        Assert.Equal(new ScreenInkState(ScreenInkMode.Draw, -1, false), state);
+    }
+
+    [Fact]
     public void With_no_screens_up_nothing_is_sent_and_nothing_changes()
     {
         var state = new ScreenInkState(ScreenInkMode.Draw, -1, true);

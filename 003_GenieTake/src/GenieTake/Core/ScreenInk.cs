@@ -56,6 +56,9 @@ public sealed class ScreenInk
 
     public bool Fade { get; set; }
 
+    /// <summary>While set, a stroke is a straight line from where it began to the pointer.</summary>
+    public bool Straight { get; set; }
+
     public TimeSpan FadingLife { get; set; } = TimeSpan.FromSeconds(4);
 
     public bool CatchesMouse => Mode != ScreenInkMode.Off || Holding || Selecting;
@@ -456,6 +459,11 @@ public sealed class ScreenInk
             // BeginStroke adds the first point.
             if (points[points.Count - 1] != at)
             {
+                // A straight stroke keeps only its first point and its latest.
+                if (Straight && points.Count > 1)
+                {
+                    points.RemoveAt(points.Count - 1);
+                }
                 stroke.PointList.Add(at);
             }
         }
@@ -468,6 +476,16 @@ public sealed class ScreenInk
             stroke.EndedAt = now;
         }
         _current = null;
+    }
+
+    /// <summary>Takes back the last finished stroke; a stroke still being drawn stays.</summary>
+    public void Undo()
+    {
+        int last = _strokes.FindLastIndex(s => s != _current);
+        if (last >= 0)
+        {
+            _strokes.RemoveAt(last);
+        }
     }
 
     public bool Erase(InkPoint at, float radius) =>

@@ -20,7 +20,7 @@ public readonly record struct ScreenInkState(ScreenInkMode Mode, int Whiteboard,
 /// What one command sends to the cast's windows, and the state it leaves.
 ///
 /// Every cast window has its own drawing, and the host's drawer is forwarded to all of
-/// them. A whiteboard, a click-wave or a text goes to one window: the one the host is
+/// them. A whiteboard, a click-wave, a text, an undo or a pen step goes to one window: the one the host is
 /// pointing at, or the first when the host points at none.
 /// </summary>
 public sealed record ScreenInkPlan(
@@ -157,6 +157,19 @@ public sealed record ScreenInkPlan(
                 // CancelCapture is sent even when nothing is selecting.
                 All(ScreenInkCommand.CancelCapture);
                 next = state with { Selecting = false };
+                break;
+
+            case ScreenInkCommand.ClearStrokes:
+            case ScreenInkCommand.ToggleStraightLine:
+                // Every window's ink is cleared, and every window's pen goes straight or free alike.
+                All(command);
+                break;
+
+            case ScreenInkCommand.UndoStroke:
+            case ScreenInkCommand.CycleColor:
+            case ScreenInkCommand.CycleWidth:
+                // Only the pointed window answers, so one press is one step.
+                sends.Add((target, command));
                 break;
 
             // Any other command sends nothing and leaves the state as it is.
