@@ -331,10 +331,17 @@ internal sealed class MacInkSurface : IDisposable
             case ScreenInkCommand.UndoStroke:
                 _ink.Undo();
                 break;
-            case ScreenInkCommand.CycleColor or ScreenInkCommand.CycleWidth:
-                // One notch of the colour or size wheel.
-                Wheeled?.Invoke(command is ScreenInkCommand.CycleColor ? InkWheel.Color : InkWheel.Size, 1,
-                    _ink.Typing is not null);
+            case ScreenInkCommand.CycleColor:
+                // One notch of the colour wheel.
+                Wheeled?.Invoke(InkWheel.Color, 1, _ink.Typing is not null);
+                break;
+            case ScreenInkCommand.CycleWidth:
+                // One notch of the size wheel; from the widest pen, or the largest text while typing,
+                // it goes round to the smallest.
+                bool typing = _ink.Typing is not null;
+                Wheeled?.Invoke(InkWheel.Size, typing
+                    ? _settings.TextSize >= ScreenInkSettings.MaxTextSize ? (ScreenInkSettings.MinTextSize - ScreenInkSettings.MaxTextSize) / ScreenInkSettings.TextSizeStep : 1
+                    : _settings.PenWidth >= ScreenInkSettings.MaxPenWidth ? ScreenInkSettings.MinPenWidth - ScreenInkSettings.MaxPenWidth : 1, typing);
                 break;
             case ScreenInkCommand.ToggleStraightLine:
                 _ink.Straight = !_ink.Straight;

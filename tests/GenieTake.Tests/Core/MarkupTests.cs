@@ -361,6 +361,29 @@ public class HostInkMirrorTests
     }
 
     [Fact]
+    public void AGuestEndsWithTheHostsStraightLineFromWhereItBeganToWhereItEnded()
+    {
+        var ink = Drawing();
+        ink.Straight = true;
+        var mirror = new HostInkMirror();
+        var guest = new GenieTake.App.ViewModels.MarkupGuestSide("Ana");
+        void Send(double ms) { foreach (var m in mirror.Changes(ink, Target, 1, Ms(ms))) guest.Receive(m, DateTimeOffset.UnixEpoch); }
+
+        ink.BeginStroke(new(100, 0), InkColor.Red, 4);
+        Send(0);
+        ink.ExtendStroke(new(150, 30));
+        Send(40);
+        ink.ExtendStroke(new(300, 10));
+        Send(50);
+        ink.ExtendStroke(new(500, 200));
+        ink.EndStroke(Ms(60));
+        Send(60);
+
+        var line = Assert.Single(guest.Scene(DateTimeOffset.UnixEpoch).Strokes);
+        Assert.Equal([new InkPoint(0, 0), new InkPoint(0.5f, 0.5f)], line.Points);
+    }
+
+    [Fact]
     public void AResetClearsFirstAndResendsUnderNewIds()
     {
         var ink = Drawing();

@@ -37,6 +37,13 @@ public sealed class HostInkMirror
         {
             bool known = _strokes.TryGetValue(stroke, out var sent);
             sent ??= _strokes[stroke] = new();
+            // A straight stroke moves its last point in place. When that point is no longer the one
+            // sent, what was sent is deleted and the stroke goes out again under a new id.
+            if (sent.Points > 0 && stroke.Points[sent.Points - 1] != sent.Last && (points || stroke.EndedAt is not null))
+            {
+                messages.AddRange(sent.Ids.Select(Delete));
+                sent = _strokes[stroke] = new();
+            }
             // New strokes and ended strokes send at once. Strokes still being drawn wait for the
             // throttle.
             if (sent.Points < stroke.Points.Count && (points || stroke.EndedAt is not null || !known))
@@ -140,6 +147,7 @@ public sealed class HostInkMirror
             sent.Points++;
         }
 
+        sent.Last = stroke.Points[sent.Points - 1];
         Flush();
     }
 
@@ -156,7 +164,7 @@ public sealed class HostInkMirror
 
     private static double Round(double v, int digits = 1) => Math.Round(v, digits);
 
-    private sealed class SentStroke { public int Points; public bool Open; public readonly List<int> Ids = new(); }
+    private sealed class SentStroke { public int Points; public bool Open; public InkPoint Last; public readonly List<int> Ids = new(); }
 
     /// <summary>
     /// Strokes and texts are tracked by instance, not by value.
