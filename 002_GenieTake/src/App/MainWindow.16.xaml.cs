@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
 			reset.Tag = r;
 			reset.Visibility = r.CanReset ? Visibility.Visible : Visibility.Collapsed;
 			AutomationProperties.SetName(reset, r.ResetAutomationName);
-		});
+		}, nameof(HotkeyRow.CanReset), nameof(HotkeyRow.ComboText), nameof(HotkeyRow.ResetAutomationName));
 		reset.Click += HotkeyReset_Click;
 
 		var row = new Grid { ColumnSpacing = 8 };
@@ -393,8 +393,8 @@ public sealed partial class MainWindow : Window
 	{
 		SimulatedParkedPanel.Children.Clear();
 
-		var selItemId = GenieApp.Shared.CandidateIds.First();
-		// A null first id disables saving for this selection.
+		var selItemId = GenieApp.Shared.CandidateIds.ElementAtOrDefault(GenieApp.Shared.SelectedHistoryIndex);
+		// A null selected id disables saving for this selection.
 		bool allow_save = selItemId != null;
 		var selIndex = GenieApp.Shared.SelectedHistoryIndex;
 		if (!allow_save)
