@@ -31,6 +31,7 @@ public sealed partial class MainWindow : Window
     public OverlayService Overlay { get; }
 
     private bool _setup;
+    private static bool _lastRegistered;
 
     private void OnMainLoaded(object sender, RoutedEventArgs e)
     {
@@ -78,26 +79,36 @@ public sealed partial class MainWindow : Window
             FocusHotkeyField(sender, false);
         }
 
+        if (sender is Button { Tag: HotkeyRow changed})
+        {
+            SaveHotkeyToProfile(changed);
+        }
+
         var b = App.Current.AppConfig.Config;
         App.Current.TakeScreenshotHotkey?.Dispose();
         App.Current.TakeScreenshotHotkey = TryRegister(b.TakeScreenshot);
+        var screenshotBound = _lastRegistered;
 
         App.Current.AnnotateBgHotkey.Dispose();
         App.Current.AnnotateBgHotkey = TryRegister(b.AnnotateBg);
+        var annotateBound = _lastRegistered;
 
         App.Current.ZoomHotkey.Dispose();
         App.Current.ZoomHotkey = TryRegister(b.ZoomToggle);
+        var zoomBound = _lastRegistered;
 
         if (sender is not Button { Tag: HotkeyRow row})
         {
             return;
         }
 
-        row.Status = App.Current.AnnotateBgHotkey is not null ? $"Bound: {row.ComboText}" : $"Already in use: {row.ComboText}";
+        var bound = row.Title == HotkeyBindings.TakeScreenshot ? screenshotBound
+            : row.Title == HotkeyBindings.AnnotateBg ? annotateBound
+            : row.Title == HotkeyBindings.ZoomToggle ? zoomBound
+            : true;
+        row.Status = bound ? $"Bound: {row.ComboText}" : $"Already in use: {row.ComboText}";
         row.IsRecording = false;
         row.IsDefault = false;
-
-        SaveHotkeyToProfile(row);
 
         _setup = false;
     }
@@ -288,7 +299,8 @@ public sealed partial class MainWindow : Window
     {
         var hotkey = new GlobalHotkey.GlobalHotkey();
 
-        if (!Register(hotkey, combo))
+        _lastRegistered = Register(hotkey, combo);
+        if (!_lastRegistered)
         {
             Register(hotkey, HotkeyBindings.TakeScreenshotDefault);
         }
