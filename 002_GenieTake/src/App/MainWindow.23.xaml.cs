@@ -53,7 +53,7 @@ namespace GenieTake.App
 		{
 			BindToViewModel(text, TextBlock.TextProperty, "ViewModel.EditEmptyText");
 			text.Style = FindResource<Style>("BodyStrongTextBlockStyle");
-			BindToViewModel(text, UIElement.VisibilityProperty, "ViewModel.EditShowsPreview");
+			text.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.EditShowsPreview", shown => CollapsedIfTrue(shown is true)));
 			AutomationProperties.SetAutomationId(text, "EditEmptyText");
 		}
 

@@ -136,8 +136,6 @@ public sealed partial class MainWindow
         SetUpEditCentre(EditCentre);
         InitializeEditPreview(EditPreview);
         SetUpEditEmptyText(EditEmptyText);
-        // The helper shows the text with the preview; the text is what stands in for a missing one.
-        EditEmptyText.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.EditShowsPreview", shown => CollapsedIfTrue(shown is true)));
         SetUpEditOverlayCanvas(EditOverlayCanvas);
         SetUpEditOverlayFrame(EditOverlayFrame);
         SetUpEditBlurCanvas(EditBlurCanvas);
