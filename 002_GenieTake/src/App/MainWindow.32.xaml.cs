@@ -114,9 +114,9 @@ public sealed partial class MainWindow : Window
         // Handle clicks on text input before the control sees them. Fluent text
         // boxes otherwise respond to a neighbouring label but leave the caret off.
         Microsoft.UI.Xaml.Input.PointerEventHandler inputStarted =
-            (sender, _) => _ = FocusInputAsync(sender as Control);
+            (_, e) => _ = FocusInputAsync(e.OriginalSource as Control);
         Microsoft.UI.Xaml.Input.TappedEventHandler inputTapped =
-            (sender, _) => _ = FocusInputAsync(sender as Control);
+            (_, e) => _ = FocusInputAsync(e.OriginalSource as Control);
         // handledEventsToo is true so these handlers still run when a text control marks the event
         // handled.
         Content.AddHandler(UIElement.PointerPressedEvent, inputStarted, handledEventsToo: true);
@@ -243,8 +243,11 @@ public sealed partial class MainWindow : Window
 
     private async Task DiscardAndCloseAsync()
     {
-        // Polls every 25 ms, so the discard and the close wait until the user has shut every open
-        // tour tip.
+        // Open tour tips are shut first, so the discard and the close do not wait on them.
+        foreach (var tip in TourTips)
+        {
+            tip.IsOpen = false;
+        }
         await GuideUser();
         ViewModel.DiscardCurrentForClosing();
         Close();
