@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
     {
         GuestFullScreenButton = button;
         Grid.SetColumn(button, 1);
-        Bind(button, ContentControl.ContentProperty, "ViewModel.IsGuestFullScreen");
+        Bind(button, ContentControl.ContentProperty, "ViewModel.IsGuestFullScreen", converter: new ThroughConverter(on => FullScreenText(on is true)));
         button.Click += OnGuestFullScreenClick;
         AutomationProperties.SetAutomationId(button, "GuestFullScreenButton");
     }

@@ -281,8 +281,6 @@ public sealed partial class MainWindow
         SetUpGuestView(GuestView);
         SetUpGuestStatusText(GuestStatusText);
         SetUpGuestFullScreenButton(GuestFullScreenButton);
-        // The helper binds the flag itself; the words for it are FullScreenText's.
-        GuestFullScreenButton.SetBinding(ContentControl.ContentProperty, ViewModelThrough("ViewModel.IsGuestFullScreen", on => FullScreenText(on is true)));
         SetUpLeaveMarkupButton(LeaveMarkupButton);
         SetUpGuestStageHost(GuestStageHost);
         SetUpGuestStage(GuestStage);
