@@ -36,6 +36,7 @@ public sealed partial class PhotoOptionsView : UserControl
         Bindings.Update();
         var output = photo.Output;
         ScaleBy.SelectedIndex = output.ByWidth ? 1 : 0;
+        ShowOptions();
         ScaleValue.Value = output.ByWidth ? output.MaxWidth : output.Percent;
         // The picker item order must match the PhotoFormat values, because the index is cast in
         // both directions.
@@ -56,6 +57,7 @@ public sealed partial class PhotoOptionsView : UserControl
             // This stops the value swap from running Apply through OnScaleValueChanged, since
             // Apply runs once below.
             _loading = true;
+            ShowOptions();
             ScaleValue.Value = ScaleBy.SelectedIndex == 1 ? photo.Output.MaxWidth : photo.Output.Percent;
             _loading = false;
         }
