@@ -111,7 +111,7 @@ namespace GenieTake.App
 
 		void OnMarksChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{
-			if (Photo is { } photo && e.PropertyName == nameof(PhotoViewModel.NumberFill))
+			if (Photo is { } photo)
 			{
 				ShowMarks(photo);
 			}
