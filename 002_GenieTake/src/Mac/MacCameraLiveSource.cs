@@ -105,7 +105,7 @@ internal sealed partial class MacCameraLiveSource(string? nameFilter, Action<str
                 string? reason = Pipeline.Start(Name, new CameraFrameHandler((y, yStride, uv, uvStride, width, height) => { if (width == 1920 && height == 1080) onFrame(y, yStride, uv, uvStride); }), onFailed);
                 // Records this source only when the start succeeded, so disposing a source that
                 // never started leaves another's session running.
-                _open = reason is null ? this : null;
+                if (reason is null) _open = this;
                 return reason;
             }
         });
