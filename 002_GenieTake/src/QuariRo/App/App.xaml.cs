@@ -105,6 +105,12 @@ namespace GenieTake.App
             catch (Exception ex)
             {
                 Log($"Start failed: {ex}");
+                // An engine from a start that did not finish is stopped and cleared, so the next
+                // retry runs the whole start again.
+                var engine = _engine;
+                _engine = null;
+                engine?.Stop();
+                engine?.DrainLog();
                 _window?.ShowStartupError("QuariRo could not start: " + ex.Message);
                 _menuBar.Update("QuariRo: not running (see the window)");
             }
