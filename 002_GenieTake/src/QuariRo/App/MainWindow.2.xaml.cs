@@ -150,6 +150,11 @@ public sealed partial class MainWindow : Window
 		// The bar's visibility follows IsMicrophoneDenied one way; the view model decides when it
 		// shows.
 		bar.SetBinding(InfoBar.IsOpenProperty, BindToViewModel("ViewModel.IsMicrophoneDenied"));
+		// Closing the bar sets IsOpen locally; Tag keeps tracking the flag so its next change
+		// restores the IsOpen binding.
+		bar.SetBinding(FrameworkElement.TagProperty, BindToViewModel("ViewModel.IsMicrophoneDenied"));
+		bar.RegisterPropertyChangedCallback(FrameworkElement.TagProperty,
+			(sender, property) => bar.SetBinding(InfoBar.IsOpenProperty, BindToViewModel("ViewModel.IsMicrophoneDenied")));
 		AutomationProperties.SetAutomationId(bar, "MicrophoneDeniedBar");
 		return bar;
 	}
