@@ -29,6 +29,7 @@ public readonly record struct PcmFormat(int SampleRate, int Channels, SampleEnco
     {
         SampleEncoding.Int16 => 2,
         SampleEncoding.Int24 => 3,
+        SampleEncoding.Unknown8Bit => 1,
         _ => 4,
     };
 
