@@ -22,13 +22,15 @@ public static class SharedWindow
     /// <summary>
     /// The region of <paramref name="monitor"/> (in its own frame of reference) to mark with
     /// the shared window, or <c>null</c> when the window is not shown on it. Global coordinates
-    /// are shared across monitors, so the offset alone decides which one holds the window; a
+    /// are shared across monitors, so the overlap alone decides which ones hold the window; a
     /// window straddling a boundary appears on each, whole, exactly as it does there.
     /// <paramref name="above"/> is the rectangles of the visible windows stacked above it, in
     /// the same coordinate system.
     /// </summary>
     public static InkRect? OnSurface(InkRect window, bool minimised, IReadOnlyList<InkRect> above, InkRect monitor) =>
         minimised || window.Width <= 0 || window.Height <= 0 || Covered(window, above)
+            || window.X >= monitor.X + monitor.Width || window.X + window.Width <= monitor.X
+            || window.Y >= monitor.Y + monitor.Height || window.Y + window.Height <= monitor.Y
             ? null
             : window with { X = window.X - monitor.X, Y = window.Y - monitor.Y };
 
