@@ -47,7 +47,9 @@ public sealed class PortraitFraming
             cropWidth = Math.Max(1, (int)Math.Round((double)cropHeight * outputWidth / outputHeight));
             target = outputWidth;
         }
-        _source = new PixelRect((photo.Width - cropWidth) / 2, top, cropWidth, cropHeight);
+        // The band is centred on the face, kept inside the photo.
+        var left = (int)Math.Round((face.X1 + face.X2) / 2.0 - cropWidth / 2.0);
+        _source = new PixelRect(Math.Clamp(left, 0, photo.Width - cropWidth), top, cropWidth, cropHeight);
         // This is the margin that centres a narrower band, and it is 0 when the band fills the
         // width.
         _x0 = (outputWidth - target) / 2;
