@@ -20,7 +20,7 @@ public sealed record PetManifest
     public IReadOnlyList<PetClipFile> Walk { get; }
 
     /// <summary>Reaction keys declared in the export ("jump", "skitter"); empty for pre-reactions exports.</summary>
-    public IReadOnlyDictionary<string, string> Reactions { get; init; }
+    public IReadOnlyDictionary<string, string> Reactions { get; init; } = new Dictionary<string, string>();
 
     /// <summary>The pet's own custom (hand-drawn) art — e.g. a salmon's leaping idle.</summary>
     public IReadOnlyList<PetLoopFile> Loops { get; init; }
