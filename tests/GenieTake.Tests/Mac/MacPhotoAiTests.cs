@@ -6,7 +6,7 @@ using Stubs = GenieTake.Stubs;
 
 namespace GenieTake.Tests.Mac;
 
-/// <summary>Job 19: Photo's background and area removal through MacPhotoAi, on the stand-in models (the real ones
+/// <summary>Photo's background and area removal through MacPhotoAi, on the stand-in models (the real ones
 /// come from addresses this machine cannot reach).</summary>
 public sealed class MacPhotoAiTests : IDisposable
 {

@@ -9,7 +9,7 @@ using Stubs = GenieTake.Stubs;
 namespace GenieTake.Tests.StandIns;
 
 /// <summary>
-/// Job 2 against the account stand-in, joined as the program joins it in its test run: BrowserSignIn with
+/// Sign-in against the account stand-in, joined as the program joins it in its test run: BrowserSignIn with
 /// OAuthClient, TcpLoopbackListener and FileBrowser (the sign-in address goes to sign-in-url.txt), Account over it,
 /// and Access over EntitlementClient; the sign-in is kept in the Mac layer's keychain store (over the native
 /// stand-in), under a service name of the test's own.

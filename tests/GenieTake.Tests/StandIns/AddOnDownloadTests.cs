@@ -8,7 +8,7 @@ using Stubs = GenieTake.Stubs;
 namespace GenieTake.Tests.StandIns;
 
 /// <summary>
-/// Job 3 against the add-on file server stand-in: the program's manifest (QuariRo/App/addons.json), AddOns over
+/// Add-ons against the add-on file server stand-in: the program's manifest (QuariRo/App/addons.json), AddOns over
 /// FolderAddOnStore and HttpAddOnDownloads, as App.NewAddOns joins them. The served folder is a copy, so it can be damaged.
 /// </summary>
 public sealed class AddOnDownloadTests : IAsyncLifetime

@@ -8,7 +8,7 @@ using Stubs = GenieTake.Stubs;
 namespace GenieTake.Tests.StandIns;
 
 /// <summary>
-/// Job 20 through the relay stand-in: the program's MarkupRelayClient (addressed as App does, from
+/// Markup through the relay stand-in: the program's MarkupRelayClient (addressed as App does, from
 /// GENIETAKE_MARKUP_RELAY) carries a host's MarkupSession and a guest's MarkupGuestSide.
 /// </summary>
 public sealed class MarkupRelayTests : IAsyncLifetime

@@ -3,7 +3,7 @@ using GenieTake.App.ViewModels;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 2: the licence gate, as the program joins it (Access over EntitlementClient).</summary>
+/// <summary>The licence gate, as the program joins it (Access over EntitlementClient).</summary>
 public sealed class AccessTests : IDisposable
 {
     private const string AccountPage = "http://account.test/account";

@@ -6,7 +6,7 @@ using GenieTake.Core;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 3: the first-run chooser and the add-on prompt, over FolderAddOnStore and HttpAddOnDownloads.</summary>
+/// <summary>The first-run chooser and the add-on prompt, over FolderAddOnStore and HttpAddOnDownloads.</summary>
 public sealed class AddOnsTests : IDisposable
 {
     private static readonly byte[] Model = Encoding.ASCII.GetBytes("tiny model bytes");

@@ -2,7 +2,7 @@ using GenieTake.App.ViewModels;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 25: the camera setup bar and its retry. The Mac installer is not in the build; the test's own answers for it.</summary>
+/// <summary>The camera setup bar and its retry. The Mac installer is not in the build; the test's own answers for it.</summary>
 public sealed class CameraSetupTests
 {
     private sealed class Installer(params CameraInstallResult[] answers) : ICameraInstaller

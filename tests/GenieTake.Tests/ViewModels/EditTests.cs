@@ -4,7 +4,7 @@ using GenieTake.Core;
 namespace GenieTake.Tests.ViewModels;
 
 /// <summary>
-/// Job 17: Edit in the main view model. The Mac's player and writer are not in the build; the test's own
+/// Video edit in the main view model. The Mac's player and writer are not in the build; the test's own
 /// engine reads a file as five seconds of video with sound and writes the export where it is told.
 /// </summary>
 public sealed class EditTests : IDisposable

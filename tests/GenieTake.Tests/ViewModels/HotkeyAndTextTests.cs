@@ -3,7 +3,7 @@ using GenieTake.Core;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 21 (hotkeys: rebind, reset) and job 16 (saved texts: paste the next one), in the main view model.</summary>
+/// <summary>Hotkeys (rebind, reset) and saved texts (paste the next one), in the main view model.</summary>
 public sealed class HotkeyAndTextTests : IDisposable
 {
     private static readonly Hotkey CtrlShiftP = new(Hotkey.Ctrl | Hotkey.Shift, 'P');

@@ -5,7 +5,7 @@ using GenieTake.Core.Photo;
 namespace GenieTake.Tests.ViewModels;
 
 /// <summary>
-/// Jobs 18 and 19 (and the unsaved-photo question of job 23): the photo editor. The Mac's decoder, encoder and
+/// The photo editor, its AI removals and the unsaved-photo question at quit. The Mac's decoder, encoder and
 /// models are not in the build, so the test's own stand in for them and read back what the editor hands over.
 /// </summary>
 public sealed class PhotoTests : IDisposable

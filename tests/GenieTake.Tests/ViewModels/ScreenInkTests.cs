@@ -4,7 +4,7 @@ using static GenieTake.App.ViewModels.ScreenInkCommand;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 13: which of the screens' ink surfaces each ink command reaches (what MacScreenInk carries out).</summary>
+/// <summary>Which of the screens' ink surfaces each ink command reaches (what MacScreenInk carries out).</summary>
 public sealed class ScreenInkTests
 {
     private static ScreenInkPlan Press(ref ScreenInkState state, ScreenInkCommand command, int windows = 2, int pointer = 1, int typing = -1)

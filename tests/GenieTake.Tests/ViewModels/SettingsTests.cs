@@ -3,7 +3,7 @@ using GenieTake.Core;
 
 namespace GenieTake.Tests.ViewModels;
 
-/// <summary>Job 1 (the command line) and job 22 (settings kept in app.json).</summary>
+/// <summary>The command line and the settings kept in app.json.</summary>
 public sealed class SettingsTests : IDisposable
 {
     private readonly TempFolder _data = new();
