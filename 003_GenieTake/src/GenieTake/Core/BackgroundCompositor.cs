@@ -17,7 +17,7 @@ public sealed partial class BackgroundCompositor
     public const int MaskWidth = 256, MaskHeight = 160;
 
     /// <summary>The frame every effect here works on.</summary>
-    public const int Width = 1920, Height = 1080;
+    public const int Width = GenieConstants.FrameWidth, Height = GenieConstants.FrameHeight;
 
     /// <summary>An NV12 frame of that size: luma, then the interleaved chroma.</summary>
     public const int FrameBytes = Width * Height * 3 / 2;

@@ -14,8 +14,8 @@ public static class OverlayDrawing
     /// <summary>A point in the preview's displayed size, mapped into the
     /// 1920×1080 frame.</summary>
     public static InkPoint ToFrame(double x, double y, double previewWidth, double previewHeight) =>
-        new((float)(x * 1920 / previewWidth),
-            (float)(y * 1080 / previewHeight));
+        new((float)(x * GenieConstants.FrameWidth / previewWidth),
+            (float)(y * GenieConstants.FrameHeight / previewHeight));
 
     /// <summary>The tight BGRA around a set of strokes and the frame rectangle it
     /// covers (stride = width × 4); null when no stroke has points or the
@@ -48,8 +48,8 @@ public static class OverlayDrawing
         right = Math.Max(right, left + MinSize);
         bottom = Math.Max(bottom, top + MinSize);
         left = Math.Max(left, 0); top = Math.Max(top, 0);
-        right = Math.Min(right, 1920);
-        bottom = Math.Min(bottom, 1080);
+        right = Math.Min(right, GenieConstants.FrameWidth);
+        bottom = Math.Min(bottom, GenieConstants.FrameHeight);
         // Null here means every stroke lies wholly outside the frame.
         if (right <= left || bottom <= top) return null;
 

@@ -29,8 +29,8 @@ public static class OverlayLayout
         // Clamping after snapping keeps every edge even, since 1920 and 1080 are even.
         left = Math.Max(left, 0);
         top = Math.Max(top, 0);
-        right = Math.Min(right, 1920);
-        bottom = Math.Min(bottom, 1080);
+        right = Math.Min(right, GenieConstants.FrameWidth);
+        bottom = Math.Min(bottom, GenieConstants.FrameHeight);
 
         // A rectangle lying off the screen is empty once clamped: there is nothing to place.
         if (right <= left || bottom <= top)

@@ -162,8 +162,8 @@ public sealed class OverlayPlanes
         // Long sums keep a large offset from wrapping past the range checks.
         long boundedX = (long)Rect.X + dx, boundedY = (long)Rect.Y + dy;
         if (boundedX < 0 || boundedY < 0 ||
-            boundedX + Rect.Width > 1920 ||
-            boundedY + Rect.Height > 1080)
+            boundedX + Rect.Width > GenieConstants.FrameWidth ||
+            boundedY + Rect.Height > GenieConstants.FrameHeight)
         {
             return null;                                     // off the frame: a new cache is needed
         }
@@ -177,15 +177,15 @@ public sealed class OverlayPlanes
     {
         // The size is 1920 × 1080 luma bytes plus half as many interleaved chroma bytes: 2073600 +
         // 1036800.
-        if (nv12Frame.Length != 3110400)
-            throw new ArgumentException($"Frame must be {3110400} bytes.", nameof(nv12Frame));
+        if (nv12Frame.Length != GenieConstants.FrameBytes)
+            throw new ArgumentException($"Frame must be {GenieConstants.FrameBytes} bytes.", nameof(nv12Frame));
 
         int width = Rect.Width;
 
         // Y plane, one frame row per plane row.
         for (int row = 0; row < Rect.Height; row++)
         {
-            int offset = (Rect.Y + row) * 1920 + Rect.X;
+            int offset = (Rect.Y + row) * GenieConstants.FrameStride + Rect.X;
             BlendRow(nv12Frame.Slice(offset, width),
                      _lumaInverse.AsSpan(row * width, width),
                      _lumaAdd.AsSpan(row * width, width));
@@ -197,7 +197,7 @@ public sealed class OverlayPlanes
             // The UV plane starts after the 1080 luma rows. With a two-aligned rectangle Rect.Y /
             // 2 is exact. One Cb/Cr pair spans two pixels and two bytes, so the column offset
             // stays Rect.X.
-            int offset = (1080 + Rect.Y / 2 + row) * 1920 + Rect.X;
+            int offset = (GenieConstants.FrameHeight + Rect.Y / 2 + row) * GenieConstants.FrameStride + Rect.X;
             BlendRow(nv12Frame.Slice(offset, width),
                      _chromaInverse.AsSpan(row * width, width),
                      _chromaAdd.AsSpan(row * width, width));
