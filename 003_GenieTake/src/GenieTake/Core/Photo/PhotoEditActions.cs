@@ -232,9 +232,9 @@ public sealed record PhotoFrame(int SourceWidth, int SourceHeight, int Turns, bo
             // would be zero.
             if (shortSide <= 2 * s * c * longSide || Math.Abs(s - c) < 1e-10)
             {
-                double long18 = 0.5 * shortSide;
-                w = landscape ? long18 / s : long18 / c;
-                h = landscape ? long18 / c : long18 / s;
+                double halfShortSide = 0.5 * shortSide;
+                w = landscape ? halfShortSide / s : halfShortSide / c;
+                h = landscape ? halfShortSide / c : halfShortSide / s;
             }
             else
             {

@@ -173,17 +173,17 @@ public static class PhotoRender
             (double downX, double downY) = image.ToLocal(
                 ox - ux * 0.5 + vx * (pictureSamples - 0.5),
                 oy - uy * 0.5 + vy * (pictureSamples - 0.5));
-            double ux_ = rightX - x, uy_ = rightY - y, vx_ = downX - x, vy_ = downY - y;
+            double layerUx = rightX - x, layerUy = rightY - y, layerVx = downX - x, layerVy = downY - y;
 
             // Enough sub-samples to cover the layer pixels one output pixel spans.
-            var local = Math.Sqrt(ux_ * ux_ + uy_ * uy_);
-            var down = Math.Sqrt(vx_ * vx_ + vy_ * vy_);
+            var local = Math.Sqrt(layerUx * layerUx + layerUy * layerUy);
+            var down = Math.Sqrt(layerVx * layerVx + layerVy * layerVy);
             // Example: a pixel spanning 3.4 layer pixels gets 3 sub-samples per axis.
             int n = Math.Clamp(
                 (int)Math.Round(Math.Max(local, down)),
                 1,
                 Math.Max(1, maxSamples));
-            return new Mapping(image, x, y, ux_, uy_, vx_, vy_, n);
+            return new Mapping(image, x, y, layerUx, layerUy, layerVx, layerVy, n);
         }
 
         public bool Draw(int u, int v, Span<double> top)

@@ -121,19 +121,19 @@ public static class CropGeometry
 
         // Example: extents of 100 px across and 80 px along, with scale 2.3, give a side of 230
         // frame px.
-        double wahr = Math.Max(maxU - minU, maxV - minV) * scale;
+        double side = Math.Max(maxU - minU, maxV - minV) * scale;
         // The negated test also rejects NaN. Coincident points or a non-positive scale give a side
         // that is not positive.
-        if (!(wahr > 0.0) || double.IsInfinity(wahr)) return false;
+        if (!(side > 0.0) || double.IsInfinity(side)) return false;
 
         double mu = (minU + maxU) / 2, mv = (minV + maxV) / 2;
         // Centre of the rotated box, moved vy sides along the axis. A negative vy moves it towards
         // c1, so -0.125 of 230 px is 28.75 px.
-        double cx = ox + perpX * mu + cos * mv + cos * (vy * wahr);
-        double cy = oy + perpY * mu + sin * mv + sin * (vy * wahr);
+        double cx = ox + perpX * mu + cos * mv + cos * (vy * side);
+        double cy = oy + perpY * mu + sin * mv + sin * (vy * side);
 
         // Crop pixels per frame pixel; 512 / 230 is about 2.23.
-        double s = size / wahr;
+        double s = size / side;
         double co = rotate ? Math.Cos(ang) : 1.0;
         double si = rotate ? Math.Sin(ang) : 0.0;
         double half = size / 2.0;
