@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace GenieTake.Core.Pets;
 
 /// <summary>Parsed pet.json from a .petpkg. Every optional field in the export defaults the same
-/// way the exporter's _make_config_payload does (issue #14) — keep this block in sync with it, this
+/// way the exporter's _make_config_payload does — keep this block in sync with it, this
 /// is the minimal shipped set only.</summary>
 public sealed record PetManifest
 {
