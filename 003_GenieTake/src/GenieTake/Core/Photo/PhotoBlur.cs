@@ -156,20 +156,20 @@ public static class PhotoBlur
         // A cell covered by fewer than a quarter block of pixels takes the fullest
         // neighbour's colour instead, or the whole area's if no neighbour is full enough,
         // so a sparse cell never shows its few pixels nearly unchanged.
-        int soFew = block * block / 4;
+        int fullEnough = block * block / 4;
         var target = new int[cells];
         for (int cell = 0; cell < cells; cell++)
         {
             target[cell] = cell;
             // Empty cells and full cells keep themselves.
-            if (counts[cell] == 0 || counts[cell] >= soFew) continue;
+            if (counts[cell] == 0 || counts[cell] >= fullEnough) continue;
             target[cell] = cells; // the whole area unless a neighbour qualifies
             var cx = cell % columns; var cy = cell / columns;
             // The cell itself lies under the threshold, so it never qualifies as its own
             // neighbour. Ties keep the first full neighbour found in scan order.
             for (int dy = Math.Max(0, cy - 1); dy <= Math.Min(rows - 1, cy + 1); dy++)
                 for (int dx = Math.Max(0, cx - 1); dx <= Math.Min(columns - 1, cx + 1); dx++)
-                    if (counts[dy * columns + dx] >= soFew &&
+                    if (counts[dy * columns + dx] >= fullEnough &&
                         (target[cell] == cells || counts[dy * columns + dx] > counts[target[cell]]))
                         target[cell] = dy * columns + dx;
         }
@@ -309,15 +309,14 @@ public static class PhotoBlur
     // four-channel pixels sit contiguously within each row.
     private static void BoxColumns(float[] data, int width, int height, int from, int to, int radius)
     {
-        // A compact copy of the tile, one row of `cs` pixels after another, read while
+        // A compact copy of the tile, one row of `columns` pixels after another, read while
         // the sums overwrite `data`.
-        int cs = to - from;
-        // Here `rx` counts rows, not columns.
-        var lines = new float[height * cs * 4];
-        for (int rx = 0; rx < height; rx++)
-            Array.Copy(data, (rx * width + from) * 4, lines, rx * cs * 4, cs * 4);
+        int columns = to - from;
+        var lines = new float[height * columns * 4];
+        for (int row = 0; row < height; row++)
+            Array.Copy(data, (row * width + from) * 4, lines, row * columns * 4, columns * 4);
 
-        // cs is never more than ColumnTile, so 128 doubles always cover a tile.
+        // columns is never more than ColumnTile, so 128 doubles always cover a tile.
         Span<double> sums = stackalloc double[ColumnTile * 4];
         int taps = 0;
 
@@ -325,15 +324,15 @@ public static class PhotoBlur
         // as the row pass.
         for (int j = 0; j < Math.Min(radius, height); j++)
         {
-            for (int ch = 0; ch < cs * 4; ch++) sums[ch] += lines[j * cs * 4 + ch];
+            for (int ch = 0; ch < columns * 4; ch++) sums[ch] += lines[j * columns * 4 + ch];
             taps++;
         }
         for (int y = 0; y < height; y++)
         {
-            if (y + radius < height) { for (int ch = 0; ch < cs * 4; ch++) sums[ch] += lines[(y + radius) * cs * 4 + ch]; taps++; }
-            if (y - radius - 1 >= 0) { for (int ch = 0; ch < cs * 4; ch++) sums[ch] -= lines[(y - radius - 1) * cs * 4 + ch]; taps--; }
+            if (y + radius < height) { for (int ch = 0; ch < columns * 4; ch++) sums[ch] += lines[(y + radius) * columns * 4 + ch]; taps++; }
+            if (y - radius - 1 >= 0) { for (int ch = 0; ch < columns * 4; ch++) sums[ch] -= lines[(y - radius - 1) * columns * 4 + ch]; taps--; }
             int i = (y * width + from) * 4;
-            for (int ch = 0; ch < cs * 4; ch++) data[i + ch] = (float)(sums[ch] / taps);
+            for (int ch = 0; ch < columns * 4; ch++) data[i + ch] = (float)(sums[ch] / taps);
         }
     }
 
