@@ -32,9 +32,8 @@ public static class OverlayDrawing
         foreach (DrawStroke stroke in list.Skip(1))
         {
             var box = Bounds(stroke);
-            int l = Math.Min(left, box.Left), t = Math.Min(top, box.Top);
-            int r = Math.Max(right, box.Right), b = Math.Max(bottom, box.Bottom);
-            right = r; bottom = b; top = t; left = l;
+            left = Math.Min(left, box.Left); top = Math.Min(top, box.Top);
+            right = Math.Max(right, box.Right); bottom = Math.Max(bottom, box.Bottom);
         }
 
         // Two-aligned, at least MinSize on each side, and clipped to the frame.
