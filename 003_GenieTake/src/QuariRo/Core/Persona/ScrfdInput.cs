@@ -29,9 +29,9 @@ public sealed partial class ScrfdInput
         _frameWidth = fw; _frameHeight = fh;
 
         // True only when neither axis grows.
-        bool awayFromZero = frameWidth >= width && frameHeight >= height;
-        _xTaps = Resampler.Taps.Build(width, frameWidth, ResizeFilter.Area, awayFromZero);
-        _yTaps = Resampler.Taps.Build(height, frameHeight, ResizeFilter.Area, awayFromZero);
+        bool trueArea = frameWidth >= width && frameHeight >= height;
+        _xTaps = Resampler.Taps.Build(width, frameWidth, ResizeFilter.Area, trueArea);
+        _yTaps = Resampler.Taps.Build(height, frameHeight, ResizeFilter.Area, trueArea);
         _lumaRow = new float[frameWidth];
         _chromaRow = new float[frameWidth];
 
