@@ -24,7 +24,6 @@ internal static class Nv12Crop
         // Three planes of size*size floats are written through raw pointers, so tensor must hold
         // at least 3 * size * size values.
         int plane = size * size;
-        var ox = cropToFrame;
         fixed (byte* ly = frame.Luma)
         fixed (byte* ch = frame.Chroma)
         fixed (float* red0 = tensor)
@@ -34,15 +33,15 @@ internal static class Nv12Crop
             {
                 // The row term of the affine is computed once per row and added to each column
                 // term.
-                double fy = ox.M01 * oy, gy = ox.M11 * oy;
+                double fy = cropToFrame.M01 * oy, gy = cropToFrame.M11 * oy;
                 int row = oy * size, x = 0;
                 // Eight compares y0 against Height - 3 as unsigned, and requiring four rows keeps
                 // that bound positive.
                 if (Avx2.IsSupported && img.Height >= 4)
                     for (; x + 8 <= size; x += 8)
-                        if (!Eight(img, ox, fy, gy, x, red0 + row + x, plane))
-                            for (int t = 0; t < 8; t++) One(img, ox, fy, gy, x + t, red0 + row + x + t, plane);
-                for (; x < size; x++) One(img, ox, fy, gy, x, red0 + row + x, plane);
+                        if (!Eight(img, cropToFrame, fy, gy, x, red0 + row + x, plane))
+                            for (int t = 0; t < 8; t++) One(img, cropToFrame, fy, gy, x + t, red0 + row + x + t, plane);
+                for (; x < size; x++) One(img, cropToFrame, fy, gy, x, red0 + row + x, plane);
             }
         }
     }
