@@ -653,10 +653,10 @@ public sealed class PortraitCompositor
             var v = Lerp(texture[index + 1], texture[index + 3], texture[row + 1], texture[row + 3], fx, fy);
 
             var start = (2 * pair * Rect.Width) + x;
-            var end2 = start + Rect.Width;
+            var below = start + Rect.Width;
             // + binds tighter than >>, so this is the rounded mean (sum + 2) >> 2 of the 2x2 luma
             // weights. For example, 256, 256, 0 and 0 give 128.
-            var w = _weights[start] + _weights[start + 1] + _weights[end2] + _weights[end2 + 1] + 2 >> 2;
+            var w = _weights[start] + _weights[start + 1] + _weights[below] + _weights[below + 1] + 2 >> 2;
 
             var at = rowBase + Rect.X + x;
             nv12[at] = (byte)((u * w) + (_background[at] * (MaxWeight - w)) + 128 >> 8);
