@@ -142,26 +142,8 @@ public sealed record EditPlan(
     public static EditPlan OfVideo(string path, int width, int height, TimeSpan length, bool hasSound)
     {
         var whole = new EditPiece(path, 0, 0, length.TotalSeconds, 0, 0, 0, 0, 1, 1);
-        int w = width;
-        int h = height;
-        double s = length.TotalSeconds;
-        EditPiece[] laid = [whole];
-        var baseTrack = (IReadOnlyList<EditPiece>)laid;
-        IReadOnlyList<EditPiece>[] none = Array.Empty<IReadOnlyList<EditPiece>>();
-        IReadOnlyList<IReadOnlyList<EditPiece>> single;
-        if (!hasSound)
-        {
-            var empty = Array.Empty<IReadOnlyList<EditPiece>>();
-            single = empty;
-        }
-        else
-        {
-            EditPiece[] sounded = [whole];
-            IReadOnlyList<EditPiece>[] lanes = [sounded];
-            single = lanes;
-        }
-
-        return new EditPlan(w, h, s, baseTrack, none, single);
+        IReadOnlyList<EditPiece>[] sounds = hasSound ? [new EditPiece[] { whole }] : [];
+        return new EditPlan(width, height, length.TotalSeconds, new EditPiece[] { whole }, [], sounds);
     }
 
     /// <summary>
