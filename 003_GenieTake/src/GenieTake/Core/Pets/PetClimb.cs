@@ -388,8 +388,7 @@ public sealed class PetClimb
         if (Knocked(now, shaken, body))
             return "idle";
 
-        var f = face;
-        if (f is { } fb)
+        if (face is { } fb)
         {
             var fw = fb.X2 - fb.X1;
             var want = Fitted(Phase == ClimbPhase.Head ? HeadFeet(fb) : ShoulderFeet(fb, _side), pet, feet);
@@ -405,8 +404,8 @@ public sealed class PetClimb
         }
 
         return Phase == ClimbPhase.Head
-            ? PlayBall(now, f, pet, feet, body, activity)
-            : Doze(now, f, pet, feet, body, activity);
+            ? PlayBall(now, face, pet, feet, body, activity)
+            : Doze(now, face, pet, feet, body, activity);
     }
 
     // ---- while the pet is up here ------------------------------------
