@@ -9,7 +9,7 @@ public readonly record struct AreaBox(int X, int Y, int Width, int Height);
 /// picture all understand.</summary>
 public static class AreaMask
 {
-    /// <summary>The side the FillAlpha model takes.</summary>
+    /// <summary>The side the LaMa model takes.</summary>
     public const int Size = 512;
 
     /// <summary>The square around every painted pixel, padded on each side by half its span
@@ -96,7 +96,7 @@ public static class AreaMask
         return any;
     }
 
-    /// <summary>The FillAlpha model's two inputs from the picture, the mask and the box: the
+    /// <summary>The LaMa model's two inputs from the picture, the mask and the box: the
     /// picture under the box and its mask, each resampled to 512x512 with the sampling box
     /// averaged in; a mask slot is set when any pixel it covers is painted.</summary>
     public static void ModelInput(ReadOnlySpan<byte> bgra, int width, int height,
