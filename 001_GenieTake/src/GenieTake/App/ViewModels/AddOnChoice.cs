@@ -1,7 +1,7 @@
 namespace GenieTake.App.ViewModels;
 
 /// <summary>
-/// One add-on as offered in the chooser (DESIGN.md §17): its name and size, whether to download it, and
+/// One add-on as offered in the chooser: its name and size, whether to download it, and
 /// why it is not being downloaded. An add-on that another chosen add-on needs is ticked and cannot be
 /// unticked on its own.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed class AddOnChoice : Observable
 	public string SizeText => Row.SizeText;
 
 	/// <summary>
-	/// Whether the box is ticked (DESIGN.md §17): already installed, chosen here, or needed by
+	/// Whether the box is ticked: already installed, chosen here, or needed by
 	/// another add-on chosen here.
 	/// </summary>
 	public bool IsChosen

@@ -4,7 +4,7 @@ using GenieTake.Core;
 namespace GenieTake.App.ViewModels;
 
 /// <summary>
-/// The chooser behind "Add-ons..." (DESIGN.md §17 and §21.8): what is installed, and what can be
+/// The chooser behind "Add-ons...": what is installed, and what can be
 /// downloaded now. It is the one place an add-on's size is shown ("Face ID, 1.2 MB"), the one place
 /// a download is asked for, and where its progress and each add-on's own outcome live, shared with
 /// the setup page through the one downloader rather than a second copy of it.
@@ -13,14 +13,14 @@ namespace GenieTake.App.ViewModels;
 /// Nothing downloads until "Download" is chosen. "Skip" and "Not now" record the chooser as seen,
 /// so it is not offered again; <see cref="Abandon"/> leaves it unrecorded.
 ///
-/// The rules of what may be downloaded at once (§17): an add-on that another chosen one needs is
+/// The rules of what may be downloaded at once: an add-on that another chosen one needs is
 /// ticked with it; the needed ones are downloaded first, and one whose needs did not download is
 /// not downloaded at all.
 /// </remarks>
 public sealed class AddOnChooser : Observable
 {
 	/// <summary>
-	/// Chosen together, because one needs the other to do anything (DESIGN.md §17): the "face"
+	/// Chosen together, because one needs the other to do anything: the "face"
 	/// add-on needs every other face add-on.
 	/// </summary>
 	private static readonly Dictionary<string, string[]> Needs = new()
@@ -53,7 +53,7 @@ public sealed class AddOnChooser : Observable
 	}
 
 	/// <summary>
-	/// Whether the first screen offers the chooser, which it does once (DESIGN.md §17) and only while
+	/// Whether the first screen offers the chooser, which it does once and only while
 	/// there is something worth offering: an add-on this copy does not already have. Preferences that
 	/// cannot be read mean it is not offered.
 	/// </summary>
@@ -125,8 +125,8 @@ public sealed class AddOnChooser : Observable
 	}
 
 	/// <summary>
-	/// How it went, when a download was stopped or only some of what was asked for could be downloaded
-	/// (DESIGN.md §17): which, and what can be tried again.
+	/// How it went, when a download was stopped or only some of what was asked for could be downloaded:
+	/// which, and what can be tried again.
 	/// </summary>
 	public string? Message
 	{
@@ -247,7 +247,7 @@ public sealed class AddOnChooser : Observable
 
 	/// <summary>
 	/// What the host does when it leaves the chooser without the user having chosen anything, the
-	/// first run going on to the window (DESIGN.md §17): a download going on is stopped, and the
+	/// first run going on to the window: a download going on is stopped, and the
 	/// chooser is not recorded as seen.
 	/// </summary>
 	public void Abandon()
@@ -258,7 +258,7 @@ public sealed class AddOnChooser : Observable
 
 	/// <summary>
 	/// Completes <see cref="Done"/>, once. When <paramref name="seen"/>, the preferences record that
-	/// the chooser was shown, so the first run does not offer it again (§17).
+	/// the chooser was shown, so the first run does not offer it again.
 	/// </summary>
 	private void Finish(bool seen)
 	{
@@ -277,7 +277,7 @@ public sealed class AddOnChooser : Observable
 		_done.TrySetResult();
 	}
 
-	/// <summary>The add-ons this one needs (DESIGN.md §17), whether installed or not.</summary>
+	/// <summary>The add-ons this one needs, whether installed or not.</summary>
 	private IEnumerable<AddOnChoice> NeedsOf(AddOnChoice choice) =>
 		!Needs.TryGetValue(choice.Row.AddOn.Id, out var ids)
 			? Array.Empty<AddOnChoice>()

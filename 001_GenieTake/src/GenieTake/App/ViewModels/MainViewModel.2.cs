@@ -10,7 +10,7 @@ public sealed partial class MainViewModel : Observable
     public string TrayTooltip => "GenieTake: " + IndicatorText +
         (Indicator == IndicatorKind.StandIn && _engine.SelectedClip is { } clip
             ? " (" + clip.Name + ")" : "") +
-        // The update caption too (Pass 72).
+        // The update caption too.
         (IsUpdateReady ? " · Update ready" : "");
 
     /// <summary>
@@ -59,17 +59,17 @@ public sealed partial class MainViewModel : Observable
     }
 
     /// <summary>
-    /// What the switch button does from the current state (Pass 37): on the
+    /// What the switch button does from the current state: on the
     /// camera or heading back to it, it goes TO the Stand-In; on the Clip or
     /// heading there, it goes to LIVE.
     /// </summary>
     bool SwitchGoesToStandIn => _state is SwitchState.Live or SwitchState.TurningToLive;
 
-    /// <summary>The switch button's caption (Pass 37).</summary>
+    /// <summary>The switch button's caption.</summary>
     public string SwitchButtonText => SwitchGoesToStandIn ? "Switch to Stand-In" : "Switch to Live";
 
     /// <summary>
-    /// Why the switch is unavailable (Pass 37): choosing it while the camera
+    /// Why the switch is unavailable: choosing it while the camera
     /// is out would end up on the Placeholder, which nobody asked for.
     /// </summary>
     public string? SwitchUnavailableReason =>
@@ -96,7 +96,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     /// <summary>
-    /// Takes the Global Hotkey's registration (GLOBAL-HOTKEY.md) for the
+    /// Takes the Global Hotkey's registration for the
     /// SWITCH action, shown on the switch button and in the tray menu.
     /// </summary>
     public void SetHotkey(Result<string> registered)
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : Observable
         SetHotkeyStatus(HotkeyAction.Switch, registered);
     }
 
-    /// <summary>A visible error message, or null (PROGRAM-SPEC "No silent failure").</summary>
+    /// <summary>A visible error message, or null: no failure is silent.</summary>
     public string? ErrorMessage
     {
         get => _errorMessage;
@@ -124,8 +124,8 @@ public sealed partial class MainViewModel : Observable
     /// </summary>
     void OnEngineError(EngineMessage message)
     {
-        // A stopped recording says so (PROGRAM-SPEC: changes happen only
-        // between recordings), and the start button with it (Pass 40).
+        // A stopped recording says so (changes happen only between
+        // recordings), and the start button with it.
         if (_isRecording && !_engine.IsRecording)
         {
             _isRecording = false;
@@ -150,8 +150,8 @@ public sealed partial class MainViewModel : Observable
     public ObservableCollection<string> LiveSources { get; }
 
     /// <summary>
-    /// The live source chooser (MACOS-APP.md: "allowed only between
-    /// recordings"): changing it switches the driver right away and
+    /// The live source chooser (allowed only between
+    /// recordings): changing it switches the driver right away and
     /// remembers the choice.
     /// </summary>
     public string? SelectedLiveSource
@@ -163,8 +163,8 @@ public sealed partial class MainViewModel : Observable
                 return;
             if (!CanChangeLiveSource)
             {
-                // WPF wrote the selection back; so does AppKit now
-                // (Pass 40) — no silent divergence.
+                // WPF wrote the selection back; so does AppKit now,
+                // so nothing silently diverges.
                 _post(() => Notify(nameof(SelectedLiveSource)));
                 return;
             }
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : Observable
     /// <summary>Whether the live source chooser is usable.</summary>
     public bool CanChangeLiveSource => !_isRecording && !PersonaHasNothingToShow;
 
-    /// <summary>The caption above the chooser when it is not usable (Pass 37).</summary>
+    /// <summary>The caption above the chooser when it is not usable.</summary>
     public string? LiveSourceCaption =>
         !_isRecording ? PersonaHasNothingToShow
                             ? "Choose a Persona photo, or turn Persona off, to change the camera."
@@ -184,7 +184,7 @@ public sealed partial class MainViewModel : Observable
                       : "Stop recording to change the camera.";
 
     /// <summary>
-    /// The honest note for a SHARED camera (Pass 64): the picture comes as
+    /// The honest note for a SHARED camera: the picture comes as
     /// the sharing app provides it, not in the app's format.
     /// </summary>
     public string? LiveSourceSharingCaption =>
@@ -227,7 +227,7 @@ public sealed partial class MainViewModel : Observable
         {
             _sourceChange.Release();
         }
-        // Upon failure the Engine kept the previous source (Pass 39).
+        // Upon failure the Engine kept the previous source.
         _selectedLiveSource = _engine.LiveSourceName;
         _post(() => Notify(nameof(SelectedLiveSource)));
         if (!result.Ok)
@@ -244,18 +244,18 @@ public sealed partial class MainViewModel : Observable
     static string Tray => PlatformText.Tray(PlatformText.Mac);
 
     /// <summary>
-    /// The Start-when checkbox's caption (Pass 60): name the place so the
+    /// The Start-when checkbox's caption: name the place so the
     /// setting is predictable on a first Launch.
     /// </summary>
     public string StartAtLoginText => PlatformText.StartAtLogin(PlatformText.Mac);
     /// <summary>"Keep GenieTake running." (macOS: "window closed").</summary>
     public string KeepRunningText => PlatformText.KeepRunning(PlatformText.Mac);
-    /// <summary>The one-time Tray-icon reminder (Pass 76).</summary>
+    /// <summary>The one-time Tray-icon reminder.</summary>
     public string KeepRunningNote => PlatformText.KeepRunningNote(PlatformText.Mac);
 
     /// <summary>
-    /// Whether the system starts GenieTake at login (MACOS-APP.md: "Start at
-    /// login, off by default"). A failed change leaves the setting as it was
+    /// Whether the system starts GenieTake at login (off by
+    /// default). A failed change leaves the setting as it was
     /// and says why.
     /// </summary>
     public bool StartWithWindows
@@ -273,7 +273,7 @@ public sealed partial class MainViewModel : Observable
                 StartupNotice = value ? _startup.Notice : null;
             }
             else
-                // The toggle is left where it was (PROGRAM-SPEC: "No silent failure").
+                // The toggle is left where it was, and the failure is shown.
                 ShowError("Could not change Start " + StartWhen + ": " + result.Error);
             // The notify always goes out, so a checkbox the view already flipped snaps back after
             // a failure.
@@ -281,12 +281,12 @@ public sealed partial class MainViewModel : Observable
         }
     }
 
-    /// <summary>The app's version in the fixed footer (Pass 59).</summary>
+    /// <summary>The app's version in the fixed footer.</summary>
     public string AppVersion => Version;
 
     /// <summary>
     /// The caption above the Start-at-login checkbox when it cannot be told
-    /// about this Exe (Pass 76): an unavailable place, or a Launch item that
+    /// about this Exe: an unavailable place, or a Launch item that
     /// starts a Different location — with the remedy.
     /// </summary>
     public string? StartWithWindowsCaption =>
@@ -294,7 +294,7 @@ public sealed partial class MainViewModel : Observable
         (_startup.PointsElsewhere ? PlatformText.PointsElsewhere(PlatformText.Mac)
                                   : null);
 
-    /// <summary>The note about the start-at-login registration (Pass 23).</summary>
+    /// <summary>The note about the start-at-login registration.</summary>
     public string? StartupNotice
     {
         get => _startupNotice;
@@ -302,7 +302,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     /// <summary>
-    /// The left rail's open tab, remembered between runs (Pass 75).
+    /// The left rail's open tab, remembered between runs.
     /// </summary>
     public string SelectedRailTab
     {
@@ -325,7 +325,7 @@ public sealed partial class MainViewModel : Observable
         // this run and the error is shown.
         _preferences = preferences;
         var result = preferences.Save(_preferencesFolder);
-        // PROGRAM-SPEC.md "No silent failure".
+        // No failure is silent.
         if (!result.Ok)
             ShowError(result.Error);
     }
@@ -333,7 +333,7 @@ public sealed partial class MainViewModel : Observable
     /// <summary>The video blur engine.</summary>
     public IVideoBlurrer? VideoBlurrer { get; init; }
 
-    // Blur area (PROGRAM-SPEC, Decision 2026-04-10): blur one area of a
+    // Blur area: blur one area of a
     // whole real video. The cut and the uncut Footage stay; the blurred
     // copy replaces the Segment.
     public bool CanBlurEditArea =>
@@ -388,8 +388,7 @@ public sealed partial class MainViewModel : Observable
     /// <summary>
     /// The Segment an area blur applies to: the selected Segment, and only
     /// when it is ONE, on the Video track, and its Footage is a real video
-    /// (PROGRAM-SPEC, Decision 2026-04-10: a picture Clip is already just an
-    /// area of one image).
+    /// (a picture Clip is already just an area of one image).
     /// </summary>
     Segment? EditBlurTarget
     {
@@ -439,8 +438,7 @@ public sealed partial class MainViewModel : Observable
 
     /// <summary>
     /// Blurs the chosen area of the target Segment's video and swaps the
-    /// blurred copy in as the Segment's Footage (PROGRAM-SPEC, Decision
-    /// 2026-04-10). The cut and the uncut Footage stay; the blurred copy sits
+    /// blurred copy in as the Segment's Footage. The cut and the uncut Footage stay; the blurred copy sits
     /// next to the original or, where it cannot be written there, in GenieTake's
     /// own folder. Returns whether it finished: false after a cancel, a
     /// failure, or a Project change that made the Segment gone.
@@ -494,8 +492,8 @@ public sealed partial class MainViewModel : Observable
     /// <summary>
     /// Cancels a blur already running and waits for it to be finished and gone
     /// — for a confirmed replacement: the new blur then does not fight the old
-    /// one writing its files at the same time (PROGRAM-SPEC: one file can belong
-    /// to only one running operation).
+    /// one writing its files at the same time (one file can belong to only
+    /// one running operation).
     /// </summary>
     Task? CancelEditBlurAndWaitAsync()
     {
@@ -630,8 +628,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     /// <summary>
-    /// Keeps the blur state on the Timeline (PROGRAM-SPEC, Decision
-    /// 2026-04-10): undone or cut away, the area drawn for that Segment goes
+    /// Keeps the blur state on the Timeline: undone or cut away, the area drawn for that Segment goes
     /// with it.
     /// </summary>
     void RefreshEditBlur()
@@ -661,7 +658,7 @@ public sealed partial class MainViewModel : Observable
         set { if (value is not null && value.Id != _openEditProjectId) OpenEditProjectById(value.Id); }
     }
 
-    /// <summary>The Timeline area's hint when it holds nothing (Pass 68).</summary>
+    /// <summary>The Timeline area's hint when it holds nothing.</summary>
     public string EditEmptyText => _openEditProjectId is null
         ? "Make a Project to start editing."
         : EditFootage.Count == 0 ? "Add footage to start." : "Double-click footage, or drag it onto the timeline.";
@@ -728,7 +725,7 @@ public sealed partial class MainViewModel : Observable
     }
 
     /// <summary>The confirmation shown before a Project is deleted — one
-    /// window, stating what happens and what does not (Decision 11).</summary>
+    /// window, stating what happens and what does not.</summary>
     public string EditProjectDeletePrompt(EditProjectItem item) =>
         "The Project \"" + item.Name + "\" is deleted. Its video and sound files are not touched.";
 
