@@ -526,16 +526,16 @@ public sealed partial class MainViewModel : Observable
             var probe = await engine.ProbeAsync(made);
             // The Project is read again because the awaits above let the User edit, undo or switch
             // Projects while the blur ran.
-            var project_now = OpenProject;
+            var currentProject = OpenProject;
             if (!probe.Playable)
             {
                 Log?.Invoke($"Blur area: {made} is not usable: {probe.Refusal} ({probe.Detail})");
                 error = "The blurred copy cannot be used: " + probe.Refusal + ".";
             }
-            else if (project_now is not null && project_now.Id == project.Id
-                && project_now.Footage?.FirstOrDefault(f => f.Id == original.Id)?.Path == original.Path
-                && project_now.Segments?.FirstOrDefault(s => s.FootageId == original.Id
-                    && Timeline.TracksOf(project_now, TrackKind.Video)
+            else if (currentProject is not null && currentProject.Id == project.Id
+                && currentProject.Footage?.FirstOrDefault(f => f.Id == original.Id)?.Path == original.Path
+                && currentProject.Segments?.FirstOrDefault(s => s.FootageId == original.Id
+                    && Timeline.TracksOf(currentProject, TrackKind.Video)
                         .Any(t => t.Id == s.TrackId)) is { } cut)
                 applied = ChangeEditTimeline(p => Timeline.ReplaceFootage(p, cut.Id,
                     new Footage(ProjectFiles.NewId(), made, probe.Kind, probe.Length,
