@@ -865,7 +865,7 @@ public sealed partial class MainViewModel : Observable
     public string? TakeText(int number)
     {
         // The number is checked against the same bound NextSlot uses, before indexing SavedTexts.
-        if (number is < 1 or > EditFewestFrames) return null;
+        if (number is < 1 or > SavedTextSettings.Count) return null;
 
         var text = SavedTexts[number - 1].Text;
         if (text.Length > 0) return TextPasting.ForClipboard(text);
@@ -911,7 +911,7 @@ public sealed partial class MainViewModel : Observable
     {
         // A number at or past the cursor is ignored, so this can only move the cursor back. After
         // Text 3 was taken (cursor 3), giving back 3 sets the cursor to 2.
-        if (number is < 1 or > EditFewestFrames || number - 1 >= _nextTextFrom) return;
+        if (number is < 1 or > SavedTextSettings.Count || number - 1 >= _nextTextFrom) return;
 
         _nextTextFrom = number - 1;
         RefreshNextText();
@@ -931,7 +931,7 @@ public sealed partial class MainViewModel : Observable
     /// </summary>
     private int? NextSlot()
     {
-        for (var i = _nextTextFrom; i < EditFewestFrames; i++)
+        for (var i = _nextTextFrom; i < SavedTextSettings.Count; i++)
         {
             if (SavedTexts[i].Text.Length > 0) return i;
         }
