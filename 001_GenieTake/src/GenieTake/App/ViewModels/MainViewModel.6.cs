@@ -225,13 +225,13 @@ public sealed partial class MainViewModel
         RefreshOverlays();
     }
 
-    // One arrow press moves the selection one pixel, or EditFewestFrames
+    // One arrow press moves the selection one pixel, or LargeNudgePixels
     // pixels when large. Returns false when nothing is selected, so the caller
     // can leave the key unclaimed.
     public bool NudgeSelectedOverlay(int dx, int dy, bool large)
     {
         if (SelectedOverlayRect is not { } rect) return false;
-        var step = large ? EditFewestFrames : 1;
+        var step = large ? LargeNudgePixels : 1;
         ApplyRect(OverlayGeometry.Nudge(rect, dx * step, dy * step));
         return true;
     }

@@ -128,7 +128,7 @@ public sealed partial class MainViewModel : Observable
 
     private const double EditEndRoom = 1.1;
 
-    private const int EditFewestFrames = 10;
+    private const int LargeNudgePixels = 10;
 
     private (string, TimeSpan, TimeSpan)? _editZoom;
 
