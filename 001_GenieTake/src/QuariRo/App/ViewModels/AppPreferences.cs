@@ -93,8 +93,8 @@ public static class OverlayGeometry
         if (!(previewWidth > 0) || !(previewHeight > 0)) return start;
         // For example, a 3-pixel drag on a 960-wide preview is 3 * 1920 / 960 = 6 stream pixels.
         // Rounding away from zero treats drags to the left and to the right alike.
-        int px = (int)Math.Round(dx * 1920 / previewWidth, MidpointRounding.AwayFromZero);
-        int py = (int)Math.Round(dy * 1080 / previewHeight, MidpointRounding.AwayFromZero);
+        int px = (int)Math.Round(dx * GenieConstants.FrameWidth / previewWidth, MidpointRounding.AwayFromZero);
+        int py = (int)Math.Round(dy * GenieConstants.FrameHeight / previewHeight, MidpointRounding.AwayFromZero);
         int left = start.X, top = start.Y;
         int right = start.X + start.Width, bottom = start.Y + start.Height;
         if (handle is DragHandle.Move)
@@ -133,16 +133,16 @@ public static class OverlayGeometry
         int minV = Math.Min(MinVisible, rect.Width);
         int minH = Math.Min(MinVisible, rect.Height);
         var kept = rect;
-        kept.X = Math.Clamp(rect.X, minV - rect.Width, 1920 - minV);
-        kept.Y = Math.Clamp(rect.Y, minH - rect.Height, 1080 - minH);
+        kept.X = Math.Clamp(rect.X, minV - rect.Width, GenieConstants.FrameWidth - minV);
+        kept.Y = Math.Clamp(rect.Y, minH - rect.Height, GenieConstants.FrameHeight - minH);
         return kept;
     }
 
     /// <summary>Where <paramref name="rect"/> lands inside a picture of the given size; for drawing it.</summary>
     public static (double X, double Y, double Width, double Height) ToPreview(PixelRect rect, double previewWidth, double previewHeight)
     {
-        double scaleX = previewWidth / 1920;
-        double scaleY = previewHeight / 1080;
+        double scaleX = previewWidth / GenieConstants.FrameWidth;
+        double scaleY = previewHeight / GenieConstants.FrameHeight;
         return (rect.X * scaleX, rect.Y * scaleY, rect.Width * scaleX, rect.Height * scaleY);
     }
 }

@@ -112,7 +112,7 @@ public static class BubbleGeometry
     /// <remarks><paramref name="followed"/> is the face's centre in source pixels, or <see langword="null"/> when no face is tracked, which crops around the source's centre.</remarks>
     public static PixelRect Crop(BubbleSettings settings, (double X, double Y)? followed) => settings.Crop switch
     {
-        BubbleCrop.Manual => CropAt(settings.PanX * 1920, settings.PanY * 1080, settings.Zoom),
+        BubbleCrop.Manual => CropAt(settings.PanX * GenieConstants.FrameWidth, settings.PanY * GenieConstants.FrameHeight, settings.Zoom),
         // Same zoom: switching crop modes stays at the size.
         BubbleCrop.FollowFace => followed is { } face
             ? CropAt(face.X, face.Y, settings.Zoom)
@@ -125,12 +125,12 @@ public static class BubbleGeometry
     private static PixelRect CropAt(double centerX, double centerY, double zoom)
     {
         // Its side in source pixels: 1080 when zoomed out, smaller when zoomed in.
-        var side = (int)Math.Round(1080 / Math.Clamp(zoom, 1, MaxZoom));
+        var side = (int)Math.Round(GenieConstants.FrameHeight / Math.Clamp(zoom, 1, MaxZoom));
         // With zoom in [1, MaxZoom], side stays within 270..1080. The upper bounds are then never
         // negative and Clamp never gets min > max. At zoom 2, side is 540, and a centre X of 100
         // clamps x to 0.
-        var x = Math.Clamp((int)Math.Round(centerX - side / 2.0), 0, 1920 - side);
-        var y = Math.Clamp((int)Math.Round(centerY - side / 2.0), 0, 1080 - side);
+        var x = Math.Clamp((int)Math.Round(centerX - side / 2.0), 0, GenieConstants.FrameWidth - side);
+        var y = Math.Clamp((int)Math.Round(centerY - side / 2.0), 0, GenieConstants.FrameHeight - side);
         return new PixelRect(x, y, side, side);
     }
 
@@ -145,22 +145,22 @@ public static class BubbleGeometry
         if (bubblePixels <= 0) return (start.PanX, start.PanY);
 
         // Source pixels per Bubble pixel: the crop is a square, as is the Bubble.
-        var source = 1080 / Math.Clamp(start.Zoom, 1, MaxZoom);
+        var source = GenieConstants.FrameHeight / Math.Clamp(start.Zoom, 1, MaxZoom);
         // At zoom 2 the crop is 540 source pixels across; on a 270-pixel Bubble each dragged pixel
         // moves the pan 2 source pixels.
         var perPixel = source / bubblePixels;
         // Negated in a horizontal mirror, so the picture moves the way the drag does.
-        var x = start.PanX * 1920 - dx * perPixel * (start.Mirror ? -1 : 1);
+        var x = start.PanX * GenieConstants.FrameWidth - dx * perPixel * (start.Mirror ? -1 : 1);
         // Subtracted, so a drag to the right moves the crop left and the picture follows the hand.
-        var y = start.PanY * 1080 - dy * perPixel;
+        var y = start.PanY * GenieConstants.FrameHeight - dy * perPixel;
 
         // Half the crop stays inside the source on each side, so the pan never runs off an edge.
         var half = source / 2;
         // half is at most 540, so these bounds are always in order.
-        x = Math.Clamp(x, half, 1920 - half);
-        y = Math.Clamp(y, half, 1080 - half);
+        x = Math.Clamp(x, half, GenieConstants.FrameWidth - half);
+        y = Math.Clamp(y, half, GenieConstants.FrameHeight - half);
         // Stored as fractions of the source, the same way Crop reads PanX and PanY back.
-        return (x / 1920, y / 1080);
+        return (x / GenieConstants.FrameWidth, y / GenieConstants.FrameHeight);
     }
 
     /// <summary>The furthest the crop zooms in.</summary>

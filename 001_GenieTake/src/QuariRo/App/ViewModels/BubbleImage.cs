@@ -19,7 +19,7 @@ public static class BubbleImage
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(size, 1, nameof(size));
         // 1920×1080 luma bytes plus half as many interleaved CbCr bytes: 2073600 + 1036800.
-        if (nv12.Length < 3110400)
+        if (nv12.Length < GenieConstants.FrameBytes)
             throw new ArgumentException("An NV12 frame is 3110400 bytes.", nameof(nv12));
         if (bgra.Length < size * size * 4)
             throw new ArgumentException($"A {size}x{size} Bubble needs {size * size * 4} bytes.", nameof(bgra));
@@ -39,10 +39,10 @@ public static class BubbleImage
         for (var y = 0; y < size; y++)
         {
             var sourceY = Math.Clamp(crop.Y + (int)((y + 0.5) * crop.Height / size), 0, 1079);
-            var luma = nv12.Slice(sourceY * 1920, 1920);
+            var luma = nv12.Slice(sourceY * GenieConstants.FrameWidth, GenieConstants.FrameWidth);
             // The chroma plane starts after the 2073600 luma bytes. Two luma rows share one CbCr
             // row.
-            var chroma = nv12.Slice(2073600 + sourceY / 2 * 1920, 1920);
+            var chroma = nv12.Slice(2073600 + sourceY / 2 * GenieConstants.FrameWidth, GenieConstants.FrameWidth);
 
             // The vertical part of the distance is the same for the whole row.
             var distance = Math.Abs(y + 0.5 - half) - corner;

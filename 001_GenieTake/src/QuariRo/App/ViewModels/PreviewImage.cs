@@ -1,3 +1,5 @@
+using GenieTake.Core;
+
 namespace GenieTake.App.ViewModels;
 
 /// <summary>
@@ -10,8 +12,8 @@ public static class PreviewImage
     public const int Height = 540;
     public const int ByteCount = Width * Height * 4;
 
-    private const int SourceWidth = 1920;
-    private const int LumaBytes = SourceWidth * 1080;
+    private const int SourceWidth = GenieConstants.FrameWidth;
+    private const int LumaBytes = SourceWidth * GenieConstants.FrameHeight;
     /// <summary>
     /// NV12 has a full-size luma plane followed by half-size interleaved color pairs: 1920 * 1080 *
     /// 3 / 2 = 3,110,400 bytes.
