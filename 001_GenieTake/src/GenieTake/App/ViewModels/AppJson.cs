@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace GenieTake.App.ViewModels;
 
 /// <summary>
-/// 应用设置的 JSON 序列化上下文。
+/// The JSON serialization context for the app's settings.
 /// </summary>
 [JsonSourceGenerationOptions(JsonSerializerDefaults.Web, WriteIndented = true)]
 [JsonSerializable(typeof(AppPreferences))]

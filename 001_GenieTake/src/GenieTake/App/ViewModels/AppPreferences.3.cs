@@ -1,6 +1,6 @@
 namespace GenieTake.App.ViewModels;
 
-/// <summary>用户偏好（下次默认值）。</summary>
+/// <summary>The user's preferences (the defaults for next time).</summary>
 public sealed record AppPreferences
 {
     /// <summary>
