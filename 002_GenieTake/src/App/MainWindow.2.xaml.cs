@@ -288,13 +288,13 @@ public sealed partial class MainWindow
             if (Panels.Items[index] is not ListViewItem item || item.Content is not StackPanel cell
                 || cell.Children is not { Count: 2 } children
                 || children[0] is not Border tile
-                || children[1] is not TextBlock tile_mark || tile.Child is not FontIcon icon)
+                || children[1] is not TextBlock label || tile.Child is not FontIcon icon)
                 continue;
             var selected = Panels.SelectedItem as ListViewItem == item;
 
             // RailTiles is indexed by item position, skipped items included, so it needs an entry
             // for every index in Panels.Items.
-            var (accent, accent_secondary, accent_tinted) = SkinPalette.RailTiles[index];
+            var (lightHue, midHue, darkHue) = SkinPalette.RailTiles[index];
 
             if (contrast)
             {
@@ -302,13 +302,13 @@ public sealed partial class MainWindow
                 // take effect again.
                 tile.ClearValue(Border.BackgroundProperty);
                 tile.ClearValue(Border.BorderThicknessProperty);
-                tile_mark.ClearValue(TextBlock.ForegroundProperty);
+                label.ClearValue(TextBlock.ForegroundProperty);
                 icon.ClearValue(IconElement.ForegroundProperty);
             }
             else
             {
             // Set first. Minimal then turns the selected label to the accent.
-            tile_mark.Foreground = (Brush)resources[selected ? "SkinText" : "SkinMuted"];
+            label.Foreground = (Brush)resources[selected ? "SkinText" : "SkinMuted"];
             switch (_appearance.Style)
             {
                 case AppearanceStyle.Solid:
@@ -316,20 +316,20 @@ public sealed partial class MainWindow
                     tile.ClearValue(Border.BackgroundProperty);
                     tile.BorderThickness = new(0);
                     icon.Foreground = (Brush)resources[selected ? "SkinAccent" : "SkinMuted"];
-                    if (selected) tile_mark.Foreground = (Brush)resources["SkinAccent"];
+                    if (selected) label.Foreground = (Brush)resources["SkinAccent"];
                     break;
                 case AppearanceStyle.Glass:
                     {
                         // Every tile carries its own section gradient under a thin
                         // translucent rim.
-                        var tile_gradient = new LinearGradientBrush
+                        var gradient = new LinearGradientBrush
                         {
                             StartPoint = new(0, 0),
                             EndPoint = new(0, 1),
                         };
-                        tile_gradient.GradientStops.Add(new() { Color = ToColor(accent), Offset = 0 });
-                        tile_gradient.GradientStops.Add(new() { Color = ToColor(accent_secondary), Offset = 1 });
-                        tile.Background = tile_gradient;
+                        gradient.GradientStops.Add(new() { Color = ToColor(lightHue), Offset = 0 });
+                        gradient.GradientStops.Add(new() { Color = ToColor(midHue), Offset = 1 });
+                        tile.Background = gradient;
                         // A 45% white rim (115 of 255).
                         tile.BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(115, 255, 255, 255));
                         tile.BorderThickness = new(0.5);
@@ -340,7 +340,7 @@ public sealed partial class MainWindow
                     {
                         // A tile tinted with the section colour; the glyph takes the
                         // section colour, its tinted variant on light.
-                        var mark = dark ? accent : accent_tinted;
+                        var mark = dark ? lightHue : darkHue;
                         // Alpha 0x29 (41, about 16%) on dark or 0x1F (31, about 12%) on light,
                         // over the mark's RGB.
                         tile.Background = new SolidColorBrush(ToColor((dark ? 0x29000000u : 0x1F000000u) | mark & 0xFFFFFFu));
