@@ -16,6 +16,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.System;
 using GenieTake.App.ViewModels;
+using GenieTake.Core;
 using GenieTake.Core.Markup;
 
 namespace GenieTake.App;
@@ -438,7 +439,7 @@ public sealed partial class MainWindow : Window
             DrawStrokeLine.Stroke = ArgbBrush(vm.DrawColorArgb);
             // Pen width is relative to a 1920-wide frame, e.g. pen 8 on a 960-wide preview draws 4
             // px.
-            DrawStrokeLine.StrokeThickness = vm.DrawPenWidth * PreviewArea.Width / 1920;
+            DrawStrokeLine.StrokeThickness = vm.DrawPenWidth * PreviewArea.Width / GenieConstants.FrameWidth;
             DrawStrokeLine.Points.Add(point.Position);
         }
         AddDrawPoint(point.Position);

@@ -359,7 +359,7 @@ public sealed partial class MainWindow : Window
         if (frame is { } nv12 && !nv12.Equals(_ghost))
         {
             // The ghost frame is converted at 960×540: 960 × 540 × 4 = 2,073,600 bytes of BGRA.
-            byte[] bgra = new byte[960 * 540 * 4];
+            byte[] bgra = new byte[PreviewImage.ByteCount];
             PreviewImage.FromNv12(nv12.Span, bgra);
             bgra.CopyTo(_ghostBitmap.PixelBuffer);
             _ghostBitmap.Invalidate();

@@ -30,8 +30,8 @@ namespace GenieTake.App
             // AppWindow sizes are in physical pixels, so logical sizes are multiplied by the
             // window scale; at scale 1.5 the 900 minimum width becomes 1350.
             AppWindow.Resize(new Windows.Graphics.SizeInt32((int)(StartWidth * scale), (int)(StartHeight * scale)));
-            _presenter.PreferredMinimumWidth = (int)(900d * scale);
-            _presenter.PreferredMinimumHeight = (int)(670d * scale);
+            _presenter.PreferredMinimumWidth = (int)(MinWidthDips * scale);
+            _presenter.PreferredMinimumHeight = (int)(MinHeightDips * scale);
             AppWindow.SetPresenter(_presenter);
 
             // Closing the window only hides it; quitting goes through the explicit quit path.

@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// The live overlay uses its own NV12 and BGRA buffers, separate from _nv12 and _bgra.
     /// </summary>
-    private readonly byte[] _liveNv12 = new byte[1920 * 1080 * 3 / 2];
+    private readonly byte[] _liveNv12 = new byte[GenieConstants.FrameBytes];
     private readonly byte[] _liveBgra = new byte[PreviewImage.ByteCount];
     /// <summary>
     /// Volatile so every read sees the latest write without taking a lock.
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
     /// NV12 stores 12 bits per pixel and BGRA stores 4 bytes per pixel. A 1280x720 frame takes
     /// 1,382,400 bytes as NV12 and 3,686,400 bytes as BGRA.
     /// </summary>
-    private readonly byte[] _nv12 = new byte[1920 * 1080 * 3 / 2];
+    private readonly byte[] _nv12 = new byte[GenieConstants.FrameBytes];
     private readonly byte[] _bgra = new byte[PreviewImage.ByteCount];
     private readonly ManualResetEventSlim _previewVisible = new(false);
     private readonly CancellationTokenSource _stopPreview = new();
