@@ -367,7 +367,6 @@ public sealed partial class MainWindow : Window
         if (ViewModel?.EditSelectedOverlay is not { } overlay) return;
         var p = e.GetCurrentPoint(EditOverlayFrame).Position;
         double W = EditOverlayFrame.ActualWidth, H = EditOverlayFrame.ActualHeight;
-        const double grip = 16;
         var left = Near(p.X, 0);
         var right = Near(p.X, W);
         var top = Near(p.Y, 0);
@@ -377,7 +376,7 @@ public sealed partial class MainWindow : Window
         // wins, so left beats right and top beats bottom.
         var handle = left && top ? 0 : right && top ? 1
                    : left && bottom ? 2 : right && bottom ? 3 : -1;
-        bool Near(double a, double b) => Math.Abs(a - b) <= grip;
+        bool Near(double a, double b) => Math.Abs(a - b) <= CornerReach;
         // Where the press was on the surface, its frame, and its grip.
         _overlayDrag = (e.GetCurrentPoint(EditOverlayCanvas).Position,
                         overlay.Place, handle);
@@ -396,8 +395,7 @@ public sealed partial class MainWindow : Window
         if (_overlayDrag is not (var start, var place, var handle)
             || ViewModel?.EditSelectedOverlay is not { } overlay) return;
         // How far the pointer has travelled, in whole picture pixels; a
-        // resized frame keeps at least the grip's size.
-        const double grip = 16;
+        // resized frame keeps at least MinSide.
         var p = e.GetCurrentPoint(EditOverlayCanvas).Position;
         var (scale, _, _) = EditPreviewPicture(overlay.Frame);
         // Pointer travel is in surface pixels and is divided by the scale to get picture pixels.
@@ -405,10 +403,10 @@ public sealed partial class MainWindow : Window
         // under half a picture pixel does not move it.
         int dx = (int)Math.Round((p.X - start.X) / scale);
         var dy = (int)Math.Round((p.Y - start.Y) / scale);
-        // The 16-pixel grip is converted into picture pixels: at scale 0.5 a resized frame keeps
+        // The 16-pixel MinSide is converted into picture pixels: at scale 0.5 a resized frame keeps
         // at least ceil(16 / 0.5) = 32 pixels per side. Measuring from the start place, not the
         // last move, keeps rounding from piling up.
-        var limit = (int)Math.Ceiling(grip / scale);
+        var limit = (int)Math.Ceiling(MinSide / scale);
         var (l, t, r, b) = (place.X, place.Y, place.X + place.Width,
                             place.Y + place.Height);
         // A move shifts all four edges by the same amount, so the size is kept exactly and no
