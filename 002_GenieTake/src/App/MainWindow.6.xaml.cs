@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         _ = DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             if (chooser.Message is null || !ChooserMessage.Focus(FocusState.Programmatic))
-                _ = (chooser.CanDownload ? (Control)ChooserDownloadButton : ChooserSkipButton).Focus(FocusState.Programmatic);
+                _ = (chooser.CanDownload ? ChooserDownloadButton : ChooserSkipButton).Focus(FocusState.Programmatic);
         });
     }
     private void OnChooserCancelClick(object sender, RoutedEventArgs e) => Chooser?.Cancel();
@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
         };
         // With no action (None), only the Check again button shows and takes focus.
         AccessActionButton.Visibility = action == GateAction.None ? Visibility.Collapsed : Visibility.Visible;
-        (action == GateAction.None ? (UIElement)RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
+        (action == GateAction.None ? RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
     }
 
     public void ShowStartupError(string message)
