@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window
 			DispatcherQueue.TryEnqueue(() => OnSubjectChanged(this, EventArgs.Empty));
 			return;
 		}
-		refreshFromApp();
+		RefreshFromApp();
 	}
 
 	/// <summary>
@@ -293,7 +293,7 @@ public sealed partial class MainWindow : Window
 		GenieApp.Shared.PickMaximizedItem();
 	}
 
-	private void refreshFromApp()
+	private void RefreshFromApp()
 	{
 		AdvancedCollectionView.RefreshFilter();
 
@@ -343,7 +343,7 @@ public sealed partial class MainWindow : Window
 	}
 
 	// Arrow keys and queue buttons land here.
-	private void RetrieveBackThrough(int delta)
+	private void StepQueueKeepingFocus(int delta)
 	{
 		AdvanceQueue(delta);
 		// Focus is re-asserted after the queue step and its list refresh.
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
 	}
 
 	// Restores the candidate list after a reload
-	private void SavedHistoryEntryStickyWigglerClass(int regenNumber)
+	private void RefreshCandidatesAfterReload(int regenNumber)
 	{
 		RefreshCandidates();
 
@@ -378,39 +378,39 @@ public sealed partial class MainWindow : Window
 	private void RefreshCandidates()
 	{
 		// Unsubscribe before the rebuild so it doesn't load or save a candidate.
-		CandidateList.SelectionChanged -= Selection_InSelectableCandidateListView;
+		CandidateList.SelectionChanged -= OnCandidateSelectionChanged;
 		GenieApp.Shared.SuppressCandidateSelectionPersistence = true;
 
 		AdvancedCollectionView.RefreshFilter();
 
 		// Removing the handler before adding it back means repeated calls never attach it twice.
-		CandidateList.SelectionChanged += Selection_InSelectableCandidateListView;
+		CandidateList.SelectionChanged += OnCandidateSelectionChanged;
 	}
 
 	// --- Candidate clicks ------------------------------------------------------
 
-	private void Selection_InSelectableCandidateListView(object sender, SelectionChangedEventArgs e)
+	private void OnCandidateSelectionChanged(object sender, SelectionChangedEventArgs e)
 	{
 		SimulatedParkedPanel.Children.Clear();
 
-		var selItemId = GenieApp.Shared.CandidateIds.ElementAtOrDefault(GenieApp.Shared.SelectedHistoryIndex);
+		var selectedId = GenieApp.Shared.CandidateIds.ElementAtOrDefault(GenieApp.Shared.SelectedHistoryIndex);
 		// A null selected id disables saving for this selection.
-		bool allow_save = selItemId != null;
-		var selIndex = GenieApp.Shared.SelectedHistoryIndex;
-		if (!allow_save)
+		bool allowSave = selectedId != null;
+		var selectedIndex = GenieApp.Shared.SelectedHistoryIndex;
+		if (!allowSave)
 		{
 			GenieApp.Shared.Log("Saving skip since zeroth candidate");
 		}
 
 		var filteredItems = GenieApp.Shared.FilteredCandidates();
 
-		GenieApp.Shared.SuppressCandidateSelectionPersistence = !allow_save;
+		GenieApp.Shared.SuppressCandidateSelectionPersistence = !allowSave;
 
 		previewImage.Source = ThumbnailView.ToImageSource(null);
 		viewModel.MaximizedCellIndex = null;
 
 		// An empty filtered list or a null id leaves the preview cleared and stops here.
-		if (filteredItems.Count == 0 || selItemId == null)
+		if (filteredItems.Count == 0 || selectedId == null)
 		{
 			viewModel.HasPreview = false;
 			GenieApp.Shared.Log("\n!STOP!\n");
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
 
 		// The source entry loads the source image into the preview and skips the save-and-replay
 		// path.
-		if (selItemId == "0:Source/None:0")
+		if (selectedId == "0:Source/None:0")
 		{
 			GenieApp.Shared.Log("Selected item index 0, aka the original upscaled source image --- ");
 			GenieApp.Shared.LoadCleanOgSourceIntoPreview();
@@ -428,34 +428,34 @@ public sealed partial class MainWindow : Window
 		}
 
 		// Takes the text before the first colon. For "7:abc:2" the parent is "7".
-		var parentId = selItemId.Split(':', 2).First();
+		var parentId = selectedId.Split(':', 2).First();
 		// True when the selection belongs to a different parent than the active variation.
 		var keepIncomingPreview = parentId != GenieApp.Shared.ActiveVariationParentId;
 
 		viewModel.HasPreview = true;
 
-		regenerate_inner_scope(selIndex, allow_save, keepIncomingPreview);
+		ApplyCandidateSelection(selectedIndex, allowSave, keepIncomingPreview);
 
 		GenieApp.Shared.ErisCandidateHopWrapFilter();
 	}
 
 
-	private void regenerate_inner_scope(int selIndex, bool allow_save, bool keepIncomingPreview)
+	private void ApplyCandidateSelection(int selectedIndex, bool allowSave, bool keepIncomingPreview)
 	{
 		GenieApp.Shared.SaveCurrentSubjectLabelFromGui(); // writes 'viewings.csv'
-		SavedHistoryEntryStickyWigglerClass(42);
+		RefreshCandidatesAfterReload(42);
 
 		GenieApp.Shared.Log(">>> Save current step 0'ed fox0talk legger~adjä ---- ");
 		GenieApp.Shared.Log($">>> HasPreview = {viewModel.HasPreview} ---- ");
 
-		GenieApp.Shared.SuppressCandidateSelectionPersistence = !allow_save;
+		GenieApp.Shared.SuppressCandidateSelectionPersistence = !allowSave;
 
 		// A different parent restores the list index. The same parent replays the grid, but only
 		// when no persisted label exists.
 		if (keepIncomingPreview)
 		{
 			GenieApp.Shared.Log(keepIncomingPreview ? ">>> [boot_candidate_panel] keeping predecessor preview (cross-parent — never touch grid)." : ">>> restoring list selection to keep index h in sync under the filter");
-			GenieApp.Shared.RestoreCandidateSelectionIndex(selIndex);
+			GenieApp.Shared.RestoreCandidateSelectionIndex(selectedIndex);
 		}
 		else
 		{
@@ -463,11 +463,11 @@ public sealed partial class MainWindow : Window
 			{
 				// A null result leaves the current preview image in place but keeps HasPreview
 				// true.
-				if (GenieApp.Shared.SelectDisplayedCandidate(selIndex) is { } regeneratedPreview)
+				if (GenieApp.Shared.SelectDisplayedCandidate(selectedIndex) is { } regeneratedPreview)
 				{
 					previewImage.Source = regeneratedPreview;
 					viewModel.HasPreview = true;
-					GenieApp.Shared.Log($"[boot_sequence] grid replayed to disk truth (C-saved): current → index {selIndex} same-parent replay (bug as shipped until 2750857c)");
+					GenieApp.Shared.Log($"[boot_sequence] grid replayed to disk truth (C-saved): current → index {selectedIndex} same-parent replay (bug as shipped until 2750857c)");
 				}
 				else
 				{
