@@ -16,7 +16,7 @@ using Windows.Graphics;
 namespace GenieTake.App;
 
 /// <summary>
-/// The single Window. It hosts the capture chrome and the edit surface from #4.
+/// The single Window. It hosts the capture chrome and the edit surface.
 /// The Bubble is not hosted here; it is its own window, see <see cref="BubbleWindow"/>.
 /// </summary>
 public sealed partial class MainWindow : Window
