@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         _ = DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             if (chooser.Message is null || !ChooserMessage.Focus(FocusState.Programmatic))
-                _ = (chooser.CanDownload ? (Control)ChooserDownloadButton : ChooserSkipButton).Focus(FocusState.Programmatic);
+                _ = (chooser.CanDownload ? ChooserDownloadButton : ChooserSkipButton).Focus(FocusState.Programmatic);
         });
     }
     private void OnChooserCancelClick(object sender, RoutedEventArgs e) => Chooser?.Cancel();
@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
         };
         // With no action (None), only the Check again button shows and takes focus.
         AccessActionButton.Visibility = action == GateAction.None ? Visibility.Collapsed : Visibility.Visible;
-        (action == GateAction.None ? (UIElement)RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
+        (action == GateAction.None ? RetryButton : AccessActionButton).Focus(FocusState.Programmatic);
     }
 
     public void ShowStartupError(string message)
@@ -359,7 +359,7 @@ public sealed partial class MainWindow : Window
         if (frame is { } nv12 && !nv12.Equals(_ghost))
         {
             // The ghost frame is converted at 960×540: 960 × 540 × 4 = 2,073,600 bytes of BGRA.
-            byte[] bgra = new byte[960 * 540 * 4];
+            byte[] bgra = new byte[PreviewImage.ByteCount];
             PreviewImage.FromNv12(nv12.Span, bgra);
             bgra.CopyTo(_ghostBitmap.PixelBuffer);
             _ghostBitmap.Invalidate();
