@@ -14,7 +14,7 @@ namespace GenieTake.App;
 /// <summary>
 /// Pointer handling for the edit feature's Timeline: a click or drag over the ruler scrubs the playhead,
 /// and one over a Track selects the Segment under it. The playhead itself only moves through the
-/// ViewModel, so the transport and the mouse always agree. (#119)
+/// ViewModel, so the transport and the mouse always agree.
 /// </summary>
 public sealed partial class EditTimelineView
 {
@@ -60,7 +60,7 @@ public sealed partial class EditTimelineView
             if (e.KeyModifiers.HasFlag(CommandKey.Modifier))
             {
                 // Ctrl-click takes the clicked Segment in or out of the selection; it does not move the
-                // playhead, so specifying a range never scrubs the footage under it. (#153)
+                // playhead, so specifying a range never scrubs the footage under it.
                 if (segment is not null)
                 {
                     vm.ToggleEditSegment(segment.Id);
@@ -70,7 +70,7 @@ public sealed partial class EditTimelineView
             // A plain press selects before deciding between trim and move, so both always act on a
             // selected Segment.
             vm.SelectEditSegment(segment?.Id);
-            // Over an edge, the drag trims; anywhere else it picks the Segment up to move it. (#147)
+            // Over an edge, the drag trims; anywhere else it picks the Segment up to move it.
             if (segment is not null && !BeginTrim(e, segment, point))
             {
                 BeginSegmentDrag(e, track, segment, point);
@@ -114,7 +114,7 @@ public sealed partial class EditTimelineView
     }
 
     /// <summary>Keys on the focused Timeline: Space plays and pauses, the command key with Z or Y undoes and
-    /// redoes, and the navigation, cut and link keys follow. (#119, #136, #153, #274)</summary>
+    /// redoes, and the navigation, cut and link keys follow.</summary>
     private void OnKeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (_vm is not { } vm)
@@ -122,7 +122,7 @@ public sealed partial class EditTimelineView
             return;
         }
         // Space means playback while no button has focus. A selected button still lets Space press
-        // itself (including the transport's play button). (#274)
+        // itself (including the transport's play button).
         if (e.Key == VirtualKey.Space && e.OriginalSource is ButtonBase)
         {
             return;
@@ -130,7 +130,7 @@ public sealed partial class EditTimelineView
         if (e.Key == VirtualKey.Space)
         {
             // From the timeline's own key route, so "no button has focus" is pinned to something
-            // that actually happened. (#275)
+            // that actually happened.
             vm.Log?.Invoke("Edit focus: Space reached the timeline");
             vm.ToggleEditPlayback();
             e.Handled = true;
@@ -168,7 +168,7 @@ public sealed partial class EditTimelineView
         }
     }
 
-    /// <summary>Makes the selected Segments a Linked pair, or announces a reason they cannot be. (#153)</summary>
+    /// <summary>Makes the selected Segments a Linked pair, or announces a reason they cannot be.</summary>
     public void LinkSelection()
     {
         if (_vm?.LinkEditSelection() is { } said)
@@ -177,7 +177,7 @@ public sealed partial class EditTimelineView
         }
     }
 
-    /// <summary>Takes the selected Segment out of its Linked pair. (#153)</summary>
+    /// <summary>Takes the selected Segment out of its Linked pair.</summary>
     public void UnlinkSelection()
     {
         if (_vm?.UnlinkEditSelection() is { } said)
@@ -186,7 +186,7 @@ public sealed partial class EditTimelineView
         }
     }
 
-    /// <summary>Ctrl+L links the selection, Ctrl+Shift+L unlinks it; not with Alt held. (#153)</summary>
+    /// <summary>Ctrl+L links the selection, Ctrl+Shift+L unlinks it; not with Alt held.</summary>
     private bool OnLinkKey(VirtualKey key)
     {
         // The command key is required, Alt rules it out, and Shift turns linking into unlinking.

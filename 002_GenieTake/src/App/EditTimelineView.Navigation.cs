@@ -15,14 +15,14 @@ namespace GenieTake.App;
 /// Keyboard and pointer way of moving around the edit feature's Timeline: the wheel scrolls it
 /// sideways, <c>⌘</c> with the wheel zooms the time ruler around the pointer, <c>Shift</c> with the wheel
 /// scrolls the Tracks, and the arrow keys move the playhead one frame at a time (<c>⇧</c>+arrow, one
-/// second). (#151)
+/// second).
 /// </summary>
 public sealed partial class EditTimelineView
 {
-    /// <summary>The wheel delta one notch of a mouse wheel reports; the zoom and scroll count in notches. (#151)</summary>
+    /// <summary>The wheel delta one notch of a mouse wheel reports; the zoom and scroll count in notches.</summary>
     private const double WheelNotch = 120;
 
-    /// <summary>How much one notch of the wheel zooms the ruler by. (#151)</summary>
+    /// <summary>How much one notch of the wheel zooms the ruler by.</summary>
     private const double ZoomPerNotch = 1.25;
 
     /// <summary>
@@ -45,7 +45,7 @@ public sealed partial class EditTimelineView
         if (e.KeyModifiers.HasFlag(VirtualKeyModifiers.Shift))
         {
             // The Tracks can be taller than the area the edit section has for them; when this view sits in
-            // a ScrollViewer, Shift and the wheel scroll it. (#151)
+            // a ScrollViewer, Shift and the wheel scroll it.
             if (Parent is ScrollViewer tracks)
             {
                 // Scrolls by the raw delta in pixels, not by notches.
@@ -61,7 +61,7 @@ public sealed partial class EditTimelineView
         else
         {
             // The plain wheel moves along the time ruler, a tenth of its width per notch; a horizontal
-            // wheel scrolls the other way round. (#151)
+            // wheel scrolls the other way round.
             vm.ScrollEditTimeline((wheel.Properties.IsHorizontalMouseWheel ? notches : -notches) * TimelineWidth / 10, TimelineWidth);
         }
         // Marked handled in every case, so the wheel does not also reach a parent ScrollViewer.
@@ -69,7 +69,7 @@ public sealed partial class EditTimelineView
     }
 
     /// <summary>Left/Right move the playhead one frame (with Shift one second); Up/Down select the previous
-    /// or next Segment, taking Shift to select several. Not with the command key or Alt held. (#136)</summary>
+    /// or next Segment, taking Shift to select several. Not with the command key or Alt held.</summary>
     private bool OnNavigationKey(MainViewModel vm, VirtualKey key)
     {
         // Refuses command-key and Alt chords, so they reach the undo and link handlers.
@@ -103,7 +103,7 @@ public sealed partial class EditTimelineView
     private static bool IsDown(VirtualKey key) => InputKeyboardSource.GetKeyStateForCurrentThread(key).HasFlag(CoreVirtualKeyStates.Down);
 
     /// <summary>Announces a line to screen readers, such as the playhead position after frame-by-frame
-    /// navigation or the name of a newly selected Segment. (#118, #119)</summary>
+    /// navigation or the name of a newly selected Segment.</summary>
     private void Announce(string text) => FrameworkElementAutomationPeer.CreatePeerForElement(this)
         .RaiseNotificationEvent(AutomationNotificationKind.ActionCompleted, AutomationNotificationProcessing.MostRecent, text, "EditTimeline");
 }

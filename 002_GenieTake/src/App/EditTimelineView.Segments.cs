@@ -12,7 +12,7 @@ using Windows.System;
 namespace GenieTake.App;
 
 /// <summary>Cutting and joining the selected Segment, and muting a Track - the edit feature's first
-/// editing actions (#120).</summary>
+/// editing actions.</summary>
 public sealed partial class EditTimelineView
 {
     private ToggleButton MuteTrackButton(EditTrackItem track, double top, double height)

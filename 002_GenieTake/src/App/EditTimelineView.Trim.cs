@@ -13,9 +13,9 @@ using Windows.System;
 namespace GenieTake.App;
 
 /// <summary>
-/// Dragging a Segment's left or right edge trims it (#147). While the edge is dragged, the ViewModel's
+/// Dragging a Segment's left or right edge trims it. While the edge is dragged, the ViewModel's
 /// answer for where it would go is shown as a preview, snapping as it goes; letting go makes the trim
-/// real. Hovering over an edge shows a resize cursor. (#120, #151)
+/// real. Hovering over an edge shows a resize cursor.
 /// </summary>
 public sealed partial class EditTimelineView
 {
@@ -48,7 +48,7 @@ public sealed partial class EditTimelineView
     }
 
     /// <summary>While an edge is being dragged past the threshold, shows where the trim would take the
-    /// Segment. Without an edge drag, shows a resize cursor over a trim edge and returns false. (#147, #151)</summary>
+    /// Segment. Without an edge drag, shows a resize cursor over a trim edge and returns false.</summary>
     private bool MoveTrim(PointerRoutedEventArgs e)
     {
         var at = e.GetCurrentPoint(_canvas).Position;
@@ -72,7 +72,7 @@ public sealed partial class EditTimelineView
     }
 
     /// <summary>Ends an edge drag. Moving past the threshold trims the Segment to where the drag ended;
-    /// otherwise it was a click on the edge. Returns false when no edge drag was in progress. (#147, #151)</summary>
+    /// otherwise it was a click on the edge. Returns false when no edge drag was in progress.</summary>
     private bool EndTrim(PointerRoutedEventArgs e)
     {
         if (_edgeDrag is not { } drag)

@@ -107,9 +107,9 @@ public sealed partial class EditTimelineView : UserControl
     public EditTimelineView()
     {
         // Focusable, so the arrows, Space, (Shift+)Up/Down (which walk the Segments in order) and Ctrl+(Shift+)L (link or
-        // unlink the selection) work without the mouse (#119).
+        // unlink the selection) work without the mouse.
         // System focus visuals draw the focus ring, so keyboard focus is visible, and narrator names the
-        // timeline rather than its inner canvas (#110).
+        // timeline rather than its inner canvas.
         IsTabStop = true;
         UseSystemFocusVisuals = true;
         AutomationProperties.SetName(this, "Timeline");
@@ -128,7 +128,7 @@ public sealed partial class EditTimelineView : UserControl
         InitializeDrag();
     }
 
-    /// <summary>Width of the time ruler's column (total minus the header column). (#151)</summary>
+    /// <summary>Width of the time ruler's column (total minus the header column).</summary>
     private double TimelineWidth => Math.Max(1, _canvas.ActualWidth - HeaderWidth);
 
     /// <summary>Starts showing the ViewModel's timeline, whenever it changes.</summary>
@@ -157,8 +157,7 @@ public sealed partial class EditTimelineView : UserControl
             return;
         }
         // The zoom changes after the Canvas has already laid out, and Scroll from the wheel is not a size,
-        // so each of them redraws from the handler. Selecting a Segment does too, so it draws a box. (#119,
-        // #118, #153)
+        // so each of them redraws from the handler. Selecting a Segment does too, so it draws a box.
         if (e.PropertyName is nameof(MainViewModel.EditLength) or
             nameof(MainViewModel.EditSelectedSegments) or
             nameof(MainViewModel.EditTimelineShown))
@@ -185,12 +184,12 @@ public sealed partial class EditTimelineView : UserControl
 
     /// <summary>
     /// Where a time falls on the Canvas: the header column plus the time's place in the Timeline column,
-    /// as the ViewModel lays it out. (#151)
+    /// as the ViewModel lays it out.
     /// </summary>
     private double XOf(TimeSpan at) => HeaderWidth + (_vm?.EditTimeToX(at, TimelineWidth) ?? 0);
 
     /// <summary>The timeline column's time at the x of a point on the Canvas, as the ViewModel reads it. The
-    /// ruler and the playhead use this; a drop uses <see cref="FreeTimeAt"/>. (#151)</summary>
+    /// ruler and the playhead use this; a drop uses <see cref="FreeTimeAt"/>.</summary>
     private TimeSpan TimeAt(double x) => _vm?.EditXToTime(x - HeaderWidth, TimelineWidth) ?? TimeSpan.Zero;
 
     /// <summary>The Track row at a point on the Canvas, if any.</summary>
@@ -231,8 +230,8 @@ public sealed partial class EditTimelineView : UserControl
 
         var top = RulerHeight;
         // The thumbnails themselves live on the Core's Segments, which the ViewModel owns; the bytes are
-        // stable while a zoom only changes how many columns show and how wide, so the images can be reused
-        // (#118). A picture is decoded once, when a redraw first asks for it.
+        // stable while a zoom only changes how many columns show and how wide, so the images can be reused.
+        // A picture is decoded once, when a redraw first asks for it.
         var pictures = new HashSet<byte[]>(ReferenceEqualityComparer.Instance);
         _rows.Clear();
         foreach (var track in vm.EditTracks)
@@ -303,7 +302,7 @@ public sealed partial class EditTimelineView : UserControl
 
     private void DrawRuler(MainViewModel vm)
     {
-        // The finest step that keeps the labels a readable distance apart at this zoom. (#151)
+        // The finest step that keeps the labels a readable distance apart at this zoom.
         var (_, window) = vm.EditTimelineShown;
         // A zero-length window gives 0 pixels per second, and the loop below then draws no ticks.
         var perSecond = window.TotalSeconds > 0 ? TimelineWidth / window.TotalSeconds : 0;
@@ -347,7 +346,7 @@ public sealed partial class EditTimelineView : UserControl
     private static string RulerLabel(TimeSpan at) => at.TotalHours >= 1 ? at.ToString(@"h\:mm\:ss") : at.Milliseconds == 0 ? at.ToString(@"m\:ss") : at.ToString(@"m\:ss\.f");
 
     /// <summary>One Segment: its Thumbnail (the edit decodes and keeps one per Segment), its name and,
-    /// when it has a Partner, a mark that says so. (#118, #153)</summary>
+    /// when it has a Partner, a mark that says so.</summary>
     private Border SegmentBlock(EditTrackItem track, EditSegmentItem segment, double top, double height)
     {
         // The block is clipped to the time column on the left and the Canvas on the right, so it
@@ -385,7 +384,7 @@ public sealed partial class EditTimelineView : UserControl
             Padding = new Thickness(4, 2, 4, 2),
             CornerRadius = new CornerRadius(4),
             Background = Brush("SkinBackground"),
-            // Selection is a box around the whole block, not a tint over an image you cannot see. (#153)
+            // Selection is a box around the whole block, not a tint over an image you cannot see.
             BorderBrush = segment.IsSelected ? Brush("SkinAccent") : Brush("SkinBorder"),
             BorderThickness = new Thickness(segment.IsSelected ? 2 : 1),
             Child = content,
@@ -404,7 +403,7 @@ public sealed partial class EditTimelineView : UserControl
         {
             return;
         }
-        // There may be time left of the Timeline column, so the playhead there is off to the left. (#151)
+        // There may be time left of the Timeline column, so the playhead there is off to the left.
         var x = XOf(vm.EditPlayhead);
         // One pixel of slack on each side keeps a playhead that sits exactly on the column's edges
         // showing. Its 2 px bar is centred on x.
@@ -431,7 +430,7 @@ public sealed partial class EditTimelineView : UserControl
 
     private static Brush Brush(string key) => (Brush)Application.Current.Resources[key];
 
-    /// <summary>The Footage the edit is currently dragging from its Footage list. (#147)</summary>
+    /// <summary>The Footage the edit is currently dragging from its Footage list.</summary>
     public EditFootageItem? DraggedFootage { get; set; }
 
     private void InitializeDrag()
@@ -445,7 +444,7 @@ public sealed partial class EditTimelineView : UserControl
     }
 
     /// <summary>The time at an x on the Canvas. A place to put a Segment may fall before the start or
-    /// stick out past the end (#147), so it is not clamped here; the ViewModel decides where it may go.</summary>
+    /// stick out past the end, so it is not clamped here; the ViewModel decides where it may go.</summary>
     private TimeSpan FreeTimeAt(double x)
     {
         // Works from two points of XOf, so it relies on the ViewModel's mapping being a straight
@@ -459,7 +458,7 @@ public sealed partial class EditTimelineView : UserControl
     /// <summary>
     /// How far a drag snaps, in time: <see cref="SnapPixels"/> at the current zoom, or nothing at all
     /// while Option is held. A Segment left inside this distance of where it belongs snaps to it when
-    /// it is dropped; one further away stays free. (#148)
+    /// it is dropped; one further away stays free.
     /// </summary>
     private TimeSpan SnapWithin(bool alt)
     {
@@ -469,7 +468,7 @@ public sealed partial class EditTimelineView : UserControl
         return alt || scale <= 0 ? TimeSpan.Zero : TimeSpan.FromSeconds(SnapPixels / scale);
     }
 
-    /// <summary>Whether Option is held, which switches Snapping off for a drag in progress. (#148)</summary>
+    /// <summary>Whether Option is held, which switches Snapping off for a drag in progress.</summary>
     private static bool AltDown() =>
         InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Menu).HasFlag(CoreVirtualKeyStates.Down);
 
@@ -485,7 +484,7 @@ public sealed partial class EditTimelineView : UserControl
     }
 
     /// <summary>While a Segment is being dragged: shows where it would go, once the pointer has moved
-    /// past the threshold. Returns false when no Segment drag is in progress. (#147)</summary>
+    /// past the threshold. Returns false when no Segment drag is in progress.</summary>
     private bool MoveSegmentDrag(PointerRoutedEventArgs e)
     {
         if (_segmentDrag is not { } drag || _vm is not { } vm)
@@ -505,13 +504,13 @@ public sealed partial class EditTimelineView : UserControl
     }
 
     /// <summary>Where dropping a Segment puts it: the Track row under the pointer, when there is one,
-    /// otherwise the Track it came from, at the time the grab point lands. (#147)</summary>
+    /// otherwise the Track it came from, at the time the grab point lands.</summary>
     private (string TrackId, TimeSpan Start) SegmentDropAt(SegmentDrag drag, Point at) =>
         (TrackAt(at.Y)?.Id ?? drag.TrackId, FreeTimeAt(at.X) - drag.Grip);
 
     /// <summary>
     /// Ends a Segment drag, moving the Segment when the pointer moved enough to count as one rather than a
-    /// click. Returns false when no Segment drag was in progress, e.g. for a Trim. (#147)
+    /// click. Returns false when no Segment drag was in progress, e.g. for a Trim.
     /// </summary>
     private bool EndSegmentDrag(PointerRoutedEventArgs e)
     {
@@ -541,7 +540,7 @@ public sealed partial class EditTimelineView : UserControl
         ClearGhosts();
     }
 
-    /// <summary>Footage is being dragged over the Timeline: shows where it would go. (#147)</summary>
+    /// <summary>Footage is being dragged over the Timeline: shows where it would go.</summary>
     private void OnFootageDragOver(object sender, DragEventArgs e)
     {
         var target = DropTarget(e);
@@ -561,7 +560,7 @@ public sealed partial class EditTimelineView : UserControl
     }
 
     /// <summary>Places the dragged Footage where it was dropped: on the Track row under the pointer, or
-    /// below the Tracks for a new one. A drop on the ruler does nothing. (#147)</summary>
+    /// below the Tracks for a new one. A drop on the ruler does nothing.</summary>
     private void OnFootageDrop(object sender, DragEventArgs e)
     {
         // Previews are cleared first so they go on every path, including the early returns.
