@@ -54,7 +54,7 @@ public sealed partial class PhotoView : UserControl
         foreach (var tool in "TPHAREBNCXVI")
             AddToolKey(tool);
 
-        PictureHost.Margin = new Thickness(24);
+        PictureHost.Margin = new Thickness(PictureMargin);
         // Also registered for handled events, so panning can start even when a child has already
         // handled the press.
         Viewer.AddHandler(PointerPressedEvent, new PointerEventHandler(OnPanPressed), true);

@@ -236,8 +236,8 @@ public sealed partial class PhotoView : UserControl
         // A copy with no height puts the midpoint on the centre; the floor avoids dividing by zero
         // and leaves the knob on the edge.
         double length = Math.Max(1e-9, Math.Sqrt(outwardX * outwardX + outwardY * outwardY));
-        return (x * _scale + outwardX / length * 24,
-            y * _scale + outwardY / length * 24);
+        return (x * _scale + outwardX / length * RotateHandleGap,
+            y * _scale + outwardY / length * RotateHandleGap);
     }
 
     // Positions an element on its canvas; a size, when given, never goes below zero.
@@ -609,7 +609,7 @@ public sealed partial class PhotoView : UserControl
         Viewer.UpdateLayout(); // the content size reads the new scale
         // Each axis scrolls so the same image point sits back under the viewport point it was
         // under before the zoom.
-        Viewer.ChangeView(PhotoViewModel.ScrollToKeep(imageX, _scale, 24, centre.X),
-            PhotoViewModel.ScrollToKeep(imageY, _scale, 24, centre.Y), null, disableAnimation: true);
+        Viewer.ChangeView(PhotoViewModel.ScrollToKeep(imageX, _scale, PictureMargin, centre.X),
+            PhotoViewModel.ScrollToKeep(imageY, _scale, PictureMargin, centre.Y), null, disableAnimation: true);
     }
 }

@@ -112,10 +112,9 @@ public sealed partial class PhotoView : UserControl
             // compound from move to move.
             photo.ZoomTo(pin.StartScale * p.Factor);
             (Viewer as FrameworkElement)!.UpdateLayout();
-            // Puts the anchored picture point back under the pinch's current point. The 24 is the
-            // host's margin.
-            Viewer.ChangeView(PhotoViewModel.ScrollToKeep(pin.AnchorX, _scale, 24, p.X),
-                              PhotoViewModel.ScrollToKeep(pin.AnchorY, _scale, 24, p.Y),
+            // Puts the anchored picture point back under the pinch's current point.
+            Viewer.ChangeView(PhotoViewModel.ScrollToKeep(pin.AnchorX, _scale, PictureMargin, p.X),
+                              PhotoViewModel.ScrollToKeep(pin.AnchorY, _scale, PictureMargin, p.Y),
                               null, disableAnimation: true);
         }
         // While two or more fingers are down, the caller skips its one-finger handling.
@@ -276,8 +275,8 @@ public sealed partial class PhotoView : UserControl
         // Canvas and image are kept the same size so the outline's coordinates fall on the image.
         OverviewCanvas.Width = OverviewImage.Width = w;
         OverviewCanvas.Height = OverviewImage.Height = h;
-        var (ox, ow) = PhotoViewModel.OverviewSpan(cw, _scale, Viewer.ViewportWidth, Viewer.HorizontalOffset, 24, w);
-        var (oy, oh) = PhotoViewModel.OverviewSpan(ch, _scale, Viewer.ViewportHeight, Viewer.VerticalOffset, 24, h);
+        var (ox, ow) = PhotoViewModel.OverviewSpan(cw, _scale, Viewer.ViewportWidth, Viewer.HorizontalOffset, PictureMargin, w);
+        var (oy, oh) = PhotoViewModel.OverviewSpan(ch, _scale, Viewer.ViewportHeight, Viewer.VerticalOffset, PictureMargin, h);
         Canvas.SetLeft(OverviewOutline, ox);
         Canvas.SetTop(OverviewOutline, oy);
         OverviewOutline.Width = ow;
@@ -288,8 +287,8 @@ public sealed partial class PhotoView : UserControl
         Overview.Visibility = Visibility.Visible;
         // The room covers the card plus its surround, so every part of the picture can be scrolled
         // out from under it.
-        SetRoom(PhotoViewModel.OverviewRoom(cw, _scale, Viewer.ViewportWidth, 24, w + OverviewCardAround),
-                PhotoViewModel.OverviewRoom(ch, _scale, Viewer.ViewportHeight, 24, h + OverviewCardAround));
+        SetRoom(PhotoViewModel.OverviewRoom(cw, _scale, Viewer.ViewportWidth, PictureMargin, w + OverviewCardAround),
+                PhotoViewModel.OverviewRoom(ch, _scale, Viewer.ViewportHeight, PictureMargin, h + OverviewCardAround));
     }
 
     /// <summary>Closes the card and removes the room it padded the scroll with.</summary>
@@ -307,8 +306,8 @@ public sealed partial class PhotoView : UserControl
             return;
         _roomX = x;
         _roomY = y;
-        // The base 24 is the same padding the overview calculations take as their margin.
-        PictureHost.Margin = new Thickness(24, 24, 24 + x, 24 + y);
+        // The base PictureMargin is the same padding the overview calculations take as their margin.
+        PictureHost.Margin = new Thickness(PictureMargin, PictureMargin, PictureMargin + x, PictureMargin + y);
     }
 
     /// <summary>
@@ -331,8 +330,8 @@ public sealed partial class PhotoView : UserControl
         {
             var (cw, ch) = st.Frame.CanvasSize;
             // The room is passed in because it lengthens the scroll extent.
-            hOff = PhotoViewModel.OverviewCentre(cw, _scale, Viewer.ViewportWidth, 24, OverviewCanvas.Width, p.X, _roomX);
-            vOff = PhotoViewModel.OverviewCentre(ch, _scale, Viewer.ViewportHeight, 24, OverviewCanvas.Height, p.Y, _roomY);
+            hOff = PhotoViewModel.OverviewCentre(cw, _scale, Viewer.ViewportWidth, PictureMargin, OverviewCanvas.Width, p.X, _roomX);
+            vOff = PhotoViewModel.OverviewCentre(ch, _scale, Viewer.ViewportHeight, PictureMargin, OverviewCanvas.Height, p.Y, _roomY);
             Viewer.ChangeView(hOff, vOff, null, disableAnimation: true);
         }
         // The drag stores its grip and starting offsets, so every move is absolute from the press.
@@ -352,8 +351,8 @@ public sealed partial class PhotoView : UserControl
             return;
         var p = e.GetCurrentPoint(OverviewCanvas).Position;
         var (cw, ch) = st.Frame.CanvasSize;
-        Viewer.ChangeView(PhotoViewModel.OverviewDrag(g.StartX, g.Grip.X, p.X, cw, _scale, Viewer.ViewportWidth, 24, OverviewCanvas.Width, _roomX),
-                          PhotoViewModel.OverviewDrag(g.StartY, g.Grip.Y, p.Y, ch, _scale, Viewer.ViewportHeight, 24, OverviewCanvas.Height, _roomY), null, disableAnimation: true);
+        Viewer.ChangeView(PhotoViewModel.OverviewDrag(g.StartX, g.Grip.X, p.X, cw, _scale, Viewer.ViewportWidth, PictureMargin, OverviewCanvas.Width, _roomX),
+                          PhotoViewModel.OverviewDrag(g.StartY, g.Grip.Y, p.Y, ch, _scale, Viewer.ViewportHeight, PictureMargin, OverviewCanvas.Height, _roomY), null, disableAnimation: true);
         e.Handled = true;
     }
 
