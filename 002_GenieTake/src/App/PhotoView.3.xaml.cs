@@ -208,9 +208,8 @@ public sealed partial class PhotoView : UserControl
             Place(handle, x * _scale - half, y * _scale - half, null, null);
         }
 
-        (double ry, double rx) = RotateHandleAt(placed);
-        // ry holds the knob's x and rx its y, given here as left and top in that order.
-        Place(PastedRotate, ry - half, rx - half, null, null);
+        (double knobX, double knobY) = RotateHandleAt(placed);
+        Place(PastedRotate, knobX - half, knobY - half, null, null);
     }
 
     (Border element, PastedHandle corner)[] PastedCorners() => new[]
