@@ -16,8 +16,8 @@ internal static class CommandKey
     /// unchanged.
     /// </summary>
     public static int HotkeyKey(VirtualKey key) => Mac
-        ? key is VirtualKey.Control or VirtualKey.LeftControl or VirtualKey.RightControl ? 0x5B
-        : key is VirtualKey.LeftWindows or VirtualKey.RightWindows ? 0x11
+        ? key is VirtualKey.Control or VirtualKey.LeftControl or VirtualKey.RightControl ? (int)VirtualKey.LeftWindows
+        : key is VirtualKey.LeftWindows or VirtualKey.RightWindows ? (int)VirtualKey.Control
         : (int)key
         : (int)key;
 
