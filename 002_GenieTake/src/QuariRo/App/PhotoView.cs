@@ -78,7 +78,7 @@ public sealed partial class PhotoView : UserControl
         if (_overviewDrag is not null)
             return true;
         var pos = e.GetCurrentPoint(Viewer).Position;
-        (CropLayer as UIElement).CapturePointer(e.Pointer);
+        CropLayer.CapturePointer(e.Pointer);
         if (_touches.Down(e.Pointer.PointerId, pos.X, pos.Y))
         {
             var pinch = _touches.Move(e.Pointer.PointerId, pos.X, pos.Y);
@@ -111,7 +111,7 @@ public sealed partial class PhotoView : UserControl
             // The zoom is always relative to the scale at the pinch's start, so the factors never
             // compound from move to move.
             photo.ZoomTo(pin.StartScale * p.Factor);
-            (Viewer as FrameworkElement)!.UpdateLayout();
+            Viewer.UpdateLayout();
             // Puts the anchored picture point back under the pinch's current point.
             Viewer.ChangeView(PhotoViewModel.ScrollToKeep(pin.AnchorX, _scale, PictureMargin, p.X),
                               PhotoViewModel.ScrollToKeep(pin.AnchorY, _scale, PictureMargin, p.Y),
