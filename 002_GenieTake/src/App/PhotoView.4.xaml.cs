@@ -27,7 +27,7 @@ public sealed partial class PhotoView : UserControl
 
     #region Dimensions
 
-    private void OnCanvasPointerEntered(object a, PointerRoutedEventArgs e)
+    private void OnCanvasPointerEntered(object sender, PointerRoutedEventArgs e)
     {
         // Only touch and pen contacts are flagged as stylus, and each pointer is tracked by its
         // id.
@@ -35,14 +35,14 @@ public sealed partial class PhotoView : UserControl
         UpdateStylusHold();
     }
 
-    private void OnCanvasPointerExited(object a, PointerRoutedEventArgs e)
+    private void OnCanvasPointerExited(object sender, PointerRoutedEventArgs e)
     {
         _stylus.Leave(e.Pointer.PointerId);
         UpdateStylusHold();
     }
 
     /// <summary>A stroke is one undo step, committed on release.</summary>
-    private void OnCanvasPointerReleased(object a, PointerRoutedEventArgs b)
+    private void OnCanvasPointerReleased(object sender, PointerRoutedEventArgs e)
     {
         // Does nothing when no photo is bound.
         Photo?.Commit();
@@ -51,10 +51,10 @@ public sealed partial class PhotoView : UserControl
     /// <summary>
     /// The overview depends on both the scroll position and the sizes of overview and canvas.
     /// </summary>
-    private void OnOverviewViewChanged(object a, ScrollViewerViewChangedEventArgs b) => LayoutOverview();
-    private void OnOverviewSizeChanged(object a, SizeChangedEventArgs b) => LayoutOverview();
-    private void OnCanvasSizeChanged(object a, SizeChangedEventArgs b) => LayoutOverview();
-    private void OnCanvasPointerMoved(object a, PointerRoutedEventArgs b) => RefreshPanCursor();
+    private void OnOverviewViewChanged(object sender, ScrollViewerViewChangedEventArgs e) => LayoutOverview();
+    private void OnOverviewSizeChanged(object sender, SizeChangedEventArgs e) => LayoutOverview();
+    private void OnCanvasSizeChanged(object sender, SizeChangedEventArgs e) => LayoutOverview();
+    private void OnCanvasPointerMoved(object sender, PointerRoutedEventArgs e) => RefreshPanCursor();
 
     #endregion
 
