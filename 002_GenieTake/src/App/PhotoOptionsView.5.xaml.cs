@@ -13,7 +13,7 @@ public sealed partial class PhotoOptionsView : UserControl
 	internal Style? _roundedComboBoxStyle;
 	internal Button? _saveButton;
 	internal Button? _copyButton;
-	internal Button? _rawButton;
+	internal Button? _dragOutGrip;
 	internal Border? _dragOutBorder;
 	internal TextBlock? _statusText;
 	internal TextBlock? _sectionHeader;
@@ -84,9 +84,9 @@ public sealed partial class PhotoOptionsView : UserControl
 		ToolTipService.SetToolTip(button, "Copy the picture (Ctrl+C; marks selected are also copied, for pasting inside Photo)");
 	}
 
-	private void ApplyRawButton(Button button)
+	private void ApplyDragOutGrip(Button button)
 	{
-		_rawButton = button;
+		_dragOutGrip = button;
 		button.SetBinding(Control.IsEnabledProperty, BindToPhoto("HasPicture", false));
 		// The Raw view keeps this button out of the content and control views that screen readers
 		// browse.

@@ -24,7 +24,7 @@ public sealed partial class PhotoOptionsView : UserControl
         ApplySaveButton(SaveButton);
         ApplyCopyButton(CopyButton);
         ApplyDragOutBorder(DragOutBorder);
-        ApplyRawButton(DragOutGrip);
+        ApplyDragOutGrip(DragOutGrip);
         ApplyStatusText(StatusText);
         FormatPanel.Children.Add(CreateJpegNote());
         FormatPanel.Children.Add(CreateEstimatedSize());
