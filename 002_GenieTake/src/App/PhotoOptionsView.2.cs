@@ -6,7 +6,7 @@ namespace GenieTake.App
     
     public  sealed partial class PhotoOptionsView : global::Microsoft.UI.Xaml.Controls.UserControl
 	{
-		private sealed partial class ll
+		private sealed partial class LayoutBuilder
 		{
 			/// <summary>
 			/// Sets up the Text toggle in this order: position, click handler, checked and enabled

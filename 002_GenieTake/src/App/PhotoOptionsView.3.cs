@@ -2,9 +2,9 @@ namespace GenieTake.App
 {
 	public sealed partial class PhotoOptionsView : Microsoft.UI.Xaml.Controls.UserControl
 	{
-		private sealed partial class ll
+		private sealed partial class LayoutBuilder
 		{
-			internal void gei(Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
+			internal void SetUpEraserToggle(Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
 			{
 				__that._component_24 = __p1;
 				// Registering the name lets lookups by "EraserToggle" reach this toggle, as well
@@ -37,7 +37,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gej(Microsoft.UI.Xaml.Controls.TextBox __p1)
+			internal void SetUpCalloutTextBox(Microsoft.UI.Xaml.Controls.TextBox __p1)
 			{
 				__that._component_25 = __p1;
 				gde.__nameScope.RegisterName("CalloutTextBox", __p1);
@@ -56,7 +56,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gek(Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpBlurStylePicker(Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				gde.__nameScope.RegisterName("BlurStylePicker", __p1);
 				__that.BlurStylePicker = __p1;
@@ -70,7 +70,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gel(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_26_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_26 = __p1;
 				// Style comes from "MutedCaptionStyle" as a static resource, resolved once when
@@ -79,7 +79,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gem(Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_27_Set(Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_27 = __p1;
 				// The blur options show only while Photo.IsBlurOn is true. They fall back to
@@ -88,7 +88,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gen(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_28_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_28 = __p1;
 				// OneWay with no fallback, so the text stays empty until Photo.NextNumberText can
@@ -104,7 +104,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void geo(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_29_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_29 = __p1;
 				// Caption style and "SkinText" colour are both static lookups, applied once.
@@ -114,7 +114,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gep(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpNumberFillSwatches(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				// Only the name and field are set here. No colours are added to the grid in this
 				// method.
@@ -123,7 +123,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void geq(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_30_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_30 = __p1;
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "CaptionTextBlockStyle", isThemeResourceExtension:false, isHotReloadSupported:false, context:global::GenieTake.App.GlobalStaticResources.__ParseContext_);
@@ -131,7 +131,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void ger(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpNumberOutlineSwatches(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				// Only the name and field are set here. The outline colours reach the grid through
 				// NumberOutlineSwatches.
@@ -140,14 +140,14 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void ges(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_31_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_31 = __p1;
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "MutedCaptionStyle", isThemeResourceExtension:false, isHotReloadSupported:false, context:global::GenieTake.App.GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void geu(Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_32_Set(Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_32 = __p1;
 				// The number options show only while Photo.ShowsNumberOptions is true. They fall
@@ -157,7 +157,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gev(Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpCalloutShapePicker(Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				gde.__nameScope.RegisterName("CalloutShapePicker", __p1);
 				__that.CalloutShapePicker = __p1;
@@ -169,7 +169,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gew(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_33_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_33 = __p1;
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "CaptionTextBlockStyle", isThemeResourceExtension:false, isHotReloadSupported:false, context:global::GenieTake.App.GlobalStaticResources.__ParseContext_);
@@ -177,7 +177,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gex(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpCalloutFillSwatches(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				// Only the name and field are set here. The fill colours reach the grid through
 				// CalloutFillSwatches.
@@ -186,7 +186,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gey(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_34_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_34 = __p1;
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "CaptionTextBlockStyle", isThemeResourceExtension:false, isHotReloadSupported:false, context:global::GenieTake.App.GlobalStaticResources.__ParseContext_);
@@ -194,7 +194,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gez(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpCalloutInkSwatches(Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				// Only the name and field are set here. The ink colours reach the grid through
 				// CalloutInkSwatches.
@@ -203,14 +203,14 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gfa(Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_35_Set(Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_35 = __p1;
 				global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "MutedCaptionStyle", isThemeResourceExtension:false, isHotReloadSupported:false, context:global::GenieTake.App.GlobalStaticResources.__ParseContext_);
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gfb(Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_36_Set(Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_36 = __p1;
 				// The callout options show only while Photo.ShowsCalloutOptions is true. They fall
@@ -219,7 +219,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				((global::Microsoft.UI.Xaml.FrameworkElement)__p1).CreationComplete();
 			}
-			internal void gfc(Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpTextFontPicker(Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				gde.__nameScope.RegisterName("TextFontPicker", __p1);
 				__that.TextFontPicker = __p1;

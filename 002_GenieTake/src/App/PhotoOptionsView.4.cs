@@ -16,14 +16,14 @@ namespace GenieTake.App
     public sealed partial class PhotoOptionsView : global::Microsoft.UI.Xaml.Controls.UserControl
     {
 
-		private sealed partial class ll
+		private sealed partial class LayoutBuilder
 		{
 			/// <summary>
 			/// Wires up the text size box in a fixed order: register its name, store it in the
 			/// field, hook the value handler, set accessibility properties and the base URI, then
 			/// complete creation.
 			/// </summary>
-			internal void gfd(global::Microsoft.UI.Xaml.Controls.NumberBox __p1)
+			internal void SetUpTextSizeBox(global::Microsoft.UI.Xaml.Controls.NumberBox __p1)
 			{
 				// Registering the name lets lookups by "TextSizeBox" in this name scope find the
 				// control; the name must stay unique within the scope.
@@ -49,7 +49,7 @@ namespace GenieTake.App
 				// place.
 				__p1.CreationComplete();
 			}
-			internal void gfe(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
+			internal void SetUpTextBoldToggle(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
 			{
 				gde.__nameScope.RegisterName("TextBoldToggle", (__p1));
 
@@ -71,7 +71,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gff(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
+			internal void SetUpTextItalicToggle(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
 			{
 				gde.__nameScope.RegisterName("TextItalicToggle", (__p1));
 
@@ -88,7 +88,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfg(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
+			internal void SetUpTextUnderlineToggle(global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton __p1)
 			{
 				gde.__nameScope.RegisterName("TextUnderlineToggle", (__p1));
 
@@ -105,7 +105,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfh(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpTextAlignPicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				gde.__nameScope.RegisterName("TextAlignPicker", (__p1));
 
@@ -125,7 +125,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfi(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpTextEffectPicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				gde.__nameScope.RegisterName("TextEffectPicker", (__p1));
 
@@ -144,7 +144,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfj(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_37_Set(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_37 = __p1;
 
@@ -156,7 +156,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfk(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpTextInkSwatches(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				gde.__nameScope.RegisterName("TextInkSwatches", (__p1));
 
@@ -165,7 +165,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfl(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
+			internal void SetUpTextBackgroundSwitch(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
 			{
 				gde.__nameScope.RegisterName("TextBackgroundSwitch", (__p1));
 
@@ -182,7 +182,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfm(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpTextFillSwatches(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				// The swatch grid is stored both in this numbered field and, below, in its named
 				// field; both refer to the same control.
@@ -221,7 +221,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfn(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_39_Set(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_39 = __p1;
 
@@ -230,7 +230,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfo(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_40_Set(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_40 = __p1;
 
@@ -260,7 +260,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfp(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_41_Set(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_41 = __p1;
 
@@ -270,7 +270,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfq(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpShapeInkSwatches(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				gde.__nameScope.RegisterName("ShapeInkSwatches", (__p1));
 
@@ -279,7 +279,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfr(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+			internal void SetUpArrowStylePicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 			{
 				__that._component_42 = __p1;
 
@@ -321,7 +321,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfs(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_43_Set(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_43 = __p1;
 
@@ -331,7 +331,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gft(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
+			internal void SetUpShapeFillSwatches(global::Microsoft.UI.Xaml.Controls.VariableSizedWrapGrid __p1)
 			{
 				gde.__nameScope.RegisterName("ShapeFillSwatches", (__p1));
 
@@ -340,7 +340,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfu(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_44_Set(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_44 = __p1;
 
@@ -369,7 +369,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfv(global::Microsoft.UI.Xaml.Controls.NumberBox __p1)
+			internal void SetUpShapeThicknessBox(global::Microsoft.UI.Xaml.Controls.NumberBox __p1)
 			{
 				gde.__nameScope.RegisterName("ShapeThicknessBox", (__p1));
 
@@ -387,7 +387,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfw(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+			internal void _component_45_Set(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 			{
 				__that._component_45 = __p1;
 
@@ -396,7 +396,7 @@ namespace GenieTake.App
 				global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_PhotoOptionsView_cd728f440bb7d71a3499713dd7681020);
 				__p1.CreationComplete();
 			}
-			internal void gfx(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+			internal void _component_46_Set(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
 			{
 				__that._component_46 = __p1;
 

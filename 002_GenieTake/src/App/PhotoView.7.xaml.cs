@@ -7,7 +7,7 @@ namespace GenieTake.App
 {
 	public sealed partial class PhotoView
 	{
-		private sealed partial class jz
+		private sealed partial class LayoutBuilder
 		{
 			/// <summary>
 			/// Every control binds to a path on the view itself, one way only, so a control never
