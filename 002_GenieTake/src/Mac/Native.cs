@@ -518,8 +518,8 @@ internal static partial class Native
 	{
 		// For empty data the pinnable reference is null, so the bridge gets a null pointer with
 		// length zero.
-		fixed (byte* data_tmp_ptr = &data.GetPinnableReference())
-			return KeychainSaveRaw(service, account, data_tmp_ptr, data.Length);
+		fixed (byte* pointer = &data.GetPinnableReference())
+			return KeychainSaveRaw(service, account, pointer, data.Length);
 	}
 
 	/// <summary>The stored bytes, or null when the item does not exist.</summary>
@@ -552,8 +552,8 @@ internal static partial class Native
 	public static unsafe long PhotoClipboardWritePng(byte[] png)
 	{
 		// An empty array pins as a null pointer, passed with length zero.
-		fixed (byte* data_tmp_ptr = png)
-			return PhotoClipboardWritePng(data_tmp_ptr, png.Length);
+		fixed (byte* pointer = png)
+			return PhotoClipboardWritePng(pointer, png.Length);
 	}
 
 	/// <summary>
