@@ -580,15 +580,13 @@ internal static partial class Native
 	/// </summary>
 	public static unsafe string? ScreenListJson()
 	{
-		var data = ScreenList();
-		return TakeString(data);
+		return TakeString(ScreenList());
 	}
 
 	/// <summary>The attached microphones as JSON.</summary>
 	public static unsafe string? ScreenMicrophonesJson()
 	{
-		var text = ScreenMicrophones();
-		return TakeString(text);
+		return TakeString(ScreenMicrophones());
 	}
 
 	/// <summary>The default microphone's CoreAudio id.</summary>
