@@ -29,10 +29,10 @@ internal static class MacEditRender
             // Terminated first, so the message reads as empty when the native side writes none.
             message[0] = 0;
             int accepted = Native.EditProbe(Path.GetFullPath(path), out double length,
-                out int width, out int height, out int orientation,
+                out int width, out int height, out int hasSound,
                 out double rate, out int rotation, message, 1024);
             FootageProbe probe = accepted == 1
-                ? new FootageProbe(TimeSpan.FromSeconds(length), width, height, orientation != 0)
+                ? new FootageProbe(TimeSpan.FromSeconds(length), width, height, hasSound != 0)
                 : FootageProbe.Refused(Native.EditMessage(message), $"AVFoundation: {Native.EditMessage(message)}");
             return new MacMedia(probe, rate, rotation);
         }
