@@ -169,12 +169,12 @@ internal sealed partial class MacEditEngine : IEditEngine
                 Stopwatch waited = Stopwatch.StartNew();
                 while (waited.Elapsed < PlayIntoTimeout)
                 {
-                    Native.EditPlayerState(player, out double to, out int now);
+                    Native.EditPlayerState(player, out double seconds, out int playing);
                     // For example, with at = 3 s the run stops once the clock reaches 3.05 s.
-                    if (TimeSpan.FromSeconds(to) >= at + PlayIntoPast) break;
+                    if (TimeSpan.FromSeconds(seconds) >= at + PlayIntoPast) break;
                     // Stopping after having started means the playback ended before reaching the
                     // time, so waiting longer would gain nothing.
-                    if (now != 0) started = true;
+                    if (playing != 0) started = true;
                     else if (started) break;
                     await Task.Delay(1);
                 }
@@ -187,8 +187,8 @@ internal sealed partial class MacEditEngine : IEditEngine
                 Stopwatch waited = Stopwatch.StartNew();
                 while (waited.Elapsed < StopTimeout)
                 {
-                    Native.EditPlayerState(player, out _, out int now);
-                    if (now == 0) break;
+                    Native.EditPlayerState(player, out _, out int playing);
+                    if (playing == 0) break;
                     await Task.Delay(1);
                 }
                 // Unmuted only after the stop, so the tail of the run stays silent.
