@@ -249,7 +249,7 @@ internal sealed partial class MacEditEngine : IEditEngine
     static unsafe (bool Loaded, string Answer) Load(IntPtr player, string? json)
     {
         // Holds the native side's answer text and stays pinned while the native side writes it.
-        byte[] message = new byte[1024];
+        byte[] message = new byte[Native.EditMessageLength];
         fixed (byte* pointer = message)
         {
             bool loaded = Native.EditPlayerLoad(player, json, pointer, message.Length) == 1;

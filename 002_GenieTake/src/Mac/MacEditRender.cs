@@ -24,13 +24,13 @@ internal static class MacEditRender
     static unsafe MacMedia Probe(string path)
     {
         // Pinned so the native side can write its message into it.
-        fixed (byte* message = new byte[1024])
+        fixed (byte* message = new byte[Native.EditMessageLength])
         {
             // Terminated first, so the message reads as empty when the native side writes none.
             message[0] = 0;
             int accepted = Native.EditProbe(Path.GetFullPath(path), out double length,
                 out int width, out int height, out int hasSound,
-                out double rate, out int rotation, message, 1024);
+                out double rate, out int rotation, message, Native.EditMessageLength);
             FootageProbe probe = accepted == 1
                 ? new FootageProbe(TimeSpan.FromSeconds(length), width, height, hasSound != 0)
                 : FootageProbe.Refused(Native.EditMessage(message), $"AVFoundation: {Native.EditMessage(message)}");
@@ -44,10 +44,10 @@ internal static class MacEditRender
 
     static unsafe byte[] Thumbnail(string path, TimeSpan at, int width, int height)
     {
-        fixed (byte* message = new byte[1024])
+        fixed (byte* message = new byte[Native.EditMessageLength])
         {
             message[0] = 0;
-            byte* picture = Native.EditThumbnail(Path.GetFullPath(path), at.TotalSeconds, width, height, out int length, message, 1024);
+            byte* picture = Native.EditThumbnail(Path.GetFullPath(path), at.TotalSeconds, width, height, out int length, message, Native.EditMessageLength);
             // A null picture means failure, and the message says why.
             if (picture == null) throw new InvalidOperationException($"No picture of {Path.GetFileName(path)}: {Native.EditMessage(message)}");
             try
@@ -134,7 +134,7 @@ internal static class MacEditRender
     static unsafe (int Code, string Answer) Call(Func<IntPtr, IntPtr, int> render, IntPtr context)
     {
         // The message buffer stays pinned for the whole call and is read after it.
-        fixed (byte* message = new byte[1024]) return (render(context, (IntPtr)message), Native.EditMessage(message));
+        fixed (byte* message = new byte[Native.EditMessageLength]) return (render(context, (IntPtr)message), Native.EditMessage(message));
     }
 
     /// <summary>Hands the build's progress to whoever is watching, and reports whether it wants no more.</summary>
