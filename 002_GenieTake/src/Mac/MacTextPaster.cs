@@ -26,7 +26,7 @@ sealed class MacTextPaster
     public const string NeedsAccessibility = "GenieTake needs Accessibility access to paste saved texts. Turn GenieTake on in System Settings › Privacy & Security › Accessibility, then try again.";
 
     // Shift, Control, Option and Command.
-    const ulong AnyModifier = 0x1E0000;
+    const ulong AnyModifier = Native.FlagShift | Native.FlagControl | Native.FlagOption | Native.FlagCommand;
 
     public MacTextPaster(Action<string> log, Action<string> failed)
     {
