@@ -75,7 +75,7 @@ internal sealed class MacInkSurface : IDisposable
         _ink.Fade = settings.Fade;
         // The ink window starts click-through, so the Host's own buttons underneath it keep
         // working until the ink catches the mouse.
-        _panel = MacWindowPanel.Create(1000, MacPanelMouse.Through, false);
+        _panel = MacWindowPanel.Create(MacWindowPanel.InkLevel, MacPanelMouse.Through, false);
         _panel.Place(display.Frame.X, display.Frame.Y, display.Frame.Width, display.Frame.Height);
         _panel.Event += e => Guarded(() => OnEvent(e));
 

@@ -22,8 +22,6 @@ sealed class MacScreenNotices
     /// </summary>
     const float Thickness = 5f;
     const float Margin = 16f;
-    const int BorderLevel = 1001;
-    const int CardLevel = 1003;
     const int CardCursor = 3;
 
     readonly DispatcherQueue _ui;
@@ -141,7 +139,7 @@ sealed class MacScreenNotices
             {
                 foreach (var edge in MacWindowGeometry.BorderEdges(d.Frame, Thickness))
                 {
-                    var panel = MacWindowPanel.Create(BorderLevel, MacPanelMouse.Through, true);
+                    var panel = MacWindowPanel.Create(MacWindowPanel.BorderLevel, MacPanelMouse.Through, true);
                     // Added before it is set up, so if SetImage, Place or Show throws, the panel
                     // is still in _border for HideBorder to dispose.
                     _border.Add(panel);
@@ -286,7 +284,7 @@ sealed class MacScreenNotices
             if (_panel is null)
             {
                 // Created once; later changes are a new image and place on the same panel.
-                _panel = MacWindowPanel.Create(CardLevel, MacPanelMouse.Catch, true);
+                _panel = MacWindowPanel.Create(MacWindowPanel.CardLevel, MacPanelMouse.Catch, true);
                 _panel.SetCursor(CardCursor);
                 _panel.Event += OnEvent;
             }
