@@ -28,7 +28,7 @@ internal sealed class MacBubble
     /// 1920 × 1080 luma bytes plus half as many chroma bytes is 3,110,400, one 1080p NV12 frame. A
     /// read fills this second buffer, so the frame being drawn is never overwritten mid-read.
     /// </summary>
-    private byte[] _reading = new byte[3110400];
+    private byte[] _reading = new byte[Nv12Blend.FrameBytes];
     private byte[]? _placeholder;  // drawn once, shared read-only, until a frame arrives
     private bool _hasFrame;
     private double _x, _y, _side;
@@ -61,7 +61,7 @@ internal sealed class MacBubble
         _face = face;
         // These only matter until Open, whose Place replaces them with the view model's settings.
         _settings = new(BubbleShape.Circle, 200, null, null, BubbleCrop.Center, false, 1.0, 0.5, 0.5, true);
-        _nv12 = new byte[3110400];
+        _nv12 = new byte[Nv12Blend.FrameBytes];
     }
 
     public bool IsOpen => _panel != null;
@@ -282,9 +282,9 @@ internal sealed class MacBubble
     private static byte[] DarkFrame()
     {
         // The same 3,110,400 bytes as the frame buffers, so CopyTo fills _nv12 exactly.
-        var f = new byte[1920 * 1080 * 3 / 2];
-        f.AsSpan(0, 1920 * 1080).Fill(18);     // luma: dark
-        f.AsSpan(1920 * 1080).Fill(128);       // chroma: neutral
+        var f = new byte[Nv12Blend.FrameBytes];
+        f.AsSpan(0, Nv12Blend.LumaBytes).Fill(18);     // luma: dark
+        f.AsSpan(Nv12Blend.LumaBytes).Fill(128);       // chroma: neutral
         return f;
     }
 
