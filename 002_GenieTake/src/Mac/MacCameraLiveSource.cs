@@ -102,7 +102,7 @@ internal sealed partial class MacCameraLiveSource(string? nameFilter, Action<str
             using (OpenLock.EnterScope())
             {
                 // Only 1920 × 1080 frames are passed on; frames of any other size are dropped.
-                string? reason = Pipeline.Start(Name, new CameraFrameHandler((y, yStride, uv, uvStride, width, height) => { if (width == 1920 && height == 1080) onFrame(y, yStride, uv, uvStride); }), onFailed);
+                string? reason = Pipeline.Start(Name, new CameraFrameHandler((y, yStride, uv, uvStride, width, height) => { if (width == GenieConstants.FrameWidth && height == GenieConstants.FrameHeight) onFrame(y, yStride, uv, uvStride); }), onFailed);
                 // Records this source only when the start succeeded, so disposing a source that
                 // never started leaves another's session running.
                 if (reason is null) _open = this;

@@ -20,7 +20,7 @@ internal sealed class MacTestPatternSource : ILiveSource
     {
         _thread = new Thread(() =>
         {
-            const int width = 1920, height = 1080;
+            const int width = GenieConstants.FrameWidth, height = GenieConstants.FrameHeight;
             // A full-size luma plane followed by a half-size interleaved chroma plane.
             byte[] frame = new byte[width * height * 3 / 2];
             // Luma 110 is a mid grey and chroma 128 carries no colour, so the frame stays grey.
