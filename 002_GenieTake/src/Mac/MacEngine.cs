@@ -68,7 +68,7 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
 
         // A test pattern ignores the saved source. With no preferences or no saved source, the
         // placeholder "(default camera)" is used, and Camera turns it into null.
-        string cameraName = testPattern ? "Synthetic test pattern" : preferences.Value?.LiveSource ?? "(default camera)";
+        string cameraName = testPattern ? MacTestPatternSource.PatternName : preferences.Value?.LiveSource ?? MacCameraLiveSource.DefaultName;
 
         // No virtual camera engine: the Camera Extension delivers the feed.
         EngineOptions options = new() { CreateVirtualCamera = false, DataFolder = dataFolder, FaceModelsFolder = faceModels() };
@@ -91,7 +91,7 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
     /// not as a name.
     /// </summary>
     private static ILiveSource Camera(string name, bool testPattern, Action<string> log) =>
-        testPattern ? new MacTestPatternSource() : new MacCameraLiveSource(name == "(default camera)" ? null : name, log);
+        testPattern ? new MacTestPatternSource() : new MacCameraLiveSource(name == MacCameraLiveSource.DefaultName ? null : name, log);
 
     /// <summary>Lines written off the UI thread are taken across here into the log.</summary>
     public void DrainLog()
@@ -259,7 +259,7 @@ internal sealed class MacEngine : IGenieTakeEngine, IOutputFeedPreview
     /// </summary>
     public async Task<IReadOnlyList<string>> ListLiveSourcesAsync() =>
         _testPattern
-            ? ["Synthetic test pattern"]
+            ? [MacTestPatternSource.PatternName]
             : LiveSourceChooser.OrderForListing(await Task.Run(Native.CameraNames));
 
     public Task<Result> ChangeLiveSourceAsync(string name)
