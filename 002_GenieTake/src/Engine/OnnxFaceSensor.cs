@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using GenieTake.Core;
 using GenieTake.Core.Persona;
+using GenieTake.Engine.Persona;
 using Microsoft.ML.OnnxRuntime;
 
 namespace GenieTake.Engine;
@@ -15,7 +16,7 @@ internal sealed partial class OnnxFaceSensor : IFaceSensor
     /// <summary>
     /// Both Missing and the constructor resolve these paths against the model folder.
     /// </summary>
-    private static readonly string[] Files = ["scrfd_2.5g.onnx", "liveportrait/landmark.onnx"];
+    private static readonly string[] Files = [PersonaFiles.Detector, PersonaFiles.Landmark];
 
     public static string? Missing(string folder)
     {
@@ -115,8 +116,8 @@ internal sealed partial class OnnxFaceSensor : IFaceSensor
                 IntraOpNumThreads = 2,
                 InterOpNumThreads = 1,
             };
-            var detector = Own(OnnxSessions.Open(Path.Combine(folder, "scrfd_2.5g.onnx"), options));
-            var landmark = Own(OnnxSessions.Open(Path.Combine(folder, "liveportrait/landmark.onnx"), options));
+            var detector = Own(OnnxSessions.Open(Path.Combine(folder, PersonaFiles.Detector), options));
+            var landmark = Own(OnnxSessions.Open(Path.Combine(folder, PersonaFiles.Landmark), options));
             // Anchors per stride are (320 / s)² × 2: 3200 for 8, 800 for 16, and 200 for 32.
             var scales = new[] { 8, 16, 32 }.Select(s => DetectorSize / s * (DetectorSize / s) * 2).ToArray();
             var outputs = new List<float[]>();
