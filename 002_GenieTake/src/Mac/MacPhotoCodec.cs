@@ -47,7 +47,7 @@ internal static class MacPhotoCodec
         }
         // Origins 5 to 8 swap the axes. A 4000 × 3000 stored picture with RightTop comes out 3000
         // × 4000.
-        bool rotated = (int)origin >= 5;
+        bool rotated = origin >= SKEncodedOrigin.LeftTop;
         int outW = rotated ? h : w, outH = rotated ? w : h;
         // The byte count is the same either way, since only the axes trade places.
         var result = new byte[stored.Length];
