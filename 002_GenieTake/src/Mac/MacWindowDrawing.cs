@@ -102,8 +102,8 @@ internal static class MacWindowDrawing
         {
             // The last button's right edge is width − padding = 326, and each earlier one sits 112
             // further left. With two buttons that gives 110–214 and 222–326.
-            var y = width - padding - (buttons.Count - 1 - i) * (spacing + gap);
-            return new Box(y - spacing, buttonsTop, y, buttonsTop + height);
+            var right = width - padding - (buttons.Count - 1 - i) * (spacing + gap);
+            return new Box(right - spacing, buttonsTop, right, buttonsTop + height);
         }).ToArray();
 
         // Sized only after layout, because the height depends on how many lines the text wrapped
