@@ -41,13 +41,13 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
         // A quadratic curve stays inside the hull of its ends and control point. Including the
         // control point in the bounds therefore keeps the whole curve in the bitmap.
         bool curved = mark is not null && mark.Kind == PhotoMarkKind.Arrow && mark.ArrowStyle == ArrowStyle.Curved;
-        var head_line = curved
+        var bounds = curved
             ? (IReadOnlyList<(double X, double Y)>)[.. points, ArrowGeometry.CurveControl(points[0], points[^1])]
             : points;
-        float minX = (float)head_line.Min(p => p.X);
-        float minY = (float)head_line.Min(p => p.Y);
-        int width = Side((float)head_line.Max(p => p.X) - minX + 2 * pad);
-        int height = Side((float)head_line.Max(p => p.Y) - minY + 2 * pad);
+        float minX = (float)bounds.Min(p => p.X);
+        float minY = (float)bounds.Min(p => p.Y);
+        int width = Side((float)bounds.Max(p => p.X) - minX + 2 * pad);
+        int height = Side((float)bounds.Max(p => p.Y) - minY + 2 * pad);
         float offsetX = pad - minX;
         float offsetY = pad - minY;
         SKPoint P((double X, double Y) p) => new((float)p.X + offsetX, (float)p.Y + offsetY);
