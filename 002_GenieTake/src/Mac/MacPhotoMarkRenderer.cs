@@ -437,7 +437,7 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
         private readonly float _lineHeight;
         private readonly TextAlign _align;
         private readonly bool _underline;
-        private readonly List<(string Text, float Line, float Ink)> _lines = [];
+        private readonly List<(string Text, float Width, float WidthWithSpaces)> _lines = [];
         /// <summary>Fallback fonts by family, weight and slant, so each is built once.</summary>
         private readonly Dictionary<string, SKFont> _fallbacks = [];
 
@@ -458,9 +458,9 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
             _lineHeight = -metrics.Ascent + metrics.Descent + metrics.Leading;
             foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
                 Wrap(paragraph);
-            Width = _lines.Max(l => l.Line);
-            WidthWithSpaces = _lines.Max(l => l.Ink);
-            Left = _lines.Min(l => Offset(l.Line));
+            Width = _lines.Max(l => l.Width);
+            WidthWithSpaces = _lines.Max(l => l.WidthWithSpaces);
+            Left = _lines.Min(l => Offset(l.Width));
         }
 
         /// <summary>The widest line's width without trailing spaces.</summary>
