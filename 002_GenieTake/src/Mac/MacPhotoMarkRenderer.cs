@@ -374,7 +374,7 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
 
     /// <summary>An antialiased fill in a colour at a given opacity.</summary>
     private static SKPaint Paint(PhotoColor color, float alpha = 1)
-        => new() { Color = new SKColor(color.R, color.G, color.B, (byte)Math.Round((double)(alpha * 255f))), IsAntialias = true, Style = SKPaintStyle.Fill };
+        => new() { Color = new SKColor(color.R, color.G, color.B, (byte)Math.Round(alpha * 255f)), IsAntialias = true, Style = SKPaintStyle.Fill };
 
     /// <summary>An outline pen, round by default; butt caps and mitred joins when told not to be.</summary>
     /// <param name="width">The width, in pixels.</param>
