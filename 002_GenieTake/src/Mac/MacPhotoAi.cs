@@ -55,12 +55,12 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
         Microsoft.ML.OnnxRuntime.InferenceSession? session = null;
         try
         {
-            using var gpu = new Microsoft.ML.OnnxRuntime.SessionOptions
+            using var coreMl = new Microsoft.ML.OnnxRuntime.SessionOptions
             {
                 LogSeverityLevel = Microsoft.ML.OnnxRuntime.OrtLoggingLevel.ORT_LOGGING_LEVEL_FATAL,
             };
             // ALL, not CPUAndGPU: the Neural Engine may be used too.
-            gpu.AppendExecutionProvider("CoreML", new Dictionary<string, string>
+            coreMl.AppendExecutionProvider("CoreML", new Dictionary<string, string>
             {
                 ["ModelFormat"] = "MLProgram",
                 ["MLComputeUnits"] = "ALL",
@@ -68,7 +68,7 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
                     PhotoModels.Folder, "coreml",
                     $"{Path.GetFileNameWithoutExtension(modelPath)}-{info.Length}-{info.LastWriteTimeUtc.Ticks}")).FullName,
             });
-            session = new Microsoft.ML.OnnxRuntime.InferenceSession(modelPath, gpu);
+            session = new Microsoft.ML.OnnxRuntime.InferenceSession(modelPath, coreMl);
             // A model CoreML accepts at load can still fail on its first run. Running it here
             // moves that failure to load time, where the CPU fallback catches it.
             prove(session);
