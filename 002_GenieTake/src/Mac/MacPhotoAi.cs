@@ -139,12 +139,11 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
 
         private static float[] Run(Microsoft.ML.OnnxRuntime.InferenceSession session, float[] input)
         {
-            int size = Size;
-            var alpha = new float[size * size];
+            var alpha = new float[Size * Size];
             using Microsoft.ML.OnnxRuntime.OrtValue image = Microsoft.ML.OnnxRuntime.OrtValue.CreateTensorValueFromMemory(
-                input, [1, 3, size, size]);
+                input, [1, 3, Size, Size]);
             using Microsoft.ML.OnnxRuntime.OrtValue mask = Microsoft.ML.OnnxRuntime.OrtValue.CreateTensorValueFromMemory(
-                alpha, [1, 1, size, size]);
+                alpha, [1, 1, Size, Size]);
             using var run = new Microsoft.ML.OnnxRuntime.RunOptions();
             // The first input and output are taken by position, so the model's tensor names are
             // not assumed.
@@ -172,9 +171,8 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
                     // gets its own buffer.
                     return pixels.Bgra.ToArray();
                 }
-                int size = Size;
-                var crop = new float[size * size * 3];
-                var cropMask = new float[size * size];
+                var crop = new float[Size * Size * 3];
+                var cropMask = new float[Size * Size];
                 AreaMask.ModelInput(pixels.Bgra, pixels.Width, pixels.Height, mask, box, crop, cropMask);
                 float[] result = Run(s, crop, cropMask);
                 return AreaMask.WriteBack(pixels.Bgra, pixels.Width, pixels.Height, mask, box, result);
@@ -183,16 +181,15 @@ internal sealed class MacPhotoAi(Action<string> log) : IPhotoAi
 
         public static float[] Run(Microsoft.ML.OnnxRuntime.InferenceSession session, float[] image, float[] mask)
         {
-            int size = Size;
             // The tensors wrap the managed arrays, so the session writes its output straight into
             // result.
-            var result = new float[size * size * 3];
+            var result = new float[Size * Size * 3];
             using Microsoft.ML.OnnxRuntime.OrtValue imageIn = Microsoft.ML.OnnxRuntime.OrtValue.CreateTensorValueFromMemory(
-                image, [1, 3, size, size]);
+                image, [1, 3, Size, Size]);
             using Microsoft.ML.OnnxRuntime.OrtValue maskIn = Microsoft.ML.OnnxRuntime.OrtValue.CreateTensorValueFromMemory(
-                mask, [1, 1, size, size]);
+                mask, [1, 1, Size, Size]);
             using Microsoft.ML.OnnxRuntime.OrtValue filter = Microsoft.ML.OnnxRuntime.OrtValue.CreateTensorValueFromMemory(
-                result, [1, 3, size, size]);
+                result, [1, 3, Size, Size]);
             using var run = new Microsoft.ML.OnnxRuntime.RunOptions();
             // Unlike Background, the names are fixed: the model must take "image" and "mask" and
             // produce "output".
