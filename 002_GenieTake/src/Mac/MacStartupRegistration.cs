@@ -7,7 +7,7 @@ namespace GenieTake.Mac;
 /// to write.</summary>
 sealed class MacStartupRegistration : IStartupRegistration
 {
-    // LoginItemStatus (LoginItem.cs).
+    // The answers of Native.LoginItemStatus.
     const int Enabled = 1, RequiresApproval = 2, NotFound = 3;
 
     /// <summary>
