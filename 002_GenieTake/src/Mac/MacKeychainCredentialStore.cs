@@ -11,9 +11,6 @@ internal sealed class MacKeychainCredentialStore(string service) : ICredentialSt
 {
     private const string Account = "sign-in";
 
-    /// <summary>The Keychain's answer when there is no such item.</summary>
-    private const int ItemNotFound = -25300;
-
     /// <summary>Errors the Keychain returns for an item it will not hand over without asking for
     /// a password: interaction not allowed (-25308) and authorisation failed (-25293).</summary>
     private static readonly int[] OtherTool = { -25308, -25293 };
@@ -27,7 +24,7 @@ internal sealed class MacKeychainCredentialStore(string service) : ICredentialSt
         // The item is found by the service given at construction together with the fixed account,
         // so each service holds exactly one sign-in.
         int status = Native.KeychainLoad(service, Account, out byte[]? secret);
-        if (status == ItemNotFound)
+        if (status == Native.KeychainNotFound)
         {
             return null;
         }
@@ -66,7 +63,7 @@ internal sealed class MacKeychainCredentialStore(string service) : ICredentialSt
         int status = Native.KeychainDelete(service, Account);
         // Removing an item that is not there counts as success, so Delete can run when nothing was
         // saved.
-        if (status != 0 && status != ItemNotFound)
+        if (status != 0 && status != Native.KeychainNotFound)
         {
             throw new InvalidDataException($"The Keychain could not remove the saved sign-in (error {status}).");
         }
