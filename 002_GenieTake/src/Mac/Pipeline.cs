@@ -13,7 +13,6 @@ internal static class Pipeline
 
     private static volatile CameraFrameHandler? onFrame;
     private static volatile Action<string>? onFailed;
-    private static byte[] frame = Array.Empty<byte>();
 
     /// <summary>Diagnostic lines from the native library and from the frame and failure callbacks.</summary>
     public static readonly ConcurrentQueue<string> Log = new();
