@@ -84,11 +84,11 @@ internal sealed class ClipPlayer : IDisposable
         var opened = ClipDecoder.Open(path);
         if (!opened.Ok)
         {
-            return Result<ClipPlayer>.Fail(opened.Error!);
+            return Result<ClipPlayer>.Fail(opened.Error);
         }
         // This decoder only fills the head and is disposed when Open returns. The tail thread
         // opens its own.
-        using var decoder = opened.Value!;
+        using var decoder = opened.Value;
         // the head (restart point + the wrap's right side) plus the reopen margin: so a
         // restart's first frames are always on hand, and the single-frame case needs to
         // decode exactly once, here, before anything else plays.
@@ -254,9 +254,9 @@ internal sealed class ClipPlayer : IDisposable
                             var reopened = ClipDecoder.Open(_path);
                             if (!reopened.Ok)
                             {
-                                throw new InvalidDataException(reopened.Error!);
+                                throw new InvalidDataException(reopened.Error);
                             }
-                            decoder = reopened.Value!;
+                            decoder = reopened.Value;
                             decodedFramesThroughCount = 0;
                         }
                         // Skipped frames are read into scratch and discarded. With 40 frames read

@@ -206,7 +206,7 @@ internal sealed partial class MacScreenCapture : IScreenCapture {
     // that is recorded.
     var size = ScreenRecordingSize.Fit(target.Part is { } part ? part.Width : target.Width, target.Part is { } half ? half.Height : target.Height);
     if (!size.Ok) {
-      return Result<IScreenRecording>.Fail(size.Error!);
+      return Result<IScreenRecording>.Fail(size.Error);
     }
     var bitrate = ScreenRecordingQuality.Bitrate(ScreenQualities.ToRecordingQuality(choice.Quality), size.Value.Width, size.Value.Height, choice.FramesPerSecond);
 
@@ -214,7 +214,7 @@ internal sealed partial class MacScreenCapture : IScreenCapture {
     // The picked target and GenieTake's own windows, which are left out.
     var result = await Task.Run(() => recording.Start(picked, choice, size.Value, bitrate, helperWindows!()));
     if (!result.Ok) {
-      return Result<IScreenRecording>.Fail(result.Error!);
+      return Result<IScreenRecording>.Fail(result.Error);
     }
     log($"Screen recording started: {Describe(target)} to {path}, {size.Value.Width}x{size.Value.Height}, {choice}.");
     return Result<IScreenRecording>.Success(recording);

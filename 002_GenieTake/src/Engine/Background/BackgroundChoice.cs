@@ -31,7 +31,7 @@ public static class BackgroundChoice
                 var loaded = BackgroundImage.Load(imagePath);
                 if (!loaded.Ok)
                 {
-                    return Result.Fail(loaded.Error!);
+                    return Result.Fail(loaded.Error);
                 }
 
                 replacement = loaded.Value;
