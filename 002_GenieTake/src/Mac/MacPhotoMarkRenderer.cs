@@ -41,13 +41,13 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
         // A quadratic curve stays inside the hull of its ends and control point. Including the
         // control point in the bounds therefore keeps the whole curve in the bitmap.
         bool curved = mark is not null && mark.Kind == PhotoMarkKind.Arrow && mark.ArrowStyle == ArrowStyle.Curved;
-        var head_line = curved
+        var bounds = curved
             ? (IReadOnlyList<(double X, double Y)>)[.. points, ArrowGeometry.CurveControl(points[0], points[^1])]
             : points;
-        float minX = (float)head_line.Min(p => p.X);
-        float minY = (float)head_line.Min(p => p.Y);
-        int width = Side((float)head_line.Max(p => p.X) - minX + 2 * pad);
-        int height = Side((float)head_line.Max(p => p.Y) - minY + 2 * pad);
+        float minX = (float)bounds.Min(p => p.X);
+        float minY = (float)bounds.Min(p => p.Y);
+        int width = Side((float)bounds.Max(p => p.X) - minX + 2 * pad);
+        int height = Side((float)bounds.Max(p => p.Y) - minY + 2 * pad);
         float offsetX = pad - minX;
         float offsetY = pad - minY;
         SKPoint P((double X, double Y) p) => new((float)p.X + offsetX, (float)p.Y + offsetY);
@@ -374,7 +374,7 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
 
     /// <summary>An antialiased fill in a colour at a given opacity.</summary>
     private static SKPaint Paint(PhotoColor color, float alpha = 1)
-        => new() { Color = new SKColor(color.R, color.G, color.B, (byte)Math.Round((double)(alpha * 255f))), IsAntialias = true, Style = SKPaintStyle.Fill };
+        => new() { Color = new SKColor(color.R, color.G, color.B, (byte)Math.Round(alpha * 255f)), IsAntialias = true, Style = SKPaintStyle.Fill };
 
     /// <summary>An outline pen, round by default; butt caps and mitred joins when told not to be.</summary>
     /// <param name="width">The width, in pixels.</param>
@@ -437,7 +437,7 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
         private readonly float _lineHeight;
         private readonly TextAlign _align;
         private readonly bool _underline;
-        private readonly List<(string Text, float Line, float Ink)> _lines = [];
+        private readonly List<(string Text, float Width, float WidthWithSpaces)> _lines = [];
         /// <summary>Fallback fonts by family, weight and slant, so each is built once.</summary>
         private readonly Dictionary<string, SKFont> _fallbacks = [];
 
@@ -458,9 +458,9 @@ internal sealed class MacPhotoMarkRenderer : IPhotoMarkRenderer
             _lineHeight = -metrics.Ascent + metrics.Descent + metrics.Leading;
             foreach (string paragraph in text.ReplaceLineEndings("\n").Split('\n'))
                 Wrap(paragraph);
-            Width = _lines.Max(l => l.Line);
-            WidthWithSpaces = _lines.Max(l => l.Ink);
-            Left = _lines.Min(l => Offset(l.Line));
+            Width = _lines.Max(l => l.Width);
+            WidthWithSpaces = _lines.Max(l => l.WidthWithSpaces);
+            Left = _lines.Min(l => Offset(l.Width));
         }
 
         /// <summary>The widest line's width without trailing spaces.</summary>
