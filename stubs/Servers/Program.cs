@@ -17,7 +17,7 @@ if (names.Count == 0 || names.Except(StandIns.Names.Append("models")).Any())
 if (names is ["models"])
 {
     var folder = AddOnFiles.DefaultFolder;
-    var manifest = Path.Combine(AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
+    var manifest = Path.Combine(AddOnFiles.StubsFolder, "..", "GenieTake", "App", "addons.json");
     var photo = Path.Combine(AddOnFiles.StubsFolder, "photo");
     Models.Write(folder, manifest, photo);
     Console.WriteLine($"Wrote the stand-in add-ons to {Path.GetFullPath(folder)}, the manifest to {Path.GetFullPath(manifest)} and the Photo models to {Path.GetFullPath(photo)}.");

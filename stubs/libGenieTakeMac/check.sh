@@ -5,7 +5,7 @@
 set -eu
 lib=${1:?usage: check.sh LIBRARY [NATIVE_CS]}
 here=$(cd "$(dirname "$0")" && pwd)
-cs=${2:-$here/../../002_GenieTake/src/Mac/Native.cs}
+cs=${2:-$here/../../GenieTake/Mac/Native.cs}
 extra=""
 # The name each [LibraryImport]/[DllImport] binds: its EntryPoint, else the next method's name.
 declared=$(awk '

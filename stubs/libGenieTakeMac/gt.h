@@ -1,7 +1,7 @@
 /*
  * gt.h - shared declarations of the libGenieTakeMac stand-in.
  *
- * libGenieTakeMac is the macOS host bridge that 002_GenieTake/src/Mac/Native.cs loads. This folder
+ * libGenieTakeMac is the macOS host bridge that GenieTake/Mac/Native.cs loads. This folder
  * holds a stand-in for it, for running and testing the program on Linux with X11: the same C entry
  * points (gt_*), doing the host's part plainly. host.c: camera, clipboard, keychain, login item,
  * menu bar; x11.c: the X display (floating panels, screens and windows, grabs, recording, hotkeys);

@@ -8,12 +8,12 @@ using Stubs = GenieTake.Stubs;
 namespace GenieTake.Tests.StandIns;
 
 /// <summary>
-/// Add-ons against the add-on file server stand-in: the program's manifest (QuariRo/App/addons.json), AddOns over
+/// Add-ons against the add-on file server stand-in: the program's manifest (GenieTake/App/addons.json), AddOns over
 /// FolderAddOnStore and HttpAddOnDownloads, as App.NewAddOns joins them. The served folder is a copy, so it can be damaged.
 /// </summary>
 public sealed class AddOnDownloadTests : IAsyncLifetime
 {
-    private static readonly string Manifest = Path.Combine(Stubs.AddOnFiles.StubsFolder, "..", "002_GenieTake", "src", "QuariRo", "App", "addons.json");
+    private static readonly string Manifest = Path.Combine(Stubs.AddOnFiles.StubsFolder, "..", "GenieTake", "App", "addons.json");
     private readonly TempFolder _data = new();
     private WebApplication _server = null!;
     private string _address = "";
