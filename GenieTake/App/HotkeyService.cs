@@ -6,7 +6,7 @@ using GenieTake.Engine;
 namespace GenieTake.App;
 
 /// <summary>
-/// Registers the hotkeys with Windows, keeps them in step with the
+/// Registers the hotkeys with macOS, keeps them in step with the
 /// settings, and releases them on the way out.
 /// </summary>
 internal sealed class HotkeyService : IDisposable
