@@ -2,7 +2,7 @@ using GenieTake.Core;
 
 namespace GenieTake.App.ViewModels;
 
-/// <summary>The Settings page's hotkey table, by action (SETTINGS.spec).</summary>
+/// <summary>The Settings page's hotkey table, by action.</summary>
 public sealed record HotkeySettings(IReadOnlyDictionary<string, Hotkey>? Keys = null)
 {
     /// <summary>
@@ -75,11 +75,11 @@ public sealed record HotkeySettings(IReadOnlyDictionary<string, Hotkey>? Keys = 
     public static bool IsFixed(HotkeyAction action) => action >= HotkeyAction.Switch;
 
     /// <summary>The fade animation draws with modifiers held down — nothing is pressed while
-    /// it's held, so it has no key to take (SETTINGS.spec).</summary>
+    /// it's held, so it has no key to take.</summary>
     public static bool IsHold(HotkeyAction action) => action is HotkeyAction.FadingDraw;
 
     /// <summary>The wheels are different: held down, they're worn all the time the Actions
-    /// are on, so they can't carry the action's modifiers too (WHEELS.spec).</summary>
+    /// are on, so they can't carry the action's modifiers too.</summary>
     public static bool IsWheel(HotkeyAction action) =>
         action is HotkeyAction.ColorWheel or HotkeyAction.SizeWheel;
 
@@ -139,7 +139,7 @@ public sealed record HotkeySettings(IReadOnlyDictionary<string, Hotkey>? Keys = 
     /// <summary>Cleans what the file gave us: every action's own hotkey; a fixed one dropped;
     /// and one an action already took falls back to the default — which is itself unless
     /// another still holds it back, in which case the action has no hotkey at all rather than
-    /// one of the reserved combos, which would switch that other action on (HOTKEY.spec).</summary>
+    /// one of the reserved combos, which would switch that other action on.</summary>
     public HotkeySettings Valid()
     {
         var keys = new Dictionary<string, Hotkey>(Keys ?? new Dictionary<string, Hotkey>());

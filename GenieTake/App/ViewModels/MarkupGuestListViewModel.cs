@@ -3,7 +3,7 @@ using GenieTake.Core.Markup;
 
 namespace GenieTake.App.ViewModels;
 
-/// <summary>One Guest, for the Markup island's list (MARKUP.spec). CanDraw is two-way like
+/// <summary>One Guest, for the Markup island's list. CanDraw is two-way like
 /// the pen checkboxes — it's Host-side, and the Guest sees the change.</summary>
 public sealed class MarkupGuestRow
 {
@@ -58,7 +58,7 @@ public sealed class MarkupGuestRow
         }
     }
 
-    /// <summary>Every connect routes through the pairing phrase now (MARKUP.spec / PROTOCOL.spec),
+    /// <summary>Every connect routes through the pairing phrase now,
     /// so this bit is always true and the sub-line is fixed.</summary>
     public bool IsUnverified => true;
     public string RequestText => $"{Name} (unverified) wants to mark up your screen";
@@ -99,7 +99,7 @@ public sealed class MarkupNoticeRow
 }
 
 /// <summary>One pen's name as the Host sees them under the Guest toggle — a colour a Guest
-/// plays is marked as theirs (COLOURS.spec).</summary>
+/// plays is marked as theirs.</summary>
 public sealed class PenColorChoice : Observable
 {
     private bool _inUse;
@@ -122,7 +122,7 @@ public sealed class PenColorChoice : Observable
 }
 
 /// <summary>One colour's row in the Guest's first-connect picker — untaken ones enabled,
-/// taken ones not choosable (MARKUP.spec).</summary>
+/// taken ones not choosable.</summary>
 public sealed class GuestColourChoice
 {
     private readonly PaletteColour _colour;

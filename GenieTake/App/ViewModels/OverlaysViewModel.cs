@@ -3,7 +3,7 @@ using GenieTake.Core.Pets;
 
 namespace GenieTake.App.ViewModels;
 
-/// <summary>One thing on the screen, as the Overlays list sees it (OVERLAYS.spec).</summary>
+/// <summary>One thing on the screen, as the Overlays list sees it.</summary>
 public sealed class OverlayItemViewModel : Observable
 {
     private readonly Func<string, bool, bool> _setVisible;
@@ -51,9 +51,9 @@ public sealed class OverlayItemViewModel : Observable
 }
 
 /// <summary>One Pet folder the app keeps seeing — Name is its folder name; Title is the pet.json
-/// name when one's there, else the folder it is (OVERLAYS.spec).</summary>
+/// name when one's there, else the folder it is.</summary>
 public sealed record PetChoice(string Name, string Title);
 
 /// <summary>One of a Pet's extra actions, with the action's own hotkey in the Pets page's column
-/// next to its name (PETS.spec).</summary>
+/// next to its name.</summary>
 public sealed record PetActionItem(string Name, string Title, string Hotkey);
