@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using GenieTake.App.ViewModels;
 using SkiaSharp;
-using SkImage = SkiaSharp.SKImage;
 using SKPointI = SkiaSharp.SKPointI;
 using Uno.UI;
 using Path = System.IO.Path;
