@@ -6,7 +6,7 @@ namespace GenieTake.App
     {
         private sealed partial class ContentBuilder
         {
-            internal void end(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+            internal void SetUpEditBlurAreaPanel(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
             {
                 __that._component_197 = __p1;
 
@@ -15,7 +15,7 @@ namespace GenieTake.App
 
 				__p1.CreationComplete();
             }
-            internal void ene(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+            internal void SetUpEditBlurStatus(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
                 __that._component_198 = __p1;
 
@@ -26,7 +26,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetLiveSetting(__p1, g
 
 				__p1.CreationComplete();
             }
-            internal void enf(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
+            internal void SetUpEditBlurProgress(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
             {
                 __that._component_199 = __p1;
 
@@ -37,7 +37,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetLiveSetting(__p1, g
 
 				__p1.CreationComplete();
             }
-            internal void eng(global::Microsoft.UI.Xaml.Controls.Button __p1)
+            internal void SetUpEditBlurCancelButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
                 __that._component_200 = __p1;
 
@@ -49,7 +49,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(__p1, "Cancel 
 
 				__p1.CreationComplete();
             }
-            internal void enh(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+            internal void SetUpEditBlurStatusPanel(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
             {
                 __that._component_201 = __p1;
 
@@ -58,14 +58,14 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(__p1, "Cancel 
 
 				__p1.CreationComplete();
             }
-            internal void eni(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+            internal void SetUpEditBlurPanel(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
             {
 				edc.__nameScope.RegisterName("EditBlurPanel", __p1);
                 __that.EditBlurPanel = __p1;
                 global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_MainWindow_d3eef24ccce7bf12fb797ee1de5a8f9a);
                 __p1.CreationComplete();
             }
-            internal void enj(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+            internal void SetUpEditExportStatus(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
                 __that._component_202 = __p1;
 
@@ -76,7 +76,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetLiveSetting(__p1, g
 
 				__p1.CreationComplete();
             }
-            internal void enk(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
+            internal void SetUpEditExportProgress(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
             {
                 __that._component_203 = __p1;
 
@@ -87,7 +87,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetLiveSetting(__p1, g
 
 				__p1.CreationComplete();
             }
-            internal void enl(global::Microsoft.UI.Xaml.Controls.Button __p1)
+            internal void SetUpEditExportCancelButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
                 __that._component_204 = __p1;
 
@@ -99,7 +99,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(__p1, "Cancel 
 
 				__p1.CreationComplete();
             }
-            internal void enm(global::Microsoft.UI.Xaml.Controls.Button __p1)
+            internal void SetUpEditExportOpenFolderButton(global::Microsoft.UI.Xaml.Controls.Button __p1)
             {
                 __that._component_205 = __p1;
 
@@ -110,7 +110,7 @@ global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding(__p1, global::Micros
 
 				__p1.CreationComplete();
             }
-            internal void enn(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
+            internal void SetUpEditExportPanel(global::Microsoft.UI.Xaml.Controls.StackPanel __p1)
             {
                 __that._component_206 = __p1;
 
@@ -121,7 +121,7 @@ global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding(__p1, global::Micros
 global::Uno.UI.FrameworkElementHelper.SetBaseUri(__p1, __baseUri_MainWindow_d3eef24ccce7bf12fb797ee1de5a8f9a);
                 __p1.CreationComplete();
             }
-            internal void eno(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+            internal void SetUpShrinkStatus(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
             {
                 __that._component_207 = __p1;
 
@@ -132,7 +132,7 @@ global::Microsoft.UI.Xaml.Automation.AutomationProperties.SetLiveSetting(__p1, g
 
 				__p1.CreationComplete();
             }
-            internal void enp(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
+            internal void SetUpShrinkProgress(global::Microsoft.UI.Xaml.Controls.ProgressBar __p1)
             {
                 __that._component_208 = __p1;
 
