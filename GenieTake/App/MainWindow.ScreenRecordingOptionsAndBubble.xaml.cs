@@ -19,13 +19,13 @@ using GenieTake.Core.Settings;
 namespace GenieTake.App;
 partial class MainWindow : global::Microsoft.UI.Xaml.Window
 {
-	private sealed partial class hq // global::GenieTake.App.MainWindow
+	private sealed partial class LayoutBuilder // global::GenieTake.App.MainWindow
 	{
 		/// <summary>
 		/// Wires the microphone-level switch. The switch is two-way bound, so flipping it writes
 		/// ShowAudioLevelWhileRecording at once.
 		/// </summary>
-		internal void elg(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
+		internal void SetUpShowAudioLevelSwitch(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
 		{
 			// Keeps a reference to the element on the window so it can be reached after setup.
 			__that._component_154 = __p1;
@@ -46,7 +46,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elh(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
+		internal void SetUpRecordSystemSoundSwitch(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
 		{
 			__that._component_155 = __p1;
 			global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding(__p1, global::Microsoft.UI.Xaml.Controls.ToggleSwitch.IsOnProperty, global::Uno.UI.Helpers.Xaml.ApplyExtensions.BindingApply(new global::Microsoft.UI.Xaml.Data.Binding { Mode = global::Microsoft.UI.Xaml.Data.BindingMode.TwoWay }, __that, (___b, ___t) => global::Uno.UI.Xaml.BindingHelper.SetBindingXBindProvider(___b, ___t, ___ctx => { if (___ctx is not global::GenieTake.App.MainWindow ___tctx) { return (false, null); } if (!global::GenieTake.App.MainWindow.TryGetInstance_xBind_141(___tctx, out var __bindInstance)) { return (false, null); } return (true, __bindInstance); }, (___ctx, __value) => { if (___ctx is global::GenieTake.App.MainWindow ___tctx) { global::GenieTake.App.MainWindow.TrySetInstance_xBind_141(___tctx, __value); } }, "ViewModel.RecordSystemSound"), ""));
@@ -61,7 +61,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void eli(global::Microsoft.UI.Xaml.Controls.Border __p1)
+		internal void SetUpRecordingOptionsCard(global::Microsoft.UI.Xaml.Controls.Border __p1)
 		{
 			__that._component_156 = __p1;
 			// The card's whole look comes from CardStyle, and no local value overrides it.
@@ -70,7 +70,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elj(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+		internal void SetUpScreenQualityPicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 		{
 			__that._component_157 = __p1;
 			// ScreenQualityIndex is a position in the item list, so the item order here and the
@@ -83,7 +83,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elk(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+		internal void SetUpScreenFrameRatePicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 		{
 			__that._component_158 = __p1;
 			// Grid columns are zero-based, so this puts the frame-rate picker in the second
@@ -99,7 +99,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void ell(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+		internal void SetUpScreenRecordingSizeEstimate(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 		{
 			__that._component_159 = __p1;
 			// The estimate is read-only text, so the binding is one-way with no setter.
@@ -116,7 +116,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elm(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+		internal void SetUpRecordingOptionsCaption(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 		{
 			__that._component_160 = __p1;
 			global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "CaptionTextBlockStyle", isThemeResourceExtension: false, context: GlobalStaticResources.__ParseContext_);
@@ -127,7 +127,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void eln(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+		internal void SetUpBubbleHeader(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 		{
 			__that._component_161 = __p1;
 			global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "SectionHeaderStyle", isThemeResourceExtension: false, context: GlobalStaticResources.__ParseContext_);
@@ -135,7 +135,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elo(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
+		internal void SetUpBubbleSwitch(global::Microsoft.UI.Xaml.Controls.ToggleSwitch __p1)
 		{
 			__that._component_162 = __p1;
 			// The name is registered and the field is assigned before the binding is set, so
@@ -155,7 +155,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elp(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
+		internal void SetUpBubbleCaption(global::Microsoft.UI.Xaml.Controls.TextBlock __p1)
 		{
 			__that._component_163 = __p1;
 			global::Uno.UI.ResourceResolverSingleton.Instance.ApplyResource(__p1, global::Microsoft.UI.Xaml.FrameworkElement.StyleProperty, "CaptionTextBlockStyle", isThemeResourceExtension: false, context: GlobalStaticResources.__ParseContext_);
@@ -164,7 +164,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void elq(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+		internal void SetUpBubbleShapePicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 		{
 			__that._component_164 = __p1;
 			edc.__nameScope.RegisterName("BubbleShapePicker", __p1);
@@ -183,7 +183,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 		/// This binds IsEnabled on one item, not on the whole picker. When CanBubbleFollowFace is
 		/// false, only this choice is greyed out and the other items stay selectable.
 		/// </summary>
-		internal void elr(global::Microsoft.UI.Xaml.Controls.ComboBoxItem __p1)
+		internal void SetUpFollowFaceItem(global::Microsoft.UI.Xaml.Controls.ComboBoxItem __p1)
 		{
 			__that._component_165 = __p1;
 			global::Microsoft.UI.Xaml.Data.BindingOperations.SetBinding(__p1, global::Microsoft.UI.Xaml.Controls.Control.IsEnabledProperty, global::Uno.UI.Helpers.Xaml.ApplyExtensions.BindingApply(new global::Microsoft.UI.Xaml.Data.Binding { Mode = global::Microsoft.UI.Xaml.Data.BindingMode.OneWay }, __that, (___b, ___t) => global::Uno.UI.Xaml.BindingHelper.SetBindingXBindProvider(___b, ___t, ___ctx => { if (___ctx is not global::GenieTake.App.MainWindow ___tctx) { return (false, null); } if (!global::GenieTake.App.MainWindow.TryGetInstance_xBind_150(___tctx, out var __bindInstance)) { return (false, null); } return (true, __bindInstance); }, null, "ViewModel.CanBubbleFollowFace"), ""));
@@ -191,7 +191,7 @@ partial class MainWindow : global::Microsoft.UI.Xaml.Window
 			__p1.CreationComplete();
 		}
 
-		internal void els(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
+		internal void SetUpBubbleCropPicker(global::Microsoft.UI.Xaml.Controls.ComboBox __p1)
 		{
 			__that._component_166 = __p1;
 			edc.__nameScope.RegisterName("BubbleCropPicker", __p1);
