@@ -14,10 +14,10 @@ namespace GenieTake.App
 {
 	public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
 	{
-private sealed partial class hq
+private sealed partial class LayoutBuilder
 {
 
-				internal void eqi(global::Microsoft.UI.Xaml.Controls.Button button)
+				internal void SetUpRestartTextsButton(global::Microsoft.UI.Xaml.Controls.Button button)
 				{
 					#nullable disable
 					// Column indices are zero-based, so 1 puts the button in the grid's second
@@ -43,7 +43,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqj(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpNextTextHotkeyText(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_269 = textBlock;
@@ -65,7 +65,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqk(global::Microsoft.UI.Xaml.Controls.ItemsControl itemsControl)
+				internal void SetUpSavedTextList(global::Microsoft.UI.Xaml.Controls.ItemsControl itemsControl)
 				{
 					#nullable disable
 					__that._component_270 = itemsControl;
@@ -86,7 +86,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eql(global::Microsoft.UI.Xaml.Controls.Border border)
+				internal void SetUpSavedTextsCard(global::Microsoft.UI.Xaml.Controls.Border border)
 				{
 					#nullable disable
 					__that._component_271 = border;
@@ -98,7 +98,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqm(global::Microsoft.UI.Xaml.Controls.Grid grid)
+				internal void SetUpPresentPanel(global::Microsoft.UI.Xaml.Controls.Grid grid)
 				{
 					#nullable disable
 					// Registering under "PresentPanel" lets name lookups in edc's name scope find
@@ -111,7 +111,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqn(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAppearanceHeader(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_272 = textBlock;
@@ -121,7 +121,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqo(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAppearanceCaption1(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_273 = textBlock;
@@ -131,7 +131,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqp(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAppearanceCaption2(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_274 = textBlock;
@@ -141,7 +141,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqq(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAppearanceCaption3(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_275 = textBlock;
@@ -151,7 +151,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqr(global::Microsoft.UI.Xaml.Controls.RadioButtons radioButtons)
+				internal void SetUpAppearanceStylePicker(global::Microsoft.UI.Xaml.Controls.RadioButtons radioButtons)
 				{
 					#nullable disable
 					// The style picker is reachable three ways: as _component_276, under the name
@@ -180,7 +180,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqs(global::Microsoft.UI.Xaml.Controls.RadioButtons radioButtons)
+				internal void SetUpAppearanceModePicker(global::Microsoft.UI.Xaml.Controls.RadioButtons radioButtons)
 				{
 					#nullable disable
 					// The mode picker is held the same three ways as the style picker:
@@ -204,7 +204,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqt(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAppearanceModeCaption(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_278 = textBlock;
@@ -214,7 +214,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void equ(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpHotkeysHeader(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_279 = textBlock;
@@ -224,7 +224,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqv(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpHotkeysCaption(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_280 = textBlock;
@@ -234,7 +234,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqw(global::Microsoft.UI.Xaml.Controls.ItemsControl itemsControl)
+				internal void SetUpHotkeyList(global::Microsoft.UI.Xaml.Controls.ItemsControl itemsControl)
 				{
 					#nullable disable
 					__that._component_281 = itemsControl;
@@ -253,7 +253,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqx(global::Microsoft.UI.Xaml.Controls.Border border)
+				internal void SetUpHotkeysCard(global::Microsoft.UI.Xaml.Controls.Border border)
 				{
 					#nullable disable
 					__that._component_282 = border;
@@ -263,7 +263,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqy(global::Microsoft.UI.Xaml.Controls.Button button)
+				internal void SetUpResetAllHotkeysButton(global::Microsoft.UI.Xaml.Controls.Button button)
 				{
 					#nullable disable
 					// Hooks the reset-all button's click. The button keeps only edc's weak
@@ -275,7 +275,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void eqz(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpSnapshotsHeader(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_283 = textBlock;
@@ -285,7 +285,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void era(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpSnapshotFolderText(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_284 = textBlock;
@@ -305,7 +305,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void erb(global::Microsoft.UI.Xaml.Controls.Button button)
+				internal void SetUpChangeSnapshotFolderButton(global::Microsoft.UI.Xaml.Controls.Button button)
 				{
 					#nullable disable
 					button.Click += new global::Microsoft.UI.Xaml.RoutedEventHandler(new global::GenieTake.App.MainWindow.__MainWindow_d3eef24ccce7bf12fb797ee1de5a8f9a.__WinΞ0_GriΞ1_GriΞ3_BorΞ0_GriΞ1_GriΞ7_GriΞ0_ScrVieΞ0_StaPanΞ9_BorΞ0_StaPanΞ1_StaPanΞ0_But_Cli_Click_Handler(((global::Uno.UI.DataBinding.IWeakReferenceProvider) (edc)).WeakReference).Invoke);
@@ -318,7 +318,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void erc(global::Microsoft.UI.Xaml.Controls.HyperlinkButton hyperlinkButton)
+				internal void SetUpOpenSnapshotFolderButton(global::Microsoft.UI.Xaml.Controls.HyperlinkButton hyperlinkButton)
 				{
 					#nullable disable
 					// The open-folder link uses its own handler type. It gets edc's weak reference
@@ -331,7 +331,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void erd(global::Microsoft.UI.Xaml.Controls.Border border)
+				internal void SetUpSnapshotsCard(global::Microsoft.UI.Xaml.Controls.Border border)
 				{
 					#nullable disable
 					__that._component_285 = border;
@@ -341,7 +341,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void ere(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpSnapshotsCaption(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_286 = textBlock;
@@ -351,7 +351,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void erf(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAccountHeader(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_287 = textBlock;
@@ -361,7 +361,7 @@ private sealed partial class hq
 					#nullable restore
 				}
 
-				internal void erg(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+				internal void SetUpAccountCaption(global::Microsoft.UI.Xaml.Controls.TextBlock textBlock)
 				{
 					#nullable disable
 					__that._component_288 = textBlock;
