@@ -366,11 +366,11 @@ public sealed partial class MainWindow : Window
     {
         if (ViewModel?.EditSelectedOverlay is not { } overlay) return;
         var p = e.GetCurrentPoint(EditOverlayFrame).Position;
-        double W = EditOverlayFrame.ActualWidth, H = EditOverlayFrame.ActualHeight;
+        double width = EditOverlayFrame.ActualWidth, height = EditOverlayFrame.ActualHeight;
         var left = Near(p.X, 0);
-        var right = Near(p.X, W);
+        var right = Near(p.X, width);
         var top = Near(p.Y, 0);
-        var bottom = Near(p.Y, H);
+        var bottom = Near(p.Y, height);
         // Handles 0 to 3 are top-left, top-right, bottom-left and bottom-right, and -1 means move.
         // On a frame under 32 pixels across, a press can be near both sides; the earlier test
         // wins, so left beats right and top beats bottom.
