@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
 
     private void SetUpRecordingAudioLevel(ProgressBar bar)
     {
-        bar.SetBinding(RangeBaseValueProperty, ViewModelBinding(nameof(MainViewModel.MicrophoneLevel)));
+        bar.SetBinding(Microsoft.UI.Xaml.Controls.Primitives.RangeBase.ValueProperty, ViewModelBinding(nameof(MainViewModel.MicrophoneLevel)));
         AutomationProperties.SetAutomationId(bar, "RecordingAudioLevel");
         AutomationProperties.SetName(bar, "Recorded microphone level");
     }
@@ -182,9 +182,6 @@ public sealed partial class MainWindow : Window
     }
 
     // ---- Binding helpers ------------------------------------------------------------
-
-    private static DependencyProperty RangeBaseValueProperty =>
-        Microsoft.UI.Xaml.Controls.Primitives.RangeBase.ValueProperty;
 
     /// <summary>
     /// Source is read when this helper runs, so it must be called after ViewModel is assigned; the
