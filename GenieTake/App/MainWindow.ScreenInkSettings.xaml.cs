@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
 	private void SetUpWaveColorPicker(ComboBox picker)
 	{
 		_waveColorPicker = picker;
-		// Same order and rule as the pen picker. WaveColorIndex is a position in WaveColors.
+		// Same order and rule as the pen picker. WaveColorIndex is a position in InkColorNames.
 		BindToWindow(picker, ItemsControl.ItemsSourceProperty, "ViewModel.InkColorNames", BindingMode.OneTime);
 		BindToWindow(picker, Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedIndexProperty, "ViewModel.WaveColorIndex", BindingMode.TwoWay);
 		AutomationProperties.SetAutomationId(picker, "WaveColorPicker");
