@@ -204,27 +204,27 @@ public sealed partial class MainWindow : Window
         var storedLabels = new List<string>();
         foreach (var id in storedOrdered)
         {
-            var m = ViewModel.Catalog.FirstOrDefault(p => p.Name.Trim().Equals(id, StringComparison.OrdinalIgnoreCase));
-            if (m is null)
+            var pet = ViewModel.Catalog.FirstOrDefault(p => p.Name.Trim().Equals(id, StringComparison.OrdinalIgnoreCase));
+            if (pet is null)
             {
                 continue;
             }
 
-            var line1 = m.Name.Trim();
-            var line2 = string.Empty;
-            // If the display name fails to load, line2 stays empty and the label is the bare name.
+            var name = pet.Name.Trim();
+            var displayName = string.Empty;
+            // If the display name fails to load, displayName stays empty and the label is the bare name.
             // Otherwise "Rex" with display name "Rexy" becomes "Rex (Rexy)".
             try
             {
-                line2 = (await ViewModel.Library.LoadPetDisplayAsync(m.Source)).Name.Trim();
+                displayName = (await ViewModel.Library.LoadPetDisplayAsync(pet.Source)).Name.Trim();
             }
             catch
             {
             }
 
-            storedLabels.Add(string.IsNullOrWhiteSpace(line2)
-                ? line1
-                : $"{line1} ({line2})");
+            storedLabels.Add(string.IsNullOrWhiteSpace(displayName)
+                ? name
+                : $"{name} ({displayName})");
         }
 
         // With no usable pets, one placeholder item is selected so the picker is never blank.
