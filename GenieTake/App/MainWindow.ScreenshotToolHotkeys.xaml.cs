@@ -58,8 +58,8 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var override_ = App.Current.AppConfig.Config.ModifierOverride;
-        var (mods, vk, name) = DlFallbackInterop.DecodeKeyDown(e.Key, override_);
+        var modifierOverride = App.Current.AppConfig.Config.ModifierOverride;
+        var (mods, vk, name) = DlFallbackInterop.DecodeKeyDown(e.Key, modifierOverride);
         row.PreviewMods = mods;
         row.PreviewVk = vk;
         row.PreviewComboText = DlFallbackInterop.ComboText(row.PreviewMods, row.PreviewVk);
@@ -84,17 +84,17 @@ public sealed partial class MainWindow : Window
             SaveHotkeyToProfile(changed);
         }
 
-        var b = App.Current.AppConfig.Config;
+        var config = App.Current.AppConfig.Config;
         App.Current.TakeScreenshotHotkey?.Dispose();
-        App.Current.TakeScreenshotHotkey = TryRegister(b.TakeScreenshot);
+        App.Current.TakeScreenshotHotkey = TryRegister(config.TakeScreenshot);
         var screenshotBound = _lastRegistered;
 
         App.Current.AnnotateBgHotkey.Dispose();
-        App.Current.AnnotateBgHotkey = TryRegister(b.AnnotateBg);
+        App.Current.AnnotateBgHotkey = TryRegister(config.AnnotateBg);
         var annotateBound = _lastRegistered;
 
         App.Current.ZoomHotkey.Dispose();
-        App.Current.ZoomHotkey = TryRegister(b.ZoomToggle);
+        App.Current.ZoomHotkey = TryRegister(config.ZoomToggle);
         var zoomBound = _lastRegistered;
 
         if (sender is not Button { Tag: HotkeyRow row})
@@ -257,30 +257,30 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var b = App.Current.AppConfig.Config;
+        var config = App.Current.AppConfig.Config;
         // Animations is switched off only while the bindings are written, then restored to its
         // value on entry.
-        var animWas = b.Animations;
-        b.Animations = false;
+        var animationsWere = config.Animations;
+        config.Animations = false;
 
         // Titles are matched against the HotkeyBindings names. A row whose title matches none of
         // them changes nothing in the profile.
         if (row.Title ==  HotkeyBindings.TakeScreenshot)
         {
-            b.TakeScreenshot = row.ComboText;
+            config.TakeScreenshot = row.ComboText;
         }
 
         if (row.Title == HotkeyBindings.AnnotateBg)
         {
-            b.AnnotateBg = row.ComboText;
+            config.AnnotateBg = row.ComboText;
         }
 
         if (row.Title == HotkeyBindings.ZoomToggle)
         {
-                b.ZoomToggle = row.ComboText;
+                config.ZoomToggle = row.ComboText;
             }
 
-        b.Animations = animWas;
+        config.Animations = animationsWere;
     }
 
     private static bool Register(GlobalHotkey.GlobalHotkey hotkey, string combo)
