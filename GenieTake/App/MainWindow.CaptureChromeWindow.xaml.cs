@@ -230,10 +230,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Guides the user on the three-step tour.
+    /// Waits on the three-step tour.
     /// Returns when none of the tips is open.
     /// </summary>
-    private async Task GuideUser()
+    private async Task WaitForTourTipsClosedAsync()
     {
         while (TourTips.Any(tip => tip.IsOpen))
         {
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
         {
             tip.IsOpen = false;
         }
-        await GuideUser();
+        await WaitForTourTipsClosedAsync();
         ViewModel.DiscardCurrentForClosing();
         Close();
     }
