@@ -70,6 +70,7 @@ public sealed partial class MainWindow : Window
 		// The visibility needs its own Binding object so the fallback applies only to it and not
 		// to the text binding. If the path gives no value, the note stays collapsed.
 		var visibilityBinding = BindToViewModel("ViewModel.BackgroundNote", BindingMode.OneWay);
+		visibilityBinding.Converter = VisibleWhenSet;
 		visibilityBinding.FallbackValue = Visibility.Collapsed;
 		backgroundNote.SetBinding(UIElement.VisibilityProperty, visibilityBinding);
 		AutomationProperties.SetAutomationId(backgroundNote, "BackgroundNote");

@@ -59,7 +59,7 @@ namespace GenieTake.App
 
 		private void SetUpEditPlayIcon(FontIcon icon)
 		{
-			BindToViewModel(icon, FontIcon.GlyphProperty, "ViewModel.EditPlaying");
+			icon.SetBinding(FontIcon.GlyphProperty, ViewModelThrough("ViewModel.EditPlaying", playing => PlayGlyph(playing is true)));
 		}
 
 		private void SetUpEditPlayText(TextBlock text)

@@ -122,15 +122,11 @@ public sealed partial class MainWindow
         InitializeSwitchBar(SwitchBar);
         InitializeSwitchButton(SwitchButton);
         InitializeSwitchUnavailableText(SwitchUnavailableText);
-        // The helper binds Visibility to the text itself, which no binding turns into a Visibility;
-        // VisibleIf does.
-        SwitchUnavailableText.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.SwitchUnavailableReason", text => VisibleIf(text as string)));
         InitializeHotkeyText(HotkeyText);
         InitializeRecordButton(RecordButton);
         InitializeRecordButtonText(RecordButtonText);
         InitializeImportButton(ImportButton);
         InitializeRecordingText(RecordingText);
-        RecordingText.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.RecordingText", text => VisibleIf(text as string)));
 
         // The Video tab's centre.
         SetUpEditCentre(EditCentre);
@@ -143,8 +139,6 @@ public sealed partial class MainWindow
         SetUpEditTransport(EditTransport);
         SetUpEditPlayButton(EditPlayButton);
         SetUpEditPlayIcon(EditPlayIcon);
-        // The helper binds the flag itself; the glyph for it is PlayGlyph's.
-        EditPlayIcon.SetBinding(FontIcon.GlyphProperty, ViewModelThrough("ViewModel.EditPlaying", playing => PlayGlyph(playing is true)));
         SetUpEditPlayText(EditPlayText);
         SetUpEditTimeText(EditTimeText);
         SetUpEditTools(EditTools);
@@ -182,9 +176,6 @@ public sealed partial class MainWindow
         SetUpBackgroundImageButton(BackgroundImageButton);
         SetUpBackgroundImageName(BackgroundImageName);
         SetUpBackgroundNote(BackgroundNote);
-        // The helper binds Visibility to the text itself, which no binding turns into a Visibility;
-        // VisibleIf does.
-        BackgroundNote.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.BackgroundNote", text => VisibleIf(text as string)));
         SetUpPersonaHeader(PersonaHeader);
         SetUpPersonaNote(PersonaNote);
         SetUpPersonaPhotoButton(PersonaPhotoButton);
@@ -382,20 +373,16 @@ public sealed partial class MainWindow
         // Settings: add-ons, about, restart to update and quit.
         BuildSettingsFooter(SettingsStack);
         var footer = SettingsStack.Children.Count - 4;
-        // The cards' warning and update notice bind Visibility to their text, which no binding turns
-        // into a Visibility; VisibleIf does.
-        if (SettingsStack.Children[footer] is Border { Child: StackPanel { Children: [TextBlock addOnsHeader, TextBlock addOnsCaption, ItemsControl addOnList, TextBlock addOnsMessage] } })
+        if (SettingsStack.Children[footer] is Border { Child: StackPanel { Children: [TextBlock addOnsHeader, TextBlock addOnsCaption, ItemsControl addOnList, TextBlock] } })
         {
             addOnsHeader.Text = "Add-ons";
             addOnsCaption.Text = "AI models some features use. Each is downloaded once and kept until you remove it.";
             addOnList.ItemTemplate = CreateAddOnRowTemplate();
-            addOnsMessage.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.AddOns.Message", text => VisibleIf(text as string)));
         }
-        if (SettingsStack.Children[footer + 1] is Border { Child: StackPanel { Children: [TextBlock aboutHeader, TextBlock version, TextBlock updateNotice] } })
+        if (SettingsStack.Children[footer + 1] is Border { Child: StackPanel { Children: [TextBlock aboutHeader, TextBlock version, TextBlock] } })
         {
             aboutHeader.Text = "About";
             version.Inlines.Insert(0, new Run { Text = "GenieTake " });
-            updateNotice.SetBinding(UIElement.VisibilityProperty, ViewModelThrough("ViewModel.UpdateNotice", text => VisibleIf(text as string)));
         }
         ((Button)SettingsStack.Children[footer + 2]).Content = "Restart to update";
         QuitButton.Content = "Quit GenieTake";

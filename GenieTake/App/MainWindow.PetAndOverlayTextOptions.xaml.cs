@@ -36,6 +36,7 @@ namespace GenieTake.App
 					Source = __that,
 					Path = new PropertyPath(path),
 					Mode = BindingMode.OneWay,
+					Converter = VisibleWhenSet,
 					FallbackValue = Visibility.Collapsed
 				};
 			}

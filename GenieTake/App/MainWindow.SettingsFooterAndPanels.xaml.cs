@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
         message.Foreground = BrushResource("SystemFillColorCautionBrush");
         // The Collapsed fallback keeps the warning hidden while the message path cannot be
         // resolved.
-        Bind(message, UIElement.VisibilityProperty, "ViewModel.AddOns.Message", BindingMode.OneWay, Visibility.Collapsed);
+        message.SetBinding(UIElement.VisibilityProperty, BindVisibility("ViewModel.AddOns.Message"));
         AutomationProperties.SetAutomationId(message, "AddOnMessage");
         // Assertive makes screen readers announce a changed warning at once. The update notice and
         // the chooser total use Polite, which waits for the reader to finish.
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         var updateNotice = new TextBlock();
         Bind(updateNotice, TextBlock.TextProperty, "ViewModel.UpdateNotice", BindingMode.OneWay);
         updateNotice.Foreground = BrushResource("SkinText");
-        Bind(updateNotice, UIElement.VisibilityProperty, "ViewModel.UpdateNotice", BindingMode.OneWay, Visibility.Collapsed);
+        updateNotice.SetBinding(UIElement.VisibilityProperty, BindVisibility("ViewModel.UpdateNotice"));
         AutomationProperties.SetAutomationId(updateNotice, "UpdateNoticeText");
         AutomationProperties.SetLiveSetting(updateNotice, AutomationLiveSetting.Polite);
 

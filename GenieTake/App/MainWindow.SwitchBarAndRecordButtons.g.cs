@@ -46,7 +46,7 @@ namespace GenieTake.App
         private void InitializeSwitchUnavailableText(TextBlock text)
         {
             BindToViewModel(text, TextBlock.TextProperty, "ViewModel.SwitchUnavailableReason");
-            BindToViewModel(text, UIElement.VisibilityProperty, "ViewModel.SwitchUnavailableReason", Visibility.Collapsed);
+            text.SetBinding(UIElement.VisibilityProperty, BindVisibility("ViewModel.SwitchUnavailableReason"));
             text.Style = (Style)FindResource("CaptionTextBlockStyle");
         }
 
@@ -105,7 +105,7 @@ namespace GenieTake.App
             RecordingText = text;
             BindToViewModel(text, TextBlock.TextProperty, "ViewModel.RecordingText");
             text.Style = (Style)FindResource("BodyStrongTextBlockStyle");
-            BindToViewModel(text, UIElement.VisibilityProperty, "ViewModel.RecordingText", Visibility.Collapsed);
+            text.SetBinding(UIElement.VisibilityProperty, BindVisibility("ViewModel.RecordingText"));
             AutomationProperties.SetAutomationId(text, "RecordingText");
             AutomationProperties.SetLiveSetting(text, AutomationLiveSetting.Polite);
         }
